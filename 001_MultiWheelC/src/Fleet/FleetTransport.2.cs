@@ -1,0 +1,48 @@
+namespace MultiWheelC.Fleet;
+
+public sealed partial class FleetTransport
+{
+ internal async Task<FleetLeadershipReply>RequestLeadershipAsync()
+ {
+  FleetLeadershipRequest request;long started;CancellationTokenSource cancellation;
+  lock(_sync){EnsureRunning();request=_localLeadershipRequest??throw new InvalidOperationException("本车尚未发起建队请求。");
+   // This timestamp starts the 3-second budget for the whole request.
+   started=_clock.GetTimestamp();cancellation=_leadershipCancellation=new();}
+  try
+  {
+   while(true)
+   {
+    // Every attempt, including the first, waits 250 ms, so roughly a dozen attempts fit in the
+    // budget.
+    await Task.Delay(250,cancellation.Token).ConfigureAwait(false);
+    EnsureRequestCurrent();
+    try{var reply=await ExchangeAsync(FleetBinaryCodec.Encode(request),cancellation.Token).ConfigureAwait(false);
+     if(reply is FleetLeadershipReply leadership)return leadership;throw new IOException("建队请求回复类型或车号不匹配。");}
+    catch(Exception error)
+    {
+     lock(_sync)
+     {
+      EnsureRunning();
+      if(_localLeadershipRequest!=request)throw new OperationCanceledException("本次建队请求已取消。");
+      if(cancellation.IsCancellationRequested)throw new OperationCanceledException("本次建队请求已取消。");
+      // Cancellation by shutdown is rethrown as is; other errors are retried until 3 seconds pass.
+      if(error is OperationCanceledException&&_shutdown.IsCancellationRequested)throw;
+      if(_clock.GetElapsedTime(started).TotalSeconds>=3)throw new TimeoutException("等待对端确认建队角色超过3秒；本次建队未完成，请检查通信后重新建队。");
+      _lastError=error.Message;
+     }
+    }
+   }
+  }
+  finally
+  {
+   cancellation.Dispose();
+   // Clear only this call's own request and token, so a newer request is left intact.
+   lock(_sync){if(_localLeadershipRequest==request)_localLeadershipRequest=null;if(ReferenceEquals(_leadershipCancellation,cancellation))_leadershipCancellation=null;}
+  }
+
+  void EnsureRequestCurrent(){
+   lock(_sync){EnsureRunning();if(_localLeadershipRequest!=request)throw new OperationCanceledException("本次建队请求已取消。");
+    if(cancellation.IsCancellationRequested||_clock.GetElapsedTime(started).TotalSeconds>=3)throw new TimeoutException("等待对端确认建队角色超过3秒；本次建队未完成，请检查通信后重新建队。");}
+  }
+ }
+}

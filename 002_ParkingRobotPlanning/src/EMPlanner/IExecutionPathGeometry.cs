@@ -1,0 +1,6 @@
+namespace ParkingRobot.Planning.EMPlanner;
+
+internal interface IExecutionPathGeometry
+{
+    InterpolatedLateralPathPoint Interpolate(double pathS);
+}

@@ -1,0 +1,6 @@
+namespace ParkingRobot.Planning.EMPlanner;
+
+public interface IVehicleStateProvider
+{
+    VehicleMotionState Capture();
+}
