@@ -4,7 +4,6 @@ using ClumsyDance;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 using MDCSToolBox.Log;
 using MultiWheelC.CarAccess;
-using MultiWheelC.LoadCheck;
 using MultiWheelC.TaskExecution;
 using System;
 using System.Collections.Generic;
@@ -13,13 +12,8 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
-using VehicleMotionControl.Adapters;
-using VehicleMotionControl.Controllers;
 using VehicleMotionControl.Geometry;
-using VehicleMotionControl.Maneuvers;
-using VehicleMotionControl.Motion;
 using VehicleMotionControl.Primitives;
-using VehicleMotionControl.TagControl;
 using static Foundation.Chronicle;
 namespace MultiWheelC
 {

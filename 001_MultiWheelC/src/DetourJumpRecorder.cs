@@ -101,7 +101,7 @@ namespace MultiWheelC
             // records made in the same millisecond.
             var path = Path.Combine(directory, FormattableString.Invariant(
                 $"jump_{time:yyyyMMdd_HHmmss_fff}_{tick}_Car{pilot.CarNum}.txt"));
-            var text = FormattableString.Invariant(
+            var text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"时间: {time:yyyy-MM-dd HH:mm:ss.fff}\r\n" +
                 $"跳变: {error:F3} m\r\n" +
                 $"跳变前: x={before.XMeters:F3} y={before.YMeters:F3} m\r\n" +

@@ -6,7 +6,6 @@ using ClumsyCore;
 using ClumsyCore.Pilot;
 using ClumsyCore.Utilities;
 using ClumsyDance.ClumsyWalk.Detectors;
-using MultiWheelC.Conf.MultiWheelPlugin;
 using MultiWheelC.Experiments.TrajectoryPlanning.Observation;
 using ParkingRobot.Planning.EMPlanner;
 using MultiWheelC.TaskExecution;

@@ -3,7 +3,6 @@ using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 using MultiWheelC.ControllerIntegration;
 using MultiWheelC.Perception.AprilTag;
 using MultiWheelC.TaskExecution;
-using VehicleMotionControl.Runtime;
 
 namespace MultiWheelC;
 

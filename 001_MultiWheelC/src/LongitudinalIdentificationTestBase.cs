@@ -26,7 +26,7 @@ namespace MultiWheelC
 
         private DriveTask _preparationTask;
         private MultiWheelChassis _chassis;
-        private MultiWheelChassisAdapter _adapter;
+        private GallaZa.Shared.MultiWheelChassisAdapter _adapter;
         private WheelFeedbackVehicleStateProvider _stateProvider;
         private TrackingExperimentRecorder _recorder;
         private int _testRunning;
@@ -78,7 +78,7 @@ namespace MultiWheelC
                 // A stop requested during wheel alignment is honoured here, before any motion
                 // command is sent.
                 ThrowIfStopRequested();
-                _adapter = new MultiWheelChassisAdapter(
+                _adapter = new GallaZa.Shared.MultiWheelChassisAdapter(
                     _chassis,
                     MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.CarNum);
                 _adapter.ResetToBodyFrame();

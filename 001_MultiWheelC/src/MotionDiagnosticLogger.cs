@@ -32,10 +32,10 @@ namespace MultiWheelC
         /// the fault before it is rethrown.
         /// </summary>
         internal static void RunTest(string name, Action<MotionDiagnosticLogger> run,
-            bool manualRecording = false, string directory = null, bool timeOnlyFileName = false)
+            bool manualRecording = false, string logRoot = null, bool timeOnlyFileName = false)
         {
             using var logger = new MotionDiagnosticLogger(name, MDCSToolBox.Clumsy.Pilot.MultiWheel.
-                MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self, directory, manualRecording,
+                MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self, logRoot, manualRecording,
                 timeOnlyFileName);
             logger._pilot?.ReportTestOperation("已收到：" + logger._displayName);
             try
@@ -609,6 +609,29 @@ namespace MultiWheelC
         private static void Report(string message)
         {
             try { Console.WriteLine(message); } catch { }
+        }
+    }
+
+    /// <summary>
+    /// The named-argument form of Record used by the scheduler and car-access callers. It is an
+    /// extension so that positional calls keep binding to the instance Record: source fills the
+    /// Phase column, the first of state, diagnosticEvent, phase and disposition the Event column,
+    /// and the remaining texts the Detail column.
+    /// </summary>
+    internal static class MotionDiagnosticLoggerRecordExtensions
+    {
+        internal static void Record(this MotionDiagnosticLogger logger, string source, double dt = 0.0,
+            string state = null, string firmwareStatus = null, string diagnosticEvent = null, string extra = null,
+            string phase = null, string detail = null, string arrival = null, string disposition = null)
+        {
+            string eventName = state ?? diagnosticEvent ?? phase ?? disposition ?? "Sample";
+            // Labels the event texts that did not become the Event column.
+            var texts = new List<string>();
+            if (phase != null && !ReferenceEquals(phase, eventName)) texts.Add("phase=" + phase);
+            if (disposition != null && !ReferenceEquals(disposition, eventName)) texts.Add("disposition=" + disposition);
+            foreach (string text in new[] { firmwareStatus, arrival, detail, extra })
+                if (!string.IsNullOrEmpty(text)) texts.Add(text);
+            logger.Record(source, dt, detail: string.Join(";", texts), eventName: eventName);
         }
     }
 }

@@ -95,7 +95,7 @@ public sealed class MultiWheelChassisAdapter
                 minimumSteeringAngleRadians: (wheel.AngleLowerLimit + wheel.AngleLimitMarginDeg) * RadiansPerDegree,
                 maximumSteeringAngleRadians: (wheel.AngleUpperLimit - wheel.AngleLimitMarginDeg) * RadiansPerDegree,
                 wheelSpacingMeters: wheel.WheelDistance * 2.0 / 1000.0,
-                maximumSpeedMetersPerSecond: chassis.MaxSpeed);
+                maximumWheelSpeedMetersPerSecond: chassis.MaxSpeed);
 
             _hostWheels[i] = wheel;
             algorithmWheels[i] = algorithmWheel;
@@ -138,7 +138,7 @@ public sealed class MultiWheelChassisAdapter
 
     /// <summary>
     /// When motion is not allowed, a zero request is computed first. Any result other than Idle is
-    /// returned as is, so a failure such as NotReachable still reaches the stop path.
+    /// returned as is, so a failure such as Unreachable still reaches the stop path.
     /// </summary>
     public MultiSteerSetpointStatus UpdateFleet(Twist2D desired, bool allowMotion, double deltaTimeSeconds)
     {
@@ -156,7 +156,7 @@ public sealed class MultiWheelChassisAdapter
 
             var status = _generator.Compute(desired, feedback, dt);
             // NotReady/Idle/TimedOut 都由 MTC 继续作为等待原因向车队上报。
-            if (allowMotion && status.Status == MultiSteerSetpointStatus.Running)
+            if (allowMotion && status.Status is MultiSteerSetpointStatus.Running or MultiSteerSetpointStatus.SpeedLimited)
             {
                 return status;
             }
@@ -272,7 +272,7 @@ public sealed class MultiWheelChassisAdapter
             // A long gap is clamped, so 0.35 s is planned as 0.1 s.
             var result = generateTargets(Math.Min(deltaTimeSeconds, MaximumControlStepSeconds));
             // Throwing sends an unreachable request through the catch, which stops the wheels.
-            if (result.Status == MultiSteerSetpointStatus.NotReachable)
+            if (result.Status == MultiSteerSetpointStatus.Unreachable)
             {
                 throw new InvalidOperationException("请求没有机械可达的轮向，已请求停车。");
             }

@@ -69,7 +69,7 @@ namespace MultiWheelC
             // Validated before any wheel is commanded, so bad settings never move the chassis.
             ValidateParameters(pidParameters, wheelAlignmentToleranceDegrees, minimumAngularSpeedDegreesPerSecond, rotationTimeoutSeconds);
 
-            var adapter = new MultiWheelChassisAdapter(Chassis, MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.CarNum);
+            var adapter = new GallaZa.Shared.MultiWheelChassisAdapter(Chassis, MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.CarNum);
             adapter.ResetToBodyFrame();
             float targetAngle;
             float currentAngle;

@@ -5,7 +5,6 @@ using ClumsyCore;
 using ClumsyCore.Pilot;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 using MultiWheelC.CarAccess;
-using MultiWheelC.Chassis;
 
 namespace MultiWheelC
 {

@@ -1,7 +1,6 @@
 using ClumsyCore;
 using ClumsyCore.Pilot;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
-using MultiWheelC.Chassis;
 
 namespace MultiWheelC
 {

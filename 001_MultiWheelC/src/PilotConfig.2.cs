@@ -3,7 +3,7 @@ using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 
 namespace MultiWheelC
 {
-    public class PilotConfig : MultiWheelPilotConfig
+    public partial class PilotConfig : MultiWheelPilotConfig
     {
         [FieldMember(desc = "停车控制：Detour最大合理线速度(m/s)")]
         public float ParkingDetourMaximumLinearSpeed = 1.2f;
@@ -49,10 +49,6 @@ namespace MultiWheelC
         public float ParkingStanleyMinimumSpeed = 0.15f;
         [FieldMember(desc = "停车控制：Stanley使用电机实际速度")]
         public bool ParkingStanleyUseActualSpeed = true;
-        [FieldMember(desc = "停车控制：Stanley曲率前馈预瞄时间(s)，0为关闭")]
-        public float ParkingStanleyCurvaturePreviewSeconds = 0.15f;
-        [FieldMember(desc = "停车控制：Stanley曲率前馈最大预瞄距离(m)")]
-        public float ParkingStanleyMaximumCurvaturePreviewMeters = 0.12f;
         [FieldMember(desc = "停车控制：Stanley横向修正上限(deg)")]
         public float ParkingMaximumCrossTrackCorrectionDegrees = 10f;
         [FieldMember(desc = "停车控制：Stanley航向修正上限(deg)")]
@@ -67,8 +63,6 @@ namespace MultiWheelC
         public float ParkingMaximumIntegralCorrection = 0.05f;
         [FieldMember(desc = "停车控制：纵向速度误差死区(m/s)")]
         public float ParkingLongitudinalSpeedErrorDeadband = 0.025f;
-        [FieldMember(desc = "停车控制：最大命令速度(m/s)")]
-        public float ParkingMaximumCommandSpeed = 0.5f;
         [FieldMember(desc = "停车控制：原地自转Kp")]
         public float InPlaceRotateKp = 1f;
         [FieldMember(desc = "停车控制：原地自转Ki")]
@@ -83,8 +77,6 @@ namespace MultiWheelC
         public float InPlaceRotateWheelAlignDeg = 2f;
         [FieldMember(desc = "停车控制：原地自转最小有效角速度(deg/s)")]
         public float InPlaceRotateMinimumSpeed = 1f;
-        [FieldMember(desc = "停车控制：原地自转最大角速度(deg/s)")]
-        public float InPlaceRotateMaxSpeed = 45f;
         [FieldMember(desc = "停车控制：原地自转角加速度(deg/s²)")]
         public float InPlaceRotateAcc = 45f;
         [FieldMember(desc = "停车控制：原地自转超时(s)")]
@@ -103,12 +95,6 @@ namespace MultiWheelC
         public float ParkingFinishDistance = 0.03f;
         [FieldMember(desc = "停车控制：终点速度容差(m/s)")]
         public float ParkingFinishSpeed = 0.02f;
-        [FieldMember(desc = "停车控制：终点航向容差(deg)")]
-        public float ParkingFinishHeadingToleranceDegrees = 3f;
-        [FieldMember(desc = "停车控制：终点制动预瞄距离(m)")]
-        public float ParkingTerminalBrakingPreview = 0.02f;
-        [FieldMember(desc = "停车控制：终点单向逼近范围(m)")]
-        public float ParkingTerminalApproachDistance = 0.10f;
         [FieldMember(desc = "停车控制：终点单向逼近增益(1/s)")]
         public float ParkingTerminalApproachGain = 0.8f;
         [FieldMember(desc = "停车控制：终点单向逼近最大速度(m/s)")]
@@ -164,10 +150,6 @@ namespace MultiWheelC
         [FieldMember(desc = "2腿检测：ROI滤波框宽(mm)")]
         public float TwoLegFilterWidth = 600;
         
-        [FieldMember(desc = "轮胎识别:识别框长")]
-        public float TireFilterLength = 1800;
-        [FieldMember(desc = "轮胎识别:识别框宽")]
-        public float TireFilterWidth = 600;
 
         [FieldMember(desc = "轮胎识别:轮胎间距")]
         public float TireTwoLegWidth = 800;
@@ -204,8 +186,6 @@ namespace MultiWheelC
 
         [FieldMember(desc = "轮胎跟踪:切换至盲走距离")]
         public float TireFollowingWalkBlindSwitchingDistance = 1200;
-        [FieldMember(desc = "轮胎跟踪:识别第一对轮胎的初始距离")]
-        public float TireFollowingStage1GuessX = 2000;
         [FieldMember(desc = "轮胎跟踪:识别第二对轮胎的初始距离")]
         public float TireFollowingStage2GuessX = 2475;
         [FieldMember(desc = "轮胎跟踪:盲走停止距离")]
@@ -257,21 +237,7 @@ namespace MultiWheelC
         [FieldMember(desc = "轮胎跟踪:角度调整MaxI")]
         public float TireFollowingThMaxI = 0.01f;
 
-        [FieldMember(desc = "抱夹控制pid:Kp")]
-        public float ClampControlKp = 0.1f;
-        [FieldMember(desc = "抱夹控制pid:Ki")]
-        public float ClampControlKi = 0f;
-        [FieldMember(desc = "抱夹控制pid:Kd")]
-        public float ClampControlKd = 0f;
-        [FieldMember(desc = "抱夹控制pid:MaxI")]
-        public float ClampControlMaxI = 0f;
-        [FieldMember(desc = "抱夹控制pid:Acc")]
-        public float ClampControlSpeedAcc = 1;
         [FieldMember(desc = "抱夹控制pid:Thresh")]
         public float ClampControlThresh = 0.2f;
-        [FieldMember(desc = "抱夹控制pid:DeadZone")]
-        public float ClampControlDeadZone = 5f;
-        [FieldMember(desc = "抱夹最大速度")]
-        public float MaxClampSpeed = 1.5f;
     }
 }

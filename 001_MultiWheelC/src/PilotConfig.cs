@@ -21,7 +21,7 @@ namespace MultiWheelC;
     /// plain fields, it has load hooks that carry older keys forward and FreezeUnderCar, which
     /// checks the under-car settings before use.
     /// </summary>
-    public class PilotConfig : MultiWheelPilotConfig
+    public partial class PilotConfig : MultiWheelPilotConfig
     {
         [FieldMember(ACCPermission.Administrator,desc: "蓝车停区复核标定；未配置时沿用现有 GA 判定")]
         public GaStopReviewSettings GaStopReview;

@@ -223,7 +223,7 @@ public sealed class RotateInPlace : MovementDefinition
                 }
 
                 settledSince = null;
-                // Once the wheels report WheelOrientationMet this flag stays set, so the wheels
+                // Once the wheels report Prepared this flag stays set, so the wheels
                 // are aligned only once per run.
                 if (!settling)
                 {
@@ -234,7 +234,7 @@ public sealed class RotateInPlace : MovementDefinition
                         ? chassis.PrepareSpin(Math.Sign(remaining), dt)
                         : chassis.Update(Twist2D.Zero, dt);
                     settling = safeToSetSteerLimit && preparationStatus ==
-                        MultiSteerSetpointStatus.WheelOrientationMet;
+                        MultiSteerSetpointStatus.Prepared;
                     Observe(phase, now, dt, targetAngle, startYaw,
                         yaw, rotated, velocityForStatus, bodyStationaryForRotation,
                         wheelsStationaryForRotation, settling, 0.0, preparationStatus);

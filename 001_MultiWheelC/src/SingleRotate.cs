@@ -24,11 +24,11 @@ namespace MultiWheelC
         }
 
         public override IEnumerable<bool> Get()
-            => MultiWheelPilotDefinition.Self.RunResettableMotion(RunBeforeReset());
+            => PilotDefinition.Self.RunResettableMotion(RunBeforeReset());
 
         private IEnumerable<bool> RunBeforeReset()
         {
-            PilotConfig config = MultiWheelPilotDefinition.Conf
+            PilotConfig config = PilotDefinition.Conf
                 ?? throw new InvalidOperationException("C层配置尚未加载。");
             StandaloneRotationRecording recording = new StandaloneRotationRecording(config, nameof(SingleRotate), "detour", command);
             VehicleControlAction? action = null;
@@ -106,7 +106,7 @@ namespace MultiWheelC
 
             IEnumerable<bool> RunRotation()
             {
-                VehicleControlHost host = new VehicleControlHost(MultiWheelPilotDefinition.Self);
+                VehicleControlHost host = new VehicleControlHost(PilotDefinition.Self);
                 // The configured speed is in degrees per second. For example, 90 °/s becomes about
                 // 1.571 rad/s.
                 double maxSpeedRadians = config.InPlaceRotateMaxSpeed * (Math.PI / 180.0);

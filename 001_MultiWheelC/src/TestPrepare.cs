@@ -103,7 +103,7 @@ namespace MultiWheelC
                 throw new InvalidOperationException("当前底盘不是MultiWheelChassis，无法执行舵轮回正。");
             }
 
-            var adapter = new MultiWheelChassisAdapter(
+            var adapter = new GallaZa.Shared.MultiWheelChassisAdapter(
                 chassis,
                 MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.CarNum);
             // The adapter is reset to the body frame before the parallel direction is sent.

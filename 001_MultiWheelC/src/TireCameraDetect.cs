@@ -18,7 +18,6 @@ using System.Numerics;
 using System.Text;
 using ClumsyCore;
 using ClumsyCore.Types;
-using Foundation.Chronicle;
 using Newtonsoft.Json;
 using System.Threading;
 

@@ -8,7 +8,6 @@ using ClumsyCore.Utilities;
 using ClumsyDance.ClumsyWalk.Detectors;
 using MDCSToolBox;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
-using MultiWheelC.Conf.MultiWheelPlugin;
 
 namespace MultiWheelC;
 

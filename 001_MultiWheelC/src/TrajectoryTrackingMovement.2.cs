@@ -148,7 +148,7 @@ namespace MultiWheelC
                 throw new InvalidOperationException("轨迹跟踪开始前舵轮未能稳定到达目标运动方向。");
             }
 
-            var adapter = new MultiWheelChassisAdapter(chassis, MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.CarNum);
+            var adapter = new GallaZa.Shared.MultiWheelChassisAdapter(chassis, MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.CarNum);
             // The motion frame has to be active before the executor below is built with the same
             // direction, so commands are sent in the frame the wheels were aligned to.
             adapter.ActivateMotionFrame(motionDirectionInBodyRadians);

@@ -22,7 +22,7 @@ namespace MultiWheelC
 
         public override IEnumerable<bool> Get()
         {
-            PilotDefinition pilot = MultiWheelPilotDefinition.Self
+            PilotDefinition pilot = PilotDefinition.Self
                 ?? throw new InvalidOperationException("Pilot 未就绪，无法记录超声波。");
 
             DateTime startLocal = DateTime.Now;

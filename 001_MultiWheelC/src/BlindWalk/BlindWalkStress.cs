@@ -94,6 +94,62 @@ namespace MultiWheelC.BlindWalk
             return distMm >= _minStepMm - 0.5f;
         }
 
+        /// <summary>
+        /// 按轮执行：每轮在区间内挑方向与步长，用一段 BlindWalk 走完后累加偏移 s；
+        /// 每轮开始与行驶中每 WatchIntervalSeconds 检查一次 M 层报警。
+        /// </summary>
+        public override IEnumerable<bool> Get()
+        {
+            PilotConfig conf = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf
+                ?? throw new InvalidOperationException("C层配置尚未加载。");
+            PilotDefinition self = PilotDefinition.Self ?? throw new InvalidOperationException("C层尚未初始化。");
+            // s is the offset from the start point along the start heading, in mm.
+            float s = 0f;
+            int lastLevel = 0;
+            string lastInfo = "";
+            Diagnostics?.Record(nameof(BlindWalkStress), 0d, extra: string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                    $"min={_minMm:F1};max={_maxMm:F1};minStep={_minStepMm:F1};maxStep={_maxStepMm:F1};rounds={_maxRounds}") +
+                ";" + FormatPilotSnapshot(self), disposition: "Start");
+
+            for (int round = 1; _maxRounds == 0 || round <= _maxRounds; round++)
+            {
+                self = PilotDefinition.Self ?? throw new InvalidOperationException("C层尚未初始化。");
+                ThrowIfMAlarm(self, ref lastLevel, ref lastInfo, round, s, "RoundStart");
+                if (!TryPickStep(s, out float distMm, out float dir))
+                    throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                        $"压力盲走第{round}轮无可行步长：s={s:F1}，区间[{_minMm:F1},{_maxMm:F1}]，最短步长{_minStepMm:F1}。"));
+
+                Diagnostics?.Record(nameof(BlindWalkStress), 0d, extra: string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                        $"round={round};s={s:F1};dist={distMm:F1};dir={dir:F0}") + ";" + FormatPilotSnapshot(self),
+                    disposition: "StepStart");
+                Chronicle.Toast(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"压力盲走 第{round}轮 s={s:F0} {(dir == 0f ? "+" : "-")}{distMm:F0}mm"),
+                    nameof(BlindWalkStress));
+
+                var walk = new BlindWalk(distMm, dir, conf.BlindWalkOdomScale) { Diagnostics = Diagnostics };
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                // The step's own false ends it; breaking out disposes it, which stops the chassis.
+                foreach (bool running in walk.Get())
+                {
+                    if (!running)
+                        break;
+                    if (watch.Elapsed.TotalSeconds >= WatchIntervalSeconds)
+                    {
+                        watch.Restart();
+                        ThrowIfMAlarm(PilotDefinition.Self ?? self, ref lastLevel, ref lastInfo, round, s, "Walking");
+                    }
+                    yield return true;
+                }
+
+                s += dir == 0f ? distMm : -distMm;
+                Diagnostics?.Record(nameof(BlindWalkStress), 0d, extra: string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                        $"round={round};s={s:F1}") + ";" + FormatPilotSnapshot(PilotDefinition.Self ?? self),
+                    disposition: "StepDone");
+            }
+
+            Chronicle.Toast(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"压力盲走完成 {_maxRounds}轮 s={s:F0}"), nameof(BlindWalkStress));
+            yield return false;
+        }
+
         private void ThrowIfMAlarm(PilotDefinition self, ref int lastLevel, ref string lastInfo,
             int round, float s, string where)
         {
@@ -141,7 +197,7 @@ namespace MultiWheelC.BlindWalk
             // instead of throwing.
             if (self == null)
                 return "AlarmLevel=;AlarmInfo=;enc=-";
-            return FormattableString.Invariant(
+            return string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"AlarmLevel={self.AlarmLevel};AlarmInfo={self.AlarmInfo};" +
                 $"vx={self.ActualBodyVx:F4};vy={self.ActualBodyVy:F4};w={self.ActualBodyOmega:F4};" +
                 $"vValid={(self.ActualBodyVelocityValid ? 1 : 0)};" +
@@ -154,7 +210,7 @@ namespace MultiWheelC.BlindWalk
                 return "enc=-";
             // The eight positions use a fixed key order so log lines can be compared field by
             // field.
-            return FormattableString.Invariant(
+            return string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"LFL={self.LFLActualPos:F1};LFR={self.LFRActualPos:F1};" +
                 $"RFL={self.RFLActualPos:F1};RFR={self.RFRActualPos:F1};" +
                 $"LRL={self.LRLActualPos:F1};LRR={self.LRRActualPos:F1};" +

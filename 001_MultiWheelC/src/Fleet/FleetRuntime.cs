@@ -1,9 +1,7 @@
-using AprilTagPerception;
 using MDCSToolBox;
 using MDCSToolBox.BasicStructures;
 using MDCSToolBox.Clumsy.Pilot;
 using MultiWheelC.Fleet;
-using MultiWheelC.Localization;
 using MultiWheelC.Perception.AprilTag;
 using System.Diagnostics;
 using VehicleMotionControl.Chassis.MultiSteer;
@@ -1030,9 +1028,9 @@ public sealed class FleetRuntime
             _preparingVelocity = request;
             (Twist2D leaderBody, Twist2D _) = FleetKinematics.Decompose(Layout!, request);
             MultiSteerSetpointStatus status = _chassis.UpdateFleet(leaderBody, true, dt);
-            // Any result other than Accepted, or speed-limited continued tracking, restarts
+            // Any result other than Running, or speed-limited continued tracking, restarts
             // preparation.
-            if (status != MultiSteerSetpointStatus.Accepted && !ContinuesTracking(status))
+            if (status != MultiSteerSetpointStatus.Running && !ContinuesTracking(status))
             {
                 BeginPreparation(request);
             }
@@ -1425,12 +1423,12 @@ public sealed class FleetRuntime
         bool trackingContinues = ContinuesTracking(status);
         // _blocked latches until the revision changes. A moving command the chassis cannot follow
         // blocks the follower for the rest of that revision.
-        if (command.AllowMotion && !trackingContinues && (!canMove || status != MultiSteerSetpointStatus.Accepted))
+        if (command.AllowMotion && !trackingContinues && (!canMove || status != MultiSteerSetpointStatus.Running))
         {
             _blocked = true;
         }
         _followerReady = !_blocked && _sawPreparation
-            && (status is MultiSteerSetpointStatus.Accepted or MultiSteerSetpointStatus.Saturated
+            && (status is MultiSteerSetpointStatus.Running or MultiSteerSetpointStatus.Saturated
                 || trackingContinues);
         State = canMove && !_blocked ? FleetRuntimeState.Driving : FleetRuntimeState.Blocked;
         if (State == FleetRuntimeState.Driving && !IsZero(baseVelocity))
@@ -1440,7 +1438,7 @@ public sealed class FleetRuntime
         _cycleCorrectionDiagnostic = new CorrectionDiagnostic(_clock.GetUtcNow().UtcDateTime,
             "FollowerCommand", command.Sequence, source,
             idealInCurrent, IsZero(desiredFollower) ? 0 : correctionScale, corrected, limitedCorrection,
-            canMove && !_blocked && status == MultiSteerSetpointStatus.Accepted, status);
+            canMove && !_blocked && status == MultiSteerSetpointStatus.Running, status);
     }
 
     private void UpdateObservation(double dt)

@@ -3,7 +3,6 @@ namespace MultiWheelC.StateEstimation
     using System;
     using System.Diagnostics;
     using System.Globalization;
-    using MultiWheelC.Navigation;
     using GallaZa.Shared;
 
     /// <summary>

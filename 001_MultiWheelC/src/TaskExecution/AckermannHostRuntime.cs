@@ -11,7 +11,7 @@ using MDCSToolBox.Clumsy.Pilot;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 using MultiWheelC.ControllerIntegration;
 using CarChassis = CommonUsage.Chassis.MultiWheelChassis;
-using PilotConfig = MultiWheelC.TaskExecution.PilotConfig;
+using PilotConfig = MultiWheelC.PilotConfig;
 
 namespace MultiWheelC.TaskExecution;
 

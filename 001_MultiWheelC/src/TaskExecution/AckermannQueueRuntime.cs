@@ -1,9 +1,6 @@
-using MultiWheelC.Localization;
-using MultiWheelC.Recording;
 using System.Diagnostics;
 using System.Runtime.ExceptionServices;
 using VehicleMotionControl;
-using VehicleMotionControl.Physical.Vehicle;
 
 namespace MultiWheelC.TaskExecution;
 

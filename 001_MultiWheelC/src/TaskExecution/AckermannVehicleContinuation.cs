@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using MultiWheelC.BasicControl;
 using VehicleMotionControl.Primitives;
 using VehicleMotionControl.Trajectory;
 

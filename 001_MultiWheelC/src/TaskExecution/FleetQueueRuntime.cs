@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MultiWheelC.Fleet;
-using VehicleMotionControl.OpenLoop;
 using VehicleMotionControl.Primitives;
 
 /// <summary>Read-only queue boundary deliberately hiding paired actuator movers and command state.</summary>

@@ -3,7 +3,6 @@ namespace MultiWheelC.TaskExecution;
 using System;
 using System.Collections.Generic;
 using MultiWheelC.Fleet;
-using MultiWheelC.Fleet.Mechanics;
 using CommonUsage.Chassis;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 

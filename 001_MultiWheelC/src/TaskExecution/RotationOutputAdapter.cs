@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using MultiWheelC.BasicControl;
-using Parking.Controllers;
 using VehicleMotionControl.Primitives;
 
 namespace MultiWheelC.TaskExecution

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using MultiWheelC.Geometry;
-using MultiWheelC.Hardware.Ackermann;
 
 namespace MultiWheelC.TaskExecution;
 

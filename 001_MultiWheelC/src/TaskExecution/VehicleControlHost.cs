@@ -6,7 +6,6 @@ using CommonUsage.Chassis;
 using MDCSToolBox.Clumsy.Pilot;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 using MultiWheelC.ControllerIntegration;
-using VehicleMotionControl.Actions.Rotation;
 using VehicleMotionControl.Chassis.MultiSteer;
 using VehicleMotionControl.Primitives;
 using VehicleMotionControl.Trajectory;
@@ -246,7 +245,7 @@ internal sealed class VehicleControlHost
             // Heading 0 asks for forward wheels. The loop ends only when the chassis reports Ready
             // and every measured wheel is within tolerance, and it otherwise keeps cycling.
             var status = motionChassis.PrepareParallelDirection(0, dt);
-            if (status == MultiSteerSetpointStatus.Ready
+            if (status == MultiSteerSetpointStatus.Prepared
                 && WheelsWithinTolerance(toleranceRadians)) yield break;
         }
     }

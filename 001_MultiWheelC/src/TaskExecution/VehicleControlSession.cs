@@ -244,10 +244,10 @@ namespace MultiWheelC.TaskExecution
                         if (!Enum.IsDefined(typeof(VehicleControlCycleMode), submitMode))
                             throw new InvalidOperationException("Invalid control cycle mode.");
                         // Execution counts only if the mode is still Executing after submit and
-                        // the setpoint was Sent, or nothing was submitted because the goal was
+                        // the setpoint was Running or SpeedLimited, or nothing was submitted because the goal was
                         // reached.
                         executing = executing && submitMode == VehicleControlCycleMode.Executing &&
-                            (!outputStatus.HasValue || outputStatus.Value == MultiSteerSetpointStatus.Sent);
+                            (!outputStatus.HasValue || outputStatus.Value is MultiSteerSetpointStatus.Running or MultiSteerSetpointStatus.SpeedLimited);
                         bool waitingAfterSubmit = hasExecutedReference &&
                             submitMode == VehicleControlCycleMode.Ready &&
                             (mode == VehicleControlCycleMode.Executing || mode == VehicleControlCycleMode.Ready);

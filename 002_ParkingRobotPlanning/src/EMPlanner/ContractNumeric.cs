@@ -1,4 +1,3 @@
-using ParkingRobot.Core.Geometry;
 using System;
 using System.Security.Cryptography;
 

@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Threading;
 using ParkingRobot.Planning.CoarsePath;
-using ParkingRobot.Planning.SpeedPlanner;
-using ParkingRobot.Planning.SpeedPlanner.QpSpeedPlanner;
 
 namespace ParkingRobot.Planning.EMPlanner
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using ParkingRobot.Planning.CoarsePath;
-using ParkingRobot.Planning.Internal;
 
 namespace ParkingRobot.Planning.EMPlanner;
 

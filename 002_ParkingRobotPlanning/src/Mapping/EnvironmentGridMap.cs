@@ -257,9 +257,9 @@ public sealed class EnvironmentMapBuilder
         var map = new EnvironmentGridMap(request.Bounds, request.ResolutionMm);
         for (var sourceIndex = 0; sourceIndex < projections.Count; sourceIndex++)
         {
-            // Only Success projections contribute obstacles. Other statuses stay in SourceResults
+            // Only Applied projections contribute obstacles. Other statuses stay in SourceResults
             // for reporting.
-            if (projections[sourceIndex].Status != ObstacleSourceStatus.Success)
+            if (projections[sourceIndex].Status != ObstacleSourceStatus.Applied)
             {
                 continue;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ParkingRobot.Planning.Utils;
 
 namespace ParkingRobot.Planning.Mapping;
 
@@ -67,7 +68,7 @@ public sealed class PlanningMapBuildResult
 
     internal static PlanningMapBuildResult Failure(
         string reason,
-        IReadOnlyList<ObstacleProjectionResult> sourceResults)
+        IReadOnlyList<ObstacleProjectionResult> sourceResults = null)
     {
         return new PlanningMapBuildResult(
             PlanningMapBuildStatus.Failed,
@@ -79,7 +80,7 @@ public sealed class PlanningMapBuildResult
 
     internal static PlanningMapBuildResult Stopped(
         PlanningOperationStopReason stopReason,
-        IReadOnlyList<ObstacleProjectionResult> sourceResults)
+        IReadOnlyList<ObstacleProjectionResult> sourceResults = null)
     {
         // Only Cancelled and TimedOut map to statuses. None or any other reason throws, so a run
         // that did not stop must not be routed here.

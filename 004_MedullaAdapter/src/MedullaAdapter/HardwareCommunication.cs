@@ -212,9 +212,9 @@ internal sealed class HardwareCommunication : IDisposable
                                 frame.Channel,
                                 frame.Id,
                                 frame.Data,
-                                accepted: false,
-                                skippedBacklog: _discardCanBacklog,
-                                cutoff: _canFeedbackAfterTimestamp);
+                                transmit: false,
+                                discarded: _discardCanBacklog,
+                                feedbackTimestamp: _canFeedbackAfterTimestamp);
                         }
                         if (receive.RawFrameCount == 0) break;
                         remainingBeforeRead -= receive.RawFrameCount;
@@ -228,7 +228,7 @@ internal sealed class HardwareCommunication : IDisposable
                 _discardCanBacklog = !drained;
                 if (_discardCanBacklog)
                 {
-                    InvalidateCanFeedback(FormattableString.Invariant(
+                    InvalidateCanFeedback(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"CAN快照未读完：通道{_canRouting.DriveChannel}=[{string.Join(",", _driveReceiveCounts)}];" +
                         $"通道{_canRouting.ArmChannel}=[{string.Join(",", _armReceiveCounts)}];" +
                         $"快照=[{string.Join(",", _receiveSnapshotCounts)}];" +
@@ -474,7 +474,7 @@ internal sealed class HardwareCommunication : IDisposable
                 // a clamp id is in use. Otherwise a nonzero clamp id passes accepted targets only
                 // on a matching id, so cart id 5 with request id 4 gives (0, 0). With no reset and
                 // no clamp id, the remote arm speeds are used directly.
-                var remoteArmTargets = localResetPending || explicitClampId
+                (float Left, float Right) remoteArmTargets = localResetPending || explicitClampId
                     ? localArmTargets ?? (clampAllowed ? acceptedClampTargets ?? (0f, 0f) : (0f, 0f))
                     : (cart.SpeedLArm, cart.SpeedRArm);
                 bool activeClampCommand = clampAllowed ||
@@ -795,7 +795,7 @@ internal sealed class HardwareCommunication : IDisposable
                     try
                     {
                         _motors.Send(_canCommunication!, _canRouting!, motor,
-                            keepEnabled[motor] ? ControlWordEnableOperation : ControlWordShutdown);
+                            keepEnabled[motor] ? ControlWordEnableOperation : ControlWordShutdown, 0);
                         // Feedback counts only if it was received after the first successful send
                         // to that motor.
                         if (sendStarted[motor] == 0) sendStarted[motor] = System.Diagnostics.Stopwatch.GetTimestamp();
@@ -911,8 +911,8 @@ internal sealed class HardwareCommunication : IDisposable
                             Math.Abs(MotorProtocol.VelocityRawToRpm(motion.VelocityRaw)) > speedLimit)
                             unstable[motor] = true;
                     }
-                    cart.RecordWheelSpeedCanFrame(frame.Channel, frame.Id, frame.Data, accepted: false,
-                        skippedBacklog: boundary[connectedChannel] == 0L, cutoff: boundary[connectedChannel]);
+                    cart.RecordWheelSpeedCanFrame(frame.Channel, frame.Id, frame.Data, transmit: false,
+                        discarded: boundary[connectedChannel] == 0L, feedbackTimestamp: boundary[connectedChannel]);
                 }
                 if (receive.RawFrameCount == 0) break;
                 remaining -= receive.RawFrameCount;

@@ -590,7 +590,7 @@ namespace MedullaAdapter
                 return false;
             }
             Twist2D ManualTwist = ManualDriveController.CreateManualTwist(command.Mode, 0,
-                command.Y, command.X, command.SpeedLimit, cart.MaxManualAngularSpeed, cart.ManualThetaPow);
+                command.Y, command.X, command.SpeedLimit, cart.MaxManualAngularSpeed, cart.ManualThetaPow, true);
             cart.SpeedLArm = cart.SpeedRArm = 0;
             return ExecuteManual(command.Mode, ManualTwist, cycleStartedAt, solverStepSeconds, command);
         }
@@ -648,7 +648,7 @@ namespace MedullaAdapter
             RequireNonnegative(cart.ThresSpeed, "安全限速");
             if (CartDefinition.currentPriority != 0 || cart.ThresSpeed == 0)
             {
-                _clampDecision = CartDefinition.currentPriority != 0 ? ClampDecision.LowerPriorityOwner : ClampDecision.SpeedLimit;
+                _clampDecision = CartDefinition.currentPriority != 0 ? ClampDecision.Priority : ClampDecision.SpeedLimit;
                 StopOutputs("C层夹臂暂无执行许可：" + ClampRequestFeedback.Rejection(_clampDecision));
                 return true;
             }
@@ -678,10 +678,10 @@ namespace MedullaAdapter
             {
                 decision = cart.EmergencyPressed != 0 ? ClampDecision.Emergency
                     : cart.DriveArmInterlockFaulted || cart.AlarmLevel == 2 ? ClampDecision.HardwareFault
-                    : cart.DisableFromM || cart.DisableFromC || cart.Hardware.DriversDisabled ? ClampDecision.DisableActive
-                    : cart.MotionResetStandbyPending ? ClampDecision.MotionResetStandby
-                    : cart.MotionResetPending ? ClampDecision.MotionResetInProgress
-                    : cart.WaitStart || cart.PreparaStart ? ClampDecision.StartupNotReady
+                    : cart.DisableFromM || cart.DisableFromC || cart.Hardware.DriversDisabled ? ClampDecision.Disabled
+                    : cart.MotionResetStandbyPending ? ClampDecision.ResetRecovery
+                    : cart.MotionResetPending ? ClampDecision.ResetHandoff
+                    : cart.WaitStart || cart.PreparaStart ? ClampDecision.WaitingForStart
                     : !cart.Hardware.CommandReady ? ClampDecision.HardwareFault : _clampDecision;
             }
             cart.ClampRequestReply = ClampRequestFeedback.Encode(_clampRequestId, decision);

@@ -235,7 +235,7 @@ public sealed class MultiWheelChassisAdapter
                 bodyAngularVelocityRadiansPerSecond);
             // The tolerance is only 1e-8. A scale of 0.999999995 passes, but 0.9999 throws. Scales
             // at or above 1 always pass.
-            if (localAllocation.BaseWheelSpeedScaleFactor < 1.0 - AllocationScaleTolerance)
+            if (localAllocation.ScaleFactor < 1.0 - AllocationScaleTolerance)
             {
                 // 半径、轨距或速度边界不属于M；它们是整链目标不可执行，
                 // 本层不能把另一组差速实现的倍率偷偷套到本车。
@@ -247,8 +247,8 @@ public sealed class MultiWheelChassisAdapter
                 _layout.Wheels[i].Id,
                 target.SteeringAngleRadians,
                 target.WheelSpeedMetersPerSecond,
-                localAllocation.LeftWheelSpeedMetersPerSecond,
-                localAllocation.RightWheelSpeedMetersPerSecond);
+                localAllocation.Left,
+                localAllocation.Right);
         }
         return modules;
     }

@@ -87,7 +87,7 @@ internal sealed partial class NewMotionBinding
             throw new ArgumentException("本车需要LF、LR、RF、RR四个差速转向轮组。", nameof(layout));
         }
         var ordered = new DiffSteerWheel[ModuleIds.Count];
-        foreach (SteerWheel wheel in layout.Wheels)
+        foreach (VehicleMotionControl.Chassis.Wheels.SteerWheel wheel in layout.Wheels)
         {
             if (wheel is not DiffSteerWheel differential)
             {
@@ -126,13 +126,14 @@ internal sealed partial class NewMotionBinding
         bool zeroSpeedHold;
         switch (setpoint.Status)
         {
-            case MultiSteerSetpointStatus.Holding:
+            case MultiSteerSetpointStatus.Idle:
             case MultiSteerSetpointStatus.AligningAndSpinning:
             case MultiSteerSetpointStatus.ReversalPaused:
+            case MultiSteerSetpointStatus.Prepared:
                 zeroSpeedHold = true;
                 break;
-            case MultiSteerSetpointStatus.ReachingHeading:
-            case MultiSteerSetpointStatus.Rotating:
+            case MultiSteerSetpointStatus.Running:
+            case MultiSteerSetpointStatus.SpeedLimited:
                 zeroSpeedHold = false;
                 break;
             // Unreachable and any unlisted status both land here and are rejected.

@@ -1,12 +1,7 @@
 using CartActivator;
 using MDCSToolBox.Medulla.Chassis.MultiWheel;
 using MDCSToolBox.Medulla.IO;
-using ParkingRobot.Core.Control;
-using ParkingRobot.Core.Mqtt;
-using ParkingRobot.Extensions;
-using ParkingRobot.Groups;
 using ParkingRobot.IO;
-using ParkingRobot.Scripts;
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO.Ports;
@@ -14,7 +9,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
 using MDCSToolBox.Medulla.Chassis;
-using ParkingCartStation.ClampFsm;
 
 namespace MedullaAdapter
 {

@@ -155,7 +155,7 @@ internal sealed class RemoteCommunication : IDisposable
             }
             catch (Exception error)
             {
-                Diagnostics.RecordError(error, Stopwatch.GetTimestamp(), open: true);
+                Diagnostics.RecordError(error, Stopwatch.GetTimestamp(), opening: true);
                 Disconnect(error);
                 throw;
             }

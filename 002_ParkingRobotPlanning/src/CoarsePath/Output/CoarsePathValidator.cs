@@ -93,7 +93,7 @@ public sealed class CoarsePathValidator
                     pose,
                     request.Map,
                     request.Vehicle,
-                    clearanceMarginMeters: 0.0,
+                    additionalMarginMeters: 0.0,
                     out double poseClearanceMeters) ||
                 IsClearanceOverclaimed(point.BodyClearance, poseClearanceMeters))
             {

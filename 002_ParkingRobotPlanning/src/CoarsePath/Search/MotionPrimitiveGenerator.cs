@@ -327,7 +327,7 @@ public sealed class MotionPrimitiveGenerator
 
     private static bool IsGoalDirection(GoalDirectionConstraint direction)
     {
-        return direction == GoalDirectionConstraint.NotApplicable ||
+        return direction == GoalDirectionConstraint.Any ||
             direction == GoalDirectionConstraint.Forward ||
             direction == GoalDirectionConstraint.Reverse;
     }

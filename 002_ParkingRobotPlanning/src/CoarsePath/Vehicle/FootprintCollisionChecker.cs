@@ -446,20 +446,20 @@ namespace ParkingRobot.Planning.CoarsePath.Vehicle
             bool bounded)
         {
             CoarsePathPerformancePhase scanPhase = bounded
-                ? CoarsePathPerformancePhase.SweepBoundedScan
-                : CoarsePathPerformancePhase.SweepPrimaryScan;
+                ? CoarsePathPerformancePhase.BoundedCellScan
+                : CoarsePathPerformancePhase.FixedTranslationCellScan;
             CoarsePathPerformanceCounter cellVisitCounter = bounded
-                ? CoarsePathPerformanceCounter.SweepBoundedCellVisit
-                : CoarsePathPerformanceCounter.SweepPrimaryCellVisit;
+                ? CoarsePathPerformanceCounter.BoundedCellVisit
+                : CoarsePathPerformanceCounter.FixedTranslationCellVisit;
             CoarsePathPerformanceCounter occupiedCellCounter = bounded
-                ? CoarsePathPerformanceCounter.SweepBoundedOccupiedCellTest
-                : CoarsePathPerformanceCounter.SweepPrimaryOccupiedCellTest;
+                ? CoarsePathPerformanceCounter.BoundedOccupiedCellTest
+                : CoarsePathPerformanceCounter.FixedTranslationOccupiedCellTest;
             CoarsePathPerformanceCounter rowVisitCounter = bounded
-                ? CoarsePathPerformanceCounter.SweepBoundedIndexRowVisit
-                : CoarsePathPerformanceCounter.SweepPrimaryIndexRowVisit;
+                ? CoarsePathPerformanceCounter.BoundedIndexRowVisit
+                : CoarsePathPerformanceCounter.FixedTranslationIndexRowVisit;
             CoarsePathPerformanceCounter columnReadCounter = bounded
-                ? CoarsePathPerformanceCounter.SweepBoundedIndexColumnRead
-                : CoarsePathPerformanceCounter.SweepPrimaryIndexColumnRead;
+                ? CoarsePathPerformanceCounter.BoundedIndexColumnRead
+                : CoarsePathPerformanceCounter.FixedTranslationIndexColumnRead;
             using var phase = performance?.Enter(scanPhase);
             GetCellRange(
                 map,

@@ -1548,7 +1548,7 @@ internal sealed class LocalG2CandidateBuilder
         private static SmoothingPoint2D Point(double x, double y, double arcLength, bool isGearSwitch)
         {
             return new SmoothingPoint2D(x, y, arcLength, 0D, 0D, 1D, isGearSwitch,
-                isGearSwitch ? SmoothedPathPointSource.GearTransition : SmoothedPathPointSource.Anchor);
+                isGearSwitch ? SmoothedPathPointSource.GearSwitch : SmoothedPathPointSource.Anchor);
         }
 
         public sealed class CandidateTestSnapshot

@@ -458,8 +458,8 @@ public sealed class PathGeometryAnalyzer
 
     /// <summary>
     /// Incoming ArcLength values only need to be finite. Arc length is rebuilt from point-to-point
-    /// distances inside this segment, starting at 0. Otherwise the rule matches ArcLengthResampler:
-    /// ends are kept and interior points are interpolated at fixed spacing.
+    /// distances inside this segment, starting at 0. Ends are kept and interior points are
+    /// interpolated at the even spacing that divides the segment and is no longer than spacingMeters.
     /// </summary>
     private static bool TryResampleByGeometry(
         IReadOnlyList<SmoothingPoint2D> input,
@@ -516,7 +516,13 @@ public sealed class PathGeometryAnalyzer
         var start = withGeometryArcLength[0].ArcLength;
         var end = withGeometryArcLength[^1].ArcLength;
         var index = 1;
-        var target = start + spacingMeters;
+        // The segment is split into equal intervals no longer than the spacing, so the last
+        // interval is not a short remainder: the chord headings of the interior points then stay
+        // centred and the curvature estimated at the end of an arc stays exact.
+        var intervalCount = Math.Max(1d, Math.Ceiling(((end - start) / spacingMeters) - MinimumDistanceMeters));
+        var step = (end - start) / intervalCount;
+        var targetIndex = 1;
+        var target = start + step;
         // Same end cut-off as ArcLengthResampler: a target within 1e-10 m of the end is dropped.
         while (target < end - MinimumDistanceMeters)
         {
@@ -540,7 +546,8 @@ public sealed class PathGeometryAnalyzer
                 Math.Min(left.BodyClearance, right.BodyClearance),
                 false,
                 SmoothedPathPointSource.Interpolated));
-            target = target + spacingMeters;
+            targetIndex = targetIndex + 1;
+            target = start + (targetIndex * step);
         }
 
         output.Add(withGeometryArcLength[^1]);

@@ -1,4 +1,3 @@
-using ParkingCartStation.ClampFsm;
 
 namespace ParkingRobot.IO;
 

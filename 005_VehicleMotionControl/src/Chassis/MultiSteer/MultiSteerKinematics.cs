@@ -17,7 +17,7 @@ namespace VehicleMotionControl.Chassis.MultiSteer
         }
 
         /// <summary>
-        /// One entry per wheel, in layout order.
+        /// One entry per wheel, in layout order: the module's heading and its non-negative speed.
         /// </summary>
         public (double Angle, double Speed)[] Compute(Twist2D bodyTwist)
         {
@@ -34,7 +34,7 @@ namespace VehicleMotionControl.Chassis.MultiSteer
                     throw new ArithmeticException("模块速度解算结果超出有限数值范围。");
                 }
 
-                result[i] = (vx, vy);
+                result[i] = (Math.Atan2(vy, vx), Math.Sqrt(vx * vx + vy * vy));
             }
 
             return result;

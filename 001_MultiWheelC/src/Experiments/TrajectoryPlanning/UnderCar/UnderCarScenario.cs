@@ -4,12 +4,9 @@ using System.Globalization;
 using FundamentalLib.Optimizer;
 using ParkingRobot.Planning.CoarsePath;
 using ParkingRobot.Planning.CoarsePath.Facade;
-using ParkingRobot.Planning.Configuration;
 using ParkingRobot.Planning.EMPlanner;
-using ParkingRobot.Planning.EMPlanner.Solvers;
 using ParkingRobot.Planning.Mapping;
 using ParkingRobot.Planning.Preparation;
-using ParkingRobot.Planning.TrajectoryProcessing;
 using MultiWheelC.Experiments.TrajectoryPlanning.Observation;
 
 namespace MultiWheelC.Experiments.TrajectoryPlanning.UnderCar;

@@ -29,12 +29,11 @@ public readonly struct AprilTagObservation
     }
 }
 
-/// <summary>整车航向的来源。</summary>
+/// <summary>整车航向的来源：两Tag同帧求得，或单Tag沿用上次两Tag航向。</summary>
 public enum AprilTagHeadingSource
 {
-    DualRgbd,
-    DualRgbFallback,
-    SingleHeld,
+    RotationMatrix,
+    RotationMatrixHold,
 }
 
 /// <summary>参评Tag的深度来源；RGB只代表深度缺失时的单目补点。</summary>

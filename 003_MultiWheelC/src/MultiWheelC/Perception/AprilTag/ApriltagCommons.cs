@@ -306,11 +306,11 @@ internal static class ApriltagCommons
                 if (pos.Length < 3 || rot.Length < 3)
                     continue;
                 // The PoseSource line must directly follow the rotation values. If it is absent or
-                // different, MetricDepth is assumed.
+                // different, Rgbd is assumed.
                 AprilTagPoseSource poseSource = (rotIdx + 2 < lines.Length ? lines[rotIdx + 2].Trim() : string.Empty)
                     .Equals("PoseSource: rgb", StringComparison.OrdinalIgnoreCase)
-                    ? AprilTagPoseSource.Photogrammetric
-                    : AprilTagPoseSource.MetricDepth;
+                    ? AprilTagPoseSource.Rgb
+                    : AprilTagPoseSource.Rgbd;
 
                 tags.Add(new QRDetectedPy
                 {

@@ -1,0 +1,332 @@
+using ParkingRobot.Planning.CoarsePath.Vehicle;
+using ParkingRobot.Planning.Mapping;
+using ParkingRobot.Planning.Utils;
+
+namespace ParkingRobot.Planning.CoarsePath.Search;
+
+/// <summary>
+/// The Hybrid A* search loop. States are keyed by grid cell, heading bin, travel direction and
+/// curvature level; each expansion tries the adjacent curvature levels in every permitted direction.
+/// The root is node 0 with parent -1 and no primitive. A node is accepted as the goal when it is
+/// popped and its incoming primitive stopped inside the goal tolerance, so the returned chain can be
+/// replayed by <see cref="Output.PathBacktracker"/>.
+/// </summary>
+internal sealed class HybridAStarSearch
+{
+    private readonly MotionPrimitiveGenerator _primitiveGenerator;
+    private readonly SearchCostCalculator _costCalculator;
+
+    public HybridAStarSearch()
+        : this(new MotionPrimitiveGenerator(), new SearchCostCalculator())
+    {
+    }
+
+    internal HybridAStarSearch(MotionPrimitiveGenerator primitiveGenerator, SearchCostCalculator costCalculator)
+    {
+        _primitiveGenerator = primitiveGenerator ?? throw new ArgumentNullException(nameof(primitiveGenerator));
+        _costCalculator = costCalculator ?? throw new ArgumentNullException(nameof(costCalculator));
+    }
+
+    /// <summary>
+    /// Expects a request that passed the planner's preflight. Budget stops end the search as
+    /// Cancelled or SearchTimeout; the node limit as SearchNodeLimitExceeded; an exhausted open list
+    /// as NoFeasiblePath.
+    /// </summary>
+    public HybridAStarSearchResult Search(PlanningRequest request, PlanningOperationBudget budget)
+    {
+        if (request == null)
+        {
+            throw new ArgumentNullException(nameof(request));
+        }
+
+        if (budget == null)
+        {
+            throw new ArgumentNullException(nameof(budget));
+        }
+
+        return new Run(this, request, budget).Execute();
+    }
+
+    private sealed class Run
+    {
+        private readonly HybridAStarSearch _owner;
+        private readonly PlanningRequest _request;
+        private readonly PlanningOperationBudget _budget;
+        private readonly HybridAStarConfiguration _configuration;
+        private readonly PlanningGridMap _map;
+        private readonly SearchPerformanceAccumulator? _performance;
+        private readonly SearchDiagnosticAccumulator _diagnostics;
+        private readonly List<HybridAStarNode> _nodes = new();
+        private readonly BinaryMinHeap<HybridAStarNode> _open = new();
+        private readonly Dictionary<HybridAStarNodeKey, double> _bestCost = new();
+        private readonly HashSet<HybridAStarNodeKey> _closed = new();
+        private readonly int _headingBinCount;
+        private IReadOnlyList<double> _levels = Array.Empty<double>();
+        private double _maximumCurvature;
+        private GridDijkstraHeuristic? _heuristic;
+        private int _expanded;
+        private int _generated;
+        private int _reopened;
+        private int _stale;
+        private int _peakOpen;
+
+        internal Run(HybridAStarSearch owner, PlanningRequest request, PlanningOperationBudget budget)
+        {
+            _owner = owner;
+            _request = request;
+            _budget = budget;
+            _configuration = request.Configuration;
+            _map = request.Map;
+            _performance = _configuration.EnablePerformanceDiagnostics ? new SearchPerformanceAccumulator() : null;
+            _diagnostics = new SearchDiagnosticAccumulator(_performance);
+            _headingBinCount = Math.Max(1, (int)Math.Ceiling((2.0 * Math.PI / _configuration.HeadingResolutionRadians) - 1e-9));
+        }
+
+        internal HybridAStarSearchResult Execute()
+        {
+            _levels = _owner._primitiveGenerator.GetCurvatureLevels(_request.Vehicle, _configuration);
+            if (_levels.Count == 0 || !VehicleKinematics.TryGetMaximumCurvaturePerMeter(_request.Vehicle, out _maximumCurvature))
+            {
+                return Finish(PlanningStatus.InvalidCurvatureConfiguration, null, "曲率离散层无效。");
+            }
+
+            if (!_map.TryWorldToGrid(_request.Goal.X, _request.Goal.Y, out int goalRow, out int goalCol) ||
+                !_map.TryWorldToGrid(_request.Start.X, _request.Start.Y, out int startRow, out int startCol))
+            {
+                return Finish(PlanningStatus.NoFeasiblePath, null, "起点或目标参考点不在地图栅格内。");
+            }
+
+            if (_map.IsOccupied(goalRow, goalCol))
+            {
+                return Finish(PlanningStatus.NoFeasiblePath, null, "目标参考点所在栅格被占用。");
+            }
+
+            _diagnostics.BeginHeuristic();
+            if (!GridDijkstraHeuristic.TryCreate(_map, goalRow, goalCol, _budget, out _heuristic, out PlanningOperationStopReason stopReason))
+            {
+                return Finish(ToStatus(stopReason), null, "启发式构建时规划已停止。");
+            }
+
+            _diagnostics.BeginMainSearch();
+            double startHeuristic = _heuristic!.GetCost(startRow, startCol);
+            if (double.IsPositiveInfinity(startHeuristic))
+            {
+                _diagnostics.UnreachableHeuristicRejectedCount++;
+                return Finish(PlanningStatus.NoFeasiblePath, null, "目标在栅格上不可从起点到达。");
+            }
+
+            // The root takes the requested start direction, or the first direction for which the
+            // start already satisfies the goal, or Forward.
+            TravelDirection rootDirection = _request.StartDirection ?? TravelDirection.Forward;
+            bool startAtGoal = false;
+            foreach (TravelDirection direction in InitialDirections())
+            {
+                if (GoalToleranceChecker.IsSatisfied(_request.Start, _request.Goal, _configuration, direction, _request.GoalDirection))
+                {
+                    rootDirection = direction;
+                    startAtGoal = true;
+                    break;
+                }
+            }
+
+            int rootLevel = NearestLevel(_request.StartVehicleCurvature);
+            HybridAStarNode root = new(
+                0,
+                new HybridAStarNodeKey(startRow, startCol, HeadingBin(_request.Start.Heading), rootDirection, rootLevel),
+                _request.Start,
+                -1,
+                null,
+                _request.StartVehicleCurvature,
+                0.0,
+                startHeuristic,
+                startAtGoal);
+            _nodes.Add(root);
+            if (startAtGoal)
+            {
+                return Finish(PlanningStatus.Success, 0, string.Empty);
+            }
+
+            _bestCost[root.Key] = 0.0;
+            _open.Push(root, _configuration.HeuristicWeight * startHeuristic, startHeuristic, 0.0);
+            _peakOpen = 1;
+            int workItems = 0;
+            while (_open.Count > 0)
+            {
+                stopReason = _budget.CheckEvery(ref workItems);
+                if (stopReason != PlanningOperationStopReason.None)
+                {
+                    return Finish(ToStatus(stopReason), null, stopReason == PlanningOperationStopReason.Cancelled ? "搜索被取消。" : "搜索超时。");
+                }
+
+                HybridAStarNode node = _open.Pop();
+                if (_closed.Contains(node.Key) || node.GCostMeters > _bestCost[node.Key])
+                {
+                    _stale++;
+                    continue;
+                }
+
+                if (node.IsGoalCandidate)
+                {
+                    return Finish(PlanningStatus.Success, node.NodeIndex, string.Empty);
+                }
+
+                if (_expanded >= _configuration.MaximumExpandedNodes)
+                {
+                    return Finish(PlanningStatus.SearchNodeLimitExceeded, null, "扩展节点数达到上限。");
+                }
+
+                _closed.Add(node.Key);
+                _expanded++;
+                _diagnostics.ObserveExpandedNode(node.Pose, _request.Goal);
+                Expand(node);
+                _peakOpen = Math.Max(_peakOpen, _open.Count);
+            }
+
+            return Finish(PlanningStatus.NoFeasiblePath, null, "Open List 已耗尽，未找到可行路径。");
+        }
+
+        private void Expand(HybridAStarNode node)
+        {
+            bool isRoot = node.ParentNodeIndex < 0;
+            foreach (TravelDirection direction in isRoot ? InitialDirections() : FollowingDirections(node.Direction))
+            {
+                bool isGearSwitch = !isRoot && direction != node.Direction;
+                for (int level = node.CurvatureLevelIndex - 1; level <= node.CurvatureLevelIndex + 1; level++)
+                {
+                    if (level < 0 || level >= _levels.Count ||
+                        !MotionPrimitiveGenerator.AreCurvatureLevelsAdjacent(node.CurvatureLevelIndex, level))
+                    {
+                        continue;
+                    }
+
+                    _diagnostics.PrimitiveAttemptCount++;
+                    MotionPrimitive? primitive = _owner._primitiveGenerator.Generate(
+                        node.Pose, _levels[level], direction, _request, out MotionPrimitiveRejectionReason rejection, _performance);
+                    if (primitive == null)
+                    {
+                        if (rejection == MotionPrimitiveRejectionReason.SweptCollision)
+                        {
+                            _diagnostics.SweptCollisionRejectedPrimitiveCount++;
+                        }
+                        else
+                        {
+                            _diagnostics.InvalidPrimitiveRejectedCount++;
+                        }
+
+                        continue;
+                    }
+
+                    _diagnostics.ValidPrimitiveCount++;
+                    Pose2D end = primitive.End;
+                    // A zero-length goal primitive cannot be replayed as a move; the goal is reached
+                    // through a primitive of positive length instead.
+                    if (!(primitive.ActualLengthMeters > 0.0) || !_map.TryWorldToGrid(end.X, end.Y, out int row, out int col))
+                    {
+                        _diagnostics.OtherValidPrimitiveRejectedCount++;
+                        continue;
+                    }
+
+                    double heuristic = primitive.IsGoalTruncation ? 0.0 : _heuristic!.GetCost(row, col);
+                    if (double.IsPositiveInfinity(heuristic))
+                    {
+                        _diagnostics.UnreachableHeuristicRejectedCount++;
+                        continue;
+                    }
+
+                    HybridAStarNodeKey key = new(row, col, HeadingBin(end.Heading), direction, level);
+                    double stepCost = _owner._costCalculator.Calculate(
+                        primitive.ActualLengthMeters,
+                        direction,
+                        isGearSwitch,
+                        primitive.CurvaturePerMeter,
+                        _maximumCurvature,
+                        level - node.CurvatureLevelIndex,
+                        Math.Max(0.0, primitive.MinimumBodyClearanceMeters),
+                        _configuration);
+                    double cost = node.GCostMeters + stepCost;
+                    if (_closed.Contains(key) || (_bestCost.TryGetValue(key, out double known) && known <= cost))
+                    {
+                        _diagnostics.SameKeyRejectedCount++;
+                        continue;
+                    }
+
+                    if (_bestCost.ContainsKey(key))
+                    {
+                        _reopened++;
+                    }
+
+                    _bestCost[key] = cost;
+                    HybridAStarNode child = new(_nodes.Count, key, end, node.NodeIndex, primitive, primitive.CurvaturePerMeter, cost, heuristic, primitive.IsGoalTruncation);
+                    _nodes.Add(child);
+                    _generated++;
+                    _open.Push(child, cost + _configuration.HeuristicWeight * heuristic, heuristic, cost);
+                }
+            }
+        }
+
+        private IEnumerable<TravelDirection> InitialDirections()
+        {
+            if (_request.StartDirection.HasValue)
+            {
+                yield return _request.StartDirection.Value;
+                yield break;
+            }
+
+            yield return TravelDirection.Forward;
+            if (_configuration.AllowReverse)
+            {
+                yield return TravelDirection.Reverse;
+            }
+        }
+
+        private IEnumerable<TravelDirection> FollowingDirections(TravelDirection current)
+        {
+            yield return current;
+            if (_configuration.AllowDirectionChanges && _configuration.AllowReverse)
+            {
+                yield return current == TravelDirection.Forward ? TravelDirection.Reverse : TravelDirection.Forward;
+            }
+        }
+
+        private int HeadingBin(double heading)
+        {
+            double normalized = AngleMath.NormalizeRadians(heading) + Math.PI;
+            int bin = (int)Math.Floor(normalized / _configuration.HeadingResolutionRadians);
+            return ((bin % _headingBinCount) + _headingBinCount) % _headingBinCount;
+        }
+
+        private int NearestLevel(double curvature)
+        {
+            int best = 0;
+            for (int index = 1; index < _levels.Count; index++)
+            {
+                if (Math.Abs(_levels[index] - curvature) < Math.Abs(_levels[best] - curvature))
+                {
+                    best = index;
+                }
+            }
+
+            return best;
+        }
+
+        private HybridAStarSearchResult Finish(PlanningStatus status, int? successNodeIndex, string reason)
+        {
+            return new HybridAStarSearchResult(
+                status,
+                _nodes,
+                _expanded,
+                _generated,
+                _reopened,
+                _stale,
+                _peakOpen,
+                successNodeIndex,
+                reason,
+                _diagnostics.Snapshot());
+        }
+
+        private static PlanningStatus ToStatus(PlanningOperationStopReason stopReason)
+        {
+            return stopReason == PlanningOperationStopReason.Cancelled ? PlanningStatus.Cancelled : PlanningStatus.SearchTimeout;
+        }
+    }
+}

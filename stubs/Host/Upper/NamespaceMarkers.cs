@@ -1,0 +1,39 @@
+// Stand-in markers for upper host namespaces that 001/003 import but take no type from: one empty type each,
+// so that their `using` directives compile.
+
+namespace ClumsyCore.ActionDataSystem { public static class NamespaceMarker { } }
+namespace ClumsyCore.Chassis { public static class NamespaceMarker { } }
+namespace ClumsyCore.Devices.Navigation.Location { public static class NamespaceMarker { } }
+namespace ClumsyCore.Peripherals.Encoders { public static class NamespaceMarker { } }
+namespace ClumsyCore.CoreUtility { public static class NamespaceMarker { } }
+namespace ClumsyCore.CoreUtility.Planners { public static class NamespaceMarker { } }
+namespace ClumsyCore.Exp { public static class NamespaceMarker { } }
+namespace ClumsyCore.Land { public static class NamespaceMarker { } }
+namespace ClumsyCore.Pilot.MultiWheel { public static class NamespaceMarker { } }
+namespace ClumsyDance.Avoidance { public static class NamespaceMarker { } }
+namespace ClumsyDance.Pilot { public static class NamespaceMarker { } }
+namespace ClumsyDance.Configuration.LayoutComponentData { public static class NamespaceMarker { } }
+namespace CommonUsage.Chassis.Chassis { public static class NamespaceMarker { } }
+namespace CommonUsage.Chassis.MultiWheel { public static class NamespaceMarker { } }
+namespace CommonUsage.Chassis.MultiWheel.Core { public static class NamespaceMarker { } }
+namespace CommonUsage.Chassis.Segment { public static class NamespaceMarker { } }
+namespace CommonUsage.Chassis.MultiWheelRecoAgent { public static class NamespaceMarker { } }
+namespace CommonUsage.Enum { public static class NamespaceMarker { } }
+namespace CommonUsage.Model { public static class NamespaceMarker { } }
+namespace CommonUsage.Locator { public static class NamespaceMarker { } }
+namespace CommonUsage.Peripherals.Motor { public static class NamespaceMarker { } }
+namespace CommonUsage.Peripherals.Sensor { public static class NamespaceMarker { } }
+namespace FundamentalLib.CoordSystem { public static class NamespaceMarker { } }
+namespace FundamentalLib.MessageProcess { public static class NamespaceMarker { } }
+namespace FundamentalLib.Utilities.Geometry { public static class NamespaceMarker { } }
+namespace FundamentalLib.Utilities.TimeProcess { public static class NamespaceMarker { } }
+namespace FundamentalLib.Optimizer { public static class NamespaceMarker { } }
+namespace FundamentalLib.SimpleExpression { public static class NamespaceMarker { } }
+namespace MDCSToolBox { public static class NamespaceMarker { } }
+namespace MDCSToolBox.BasicStructures { public static class NamespaceMarker { } }
+namespace MDCSToolBox.Clumsy.Pilot.MultiWheel.Core { public static class NamespaceMarker { } }
+namespace MDCSToolBox.Core.Config { public static class NamespaceMarker { } }
+namespace MDCSToolBox.Core.ModuleManager { public static class NamespaceMarker { } }
+namespace MDCSToolBox.Clumsy.Speedometer { public static class NamespaceMarker { } }
+namespace MDCSToolBox.DataParse { public static class NamespaceMarker { } }
+namespace MDCSToolBox.Log { public static class NamespaceMarker { } }
