@@ -415,7 +415,7 @@ namespace MultiWheelC
                         ackermannRuntime = null;
                         log = AckermannHostRuntime.CreateDiagnostics();
                     }
-                    runtime = ackermannRuntime ??= AckermannHostRuntime.Create(TryLock, Leave, diagnostics: log);
+                    runtime = ackermannRuntime ??= AckermannHostRuntime.Create(TryLock, Leave, diagnosticLog: log);
                     ackermannResetVersion = resetVersion;
                     ackermannLog = log = runtime.Diagnostics;
                 }
@@ -537,7 +537,7 @@ namespace MultiWheelC
                         fleetRuntime = null;
                         log = AckermannHostRuntime.CreateDiagnostics();
                     }
-                    runtime = fleetRuntime ??= FleetHostRuntime.Create(TryLock, Leave, diagnostics: log);
+                    runtime = fleetRuntime ??= FleetHostRuntime.Create(TryLock, Leave, diagnosticLog: log);
                     fleetResetVersion = resetVersion;
                     fleetLog = log = runtime.Diagnostics;
                 }

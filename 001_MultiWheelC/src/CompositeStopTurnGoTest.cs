@@ -62,7 +62,7 @@ public sealed class CompositeStopTurnGoTest : MovementTest
         }
 
         var stateProvider = ParkingVehicleStateProviderFactory.Create(chassis);
-        if (!stateProvider.TryGetState(out VehicleState? currentState))
+        if (!stateProvider.TryGetState(out VehicleState currentState))
         {
             Console.WriteLine("无法读取组合运动起点状态：" + stateProvider.LastFailureReason);
             return;
@@ -122,7 +122,7 @@ public sealed class CompositeStopTurnGoTest : MovementTest
             ToMillimeterVector(finalTrajectory.EndPoint.PoseInWorld),
             (float)StraightMaximumSpeedMetersPerSecond,
             0f,
-            50f,
+            50,
             0f,
             (float)AccelerationMetersPerSecondSquared,
             (float)DecelerationMetersPerSecondSquared,
@@ -221,7 +221,7 @@ public sealed class CompositeStopTurnGoTest : MovementTest
         double controlPointRadiusMeters,
         WheelFeedbackVehicleStateProvider stateProvider)
     {
-        if (controller.LastCycleTiming is ParkingGeometricController.CycleTiming cycleTiming)
+        if (controller.LastCycleTiming is ParkingControlCycleTiming cycleTiming)
         {
             _recorder?.RecordControlCycleTiming(
                 cycleTiming,

@@ -34,7 +34,7 @@ internal sealed class RotationExecutionCore
     {
         var clock = global::System.Diagnostics.Stopwatch.StartNew();
         readElapsedSeconds ??= () => clock.Elapsed.TotalSeconds;
-        var controller = new PidController(1.0,0,0,0,acceleration,deceleration,initialOutput:0);
+        var controller = new PidController(1.0,0,0,0,acceleration,deceleration);
         var first = read();
         // While paused at start, zero is submitted with a nominal 0.02 s step and the heading
         // baseline is not taken.

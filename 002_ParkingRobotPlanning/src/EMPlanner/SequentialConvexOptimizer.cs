@@ -93,7 +93,7 @@ public sealed class SequentialConvexOptimizer
         if (input.Map != null &&
             input.TrustedPath == null &&
             !cancellationToken.IsCancellationRequested &&
-            _geometryEvaluator.TryEvaluate(input, candidate, out var initialGeometry, out _)
+            _geometryEvaluator.TryEvaluate(input, candidate, out LateralGeometryEvaluation? initialGeometry, out _)
             && _solutionValidator.TryValidate(input, candidate, initialGeometry, out var fallbackPath, out var fallbackObservation, out _))
         {
             bestPath = CopyPath(fallbackPath);
@@ -203,7 +203,7 @@ public sealed class SequentialConvexOptimizer
             // expanded back to the full layout before building a candidate.
             var reducedPrimal = startState == null ? result.Primal : startState.Expand(result.Primal);
             if (!TryCreateCandidate(input.ReferenceStations, reducedPrimal, out var nextCandidate) ||
-                !_geometryEvaluator.TryEvaluate(input, nextCandidate, out var geometry, out _))
+                !_geometryEvaluator.TryEvaluate(input, nextCandidate, out LateralGeometryEvaluation? geometry, out _))
             {
                 continue;
             }

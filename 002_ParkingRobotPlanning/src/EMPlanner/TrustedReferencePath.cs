@@ -227,7 +227,7 @@ public sealed class TrustedReferencePath
         // Zero start offset and derivatives with one zero jerk per interval, so the candidate is
         // the reference line itself.
         var candidate = LateralCandidate.Integrate(input.ReferenceStations, 0, 0, 0, new double[input.ReferenceStations.Count - 1]);
-        if (!new LateralGeometryEvaluator().TryEvaluate(input, candidate, out var path, out var reason) ||
+        if (!new LateralGeometryEvaluator().TryEvaluate(input, candidate, out LateralPath? path, out var reason) ||
             !new LateralSolutionValidator().TryValidate(input, candidate, path, out path, out reason))
             return new LateralPlanningResult(EmPlanningStatus.LateralInfeasible, null, reason);
         if (!MatchFixedSectionDerivatives)

@@ -631,8 +631,8 @@ namespace MultiWheelC.Avoidance.GeneralAvoid
                             .Where(region => region.group is ["0", "gaMask", ..])
                             .Select(region => region.getContour()).ToArray();
                         GaReviewRuntime.Area[] decisionAreas = reviewAreas ?? [
-                            new(stopContour, stopSsc.thresDot, true),
-                            new(slowContour, slowSsc.thresDot, false),
+                            new(stopContour, stopSsc.thresDot, true, null),
+                            new(slowContour, slowSsc.thresDot, false, null),
                         ];
                         var decision = activeReview.Evaluate(
                             reviewSources, decisionAreas, reviewMasks,
