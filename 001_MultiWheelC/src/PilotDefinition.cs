@@ -394,7 +394,7 @@ namespace MultiWheelC
                     config.FleetVehicleAAddress,
                     config.FleetVehicleBAddress,
                     timeout,
-                    wirelessChannel: wirelessChannel);
+                    channel: wirelessChannel);
             }
             catch
             {

@@ -107,7 +107,7 @@ public sealed class RotateInPlace : MovementDefinition
         // Proportional gain 1 with an output ramp limited by AngularAcceleration, starting from
         // zero output.
         var controller = new PidController(1.0, 0.0, 0.0, 0.0,
-            AngularAcceleration, AngularAcceleration, initialOutput: 0.0);
+            AngularAcceleration, AngularAcceleration);
         // Stopping before the try also discards any command left from an earlier motion; the
         // finally block stops again on every exit, including exceptions and an abandoned
         // enumeration.

@@ -18,6 +18,7 @@ public sealed class CartRuntime : IDisposable
 
     private readonly List<Routine> _routines = new();
     private readonly HashSet<string> _reportedErrors = new();
+    private readonly Dictionary<FieldInfo, object> _upperIo = new();
     private readonly Action<string> _log;
     private long _nextManualScan;
     private bool _disposed;
@@ -34,6 +35,7 @@ public sealed class CartRuntime : IDisposable
     public CartDefinition Cart { get; }
     public object ManualController { get; }
     public bool ManualControllerOpen { get; set; }
+    public string ManualControllerStatus => (string)ManualController?.GetType().GetField("statusText")?.GetValue(ManualController);
 
     public CartRuntime(Type cartType, Action<string> log = null)
     {
@@ -55,6 +57,9 @@ public sealed class CartRuntime : IDisposable
         {
             ManualController = Activator.CreateInstance(manual.manualController);
             SetCartField(ManualController);
+            // The host creates the controls the controller declares with [AsControlItem].
+            foreach (var item in manual.manualController.GetFields().Where(f => f.IsDefined(typeof(AsControlItem), true)))
+                item.SetValue(ManualController, item.GetValue(ManualController) ?? Activator.CreateInstance(item.FieldType));
         }
     }
 
@@ -107,6 +112,8 @@ public sealed class CartRuntime : IDisposable
     public void Scan(long now)
     {
         CartDefinition.ExpirePriority();
+        // IO sync: the upper host's [AsUpperIO] values are written again before every scan.
+        foreach (var (field, value) in _upperIo) field.SetValue(Cart, value);
         foreach (var routine in _routines)
         {
             if (now < routine.NextAt) continue;
@@ -119,11 +126,13 @@ public sealed class CartRuntime : IDisposable
             Invoke(ManualController.GetType().Name, () => ManualController.GetType().GetMethod("Operation", Type.EmptyTypes)!.Invoke(ManualController, null));
     }
 
-    /// <summary>Sets a cart field (an [AsUpperIO] input, or any other field) from text.</summary>
+    /// <summary>Sets a cart field from text. An [AsUpperIO] field keeps the value, as the upper host writes it every scan.</summary>
     public void Set(string name, string value)
     {
         var field = FindField(name) ?? throw new ArgumentException($"no field {name}");
-        field.SetValue(Cart, Convert(value, field.FieldType));
+        object converted = Convert(value, field.FieldType);
+        field.SetValue(Cart, converted);
+        if (field.IsDefined(typeof(AsUpperIO), true)) _upperIo[field] = converted;
     }
 
     /// <summary>Sets a manual controller item, e.g. "SpeedPad.y" or "Open.pressed".</summary>

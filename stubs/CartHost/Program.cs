@@ -4,7 +4,7 @@
 //   set FIELD=VALUE       cart field, e.g. an [AsUpperIO] input        remote on|off     open/close the manual controller
 //   remote ITEM.M=VALUE   manual controller item, e.g. SpeedPad.y=0.5  press NAME        [IOObjectUtility] button
 //   wait MS               run the scan loop                            print F[,F...]    print fields
-//   print lower|upper|monitor|params   print all fields of that kind   feed NAME         print a DObject feed's post count
+//   print lower|upper|monitor|params   print all fields of that kind; print remote: the manual controller's status   feed NAME         print a DObject feed's post count
 using CartActivator;
 using CartHost;
 using FundamentalLib;
@@ -60,8 +60,10 @@ for (int i = 0; i < tokens.Count; i++)
                     "upper" => runtime.FieldsWith(typeof(AsUpperIO)),
                     "monitor" => runtime.FieldsWith(typeof(IOObjectMonitor)),
                     "params" => runtime.FieldsWith(typeof(AsInitParam)),
+                    "remote" => Array.Empty<string>(),
                     _ => argument.Split(',', StringSplitOptions.RemoveEmptyEntries),
                 };
+                if (argument == "remote") Console.WriteLine($"remote.statusText = {runtime.ManualControllerStatus}");
                 foreach (var name in names) Console.WriteLine($"{name} = {runtime.Format(name)}");
                 i++;
                 break;

@@ -56,8 +56,9 @@ typedef struct {
 
 typedef struct {
     int n, m;
-    /* Scaled problem: P full symmetric dense (n*n), A as CSC copy, q, l, u. */
-    double *P;            /* dense symmetric, scaled */
+    /* Scaled problem: P as full symmetric CSC (both triangles), A as CSC and CSR copies, q, l, u. */
+    int *Pp, *Pi;
+    double *Px;
     int *Ap, *Ai;
     double *Ax;           /* scaled A (CSC) */
     int *Rp, *Rj;
@@ -66,7 +67,11 @@ typedef struct {
     double *D, *E;        /* variable and constraint scaling */
     double c;             /* cost scaling */
     double *rho_vec;
-    double *L;            /* Cholesky factor of the reduced KKT matrix (n*n) */
+    /* Cholesky factor of the reduced KKT matrix in a fill-reducing (reverse Cuthill-McKee) order,
+       stored as a skyline: row i holds columns first[i]..i starting at start[i]. */
+    int *perm, *first;
+    long *start;
+    double *L, *work_n;
     double *x, *z, *y, *x_prev, *z_prev, *y_prev, *xt, *zt, *rhs, *tmp_n, *tmp_m;
     int has_warm_x, has_warm_y;
 } OSQPWorkspace;
@@ -123,71 +128,148 @@ static void at_mul(const OSQPWorkspace *w, const double *v, double *out)
 
 static void p_mul(const OSQPWorkspace *w, const double *v, double *out)
 {
+    for (int r = 0; r < w->n; r++) out[r] = 0.0;
+    for (int j = 0; j < w->n; j++)
+        for (int k = w->Pp[j]; k < w->Pp[j + 1]; k++) out[w->Pi[k]] += w->Px[k] * v[j];
+}
+
+/* Solves L L' x = b in place (b in the original variable order). */
+static void cholesky_solve(const OSQPWorkspace *w, double *b)
+{
     int n = w->n;
-    for (int r = 0; r < n; r++) {
-        double s = 0.0;
-        const double *row = w->P + (size_t)r * n;
-        for (int k = 0; k < n; k++) s += row[k] * v[k];
-        out[r] = s;
-    }
-}
-
-/* Dense Cholesky of M (n*n, overwritten by L in the lower triangle); returns 0 on success. */
-static int cholesky(double *M, int n)
-{
-    for (int j = 0; j < n; j++) {
-        double *rj = M + (size_t)j * n;
-        double d = rj[j];
-        for (int k = 0; k < j; k++) d -= rj[k] * rj[k];
-        if (!(d > 0.0)) return -1;
-        d = sqrt(d);
-        rj[j] = d;
-        for (int i = j + 1; i < n; i++) {
-            double *ri = M + (size_t)i * n;
-            double s = ri[j];
-            for (int k = 0; k < j; k++) s -= ri[k] * rj[k];
-            ri[j] = s / d;
-        }
-    }
-    return 0;
-}
-
-static void cholesky_solve(const double *L, int n, double *b)
-{
+    double *y = w->work_n;
+    for (int i = 0; i < n; i++) y[w->perm[i]] = b[i];
     for (int i = 0; i < n; i++) {
-        const double *ri = L + (size_t)i * n;
-        double s = b[i];
-        for (int k = 0; k < i; k++) s -= ri[k] * b[k];
-        b[i] = s / ri[i];
+        const double *row = w->L + w->start[i] - w->first[i];
+        double sum = y[i];
+        for (int k = w->first[i]; k < i; k++) sum -= row[k] * y[k];
+        y[i] = sum / row[i];
     }
     for (int i = n - 1; i >= 0; i--) {
-        double s = b[i];
-        for (int k = i + 1; k < n; k++) s -= L[(size_t)k * n + i] * b[k];
-        b[i] = s / L[(size_t)i * n + i];
+        const double *row = w->L + w->start[i] - w->first[i];
+        double xi = y[i] / row[i];
+        y[i] = xi;
+        for (int k = w->first[i]; k < i; k++) y[k] -= row[k] * xi;
     }
+    for (int i = 0; i < n; i++) b[i] = y[w->perm[i]];
 }
 
-/* Builds and factors P + shift I + A' diag(weights) A into L (rows of A visited through the CSR copy). */
+/* Builds and factors P + shift I + A' diag(weights) A into the skyline L (rows of A visited through
+   the CSR copy). Returns 0 on success. */
 static int factor(OSQPWorkspace *w, double shift, const double *weights, const int *mask)
 {
     int n = w->n;
-    memcpy(w->L, w->P, sizeof(double) * (size_t)n * n);
-    for (int j = 0; j < n; j++) w->L[(size_t)j * n + j] += shift;
+    long total = w->start[n];
+    memset(w->L, 0, sizeof(double) * (size_t)total);
+#define SKY(i, j) w->L[w->start[(i)] + (j) - w->first[(i)]]
+    for (int j = 0; j < n; j++) {
+        int pj = w->perm[j];
+        SKY(pj, pj) += shift;
+        for (int k = w->Pp[j]; k < w->Pp[j + 1]; k++) {
+            int pi = w->perm[w->Pi[k]];
+            if (pi >= pj) SKY(pi, pj) += w->Px[k];
+        }
+    }
     for (int r = 0; r < w->m; r++) {
         if (mask && !mask[r]) continue;
         for (int a = w->Rp[r]; a < w->Rp[r + 1]; a++) {
-            int ja = w->Rj[a];
+            int pa = w->perm[w->Rj[a]];
             double va = weights[r] * w->Rx[a];
             for (int b = w->Rp[r]; b < w->Rp[r + 1]; b++) {
-                int jb = w->Rj[b];
-                if (jb <= ja) w->L[(size_t)ja * n + jb] += va * w->Rx[b];
+                int pb = w->perm[w->Rj[b]];
+                if (pb <= pa) SKY(pa, pb) += va * w->Rx[b];
             }
         }
     }
-    for (int i = 0; i < n; i++)
-        for (int j = i + 1; j < n; j++)
-            w->L[(size_t)i * n + j] = w->L[(size_t)j * n + i];
-    return cholesky(w->L, n);
+    for (int i = 0; i < n; i++) {
+        double *ri = w->L + w->start[i] - w->first[i];
+        for (int j = w->first[i]; j <= i; j++) {
+            double *rj = w->L + w->start[j] - w->first[j];
+            int k0 = w->first[i] > w->first[j] ? w->first[i] : w->first[j];
+            double sum = ri[j];
+            for (int k = k0; k < j; k++) sum -= ri[k] * rj[k];
+            if (j < i) ri[j] = sum / rj[j];
+            else {
+                if (!(sum > 0.0)) return -1;
+                ri[i] = sqrt(sum);
+            }
+        }
+    }
+#undef SKY
+    return 0;
+}
+
+/* Reverse Cuthill-McKee order of the pattern of P + A'A and the skyline it gives. */
+static void order_and_profile(OSQPWorkspace *w)
+{
+    int n = w->n, m = w->m;
+    int *deg = calloc((size_t)n, sizeof(int)), *mark = malloc(sizeof(int) * (size_t)n);
+    int *adjp = calloc((size_t)n + 1, sizeof(int));
+    for (int i = 0; i < n; i++) mark[i] = -1;
+    /* count neighbours (with repeats), then fill, then dedupe per node */
+    for (int j = 0; j < n; j++)
+        for (int k = w->Pp[j]; k < w->Pp[j + 1]; k++) if (w->Pi[k] != j) adjp[j + 1]++;
+    for (int r = 0; r < m; r++) {
+        int c = w->Rp[r + 1] - w->Rp[r];
+        for (int a = w->Rp[r]; a < w->Rp[r + 1]; a++) adjp[w->Rj[a] + 1] += c - 1;
+    }
+    for (int j = 0; j < n; j++) adjp[j + 1] += adjp[j];
+    int *adj = malloc(sizeof(int) * (size_t)(adjp[n] > 0 ? adjp[n] : 1)), *fill = malloc(sizeof(int) * (size_t)n);
+    for (int j = 0; j < n; j++) fill[j] = adjp[j];
+    for (int j = 0; j < n; j++)
+        for (int k = w->Pp[j]; k < w->Pp[j + 1]; k++) if (w->Pi[k] != j) adj[fill[j]++] = w->Pi[k];
+    for (int r = 0; r < m; r++)
+        for (int a = w->Rp[r]; a < w->Rp[r + 1]; a++)
+            for (int b = w->Rp[r]; b < w->Rp[r + 1]; b++)
+                if (a != b) adj[fill[w->Rj[a]]++] = w->Rj[b];
+    for (int j = 0; j < n; j++) {
+        int out = adjp[j];
+        for (int k = adjp[j]; k < fill[j]; k++) {
+            int v = adj[k];
+            if (v == j || mark[v] == j) continue;
+            mark[v] = j;
+            adj[out++] = v;
+        }
+        deg[j] = out - adjp[j];
+        fill[j] = out;
+    }
+    /* breadth-first levels from a minimum-degree node of each component, neighbours by degree */
+    int *order = malloc(sizeof(int) * (size_t)n), *visited = calloc((size_t)n, sizeof(int));
+    int head = 0, tail = 0;
+    while (tail < n) {
+        int startNode = -1;
+        for (int j = 0; j < n; j++) if (!visited[j] && (startNode < 0 || deg[j] < deg[startNode])) startNode = j;
+        visited[startNode] = 1;
+        order[tail++] = startNode;
+        while (head < tail) {
+            int v = order[head++];
+            int begin = tail;
+            for (int k = adjp[v]; k < fill[v]; k++) {
+                int u = adj[k];
+                if (!visited[u]) { visited[u] = 1; order[tail++] = u; }
+            }
+            for (int x = begin + 1; x < tail; x++) {
+                int key = order[x], y = x - 1;
+                while (y >= begin && deg[order[y]] > deg[key]) { order[y + 1] = order[y]; y--; }
+                order[y + 1] = key;
+            }
+        }
+    }
+    w->perm = malloc(sizeof(int) * (size_t)n);
+    for (int i = 0; i < n; i++) w->perm[order[n - 1 - i]] = i;
+    w->first = malloc(sizeof(int) * (size_t)n);
+    for (int i = 0; i < n; i++) w->first[i] = i;
+    for (int j = 0; j < n; j++)
+        for (int k = adjp[j]; k < fill[j]; k++) {
+            int pj = w->perm[j], pu = w->perm[adj[k]];
+            if (pu < w->first[pj]) w->first[pj] = pu;
+        }
+    w->start = malloc(sizeof(long) * ((size_t)n + 1));
+    w->start[0] = 0;
+    for (int i = 0; i < n; i++) w->start[i + 1] = w->start[i] + (i - w->first[i] + 1);
+    w->L = malloc(sizeof(double) * (size_t)w->start[n]);
+    w->work_n = malloc(sizeof(double) * (size_t)n);
+    free(deg); free(mark); free(adjp); free(adj); free(fill); free(order); free(visited);
 }
 
 /* Row-wise copy of the scaled A, used to assemble A' W A. */
@@ -232,7 +314,7 @@ static void ruiz_scale(OSQPSolver *s)
     for (int it = 0; it < s->settings->scaling; it++) {
         for (int j = 0; j < n; j++) {
             double nv = 0.0;
-            for (int k = 0; k < n; k++) nv = dmax(nv, fabs(w->P[(size_t)k * n + j]));
+            for (int k = w->Pp[j]; k < w->Pp[j + 1]; k++) nv = dmax(nv, fabs(w->Px[k]));
             for (int k = w->Ap[j]; k < w->Ap[j + 1]; k++) nv = dmax(nv, fabs(w->Ax[k]));
             dd[j] = nv < 1e-4 ? 1.0 : 1.0 / sqrt(nv);
             if (dd[j] > 1e4) dd[j] = 1e4;
@@ -244,8 +326,8 @@ static void ruiz_scale(OSQPSolver *s)
             ee[i] = ee[i] < 1e-4 ? 1.0 : 1.0 / sqrt(ee[i]);
             if (ee[i] > 1e4) ee[i] = 1e4;
         }
-        for (int r = 0; r < n; r++)
-            for (int k = 0; k < n; k++) w->P[(size_t)r * n + k] *= dd[r] * dd[k];
+        for (int j = 0; j < n; j++)
+            for (int k = w->Pp[j]; k < w->Pp[j + 1]; k++) w->Px[k] *= dd[w->Pi[k]] * dd[j];
         for (int j = 0; j < n; j++)
             for (int k = w->Ap[j]; k < w->Ap[j + 1]; k++) w->Ax[k] *= ee[w->Ai[k]] * dd[j];
         for (int j = 0; j < n; j++) { w->q[j] *= dd[j]; w->D[j] *= dd[j]; }
@@ -254,14 +336,14 @@ static void ruiz_scale(OSQPSolver *s)
         double pmean = 0.0;
         for (int j = 0; j < n; j++) {
             double nv = 0.0;
-            for (int k = 0; k < n; k++) nv = dmax(nv, fabs(w->P[(size_t)k * n + j]));
+            for (int k = w->Pp[j]; k < w->Pp[j + 1]; k++) nv = dmax(nv, fabs(w->Px[k]));
             pmean += nv;
         }
         pmean = n > 0 ? pmean / n : 0.0;
         double cs = dmax(pmean, norm_inf(w->q, n));
         cs = cs < 1e-4 ? 1.0 : 1.0 / cs;
         if (cs > 1e4) cs = 1e4;
-        for (size_t k = 0; k < (size_t)n * n; k++) w->P[k] *= cs;
+        for (int k = 0; k < w->Pp[n]; k++) w->Px[k] *= cs;
         for (int j = 0; j < n; j++) w->q[j] *= cs;
         w->c *= cs;
     }
@@ -329,8 +411,6 @@ EXPORT OSQPInt osqp_setup(OSQPSolver **solverp, const OSQPCscMatrix *P, const OS
     int mm = m > 0 ? m : 1;
     w->n = n;
     w->m = m;
-    w->P = calloc((size_t)n * n, sizeof(double));
-    w->L = calloc((size_t)n * n, sizeof(double));
     w->q = calloc((size_t)n, sizeof(double));
     w->l = calloc((size_t)mm, sizeof(double));
     w->u = calloc((size_t)mm, sizeof(double));
@@ -353,14 +433,29 @@ EXPORT OSQPInt osqp_setup(OSQPSolver **solverp, const OSQPCscMatrix *P, const OS
     s->solution->prim_inf_cert = calloc((size_t)mm, sizeof(double));
     s->solution->dual_inf_cert = calloc((size_t)n, sizeof(double));
 
-    /* P: upper triangle in CSC, expanded to a dense symmetric matrix. */
+    /* P: upper triangle in CSC, expanded to both triangles. */
+    int pnnz = P->p[n], full = 0;
+    w->Pp = calloc((size_t)n + 1, sizeof(int));
     for (int j = 0; j < n; j++)
         for (int k = P->p[j]; k < P->p[j + 1]; k++) {
             int r = P->i[k];
             if (r > j || r < 0) { osqp_cleanup(s); return 3; }
-            w->P[(size_t)r * n + j] = P->x[k];
-            w->P[(size_t)j * n + r] = P->x[k];
+            w->Pp[j + 1]++;
+            if (r != j) w->Pp[r + 1]++;
         }
+    for (int j = 0; j < n; j++) w->Pp[j + 1] += w->Pp[j];
+    full = w->Pp[n];
+    w->Pi = malloc(sizeof(int) * (size_t)(full > 0 ? full : 1));
+    w->Px = malloc(sizeof(double) * (size_t)(full > 0 ? full : 1));
+    int *next = malloc(sizeof(int) * (size_t)n);
+    for (int j = 0; j < n; j++) next[j] = w->Pp[j];
+    for (int j = 0; j < n && pnnz > 0; j++)
+        for (int k = P->p[j]; k < P->p[j + 1]; k++) {
+            int r = P->i[k];
+            w->Pi[next[j]] = r; w->Px[next[j]++] = P->x[k];
+            if (r != j) { w->Pi[next[r]] = j; w->Px[next[r]++] = P->x[k]; }
+        }
+    free(next);
     int annz = A->p[n];
     w->Ap = malloc(sizeof(int) * (size_t)(n + 1));
     w->Ai = malloc(sizeof(int) * (size_t)(annz > 0 ? annz : 1));
@@ -379,6 +474,7 @@ EXPORT OSQPInt osqp_setup(OSQPSolver **solverp, const OSQPCscMatrix *P, const OS
     }
     ruiz_scale(s);
     build_rows(w);
+    order_and_profile(w);
     set_rho_vector(s, s->settings->rho);
     if (factor(w, s->settings->sigma, w->rho_vec, NULL) != 0) { osqp_cleanup(s); return 4; }
     s->info->rho_estimate = s->settings->rho;
@@ -534,7 +630,7 @@ static void polish(OSQPSolver *s, Residuals *best)
             for (int i = 0; i < m; i++) ax[i] = r2[i] / delta;
             at_mul(w, ax, px);
             for (int j = 0; j < n; j++) r[j] += px[j];
-            cholesky_solve(w->L, n, r);
+            cholesky_solve(w, r);
             for (int j = 0; j < n; j++) x[j] += r[j];
             a_mul(w, r, ax);
             for (int i = 0; i < m; i++) if (mask[i]) y[i] += (ax[i] - r2[i]) / delta;
@@ -588,7 +684,7 @@ EXPORT OSQPInt osqp_solve(OSQPSolver *s)
         for (int i = 0; i < m; i++) w->tmp_m[i] = w->rho_vec[i] * w->z[i] - w->y[i];
         at_mul(w, w->tmp_m, w->rhs);
         for (int j = 0; j < n; j++) w->rhs[j] += sigma * w->x[j] - w->q[j];
-        cholesky_solve(w->L, n, w->rhs);
+        cholesky_solve(w, w->rhs);
         memcpy(w->xt, w->rhs, sizeof(double) * (size_t)n);
         a_mul(w, w->xt, w->zt);
         for (int j = 0; j < n; j++) w->x[j] = alpha * w->xt[j] + (1.0 - alpha) * w->x_prev[j];
@@ -664,7 +760,7 @@ EXPORT OSQPInt osqp_cleanup(OSQPSolver *s)
     if (!s) return 0;
     OSQPWorkspace *w = s->work;
     if (w) {
-        free(w->P); free(w->L); free(w->q); free(w->l); free(w->u); free(w->D); free(w->E); free(w->rho_vec);
+        free(w->Pp); free(w->Pi); free(w->Px); free(w->L); free(w->perm); free(w->first); free(w->start); free(w->work_n); free(w->q); free(w->l); free(w->u); free(w->D); free(w->E); free(w->rho_vec);
         free(w->x); free(w->x_prev); free(w->xt); free(w->rhs); free(w->tmp_n); free(w->z); free(w->z_prev);
         free(w->zt); free(w->y); free(w->y_prev); free(w->tmp_m); free(w->Ap); free(w->Ai); free(w->Ax);
         free(w->Rp); free(w->Rj); free(w->Rx);

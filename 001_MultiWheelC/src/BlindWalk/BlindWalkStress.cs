@@ -107,7 +107,7 @@ namespace MultiWheelC.BlindWalk
             float s = 0f;
             int lastLevel = 0;
             string lastInfo = "";
-            Diagnostics?.Record(nameof(BlindWalkStress), 0d, extra: string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            Diagnostics?.Record(nameof(BlindWalkStress), 0d, extra: FormattableString.Invariant(
                     $"min={_minMm:F1};max={_maxMm:F1};minStep={_minStepMm:F1};maxStep={_maxStepMm:F1};rounds={_maxRounds}") +
                 ";" + FormatPilotSnapshot(self), disposition: "Start");
 
@@ -116,13 +116,13 @@ namespace MultiWheelC.BlindWalk
                 self = PilotDefinition.Self ?? throw new InvalidOperationException("C层尚未初始化。");
                 ThrowIfMAlarm(self, ref lastLevel, ref lastInfo, round, s, "RoundStart");
                 if (!TryPickStep(s, out float distMm, out float dir))
-                    throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                    throw new InvalidOperationException(FormattableString.Invariant(
                         $"压力盲走第{round}轮无可行步长：s={s:F1}，区间[{_minMm:F1},{_maxMm:F1}]，最短步长{_minStepMm:F1}。"));
 
-                Diagnostics?.Record(nameof(BlindWalkStress), 0d, extra: string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                Diagnostics?.Record(nameof(BlindWalkStress), 0d, extra: FormattableString.Invariant(
                         $"round={round};s={s:F1};dist={distMm:F1};dir={dir:F0}") + ";" + FormatPilotSnapshot(self),
                     disposition: "StepStart");
-                Chronicle.Toast(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"压力盲走 第{round}轮 s={s:F0} {(dir == 0f ? "+" : "-")}{distMm:F0}mm"),
+                Chronicle.Toast(FormattableString.Invariant($"压力盲走 第{round}轮 s={s:F0} {(dir == 0f ? "+" : "-")}{distMm:F0}mm"),
                     nameof(BlindWalkStress));
 
                 var walk = new BlindWalk(distMm, dir, conf.BlindWalkOdomScale) { Diagnostics = Diagnostics };
@@ -141,12 +141,12 @@ namespace MultiWheelC.BlindWalk
                 }
 
                 s += dir == 0f ? distMm : -distMm;
-                Diagnostics?.Record(nameof(BlindWalkStress), 0d, extra: string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                Diagnostics?.Record(nameof(BlindWalkStress), 0d, extra: FormattableString.Invariant(
                         $"round={round};s={s:F1}") + ";" + FormatPilotSnapshot(PilotDefinition.Self ?? self),
                     disposition: "StepDone");
             }
 
-            Chronicle.Toast(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"压力盲走完成 {_maxRounds}轮 s={s:F0}"), nameof(BlindWalkStress));
+            Chronicle.Toast(FormattableString.Invariant($"压力盲走完成 {_maxRounds}轮 s={s:F0}"), nameof(BlindWalkStress));
             yield return false;
         }
 
@@ -197,11 +197,10 @@ namespace MultiWheelC.BlindWalk
             // instead of throwing.
             if (self == null)
                 return "AlarmLevel=;AlarmInfo=;enc=-";
-            return string.Create(System.Globalization.CultureInfo.InvariantCulture,
-                $"AlarmLevel={self.AlarmLevel};AlarmInfo={self.AlarmInfo};" +
-                $"vx={self.ActualBodyVx:F4};vy={self.ActualBodyVy:F4};w={self.ActualBodyOmega:F4};" +
-                $"vValid={(self.ActualBodyVelocityValid ? 1 : 0)};" +
-                FormatEncoderSnapshot(self));
+            return FormattableString.Invariant($"AlarmLevel={self.AlarmLevel};AlarmInfo={self.AlarmInfo};") +
+                FormattableString.Invariant($"vx={self.ActualBodyVx:F4};vy={self.ActualBodyVy:F4};w={self.ActualBodyOmega:F4};") +
+                FormattableString.Invariant($"vValid={(self.ActualBodyVelocityValid ? 1 : 0)};") +
+                FormatEncoderSnapshot(self);
         }
 
         private static string FormatEncoderSnapshot(PilotDefinition self)
@@ -210,11 +209,10 @@ namespace MultiWheelC.BlindWalk
                 return "enc=-";
             // The eight positions use a fixed key order so log lines can be compared field by
             // field.
-            return string.Create(System.Globalization.CultureInfo.InvariantCulture,
-                $"LFL={self.LFLActualPos:F1};LFR={self.LFRActualPos:F1};" +
-                $"RFL={self.RFLActualPos:F1};RFR={self.RFRActualPos:F1};" +
-                $"LRL={self.LRLActualPos:F1};LRR={self.LRRActualPos:F1};" +
-                $"RRL={self.RRLActualPos:F1};RRR={self.RRRActualPos:F1}");
+            return FormattableString.Invariant($"LFL={self.LFLActualPos:F1};LFR={self.LFRActualPos:F1};") +
+                FormattableString.Invariant($"RFL={self.RFLActualPos:F1};RFR={self.RFRActualPos:F1};") +
+                FormattableString.Invariant($"LRL={self.LRLActualPos:F1};LRR={self.LRRActualPos:F1};") +
+                FormattableString.Invariant($"RRL={self.RRLActualPos:F1};RRR={self.RRRActualPos:F1}");
         }
 
         private static string TrimInfo(string info)

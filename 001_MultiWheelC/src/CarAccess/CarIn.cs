@@ -357,7 +357,7 @@ namespace MultiWheelC.CarAccess
             {
                 throw new InvalidOperationException("CarIn 车底第二段 Y/Th 限幅配置无效。");
             }
-            var bias = PoseSearchDirection.ResolvePoseBias(cfg.conf, cfg.cameraName);
+            var bias = PoseSearchDirection.ResolvePoseBias(cfg.conf, cfg.cameraName, true);
             cfg.poseBiasX = bias.Item1;
             cfg.poseBiasY = bias.Item2;
             cfg.poseBiasTh = bias.Item3;

@@ -308,7 +308,7 @@ public sealed class FleetExecutionBinding
                 Twist2D submitted = mode == VehicleControlCycleMode.Paused ? Twist2D.Zero : command;
                 owner.Runtime.SubmitVelocity(submitted);
                 LastSubmittedVelocity = submitted;
-                return mode == VehicleControlCycleMode.Driving ? MultiSteerSetpointStatus.Submitted : MultiSteerSetpointStatus.Blocked;
+                return mode == VehicleControlCycleMode.Executing ? MultiSteerSetpointStatus.Submitted : MultiSteerSetpointStatus.Blocked;
             }
         }
         internal VehicleControlCycleMode ReadMode()
@@ -341,7 +341,7 @@ public sealed class FleetExecutionBinding
                     return VehicleControlCycleMode.Paused;
                 if (value is not (FleetRuntimeState.Driving or FleetRuntimeState.Ready or FleetRuntimeState.Stopped))
                     throw new InvalidOperationException("Fleet phase ended without its matching stop request.");
-                return value switch { FleetRuntimeState.Driving => VehicleControlCycleMode.Driving,
+                return value switch { FleetRuntimeState.Driving => VehicleControlCycleMode.Executing,
                     FleetRuntimeState.Ready => VehicleControlCycleMode.Paused, _ => VehicleControlCycleMode.Stop };
             }
         }

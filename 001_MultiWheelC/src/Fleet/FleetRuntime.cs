@@ -66,7 +66,7 @@ public sealed class FleetRuntime
     private bool _remoteObservationHeld;
     private bool _remoteObservationCurrent;
     private double _remoteObservationMaximumAge;
-    private FleetCorrectionSource _correctionSource = FleetCorrectionSource.FollowerCamera;
+    private FleetCorrectionSource _correctionSource = FleetCorrectionSource.FollowerSelfCapture;
     private double _sourceCorrectionScale = 1.0;
 
     // 共享配置和角色状态。
@@ -136,7 +136,7 @@ public sealed class FleetRuntime
     /// Capture progress is limited by the slower side.
     /// </summary>
     public int CapturedSampleCount => Math.Min(_captureSamples.Count, _leaderCaptureSamples.Count);
-    public FleetCorrectionSource CorrectionSource => _transport.IsLeader ? LastFollowerReport?.CorrectionSource ?? FleetCorrectionSource.FollowerCamera : _correctionSource;
+    public FleetCorrectionSource CorrectionSource => _transport.IsLeader ? LastFollowerReport?.CorrectionSource ?? FleetCorrectionSource.FollowerSelfCapture : _correctionSource;
     private bool HasLeaderCamera => Setup?.TargetTwoLegPoseInLeader.HasValue == true;
     internal double? LocalObservationAgeSeconds => _observationTrustedCaptureUtc.HasValue ? _observationAge : null;
     internal bool LocalObservationValid => _observation.HasValue;
@@ -534,7 +534,7 @@ public sealed class FleetRuntime
             double.Hypot(peerInLocal.XMeters, peerInLocal.YMeters), predictedObservation,
             predictedObservation.HasValue ? _observationCapturedAtUtc : null, LocalObservationAgeSeconds,
             predictedObservation.HasValue && _observationHeld,
-            leader ? FleetCorrectionSource.LeaderCamera : FleetCorrectionSource.FollowerCamera));
+            leader ? FleetCorrectionSource.LeaderCamera : FleetCorrectionSource.FollowerSelfCapture));
     }
 
     public static FleetSetup CalculateSetup(
@@ -1249,7 +1249,7 @@ public sealed class FleetRuntime
             _layoutReleased = false;
             _remoteTrustedCaptureUtc = null;
             _remoteObservationAge = double.PositiveInfinity;
-            _correctionSource = FleetCorrectionSource.FollowerCamera;
+            _correctionSource = FleetCorrectionSource.FollowerSelfCapture;
             _sourceCorrectionScale = 1.0;
             _ownsMotion = true;
             _chassis.Stop();
@@ -1319,7 +1319,7 @@ public sealed class FleetRuntime
         bool useLeader = !_observationCurrent && leaderMotion is not null
             && ((validRemote && _remoteObservationCurrent)
                 || (!validLocal && ((validRemote || _lastAcceptedObservation is null) || _remoteObservationAge < _observationAge)));
-        FleetCorrectionSource source = useLeader ? FleetCorrectionSource.LeaderCamera : FleetCorrectionSource.FollowerCamera;
+        FleetCorrectionSource source = useLeader ? FleetCorrectionSource.LeaderCamera : FleetCorrectionSource.FollowerSelfCapture;
         if (source != _correctionSource)
         {
             // Switching source restarts the blend at zero, so the new source's correction fades in

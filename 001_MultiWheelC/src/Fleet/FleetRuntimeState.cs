@@ -10,5 +10,16 @@ public enum FleetRuntimeState
     /// Completed appears only at fleet level; the member states have no such value.
     /// </summary>
     Completed,
-    Faulted
+    Faulted,
+    // States of the two-vehicle runtime (FleetRuntime.cs) and its motions.
+    Configuring,
+    Capturing,
+    Established,
+    Driving,
+    ObservationPaused,
+    Blocked,
+    Reestablishing,
+    Holding,
+    Interrupted,
+    Stopped
 }

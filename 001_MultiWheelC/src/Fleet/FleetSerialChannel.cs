@@ -397,7 +397,7 @@ public sealed class FleetSerialChannel : IFleetChannel
             Trace?.Record(
                 "ReplyTimeout",
                 requestId: pending.Key,
-                durationMilliseconds: Stopwatch
+                durationMs: Stopwatch
                     .GetElapsedTime(pending.Value).TotalMilliseconds);
         }
     }
@@ -561,7 +561,7 @@ public sealed class FleetSerialChannel : IFleetChannel
                                 frame.Payload,
                                 frame.RequestId,
                                 true,
-                                durationMilliseconds: _replyMilliseconds);
+                                durationMs: _replyMilliseconds);
                         }
                         // Completed and raised outside _sync, so handlers never run while the lock
                         // is held.

@@ -415,9 +415,9 @@ public sealed partial class FleetTransport : IDisposable{
    var bytes=await _channel.ExchangeAsync(payload,cancellationToken).ConfigureAwait(false);
    var reply=FleetBinaryCodec.Decode(bytes);Trace.Record("ExchangeReply",reply);
    if(reply is FleetRejection rejection)throw new InvalidOperationException(rejection.Reason);
-   Trace.RecordPayload("ExchangeCompleted",payload,elapsedMilliseconds:_clock.GetElapsedTime(started).TotalMilliseconds);
+   Trace.RecordPayload("ExchangeCompleted",payload,durationMs:_clock.GetElapsedTime(started).TotalMilliseconds);
    return reply;
-  }catch(Exception error){Trace.RecordPayload("ExchangeFailed",payload,elapsedMilliseconds:_clock.GetElapsedTime(started).TotalMilliseconds,error:$"{error.GetType().Name}: {error.Message}");throw;}
+  }catch(Exception error){Trace.RecordPayload("ExchangeFailed",payload,durationMs:_clock.GetElapsedTime(started).TotalMilliseconds,detail:$"{error.GetType().Name}: {error.Message}");throw;}
  }
  private byte[]ReceivePayload(byte[]bytes)
  {
@@ -443,7 +443,7 @@ public sealed partial class FleetTransport : IDisposable{
    return FleetBinaryCodec.Encode(new FleetAcknowledgement());
   }catch(Exception error)when(error is ArgumentException or InvalidOperationException or InvalidDataException)
   {
-   Trace.RecordPayload("PayloadRejected",bytes,error:error.Message);
+   Trace.RecordPayload("PayloadRejected",bytes,detail:error.Message);
    RecordError(error.Message,_channel.Description);
    // Cap the reason at 1024 UTF-16 units and drop a trailing high surrogate so no surrogate pair
    // is split.
@@ -498,7 +498,7 @@ public sealed partial class FleetTransport : IDisposable{
    ExpireMotion();
    // Sequences must strictly increase; duplicates and older commands are counted and ignored, not
    // rejected.
-   if(command.Sequence<=_commandSequence){_ignoredCommands++;Trace.Record("CommandIgnored",command,error:"DuplicateOrOutOfOrder");return;}
+   if(command.Sequence<=_commandSequence){_ignoredCommands++;Trace.Record("CommandIgnored",command,detail:"DuplicateOrOutOfOrder");return;}
    // Stop and Release are still accepted after motion has stopped.
    if(_motionStopped&&command.Kind is FleetCommandKind.Velocity or FleetCommandKind.Pause)
     throw new InvalidOperationException("会话已停止或速度已过期，需要重新建队/启动新会话。");
@@ -529,7 +529,7 @@ public sealed partial class FleetTransport : IDisposable{
   lock(_sync)
   {
    EnsureRunning();RequireSession(report.SessionId,true);
-   if(report.Sequence<_reportSequence){Trace.Record("ReportIgnored",report,error:"OutOfOrder");return;}
+   if(report.Sequence<_reportSequence){Trace.Record("ReportIgnored",report,detail:"OutOfOrder");return;}
    // On serial, a repeated report refreshes only its freshness time; the held report is kept.
    if(report.Sequence==_reportSequence)
    {
@@ -564,7 +564,7 @@ public sealed partial class FleetTransport : IDisposable{
  /// Only Velocity and Pause expire. Without serial, expiry latches the stop; on serial it does not,
  /// so a later periodic command can resume motion.
  /// </summary>
- private void ExpireMotion(){if(_latestCommand is{Kind:FleetCommandKind.Velocity or FleetCommandKind.Pause}&&Expired(_commandReceivedAt)){Trace.Record("CommandExpired",_latestCommand,elapsedMilliseconds:_clock.GetElapsedTime(_commandReceivedAt).TotalMilliseconds);_latestCommand=null;_expiredCommands++;if(_channel is not FleetSerialChannel)_motionStopped=true;}}
+ private void ExpireMotion(){if(_latestCommand is{Kind:FleetCommandKind.Velocity or FleetCommandKind.Pause}&&Expired(_commandReceivedAt)){Trace.Record("CommandExpired",_latestCommand,durationMs:_clock.GetElapsedTime(_commandReceivedAt).TotalMilliseconds);_latestCommand=null;_expiredCommands++;if(_channel is not FleetSerialChannel)_motionStopped=true;}}
  /// <summary>
  /// At the 400 ms default, a command exactly 400 ms old is expired.
  /// </summary>
@@ -580,7 +580,7 @@ public sealed partial class FleetTransport : IDisposable{
 
  private void RecordError(string message,string context)
  {
-  Trace.Record("CommunicationError",error:$"{context}: {message}");
+  Trace.Record("CommunicationError",detail:$"{context}: {message}");
   Volatile.Write(ref _lastError,message);
   Volatile.Write(ref _lastFailure,new(_clock.GetUtcNow().UtcDateTime,$"{context}："+message));
  }

@@ -5,7 +5,6 @@ using CommonUsage.Chassis;
 using ClumsyCore;
 using MDCSToolBox.Clumsy.Pilot;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
-using ParkingRobot.Planning.Commands;
 using ParkingRobot.Planning.Utils;
 using VehicleMotionControl.Primitives;
 using VehicleMotionControl.Trajectory;

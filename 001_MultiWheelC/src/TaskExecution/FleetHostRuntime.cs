@@ -25,7 +25,7 @@ var recorder=cfg.MotionRecordingEnabled
 if(recorder!=null)
 {
     diagnostics.AttachRecording(recorder);
-    recorder.Write("task_started",new{kind="FleetGo",referenceFrame="fleet-center"},flush:true);
+    recorder.Write("task_started",new{kind="FleetGo",referenceFrame="fleet-center"},essential:true);
     diagnostics.Info("RecordingStarted","任务=FleetGo；会话="+recorder.SessionId+"；目录="+recorder.DirectoryPath+"；每控制周期采集，后台保存；不代表零性能开销");
 }
 try
@@ -173,7 +173,7 @@ catch(System.Exception ex)
     // On a construction failure the recording is written and completed as failed before
     // rethrowing, so the session is not left open.
     diagnostics.ReportFailure(ex,"HostSetupFailed");
-    recorder?.Write("recording_error",new{stage="runtime-construction",error=ex.ToString()},flush:true);
+    recorder?.Write("recording_error",new{stage="runtime-construction",error=ex.ToString()},essential:true);
     recorder?.Complete("runtime-construction-failed");
     throw;
 }

@@ -16,7 +16,7 @@ internal sealed class StandaloneRotationRecording
             Diagnostics.AttachRecording(output);
             // Flushed at once so the start record reaches disk even if the task fails before
             // anything else is written.
-            output.Write("task_started", new { kind, referenceFrame, command.UseAbsoluteHeading, command.AngleDegrees, angleUnit = "deg" }, forceFlush: true);
+            output.Write("task_started", new { kind, referenceFrame, command.UseAbsoluteHeading, command.AngleDegrees, angleUnit = "deg" }, essential: true);
             Motion = new AckermannMotionRecording(output, kind, referenceFrame);
             Diagnostics.Info("RecordingStarted", $"任务={kind}；会话={output.SessionId}；目录={output.DirectoryPath}");
         }

@@ -133,7 +133,7 @@ namespace MultiWheelC.TaskExecution
             catch (Exception error) { inCallback = false; Finish(VehicleControlSessionState.Faulted, error); throw; }
             finally { inCallback = false; }
             if (yielded && !Cancelled(token)) return true;
-            ThrowCleanup(Finish(Cancelled(token) ? VehicleControlSessionState.Cancelled : VehicleControlSessionState.Succeeded));
+            ThrowCleanup(Finish(Cancelled(token) ? VehicleControlSessionState.Cancelled : VehicleControlSessionState.Completed));
             return false;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using ParkingRobot.Planning.CoarsePath;
+using ParkingRobot.Planning.CoarsePath.Vehicle;
 using ParkingRobot.Planning.PathSmoothing;
 
 namespace ParkingRobot.Planning.EMPlanner;

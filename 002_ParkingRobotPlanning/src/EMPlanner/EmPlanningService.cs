@@ -131,7 +131,7 @@ namespace ParkingRobot.Planning.EMPlanner
                      configuredCycleDeadline > MaximumCycleDeadlineRemaining))
                 {
                     return Failure(
-                        EmPlanningStatus.InvalidArgument,
+                        EmPlanningStatus.InvalidInput,
                         request,
                         "CycleDeadlineRemaining must be between zero and " +
                         MaximumCycleDeadlineRemaining.TotalMilliseconds.ToString() +
@@ -801,7 +801,7 @@ namespace ParkingRobot.Planning.EMPlanner
                                         ? "QP迭代上限"
                                         : qpObservation.Status == EmPlanningStatus.SolverTimedOut
                                             ? "ST组件超时"
-                                            : qpKind == QpSolveStatus.Failed
+                                            : qpKind == QpSolveStatus.NativeError
                                               || qpKind ==
                                                  QpSolveStatus.SolvedInaccurate
                                                 ? "QP校核未通过"

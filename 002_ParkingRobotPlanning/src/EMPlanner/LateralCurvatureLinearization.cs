@@ -61,7 +61,7 @@ internal sealed class LateralCurvatureLinearization
         // On a reversing segment curvature is expressed in the vehicle frame, so the sign flips
         // both the reference derivative and every result.
         double distanceSign = input.ReferenceSegment.Direction ==
-            CoarsePathDirection.Forward
+            TravelDirection.Forward
                 ? 1.0
                 : -1.0;
         var result = new List<LateralCurvatureLinearization>(layout.StationCount);

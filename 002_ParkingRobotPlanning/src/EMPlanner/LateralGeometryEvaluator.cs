@@ -152,7 +152,7 @@ public sealed class LateralGeometryEvaluator
         }
 
         double distanceSign = input.ReferenceSegment.Direction ==
-            CoarsePathDirection.Forward
+            TravelDirection.Forward
                 ? 1.0
                 : -1.0;
         var samples = new List<GeometrySample>(
@@ -188,7 +188,7 @@ public sealed class LateralGeometryEvaluator
             // reversing vehicle faces opposite its travel, hence the added pi.
             double travelYaw = reference.TravelYaw + Math.Atan2(dl, denominator);
             double vehicleYaw = input.ReferenceSegment.Direction ==
-                CoarsePathDirection.Forward
+                TravelDirection.Forward
                     ? AngleMath.NormalizeRadians(travelYaw)
                     : AngleMath.NormalizeRadians(
                         travelYaw + Math.PI);

@@ -6,7 +6,7 @@ namespace ParkingRobot.Planning.EMPlanner;
 /// <summary>
 /// Pose and curvature of a lateral path at one actual arc length.
 /// </summary>
-internal readonly struct InterpolatedLateralPathPoint
+internal sealed class InterpolatedLateralPathPoint
 {
     public InterpolatedLateralPathPoint(double referenceS, double x, double y, double yaw, double vehicleCurvature)
     {

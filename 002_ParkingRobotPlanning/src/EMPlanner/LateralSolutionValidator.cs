@@ -39,9 +39,14 @@ internal sealed class LateralSolutionValidator
     {
         validated = null;
         observation = null;
-        if (geometry is null || !TryValidateCore(input, candidate, geometry.Path, out failureReason))
+        if (geometry is null)
         {
-            failureReason = geometry is null ? "Lateral geometry is required." : failureReason;
+            failureReason = "Lateral geometry is required.";
+            return false;
+        }
+
+        if (!TryValidateCore(input, candidate, geometry.Path, out failureReason))
+        {
             return false;
         }
 

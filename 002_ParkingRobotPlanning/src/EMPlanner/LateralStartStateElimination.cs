@@ -31,7 +31,7 @@ internal sealed class LateralStartStateElimination
         var oneMinusKappaL = 1 - geometry.GeometricCurvature * InitialL;
         var discriminant = (1 - geometry.GeometricCurvature * InitialL)
             * (1 - geometry.GeometricCurvature * InitialL) + InitialDL * InitialDL;
-        var direction = input.ReferenceSegment.Direction == ReferenceTravelDirection.Forward ? 1.0 : -1.0;
+        var direction = input.ReferenceSegment.Direction == CoarsePath.TravelDirection.Forward ? 1.0 : -1.0;
         // Solves the Frenet curvature relation for DDL, with D = (1−κl)² + l'². For reverse
         // travel, dir = −1 flips the curvature-derivative term. With l = l' = 0, D = 1 and DDL =
         // k0 − κ, so k0 = 0.2 and κ = 0.05 give 0.15.

@@ -67,10 +67,10 @@ namespace ParkingRobot.Planning.EMPlanner
             // These two checks form a two-way rule: RollingContinuation if and only if the
             // terminal type is RollingWindow.
             if (mode == EmLongitudinalMode.RollingContinuation &&
-                terminalType != EmTerminalType.RollingWindow)
+                terminalType != EmTerminalType.RollingSafetyStop)
                 throw new ArgumentException("Rolling continuation requires a rolling window boundary.");
             if (mode != EmLongitudinalMode.RollingContinuation &&
-                terminalType == EmTerminalType.RollingWindow)
+                terminalType == EmTerminalType.RollingSafetyStop)
                 throw new ArgumentException("Stop-boundary modes require Goal or GearSwitch.");
             if (configuration == null)
                 throw new ArgumentNullException(nameof(configuration));
@@ -127,7 +127,7 @@ namespace ParkingRobot.Planning.EMPlanner
                 initialProgressSpeedMetersPerSecond,
                 initialAccelerationMetersPerSecondSquared,
                 terminalType,
-                terminalType == EmTerminalType.RollingWindow
+                terminalType == EmTerminalType.RollingSafetyStop
                     ? EmLongitudinalMode.RollingContinuation
                     : EmLongitudinalMode.ExactStopAtBoundary,
                 configuration,
@@ -152,7 +152,7 @@ namespace ParkingRobot.Planning.EMPlanner
         /// effectively the path length.
         /// </summary>
         public double PathUpperBoundS { get { return Path.Points[Path.Points.Count - 1].PathS; } }
-        public bool HasStopBoundary { get { return TerminalType != EmTerminalType.RollingWindow; } }
+        public bool HasStopBoundary { get { return TerminalType != EmTerminalType.RollingSafetyStop; } }
         /// <summary>
         /// NaN means there is no stop boundary. Check HasStopBoundary before doing arithmetic with
         /// it.

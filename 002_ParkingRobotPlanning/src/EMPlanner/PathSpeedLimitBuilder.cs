@@ -142,8 +142,8 @@ public sealed class PathSpeedLimitBuilder
             return EmPlanningStatus.InvalidInput;
         }
 
-        // Every terminal type except PathEnd means a stop at the last path point.
-        bool hasStopBoundary = terminalType != EmTerminalType.PathEnd;
+        // Every terminal type except RollingSafetyStop means a stop at the last path point.
+        bool hasStopBoundary = terminalType != EmTerminalType.RollingSafetyStop;
         double stopBoundaryPathS = path.Points[^1].PathS;
         if (hasStopBoundary)
         {

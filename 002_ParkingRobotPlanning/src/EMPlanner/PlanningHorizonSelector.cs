@@ -24,9 +24,9 @@ internal sealed class PlanningHorizonSelection
 
 /// <summary>
 /// Chooses how far along the direction segment one cycle plans and how it ends. The full-segment
-/// scope always plans to the segment end and stops there. The rolling scope stops exactly at the
-/// segment end once that stop fits in the time horizon; otherwise it plans a rolling window, ending
-/// short of the segment end, whose terminal is a safety stop.
+/// scope always plans to the segment end and stops there. The rolling scope plans a window of the
+/// distance horizon; a window short of the segment end continues rolling, one that reaches it
+/// approaches the boundary, and stops exactly on it once that stop fits in the time horizon.
 /// </summary>
 internal sealed class PlanningHorizonSelector
 {
@@ -73,36 +73,26 @@ internal sealed class PlanningHorizonSelector
             return EmPlanningStatus.InvalidInput;
         }
 
-        if (scope == EmPlanningScope.FullDirectionSegment ||
-            remaining <= ReachableStopDistance(initialProgressSpeed, initialAcceleration, segment.Direction, configuration))
+        double windowEnd = Math.Min(segment.LengthMeters, startReferenceS + configuration.Scheduling.DistanceHorizonMeters);
+        if (scope == EmPlanningScope.RollingHorizon && windowEnd < segment.LengthMeters)
         {
-            if (stoppingDistance > remaining + configuration.Validation.SpatialToleranceMeters)
-            {
-                failureReason = "The remaining segment is shorter than the jerk-limited stopping distance.";
-                return EmPlanningStatus.StoppingDistanceInsufficient;
-            }
-
             selection = new PlanningHorizonSelection(
-                segment.LengthMeters, boundaryTerminal, EmLongitudinalMode.ExactStopAtBoundary);
+                windowEnd, EmTerminalType.RollingSafetyStop, EmLongitudinalMode.RollingContinuation);
             return EmPlanningStatus.Success;
         }
 
-        double maximumSpeed = segment.Direction == TravelDirection.Forward
-            ? longitudinal.MaximumForwardSpeedMetersPerSecond
-            : longitudinal.MaximumReverseSpeedMetersPerSecond;
-        double reach = Math.Min(
-            configuration.Scheduling.DistanceHorizonMeters,
-            Math.Max(initialProgressSpeed, maximumSpeed) * configuration.Scheduling.TimeHorizonSeconds);
-        // A rolling window must end short of the real boundary, otherwise the slicer would hand it
-        // the boundary's terminal type.
-        double windowEnd = Math.Min(startReferenceS + reach, segment.LengthMeters - Math.Min(0.5 * remaining, 0.01));
-        if (windowEnd - startReferenceS < stoppingDistance)
+        if (stoppingDistance > remaining + configuration.Validation.SpatialToleranceMeters)
         {
-            windowEnd = Math.Min(startReferenceS + stoppingDistance, segment.LengthMeters - Math.Min(0.5 * remaining, 0.01));
+            failureReason = "The remaining segment is shorter than the jerk-limited stopping distance.";
+            return EmPlanningStatus.StoppingDistanceInsufficient;
         }
 
+        bool exactStop = scope == EmPlanningScope.FullDirectionSegment ||
+            remaining <= ReachableStopDistance(initialProgressSpeed, initialAcceleration, segment.Direction, configuration);
         selection = new PlanningHorizonSelection(
-            windowEnd, EmTerminalType.RollingSafetyStop, EmLongitudinalMode.RollingContinuation);
+            segment.LengthMeters,
+            boundaryTerminal,
+            exactStop ? EmLongitudinalMode.ExactStopAtBoundary : EmLongitudinalMode.ApproachStopBoundary);
         return EmPlanningStatus.Success;
     }
 

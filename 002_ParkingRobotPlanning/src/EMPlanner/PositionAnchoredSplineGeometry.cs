@@ -132,7 +132,7 @@ internal sealed class PositionAnchoredSplineGeometry : IExecutionPathGeometry
             var reference = trusted.Segment.ReferencePoints; for (int i = 1; i < reference.Count; i++)
             {
                 double s0 = reference[i - 1].ReferenceS, s1 = reference[i].ReferenceS; if (s1 <= sa || s0 >= sb) continue;
-                var p0 = ReferencePathInterpolator.Interpolate(trusted.Segment, Math.Max(sa, s0)), p1 = ReferencePathInterpolator.Interpolate(trusted.Segment, Math.Min(sb, s1));
+                var p0 = ReferencePathInterpolator.Interpolate(trusted.Segment, Math.Max(sa, s0)); var p1 = ReferencePathInterpolator.Interpolate(trusted.Segment, Math.Min(sb, s1));
                 double rx = (reference[i].X - reference[i - 1].X) / (s1 - s0), ry = (reference[i].Y - reference[i - 1].Y) / (s1 - s0), rk = Math.Abs(LateralPathInterpolator.NormalizeYaw(reference[i].TravelYaw - reference[i - 1].TravelYaw) / (s1 - s0));
                 // Every hodograph vector must point forward along the segment's reference
                 // headings, and minimum must stay positive after the offset-times-curvature term.

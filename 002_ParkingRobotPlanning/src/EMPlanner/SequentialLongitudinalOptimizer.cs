@@ -1010,7 +1010,7 @@ public sealed class SequentialLongitudinalOptimizer
                     rejection);
             }
             // Only Success and SolvedInaccurate go on to residual checks and candidate promotion.
-            if (solved.Status != QpSolveStatus.Success &&
+            if (solved.Status != QpSolveStatus.Solved &&
                 solved.Status != QpSolveStatus.SolvedInaccurate)
             {
                 var rejection =
@@ -1928,7 +1928,7 @@ public sealed class SequentialLongitudinalOptimizer
             var targetSpeed = Math.Min(input.InitialProgressSpeedMetersPerSecond, speedCap);
             if (input.PlanningScope == EmPlanningScope.FullDirectionSegment)
             {
-                var desiredSpeed = input.Direction == MotionDirection.Forward
+                var desiredSpeed = input.Direction == CoarsePath.TravelDirection.Forward
                     ? configuration.DesiredForwardSpeedMetersPerSecond
                     : configuration.DesiredReverseSpeedMetersPerSecond;
                 var referenceSpeed = input.KnotSchedule.ReferenceSpeedMetersPerSecond[knot];
@@ -2580,7 +2580,7 @@ public sealed class SequentialLongitudinalOptimizer
         var u = new double[times.Count];
         var a = new double[times.Count];
         var j = new double[times.Count - 1];
-        for (var index = 0, count = Math.Min(stabilizationStart + 1, motion.S.Count);
+        for (int index = 0, count = Math.Min(stabilizationStart + 1, motion.S.Count);
              index < count;
              index++)
         {

@@ -106,8 +106,8 @@ namespace MultiWheelC.Control.Lateral
 			// therefore turns both equally, while curvature and heading turn them in opposite
 			// directions.
 			return new LateralControlCommand(
-				frontSteerAngleRadians: sharedCorrection + differentialCorrection,
-				rearSteerAngleRadians: sharedCorrection - differentialCorrection);
+				frontGcpAngleRadians: sharedCorrection + differentialCorrection,
+				rearGcpAngleRadians: sharedCorrection - differentialCorrection);
 		}
 
 		public void Reset()
