@@ -21,7 +21,6 @@ public sealed class BatteryPack : IDisposable
     }
 
     public volatile float Voltage = 51.2f, Current = 2.5f, Soc = 80, Soh = 95;
-    public int Requests { get; private set; }
 
     public static ushort Crc(ReadOnlySpan<byte> bytes)
     {
@@ -38,7 +37,6 @@ public sealed class BatteryPack : IDisposable
     public byte[] Answer(ReadOnlySpan<byte> request)
     {
         if (request.Length != 8 || request[0] != 1 || Crc(request[..6]) != BinaryPrimitives.ReadUInt16LittleEndian(request[6..])) return null;
-        Requests++;
         int start = BinaryPrimitives.ReadUInt16BigEndian(request[2..]), count = BinaryPrimitives.ReadUInt16BigEndian(request[4..]);
         byte[] reply;
         if (request[1] != 3) reply = [1, (byte)(request[1] | 0x80), 1, 0, 0];

@@ -23,7 +23,6 @@ public sealed class NetworkIoModule : IDisposable
     }
 
     public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-    public int Requests { get; private set; }
     public event Action<ushort> OutputsWritten;
 
     public ushort Inputs { get => Read(0); set => Write(0, value); }
@@ -68,7 +67,6 @@ public sealed class NetworkIoModule : IDisposable
 
     private byte[] Handle(byte[] pdu)
     {
-        Requests++;
         byte function = pdu[0];
         if (function is not (0x01 or 0x0F)) return [(byte)(function | 0x80), 0x01];
         if (pdu.Length < 5) return [(byte)(function | 0x80), 0x03];

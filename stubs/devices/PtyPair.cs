@@ -13,6 +13,7 @@ public sealed class PtyPair : IDisposable
     {
         CartEnd = Path.GetFullPath(cartEnd);
         DeviceEnd = CartEnd + ".dev";
+        Directory.CreateDirectory(Path.GetDirectoryName(CartEnd));
         foreach (var link in new[] { CartEnd, DeviceEnd }) if (File.Exists(link) || Directory.Exists(link)) File.Delete(link);
         var start = new ProcessStartInfo("socat", $"pty,raw,echo=0,link={CartEnd} pty,raw,echo=0,link={DeviceEnd}")
             { RedirectStandardError = true, UseShellExecute = false };

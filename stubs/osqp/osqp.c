@@ -614,13 +614,16 @@ static void polish(OSQPSolver *s, Residuals *best)
     double *x = calloc((size_t)n, sizeof(double)), *r = calloc((size_t)n, sizeof(double));
     double *ax = calloc((size_t)(m > 0 ? m : 1), sizeof(double)), *px = calloc((size_t)n, sizeof(double));
     double *y = calloc((size_t)(m > 0 ? m : 1), sizeof(double)), *z = calloc((size_t)(m > 0 ? m : 1), sizeof(double));
-    int ok = factor(w, delta, wt, mask) == 0;
-    if (ok) {
+    int ok = 1;
+    memcpy(x, w->x, sizeof(double) * (size_t)n);
+    for (int i = 0; i < m; i++) y[i] = mask[i] ? w->y[i] : 0.0;
+    double *r2 = calloc((size_t)(m > 0 ? m : 1), sizeof(double));
+    /* Primal-dual active-set rounds: a constraint the polished point violates joins the active set, one
+       whose multiplier has the wrong sign leaves it, and the system is solved again. */
+    for (int round = 0; round < 25 && ok; round++) {
+        if (factor(w, delta, wt, mask) != 0) { ok = 0; break; }
         /* Iterative refinement of the unregularised KKT system [P A'; A 0][x; y] = [-q; b] on the active
            rows, each correction solved with the regularised factor (P + dI + A_act' A_act / d). */
-        memcpy(x, w->x, sizeof(double) * (size_t)n);
-        for (int i = 0; i < m; i++) y[i] = mask[i] ? w->y[i] : 0.0;
-        double *r2 = calloc((size_t)(m > 0 ? m : 1), sizeof(double));
         for (int pass = 0; pass <= s->settings->polish_refine_iter + 2; pass++) {
             p_mul(w, x, px);
             at_mul(w, y, r);
@@ -635,7 +638,23 @@ static void polish(OSQPSolver *s, Residuals *best)
             a_mul(w, r, ax);
             for (int i = 0; i < m; i++) if (mask[i]) y[i] += (ax[i] - r2[i]) / delta;
         }
-        free(r2);
+        a_mul(w, x, ax);
+        int changed = 0;
+        for (int i = 0; i < m; i++) {
+            double tol = 1e-9 * (1.0 + fabs(ax[i]));
+            if (!mask[i]) {
+                if (ax[i] < w->l[i] - tol) { mask[i] = 1; b[i] = w->l[i]; y[i] = 0.0; changed++; active++; }
+                else if (ax[i] > w->u[i] + tol) { mask[i] = 1; b[i] = w->u[i]; y[i] = 0.0; changed++; active++; }
+            } else if (w->l[i] < w->u[i] &&
+                       ((b[i] == w->u[i] && y[i] < -1e-9) || (b[i] == w->l[i] && y[i] > 1e-9))) {
+                /* A multiplier of the wrong sign: the bound holds the point back, so release it. */
+                mask[i] = 0; y[i] = 0.0; changed++; active--;
+            }
+        }
+        if (changed == 0) break;
+    }
+    free(r2);
+    if (ok) {
         a_mul(w, x, ax);
         for (int i = 0; i < m; i++) z[i] = dmin(dmax(ax[i], w->l[i]), w->u[i]);
         Residuals pr = residuals(s, x, z, y);
@@ -738,11 +757,12 @@ EXPORT OSQPInt osqp_solve(OSQPSolver *s)
     info->prim_res = res.prim;
     info->dual_res = res.dual;
     info->duality_gap = res.gap;
-    info->obj_val = (status == PRIMAL_INFEASIBLE) ? INFINITY : (status == DUAL_INFEASIBLE ? -INFINITY : res.obj);
+    info->obj_val = res.obj;
     info->dual_obj_val = res.obj - res.gap;
     info->rel_kkt_error = dmax(res.prim / dmax(res.eps_prim, 1e-300), res.dual / dmax(res.eps_dual, 1e-300));
-    for (int j = 0; j < n; j++) s->solution->x[j] = (status == PRIMAL_INFEASIBLE || status == DUAL_INFEASIBLE) ? NAN : w->x[j] * w->D[j];
-    for (int i = 0; i < m; i++) s->solution->y[i] = (status == PRIMAL_INFEASIBLE || status == DUAL_INFEASIBLE) ? NAN : w->y[i] * w->E[i] / w->c;
+    /* On infeasibility the last iterate is kept (finite) and the certificates are filled in. */
+    for (int j = 0; j < n; j++) s->solution->x[j] = w->x[j] * w->D[j];
+    for (int i = 0; i < m; i++) s->solution->y[i] = w->y[i] * w->E[i] / w->c;
     if (status == PRIMAL_INFEASIBLE)
         for (int i = 0; i < m; i++) s->solution->prim_inf_cert[i] = (w->y[i] - w->y_prev[i]) * w->E[i];
     if (status == DUAL_INFEASIBLE)

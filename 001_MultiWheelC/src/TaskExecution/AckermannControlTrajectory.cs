@@ -78,7 +78,7 @@ namespace MultiWheelC.TaskExecution
 
             // Backward travel negates the stored curvature. The stored reference speed is always a
             // magnitude, and its sign is restored from Metadata.Direction when sampling.
-            double backwardSign = trajectory.Metadata.Direction == TravelDirection.Backward ? -1.0 : 1.0;
+            double backwardSign = trajectory.Metadata.Direction == TravelDirection.Reverse ? -1.0 : 1.0;
             double controlS = 0.0;
             double? body = null;
             bool mixedBody = false;
@@ -180,7 +180,7 @@ namespace MultiWheelC.TaskExecution
                 Lerp(lower.ReferenceS, upper.ReferenceS, ratio),
                 state.Time,
                 state.Acceleration,
-                SourceTrajectory.Metadata.Direction == TravelDirection.Backward ? -1.0 : 1.0);
+                SourceTrajectory.Metadata.Direction == TravelDirection.Reverse ? -1.0 : 1.0);
         }
 
         public AckermannVehicleTrajectorySample SampleVehicleAtControlArcLength(double localControlS)
@@ -290,7 +290,7 @@ namespace MultiWheelC.TaskExecution
                 // declared direction only while moving.
                 if (!sameDirectionSegment ||
                     (point.SignedLongitudinalVelocity > 0.0 && point.Direction != TravelDirection.Forward) ||
-                    (point.SignedLongitudinalVelocity < 0.0 && point.Direction != TravelDirection.Backward))
+                    (point.SignedLongitudinalVelocity < 0.0 && point.Direction != TravelDirection.Reverse))
                     throw new ArgumentException("Control conversion requires one direction segment with consistent signed speed.", nameof(trajectory));
                 // Action and ApproachTarget are rejected everywhere, including the terminal. Any
                 // other non-default boundary type is allowed only at the terminal PathS.

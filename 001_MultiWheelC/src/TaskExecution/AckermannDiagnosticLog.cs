@@ -206,7 +206,7 @@ namespace MultiWheelC.TaskExecution
         /// failure or the session start does not count as missing, because both are kept separately
         /// and replayed.
         /// </summary>
-        private Record NewRecord(string level,string name,string details,string route,string original=null)
+        private Record NewRecord(string level,string name,string details,string route=null,string original=null)
             { var timestamp=DateTimeOffset.Now; var monotonic=Stopwatch.GetTimestamp(); var record=new Record(timestamp,monotonic,++sequence,level,name,details,route,original); if (recording is not null) PublishRecording(record); else { if (recordingPrelude.Count==Capacity){var old=recordingPrelude.Dequeue(); if (!ReferenceEquals(old,firstFailure) && !ReferenceEquals(old,sessionStarted)) recordingPreludeMissing++;} recordingPrelude.Enqueue(record);} return record; }
         private void DropOrdinaryRecord()
         {

@@ -310,7 +310,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
                 : path => spatialSpeedLimits(
                     path,
                     headingPolicy,
-                    reference.Segment.Direction == TravelDirection.Backward),
+                    reference.Segment.Direction == TravelDirection.Reverse),
             vehicle,
             start,
             plannerConfiguration,
@@ -694,7 +694,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
                 point.YMeters,
                 unwrapped,
                 unwrapped,
-                reverse ? TravelDirection.Backward : TravelDirection.Forward,
+                reverse ? TravelDirection.Reverse : TravelDirection.Forward,
                 point.CurvaturePerMeter,
                 sign * point.CurvaturePerMeter,
                 derivative));
@@ -794,7 +794,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
                 point.YMeters,
                 Normalize(unwrapped),
                 unwrapped,
-                reverse ? TravelDirection.Backward : TravelDirection.Forward,
+                reverse ? TravelDirection.Reverse : TravelDirection.Forward,
                 point.CurvaturePerMeter,
                 sign * point.CurvaturePerMeter,
                 derivative));
@@ -863,7 +863,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
         // Zero speed is accepted in either direction; only a speed sign that opposes the direction
         // is rejected.
         if ((state.SignedLongitudinalSpeedMetersPerSecond > 0
-                && first.Direction == TravelDirection.Backward)
+                && first.Direction == TravelDirection.Reverse)
             || (state.SignedLongitudinalSpeedMetersPerSecond < 0
                 && first.Direction == TravelDirection.Forward))
         {

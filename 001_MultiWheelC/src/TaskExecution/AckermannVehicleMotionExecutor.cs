@@ -601,7 +601,7 @@ public sealed class AckermannVehicleMotionExecutor : IAckermannMotionExecutor, I
             {
                 recording?.ContinuationDecision("ApplyRejected",
                     FormattableString.Invariant($"规划起点与H不匹配；planOrigin={plan.OriginRouteS:G17}, handoffRouteS={handoff.RouteS:G17}, tolerance=1e-6 m"),
-                    activePlan?.Id, vehicleToken: handoff.VehicleToken);
+                    activePlan?.Id, token: handoff.VehicleToken);
                 return false;
             }
             ValidatePlanProgress(plan);
@@ -681,7 +681,7 @@ public sealed class AckermannVehicleMotionExecutor : IAckermannMotionExecutor, I
     {
         recording?.ContinuationDecision("ApplyRejected",
             $"提交前H已不可用；running={running}, rotating={rotating}, controlReady={controlReady}, stopRequested={Volatile.Read(ref stopRequested)}, sameCapture={ReferenceEquals(lastCapture, handoff)}, expectedPlan={handoff.ExpectedPlanId}；参考身份与累计投影见本条快照，H必须在当前匹配线段之后。",
-            activePlan?.Id, vehicleToken: handoff.VehicleToken);
+            activePlan?.Id, token: handoff.VehicleToken);
     }
 
     private void EnsureNoContinuation()

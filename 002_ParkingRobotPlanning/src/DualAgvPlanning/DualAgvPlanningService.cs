@@ -351,7 +351,7 @@ public sealed class DualAgvPlanningService
             direction, EmBoundaryType.Goal, 0, 0);
         var trajectory = new EmTrajectory(metadata, [point]);
         var contact = new EmTrajectoryValidator().Validate(trajectory, map, vehicle,
-            request.EmConfiguration!, 0, 0, start, EmBoundaryType.Goal);
+            request.EmConfiguration!, 0, 0, 0, start, EmBoundaryType.Goal);
         if (!contact.IsValid) return Failure(DualAgvPlanningStatus.TrajectoryFailed, contact.Message);
         var output = new MasterAgvTrajectory(request.Geometry!, [trajectory]);
         return Accept(request, output, "Already at body goal.", cancellationToken);

@@ -97,8 +97,10 @@ internal sealed class PlanningHorizonSelector
     }
 
     /// <summary>
-    /// Longest distance covered within the time horizon (less one output step for the terminal
-    /// hold) by speeding up under the limits and then making the jerk-limited stop.
+    /// Longest distance covered within the time horizon (less two output steps for the terminal
+    /// hold) and ending at rest. For a moving vehicle this is the reach of holding its speed over the
+    /// horizon plus its jerk-limited stop, the span in which an approach would meet the stopping
+    /// envelope; a standing one speeds up under the limits first.
     /// </summary>
     private static double ReachableStopDistance(
         double speed,
@@ -112,6 +114,17 @@ internal sealed class PlanningHorizonSelector
             : limits.MaximumReverseSpeedMetersPerSecond;
         double available = configuration.Scheduling.TimeHorizonSeconds - 2.0 * configuration.Scheduling.OutputTimeStepSeconds;
         double jerk = limits.MaximumJerkMetersPerSecondCubed;
+        if (speed > limits.StopSpeedToleranceMetersPerSecond)
+        {
+            if (!JerkLimitedStoppingMath.TryCalculate(speed, acceleration, limits.MaximumDecelerationMetersPerSecondSquared,
+                    jerk, out JerkLimitedStoppingProfile brake, out _) || brake.DurationSeconds > available)
+            {
+                return 0.0;
+            }
+
+            return speed * available + brake.DistanceMeters;
+        }
+
         double best = 0.0;
         double s = 0.0;
         double u = speed;

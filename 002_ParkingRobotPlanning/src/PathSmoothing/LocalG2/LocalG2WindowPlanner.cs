@@ -84,6 +84,8 @@ internal sealed class LocalG2WindowPlanner
             }
 
             var variants = new List<LocalG2WindowVariant>();
+            double spanStart = double.PositiveInfinity;
+            double spanEnd = double.NegativeInfinity;
             foreach (double length in new[] { options.PreferredWindowLengthMeters, options.MinimumWindowLengthMeters, options.MaximumWindowLengthMeters })
             {
                 double start = Math.Max(lowest, first - (length / 2d));
@@ -94,18 +96,12 @@ internal sealed class LocalG2WindowPlanner
                 }
 
                 variants.Add(new LocalG2WindowVariant(variants.Count, start, end, first - start, end - last));
+                spanStart = Math.Min(spanStart, start);
+                spanEnd = Math.Max(spanEnd, end);
             }
 
             if (variants.Count > 0)
             {
-                double spanStart = double.PositiveInfinity;
-                double spanEnd = double.NegativeInfinity;
-                foreach (LocalG2WindowVariant variant in variants)
-                {
-                    spanStart = Math.Min(spanStart, variant.StartArcLengthMeters);
-                    spanEnd = Math.Max(spanEnd, variant.EndArcLengthMeters);
-                }
-
                 planned.Add(new LocalG2SmoothingRegion(segment.SegmentIndex, cluster.ToArray(), spanStart, spanEnd, variants));
             }
         }
