@@ -4,9 +4,9 @@
  * the struct layouts exactly as OsqpNativeMethods / OsqpNativeStructures declare them (x64, 32-bit
  * integers, double floats) and solves the convex QP
  *     minimize 0.5 x'Px + q'x  subject to  l <= Ax <= u
- * for real with an operator-splitting (ADMM) iteration: Ruiz scaling, a dense Cholesky factorisation of
- * P + sigma I + A' diag(rho) A, adaptive rho, infeasibility detection, time and iteration limits and an
- * optional active-set polishing step.
+ * for real with an operator-splitting (ADMM) iteration: Ruiz scaling, a sparse (skyline, reverse
+ * Cuthill-McKee ordered) Cholesky factorisation of P + sigma I + A' diag(rho) A, adaptive rho,
+ * infeasibility detection, time and iteration limits and an optional active-set polishing step.
  */
 #include <math.h>
 #include <stdlib.h>
@@ -624,7 +624,7 @@ static void polish(OSQPSolver *s, Residuals *best)
         if (factor(w, delta, wt, mask) != 0) { ok = 0; break; }
         /* Iterative refinement of the unregularised KKT system [P A'; A 0][x; y] = [-q; b] on the active
            rows, each correction solved with the regularised factor (P + dI + A_act' A_act / d). */
-        for (int pass = 0; pass <= s->settings->polish_refine_iter + 2; pass++) {
+        for (int pass = 0; pass <= s->settings->polish_refine_iter + 10; pass++) {
             p_mul(w, x, px);
             at_mul(w, y, r);
             a_mul(w, x, ax);
@@ -659,6 +659,17 @@ static void polish(OSQPSolver *s, Residuals *best)
         for (int i = 0; i < m; i++) z[i] = dmin(dmax(ax[i], w->l[i]), w->u[i]);
         Residuals pr = residuals(s, x, z, y);
         int better = pr.prim <= dmax(best->prim, pr.eps_prim) * 1.0000001 && pr.dual <= dmax(best->dual, pr.eps_dual) * 1.0000001;
+        /* A stationary point of the wrong active set is not optimal: every multiplier must have the
+           sign of its bound. */
+        double ymax = 0.0;
+        for (int i = 0; i < m; i++) ymax = dmax(ymax, fabs(y[i]));
+        /* The active rows must also hold as equalities: an inconsistent active set leaves a residual. */
+        if (pr.prim > 1e-3 * pr.eps_prim || pr.dual > 1e-3 * pr.eps_dual) better = 0;
+        for (int i = 0; i < m && better; i++) {
+            if (!mask[i] || w->l[i] == w->u[i]) continue;
+            double tol = 1e-7 * (1.0 + ymax);
+            if ((b[i] == w->u[i] && y[i] < -tol) || (b[i] == w->l[i] && y[i] > tol)) better = 0;
+        }
         if (better && isfinite(pr.obj)) {
             memcpy(w->x, x, sizeof(double) * (size_t)n);
             memcpy(w->z, z, sizeof(double) * (size_t)(m));
@@ -688,7 +699,7 @@ EXPORT OSQPInt osqp_solve(OSQPSolver *s)
     if (!st->warm_starting || !w->has_warm_y) memset(w->y, 0, sizeof(double) * (size_t)(m));
     double rho = info->rho_estimate > 0 ? info->rho_estimate : st->rho;
     int check_every = st->check_termination > 0 ? st->check_termination : 25;
-    int rho_interval = st->adaptive_rho_interval > 0 ? st->adaptive_rho_interval : 5 * check_every;
+    int rho_interval = st->adaptive_rho_interval > 0 ? st->adaptive_rho_interval : check_every;
     int status = MAX_ITER_REACHED, iter = 0;
     Residuals res = residuals(s, w->x, w->z, w->y);
     double alpha = st->alpha, sigma = st->sigma;

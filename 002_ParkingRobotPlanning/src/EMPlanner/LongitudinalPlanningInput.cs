@@ -65,7 +65,7 @@ namespace ParkingRobot.Planning.EMPlanner
             if (!Enum.IsDefined(typeof(EmLongitudinalMode), mode))
                 throw new ArgumentOutOfRangeException(nameof(mode));
             // These two checks form a two-way rule: RollingContinuation if and only if the
-            // terminal type is RollingWindow.
+            // terminal type is RollingSafetyStop.
             if (mode == EmLongitudinalMode.RollingContinuation &&
                 terminalType != EmTerminalType.RollingSafetyStop)
                 throw new ArgumentException("Rolling continuation requires a rolling window boundary.");
@@ -109,7 +109,7 @@ namespace ParkingRobot.Planning.EMPlanner
         }
 
         /// <summary>
-        /// The mode is derived from the terminal type: RollingWindow gives RollingContinuation, and
+        /// The mode is derived from the terminal type: RollingSafetyStop gives RollingContinuation, and
         /// Goal or GearSwitch gives ExactStopAtBoundary.
         /// </summary>
         public LongitudinalPlanningInput(

@@ -6,8 +6,8 @@ namespace ParkingRobot.Planning.EMPlanner;
 /// <summary>
 /// Independent check of a longitudinal candidate against its input and speed envelope: schedule,
 /// exact start, continuous constant-jerk dynamics with nonnegative speed and monotone progress,
-/// speed, acceleration and jerk limits, the path bound, the hard and stopping speed envelopes, the
-/// terminal condition of the mode, and real progress.
+/// speed, acceleration and jerk limits, the path bound, the terminal condition of the mode, and the
+/// hard speed envelope and the stop before a stop boundary (the costly checks last).
 /// </summary>
 internal sealed class LongitudinalSolutionValidator
 {
@@ -111,6 +111,22 @@ internal sealed class LongitudinalSolutionValidator
             }
         }
 
+        int last = count - 1;
+        if (input.Mode == EmLongitudinalMode.ExactStopAtBoundary)
+        {
+            int tail = LongitudinalConstraintBuilder.StabilizationStart(input);
+            for (int knot = Math.Min(tail, last); knot < count; knot++)
+            {
+                if (Math.Abs(candidate.S[knot] - input.StopBoundaryPathS) > feasibility.BoundaryPositionToleranceMeters ||
+                    Math.Abs(candidate.U[knot]) > feasibility.BoundarySpeedToleranceMetersPerSecond ||
+                    Math.Abs(candidate.A[knot]) > feasibility.BoundaryAccelerationToleranceMetersPerSecondSquared)
+                {
+                    failureReason = "Candidate does not come to rest at the stop boundary.";
+                    return false;
+                }
+            }
+        }
+
         if (!LongitudinalContinuousProfileValidator.TryMeasureHardSpeedEnvelope(
                 candidate, speedLimit, feasibility.EnvelopeDomainToleranceMeters, null,
                 out double hardExcess, out string hardFailure))
@@ -124,11 +140,29 @@ internal sealed class LongitudinalSolutionValidator
         bool stoppingPassed = true;
         double stoppingExcess = 0.0;
         string stoppingFailure = string.Empty;
-        if (speedLimit.HasStopBoundary)
+        if (speedLimit.HasStopBoundary && input.KnotSchedule.StoppingEnvelopeCertificate is not null)
         {
+            // A certified schedule publishes against the zero-acceleration stopping envelope.
             stoppingPassed = LongitudinalContinuousProfileValidator.TryCreateStoppingEnvelopeCertificate(
                 candidate, speedLimit, feasibility.MaximumPublishedStoppingEnvelopeExcessMetersPerSecond,
                 feasibility.EnvelopeDomainToleranceMeters, out _, out stoppingExcess, out stoppingFailure);
+        }
+        else if (speedLimit.HasStopBoundary)
+        {
+            // Otherwise every knot must still be able to make its jerk-limited stop, from its own
+            // speed and acceleration, before the boundary.
+            for (int knot = 0; knot < count && stoppingPassed; knot++)
+            {
+                if (!JerkLimitedStoppingMath.TryCalculateStoppingDistance(
+                        Math.Max(0.0, candidate.U[knot]), candidate.A[knot],
+                        limits.MaximumDecelerationMetersPerSecondSquared, limits.MaximumJerkMetersPerSecondCubed,
+                        out double stoppingDistance) ||
+                    candidate.S[knot] + stoppingDistance > input.StopBoundaryPathS + feasibility.BoundaryPositionToleranceMeters)
+                {
+                    stoppingPassed = false;
+                    stoppingFailure = "knot " + knot + " cannot stop before the boundary";
+                }
+            }
         }
 
         observation = new LongitudinalCandidateValidationObservation(
@@ -148,22 +182,6 @@ internal sealed class LongitudinalSolutionValidator
         {
             failureReason = "Candidate exceeds the stopping envelope: " + stoppingFailure;
             return false;
-        }
-
-        int last = count - 1;
-        if (input.Mode == EmLongitudinalMode.ExactStopAtBoundary)
-        {
-            int tail = LongitudinalConstraintBuilder.StabilizationStart(input);
-            for (int knot = Math.Min(tail, last); knot < count; knot++)
-            {
-                if (Math.Abs(candidate.S[knot] - input.StopBoundaryPathS) > feasibility.BoundaryPositionToleranceMeters ||
-                    Math.Abs(candidate.U[knot]) > feasibility.BoundarySpeedToleranceMetersPerSecond ||
-                    Math.Abs(candidate.A[knot]) > feasibility.BoundaryAccelerationToleranceMetersPerSecondSquared)
-                {
-                    failureReason = "Candidate does not come to rest at the stop boundary.";
-                    return false;
-                }
-            }
         }
 
         validated = new LongitudinalCandidate(candidate.KnotTimes, candidate.S, candidate.U, candidate.A, candidate.J);

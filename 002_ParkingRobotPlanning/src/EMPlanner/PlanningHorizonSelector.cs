@@ -98,9 +98,8 @@ internal sealed class PlanningHorizonSelector
 
     /// <summary>
     /// Longest distance covered within the time horizon (less two output steps for the terminal
-    /// hold) and ending at rest. For a moving vehicle this is the reach of holding its speed over the
-    /// horizon plus its jerk-limited stop, the span in which an approach would meet the stopping
-    /// envelope; a standing one speeds up under the limits first.
+    /// hold) and ending at rest: a moving vehicle holds its speed and then makes the jerk-limited
+    /// stop; a standing one speeds up under the limits first.
     /// </summary>
     private static double ReachableStopDistance(
         double speed,
@@ -122,7 +121,7 @@ internal sealed class PlanningHorizonSelector
                 return 0.0;
             }
 
-            return speed * available + brake.DistanceMeters;
+            return speed * (available - brake.DurationSeconds) + brake.DistanceMeters;
         }
 
         double best = 0.0;

@@ -41,8 +41,10 @@ public sealed class PlanningDeadline : IDisposable
         {
             deadlineSource.Cancel();
         }
-        else
+        else if (budget.TotalMilliseconds < int.MaxValue)
         {
+            // Longer budgets (about 24 days and more) never fire the timer; IsExpired still
+            // compares the elapsed time.
             deadlineSource.CancelAfter(budget);
         }
 

@@ -5,8 +5,10 @@ using ParkingRobot.Planning.Utils;
 namespace ParkingRobot.Planning.CoarsePath.Search;
 
 /// <summary>
-/// The Hybrid A* search loop. States are keyed by grid cell, heading bin, travel direction and
-/// curvature level; each expansion tries the adjacent curvature levels in every permitted direction.
+/// The Hybrid A* search loop. States are keyed by cell (about half a primitive long), heading bin,
+/// travel direction and curvature level; each expansion tries the adjacent curvature levels in every
+/// permitted direction. The heuristic is the larger of the grid distance around obstacles and a
+/// free-space cost that accounts for heading and reversing.
 /// The root is node 0 with parent -1 and no primitive. A node is accepted as the goal when it is
 /// popped and its incoming primitive stopped inside the goal tolerance, so the returned chain can be
 /// replayed by <see cref="Output.PathBacktracker"/>.
@@ -51,6 +53,7 @@ internal sealed class HybridAStarSearch
     {
         private readonly HybridAStarSearch _owner;
         private readonly PlanningRequest _request;
+        private readonly PlanningRequest _expansionRequest;
         private readonly PlanningOperationBudget _budget;
         private readonly HybridAStarConfiguration _configuration;
         private readonly PlanningGridMap _map;
@@ -61,9 +64,14 @@ internal sealed class HybridAStarSearch
         private readonly Dictionary<HybridAStarNodeKey, double> _bestCost = new();
         private readonly HashSet<HybridAStarNodeKey> _closed = new();
         private readonly int _headingBinCount;
+        private readonly int _cellFactor;
         private IReadOnlyList<double> _levels = Array.Empty<double>();
         private double _maximumCurvature;
         private GridDijkstraHeuristic? _heuristic;
+        private double[] _freeSpaceCost = Array.Empty<double>();
+        private double _freeSpaceCellMeters;
+        private int _freeSpaceColumns;
+        private int _freeSpaceRows;
         private int _expanded;
         private int _generated;
         private int _reopened;
@@ -74,11 +82,15 @@ internal sealed class HybridAStarSearch
         {
             _owner = owner;
             _request = request;
+            _expansionRequest = WithExpansionMargin(request);
             _budget = budget;
             _configuration = request.Configuration;
             _map = request.Map;
             _performance = _configuration.EnablePerformanceDiagnostics ? new SearchPerformanceAccumulator() : null;
             _diagnostics = new SearchDiagnosticAccumulator(_performance);
+            // Closed-set cells are about half a primitive long: finer cells only add near-duplicate
+            // states, since one expansion moves a whole primitive.
+            _cellFactor = Math.Max(1, (int)Math.Ceiling((_configuration.PrimitiveLengthMeters / (2.0 * request.Map.ResolutionMeters)) - 1e-9));
             _headingBinCount = Math.Max(1, (int)Math.Ceiling((2.0 * Math.PI / _configuration.HeadingResolutionRadians) - 1e-9));
         }
 
@@ -107,13 +119,19 @@ internal sealed class HybridAStarSearch
                 return Finish(ToStatus(stopReason), null, "启发式构建时规划已停止。");
             }
 
-            _diagnostics.BeginMainSearch();
-            double startHeuristic = _heuristic!.GetCost(startRow, startCol);
-            if (double.IsPositiveInfinity(startHeuristic))
+            if (double.IsPositiveInfinity(_heuristic!.GetCost(startRow, startCol)))
             {
                 _diagnostics.UnreachableHeuristicRejectedCount++;
                 return Finish(PlanningStatus.NoFeasiblePath, null, "目标在栅格上不可从起点到达。");
             }
+
+            if (!TryBuildFreeSpaceHeuristic(out stopReason))
+            {
+                return Finish(ToStatus(stopReason), null, "启发式构建时规划已停止。");
+            }
+
+            _diagnostics.BeginMainSearch();
+            double startHeuristic = Heuristic(_request.Start, startRow, startCol);
 
             // The root takes the requested start direction, or the first direction for which the
             // start already satisfies the goal, or Forward.
@@ -132,7 +150,7 @@ internal sealed class HybridAStarSearch
             int rootLevel = NearestLevel(_request.StartVehicleCurvature);
             HybridAStarNode root = new(
                 0,
-                new HybridAStarNodeKey(startRow, startCol, HeadingBin(_request.Start.Heading), rootDirection, rootLevel),
+                new HybridAStarNodeKey(startRow / _cellFactor, startCol / _cellFactor, HeadingBin(_request.Start.Heading), rootDirection, rootLevel),
                 _request.Start,
                 -1,
                 null,
@@ -201,7 +219,7 @@ internal sealed class HybridAStarSearch
 
                     _diagnostics.PrimitiveAttemptCount++;
                     MotionPrimitive? primitive = _owner._primitiveGenerator.Generate(
-                        node.Pose, _levels[level], direction, _request, out MotionPrimitiveRejectionReason rejection, _performance);
+                        node.Pose, _levels[level], direction, _expansionRequest, out MotionPrimitiveRejectionReason rejection, _performance);
                     if (primitive == null)
                     {
                         if (rejection == MotionPrimitiveRejectionReason.SweptCollision)
@@ -226,14 +244,14 @@ internal sealed class HybridAStarSearch
                         continue;
                     }
 
-                    double heuristic = primitive.IsGoalTruncation ? 0.0 : _heuristic!.GetCost(row, col);
+                    double heuristic = primitive.IsGoalTruncation ? 0.0 : Heuristic(end, row, col);
                     if (double.IsPositiveInfinity(heuristic))
                     {
                         _diagnostics.UnreachableHeuristicRejectedCount++;
                         continue;
                     }
 
-                    HybridAStarNodeKey key = new(row, col, HeadingBin(end.Heading), direction, level);
+                    HybridAStarNodeKey key = new(row / _cellFactor, col / _cellFactor, HeadingBin(end.Heading), direction, level);
                     double stepCost = _owner._costCalculator.Calculate(
                         primitive.ActualLengthMeters,
                         direction,
@@ -264,6 +282,37 @@ internal sealed class HybridAStarSearch
             }
         }
 
+        /// <summary>
+        /// Expansions check the body with a safety margin a tenth of a map cell (at most 5 mm)
+        /// wider, so the path keeps a real gap to obstacles instead of touching them at the precision
+        /// of the collision check; smoothing re-checks the dense path and would reject such contact.
+        /// The replayed primitives are the same arcs and pass the unwidened check.
+        /// </summary>
+        private static PlanningRequest WithExpansionMargin(PlanningRequest request)
+        {
+            VehicleParameters vehicle = request.Vehicle;
+            return new PlanningRequest
+            {
+                Map = request.Map,
+                Start = request.Start,
+                Goal = request.Goal,
+                Configuration = request.Configuration,
+                StartVehicleCurvature = request.StartVehicleCurvature,
+                StartDirection = request.StartDirection,
+                GoalDirection = request.GoalDirection,
+                Vehicle = new VehicleParameters
+                {
+                    LengthMeters = vehicle.LengthMeters,
+                    WidthMeters = vehicle.WidthMeters,
+                    SafetyMarginMeters = vehicle.SafetyMarginMeters + Math.Min(0.005, request.Map.ResolutionMeters / 10.0),
+                    FootprintOffsetXMeters = vehicle.FootprintOffsetXMeters,
+                    FootprintOffsetYMeters = vehicle.FootprintOffsetYMeters,
+                    MaximumCurvaturePerMeter = vehicle.MaximumCurvaturePerMeter,
+                    MinimumTurningRadiusMeters = vehicle.MinimumTurningRadiusMeters,
+                },
+            };
+        }
+
         private IEnumerable<TravelDirection> InitialDirections()
         {
             if (_request.StartDirection.HasValue)
@@ -286,6 +335,121 @@ internal sealed class HybridAStarSearch
             {
                 yield return current == TravelDirection.Forward ? TravelDirection.Reverse : TravelDirection.Forward;
             }
+        }
+
+        /// <summary>
+        /// The larger of the grid distance around obstacles and the free-space cost of turning into
+        /// the goal heading, so states that face away from the goal are not expanded first.
+        /// </summary>
+        private double Heuristic(Pose2D pose, int row, int col)
+        {
+            double grid = _heuristic!.GetCost(row, col);
+            int index = FreeSpaceIndex(pose);
+            double free = index < 0 || double.IsPositiveInfinity(_freeSpaceCost[index]) ? 0.0 : _freeSpaceCost[index];
+            return Math.Max(grid, free);
+        }
+
+        /// <summary>
+        /// Backward Dijkstra from the goal over the same arcs the search uses, ignoring obstacles, on
+        /// cells one primitive long and the search's heading bins. Forward arcs cost their length and
+        /// reverse arcs their length times the reverse multiplier.
+        /// </summary>
+        private bool TryBuildFreeSpaceHeuristic(out PlanningOperationStopReason stopReason)
+        {
+            double width = (_map.Bounds.XMax - _map.Bounds.XMin) / 1000.0;
+            double height = (_map.Bounds.YMax - _map.Bounds.YMin) / 1000.0;
+            double length = _configuration.PrimitiveLengthMeters;
+            _freeSpaceCellMeters = Math.Max(length, _map.ResolutionMeters);
+            _freeSpaceColumns = Math.Max(1, (int)Math.Ceiling(width / _freeSpaceCellMeters));
+            _freeSpaceRows = Math.Max(1, (int)Math.Ceiling(height / _freeSpaceCellMeters));
+            long count = (long)_freeSpaceColumns * _freeSpaceRows * _headingBinCount;
+            stopReason = PlanningOperationStopReason.None;
+            if (count > 4_000_000)
+            {
+                // Too fine for a table; the grid distance alone guides the search.
+                return true;
+            }
+
+            _freeSpaceCost = new double[count];
+            Array.Fill(_freeSpaceCost, double.PositiveInfinity);
+            var open = new PriorityQueue<Pose2D, double>();
+            int goalIndex = FreeSpaceIndex(_request.Goal);
+            if (goalIndex < 0)
+            {
+                return true;
+            }
+
+            _freeSpaceCost[goalIndex] = 0.0;
+            open.Enqueue(_request.Goal, 0.0);
+            int workItems = 0;
+            while (open.TryDequeue(out Pose2D pose, out double cost))
+            {
+                stopReason = _budget.CheckEvery(ref workItems);
+                if (stopReason != PlanningOperationStopReason.None)
+                {
+                    return false;
+                }
+
+                if (cost > _freeSpaceCost[FreeSpaceIndex(pose)])
+                {
+                    continue;
+                }
+
+                for (int direction = 0; direction < 2; direction++)
+                {
+                    if (direction == 1 && !_configuration.AllowReverse)
+                    {
+                        continue;
+                    }
+
+                    // A forward arc ends here when it starts one arc length back along itself.
+                    double signedLength = direction == 0 ? -length : length;
+                    double stepCost = direction == 0 ? length : length * _configuration.ReverseCostMultiplier;
+                    foreach (double curvature in _levels)
+                    {
+                        Pose2D previous = Integrate(pose, curvature, signedLength);
+                        int index = FreeSpaceIndex(previous);
+                        if (index >= 0 && cost + stepCost < _freeSpaceCost[index])
+                        {
+                            _freeSpaceCost[index] = cost + stepCost;
+                            open.Enqueue(previous, cost + stepCost);
+                        }
+                    }
+                }
+            }
+
+            return true;
+        }
+
+        private int FreeSpaceIndex(Pose2D pose)
+        {
+            if (_freeSpaceCost.Length == 0)
+            {
+                return -1;
+            }
+
+            int column = (int)Math.Floor(((pose.X * 1000.0) - _map.Bounds.XMin) / 1000.0 / _freeSpaceCellMeters);
+            int row = (int)Math.Floor(((pose.Y * 1000.0) - _map.Bounds.YMin) / 1000.0 / _freeSpaceCellMeters);
+            if (column < 0 || column >= _freeSpaceColumns || row < 0 || row >= _freeSpaceRows)
+            {
+                return -1;
+            }
+
+            return (((column * _freeSpaceRows) + row) * _headingBinCount) + HeadingBin(pose.Heading);
+        }
+
+        private static Pose2D Integrate(Pose2D pose, double curvature, double signedLength)
+        {
+            double heading = pose.Heading + (curvature * signedLength);
+            if (Math.Abs(curvature) < 1e-12)
+            {
+                return new Pose2D(pose.X + (signedLength * Math.Cos(pose.Heading)), pose.Y + (signedLength * Math.Sin(pose.Heading)), AngleMath.NormalizeRadians(heading));
+            }
+
+            return new Pose2D(
+                pose.X + ((Math.Sin(heading) - Math.Sin(pose.Heading)) / curvature),
+                pose.Y - ((Math.Cos(heading) - Math.Cos(pose.Heading)) / curvature),
+                AngleMath.NormalizeRadians(heading));
         }
 
         private int HeadingBin(double heading)
