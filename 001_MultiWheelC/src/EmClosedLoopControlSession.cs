@@ -155,7 +155,7 @@ namespace MultiWheelC
                 }
                 // The under-car test accepts only one segment ending at the front axle center. Any
                 // reversal is rejected here, before wheel alignment moves anything.
-                if (scene != null && (bootstrap.Segments.Count != 1 || bootstrap.Segments[0].EndBoundary.BoundaryType != EmBoundaryType.FrontAxleCenter))
+                if (scene != null && (bootstrap.Segments.Count != 1 || bootstrap.Segments[0].EndBoundary.BoundaryType != EmBoundaryType.Goal))
                     throw new InvalidOperationException("钻车路径包含换向：本测试只支持单方向到达前轮中央，未启动底盘。");
 
                 var planningController = new TrajectoryObservationController(
@@ -284,7 +284,7 @@ namespace MultiWheelC
                 RequireCompleted(control.State, control.FailureException, control.CleanupCompleted, token);
                 lock (sessionSync) { if (ReferenceEquals(activeVehicleSession, control)) activeVehicleSession = null; }
                 reportStatus(
-                    emTrajectory.Metadata.TerminalType == EmTerminalType.DirectionBoundary
+                    emTrajectory.Metadata.TerminalType == EmTerminalType.GearSwitch
                         ? "首方向段在换向边界结束，输出已清理；本测试不启动下一段。"
                         : "首方向段控制完成，输出已清理；实车停车结果仍须现场确认。");
             }

@@ -216,7 +216,7 @@ public sealed class EmClosedLoopMovementTest : MovementTest
 
 			var planningSettings = new TrajectoryObservationSettings
 			{
-				PlanningScope = EmPlanningScope.MapAligned,
+				PlanningScope = EmPlanningScope.FullDirectionSegment,
 				MapPaddingMeters = MapPaddingMeters,
 				MapResolutionMillimeters = MapResolutionMm,
 				SolverTimeoutSeconds = SolverTimeoutSeconds,

@@ -149,7 +149,7 @@ namespace MultiWheelC
         {
             var settings = new TrajectoryObservationSettings
             {
-                PlanningScope = ParkingRobot.Planning.EMPlanner.EmPlanningScope.UnderCar,
+                PlanningScope = ParkingRobot.Planning.EMPlanner.EmPlanningScope.FullDirectionSegment,
                 MapPaddingMeters = MapPaddingMeters,
                 MapResolutionMillimeters = MapResolutionMm,
                 BootstrapTimeoutSeconds = BootstrapTimeoutSeconds,

@@ -4,7 +4,8 @@
 // velocities and the pose is integrated from it. Every cycle it publishes what the lower layer would:
 // wheel feedback (SteerWheel.FeedbackAngle/FeedbackSpeed), DetourInterface.lastLocation and the
 // pilot's [AsLowerIO] fields (body velocity with a changing sequence, wheel encoder positions, clamp
-// arm positions driven by SpeedLArm/SpeedRArm, ultrasonic distances).
+// arm positions driven by SpeedLArm/SpeedRArm, ultrasonic distances), and the host's automatic-control
+// state (ClumsyControl, ClumsySpeedX/Y/W = the commanded velocity).
 using System.Diagnostics;
 using System.Reflection;
 using ClumsyCore.Interfaces;
@@ -183,6 +184,13 @@ public sealed class ChassisSimulator
         {
             x = _x, y = _y, th = _th * 180 / Math.PI, tick = now, error = null, l_step = 0,
         };
+        // The host's automatic-control state: on, with the velocity now commanded (m/s, m/s, deg/s).
+        if (_pilot is MDCSToolBox.Clumsy.Pilot.BasicPilotBase host)
+        {
+            var command = Chassis.GetCarSpeed(false);
+            host.ClumsyControl = true;
+            (host.ClumsySpeedX, host.ClumsySpeedY, host.ClumsySpeedW) = (command.Vx, command.Vy, command.Vw);
+        }
         Write("ActualBodyVx", (float)_vx);
         Write("ActualBodyVy", (float)_vy);
         Write("ActualBodyOmega", (float)_w);

@@ -160,7 +160,7 @@ public sealed class HostRuntime : IDisposable
         throw last ?? new ArgumentException("arguments do not fit " + method);
     }
 
-    static object ConvertArgument(string text, Type type)
+    internal static object ConvertArgument(string text, Type type)
     {
         if (type == typeof(string)) return text;
         if (type == typeof(bool))

@@ -9,19 +9,35 @@ namespace PilotHost;
 public static class Program
 {
     const string Usage =
-        "usage: PilotHost [--config FILE] [--layout FILE] list\n" +
+        "usage: PilotHost [--config FILE] [--layout FILE] [--hold SECONDS] list\n" +
         "       PilotHost [--config FILE] [--layout FILE] run \"<test name>\"\n" +
         "       PilotHost [--config FILE] [--layout FILE] agv <Method> [args...]";
 
+    /// <summary>
+    /// The process ends when the job has ended, even though the plug-in leaves foreground threads
+    /// running (the host would keep running them).
+    /// </summary>
     public static int Main(string[] args)
+    {
+        int code = Execute(args);
+        Console.Out.Flush();
+        Environment.Exit(code);
+        return code;
+    }
+
+    static int Execute(string[] args)
     {
         string configPath = Path.Combine(AppContext.BaseDirectory, "pilot-config.json");
         string layoutPath = Path.Combine(AppContext.BaseDirectory, "layout.json");
         var rest = new List<string>();
+        // The real host keeps running after a job returns; --hold keeps this one (and the work the
+        // job left running, e.g. EM闭环测试's session) alive that long, or until Ctrl-C.
+        double holdSeconds = 0;
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--config" && i + 1 < args.Length) configPath = args[++i];
             else if (args[i] == "--layout" && i + 1 < args.Length) layoutPath = args[++i];
+            else if (args[i] == "--hold" && i + 1 < args.Length) holdSeconds = double.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
             else rest.Add(args[i]);
         }
         if (rest.Count == 0)
@@ -36,7 +52,7 @@ public static class Program
                 foreach (var (name, type) in HostRuntime.ListTests())
                     Console.WriteLine($"{name}\t({type.Name})");
                 return 0;
-            case "run" when rest.Count == 2:
+            case "run" when rest.Count >= 2:
             {
                 var test = HostRuntime.FindTest(rest[1]);
                 if (test == null)
@@ -52,7 +68,21 @@ public static class Program
                     Console.WriteLine("[host] Ctrl-C: TestStop()");
                     stop.Cancel();
                 });
-                bool ok = host.RunTest(test, stop.Token);
+                // Further arguments FIELD=VALUE set the test's public fields, as the host's property
+                // grid does before Test().
+                var instance = (ClumsyCore.Pilot.MovementTest)Activator.CreateInstance(test);
+                foreach (var assignment in rest.Skip(2))
+                {
+                    var parts = assignment.Split('=', 2);
+                    var field = test.GetField(parts[0]) ?? throw new ArgumentException($"{test.Name} has no field {parts[0]}");
+                    field.SetValue(instance, HostRuntime.ConvertArgument(parts.Length > 1 ? parts[1] : "", field.FieldType));
+                }
+                bool ok = host.RunTest(instance, stop.Token);
+                if (holdSeconds > 0 && !stop.IsCancellationRequested)
+                {
+                    Console.WriteLine($"[host] holding {holdSeconds} s (Ctrl-C ends the hold)");
+                    stop.Token.WaitHandle.WaitOne(TimeSpan.FromSeconds(holdSeconds));
+                }
                 host.PrintState();
                 return ok ? 0 : 1;
             }

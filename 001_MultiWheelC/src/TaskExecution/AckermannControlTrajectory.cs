@@ -292,10 +292,8 @@ namespace MultiWheelC.TaskExecution
                     (point.SignedLongitudinalVelocity > 0.0 && point.Direction != TravelDirection.Forward) ||
                     (point.SignedLongitudinalVelocity < 0.0 && point.Direction != TravelDirection.Reverse))
                     throw new ArgumentException("Control conversion requires one direction segment with consistent signed speed.", nameof(trajectory));
-                // Action and ApproachTarget are rejected everywhere, including the terminal. Any
-                // other non-default boundary type is allowed only at the terminal PathS.
-                if (point.BoundaryType == EmBoundaryType.Action || point.BoundaryType == EmBoundaryType.ApproachTarget ||
-                    (point.PathS < terminal.PathS && point.BoundaryType != EmBoundaryType.NoneOrForwardInterpolated))
+                // A non-default boundary type is allowed only at the terminal PathS.
+                if (point.PathS < terminal.PathS && point.BoundaryType != EmBoundaryType.None)
                     throw new ArgumentException("An action or terminal boundary cannot occur inside a continuous control trajectory.", nameof(trajectory));
                 if (!trailingBoundary && point.PathS > first.PathS && point.SignedLongitudinalVelocity == 0.0)
                     throw new ArgumentException("An internal stop requires a separate execution phase.", nameof(trajectory));

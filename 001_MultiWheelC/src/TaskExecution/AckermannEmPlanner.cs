@@ -148,7 +148,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
             modeledTrajectoryId,
             modeledTrajectoryId,
             null,
-            EmPlanningScope.ContinuousExecutionEnvelope,
+            EmPlanningScope.FullDirectionSegment,
             Remaining(clock, planningBudget),
             cancellationToken);
         // The local stop heading matches the reference only for forward travel under the default
@@ -186,8 +186,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
             || optimized.Metadata.MapSnapshotId is not null
             || optimized.Metadata.CoordinateFrameId != coordinateFrameId
             || optimized.Metadata.EffectiveAtUtc != requestedAt
-            || optimized.Metadata.Direction != TravelDirection.Forward
-            || optimized.Metadata.LongitudinalMode == EmLongitudinalMode.UnifiedOverspeedStopping)
+            || optimized.Metadata.Direction != TravelDirection.Forward)
         {
             throw new InvalidOperationException(
                 "Path connection returned a candidate with mismatching identity, direction or terminal mode.");
@@ -200,7 +199,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
             start,
             futureH: false,
             optimizeStartHeading: true);
-        bool approachUsed = connectionResult.Mode == PathConnectionMode.Approach;
+        bool approachUsed = connectionResult.Mode == PathConnectionMode.StopAtConnection;
         AckermannStartApproach approach = new(
             approachUsed
                 ? AckermannStartApproachMode.Approach
@@ -226,7 +225,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
         _ = Remaining(clock, planningBudget);
         try
         {
-            corridorDiagnosticSink?.Invoke(FormattableString.Invariant(
+            corridorDiagnosticSink?.Invoke(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"规划={modeledTrajectoryId}；自动接入={approach.Mode}；"
                 + $"几何={connectionResult.GeometryStrategy}；"
                 + $"P=({start.Pose.X:F3},{start.Pose.Y:F3})m；"
@@ -320,7 +319,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
             modeledTrajectoryId,
             modeledTrajectoryId,
             null,
-            EmPlanningScope.ContinuousExecutionEnvelope,
+            EmPlanningScope.FullDirectionSegment,
             Remaining(stages, planningBudget),
             cancellationToken);
         ReportCorridor(
@@ -347,22 +346,20 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
                 result is null
                     ? "EM returned no result."
                     : result.Status + ": " + result.FailureReason
-                      + (result.Status == EmPlanningStatus.StaleState
+                      + (result.Status == EmPlanningStatus.StaleVehicleState
                           ? FormattableString.Invariant(
                               $" stateAgeMs={(requestedAt - start.CapturedAtUtc).TotalMilliseconds:F1};stateAgeLimitMs={configuration.Scheduling.MaximumVehicleStateAgeSeconds * 1000:F1};capturedAtUtc={start.CapturedAtUtc:O};requestedAtUtc={requestedAt:O}")
                           : ""));
         }
         EmTrajectory optimized = result.Trajectory;
         // A candidate is accepted only if it carries this call's generated ids, has no map
-        // snapshot, uses the same frame, effective time and direction, and is not in the overspeed
-        // stopping mode.
+        // snapshot, and uses the same frame, effective time and direction.
         if (optimized.Metadata.TrajectoryId != modeledTrajectoryId
             || optimized.Metadata.ReferencePathId != modeledTrajectoryId
             || optimized.Metadata.MapSnapshotId is not null
             || optimized.Metadata.CoordinateFrameId != coordinateFrameId
             || optimized.Metadata.EffectiveAtUtc != effectiveAt
-            || optimized.Metadata.Direction != reference.Segment.Direction
-            || optimized.Metadata.LongitudinalMode == EmLongitudinalMode.UnifiedOverspeedStopping)
+            || optimized.Metadata.Direction != reference.Segment.Direction)
         {
             throw new InvalidOperationException(
                 "EM returned a candidate with mismatching identity, direction or terminal mode.");
@@ -447,25 +444,24 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
         string diagnostic = result.Status + ": " + result.FailureReason;
         switch (result.Status)
         {
-            case EmPlanningStatus.Infeasible:
+            case EmPlanningStatus.LongitudinalInfeasible:
                 throw new AckermannLongitudinalInfeasibleException(diagnostic);
-            case EmPlanningStatus.NoFeasibleCandidate:
-            case EmPlanningStatus.PlanningUnsafe:
-            case EmPlanningStatus.PlanningFailed:
-            case EmPlanningStatus.SolverFailed:
-            case EmPlanningStatus.SolverInfeasible:
-            case EmPlanningStatus.SolverUnbounded:
+            case EmPlanningStatus.LongitudinalOptimizationNotConverged:
+            case EmPlanningStatus.CorridorInfeasible:
+            case EmPlanningStatus.Failed:
+            case EmPlanningStatus.SolverUnavailable:
+            case EmPlanningStatus.LateralInfeasible:
                 // When a captured H curvature is present, these failures return without a typed
                 // exception. The caller then reports them through its generic
                 // InvalidOperationException, because Trajectory is null.
                 if (start.GeometricCurvaturePerMeter is not null)
                     return;
                 throw new AckermannCandidateInfeasibleException(diagnostic);
-            case EmPlanningStatus.CandidateInfeasible:
-            case EmPlanningStatus.BoundaryInfeasible:
+            case EmPlanningStatus.ValidationFailed:
+            case EmPlanningStatus.StoppingDistanceInsufficient:
                 throw new AckermannCandidateInfeasibleException(diagnostic);
-            case EmPlanningStatus.ComputationalReject:
-            case EmPlanningStatus.Timeout:
+            case EmPlanningStatus.FullSegmentResourceLimitExceeded:
+            case EmPlanningStatus.SolverTimedOut:
                 if (start.GeometricCurvaturePerMeter is not null)
                     return;
                 throw new TimeoutException(diagnostic);
@@ -527,13 +523,13 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
         }
         try
         {
-            corridorDiagnosticSink(FormattableString.Invariant(
+            corridorDiagnosticSink(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"规划={planId}；来源=S脚本；原始路线起点S(m)={origin:R}；"
                 + $"模板归一化基准(m)={configuration.Corridor.MaximumLateralOffsetMeters:R}；"
                 + $"本次绝对包络(m)={effective.Corridor.MaximumLateralOffsetMeters:R}；"
                 + $"保持weight/scale²不变，求解权重ReferenceOffset={effective.Lateral.Weights.ReferenceOffset:R},"
                 + $"PreviousTrajectory={effective.Lateral.Weights.PreviousTrajectory:R},"
-                + $"RollingTerminal={effective.Lateral.Weights.RollingTerminal:R}；"
+                + $"RollingTerminal={effective.Lateral.Weights.RollingTerminal:R}；")
                 + "几何模式="
                 + (reference.PositionAnchoredGeometry
                     ? "PositionAnchoredC2（旧Frenet权重不参与）"
@@ -544,7 +540,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
                         $"局部S=[{section.StartS:R},{section.EndS:R}]m,横向优化={section.EnableLateralOptimization},L=[{section.MinimumL:R},{section.MaximumL:R}]m")))
                 + "；起点航向="
                 + (reference.OptimizeStartHeading ? "静止起步自由优化" : "保持输入/H航向")
-                + "；各段按自己的边界执行，固定站点与H初态约束保留"));
+                + "；各段按自己的边界执行，固定站点与H初态约束保留");
         }
         catch
         {
@@ -697,7 +693,8 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
                 reverse ? TravelDirection.Reverse : TravelDirection.Forward,
                 point.CurvaturePerMeter,
                 sign * point.CurvaturePerMeter,
-                derivative));
+                derivative,
+                null));
         }
 
         double[] boundary = [.. sections.Select(section => section.StartS), sections[^1].EndS];
@@ -797,14 +794,15 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
                 reverse ? TravelDirection.Reverse : TravelDirection.Forward,
                 point.CurvaturePerMeter,
                 sign * point.CurvaturePerMeter,
-                derivative));
+                derivative,
+                null));
         }
         return output;
     }
 
     private static FrenetReferencePoint Rebase(FrenetReferencePoint point, double s)
         => new(s, point.X, point.Y, point.VehicleYaw, point.UnwrappedVehicleYaw, point.Direction,
-            point.GeometricCurvature, point.VehicleCurvature, point.VehicleCurvatureDerivative);
+            point.GeometricCurvature, point.VehicleCurvature, point.VehicleCurvatureDerivative, point.BodyClearance);
 
     private void ValidateJoin(RoadSample previous, RoadSample next, bool positionAnchored)
     {

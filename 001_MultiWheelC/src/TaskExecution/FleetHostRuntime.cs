@@ -67,7 +67,7 @@ if(!double.IsFinite(vehicleWidthMeters)||vehicleWidthMeters<=0d)
     throw new System.ArgumentOutOfRangeException(nameof(PilotConfig.TaskPlanningVehicleWidthMeters),vehicleWidthMeters,
         "任务规划单车外形宽度(m)必须为有限正值。");
 var binding=new FleetExecutionBinding(definition,followerCapabilities);
-var motion=new FleetMotionExecutor(binding,cfg,diagnostics,recorder:recorder);
+var motion=new FleetMotionExecutor(binding,cfg,diagnostics,recording:recorder);
 var layout=binding.Layout;
 
 // FleetGo 的规划占地长度是路线中点直接相连的左右两辆车沿车纵轴参考点距离与单车外形长度之和。
@@ -131,41 +131,38 @@ longitudinal.MinimumExecutableSpeedMetersPerSecond=System.Math.Min(
     longitudinal.MinimumExecutableSpeedMetersPerSecond,
     System.Math.Min(longitudinal.MaximumForwardSpeedMetersPerSecond,
         longitudinal.MaximumReverseSpeedMetersPerSecond));
-var planning=new FleetPlanningService(layout,vehicle,planningConfiguration,frameId:
+var planning=new FleetPlanningService(layout,vehicle,planningConfiguration,coordinateFrameId:
     "parking-fleet-center",maximumLateralSpeedMetersPerSecond:cfg.FleetTaskPlanningMaximumLateralSpeedMetersPerSecond,
-    emPlanning:new EmPlanningService(new OsqpNativeSolver(),diagnostics),
-    joinTolerance:roadJoinTolerance,
-    speedLimitEvidenceLog:message=>diagnostics.Info("FleetSpeedLimit",message),
-    corridorDiagnosticLog:message=>diagnostics.Info("PlanningCorridor",message),
+    planningService:new EmPlanningService(new OsqpNativeSolver(),diagnostics),
+    roadJoinTolerance:roadJoinTolerance,
+    diagnosticSink:message=>diagnostics.Info("FleetSpeedLimit",message),
+    corridorDiagnosticSink:message=>diagnostics.Info("PlanningCorridor",message),
     matchFixedSectionDerivatives:cfg.TaskPlanningMatchFixedSectionDerivatives);
 // Copied to a local, so the continuation lambda reads the value fixed at construction.
 var continuationBudgetSeconds=cfg.FleetTaskContinuationBudgetSeconds;
 return new FleetQueueRuntime(new AckermannQueueRuntime(
     authorization:new Authorization(tryLock,leave),
     motion:motion,
-    planning:planning,
-    sourceAdmitted:stationEvidence.IsSourceClear,
+    planner:planning,
+    sourceCleared:stationEvidence.IsSourceClear,
     hostCancellationRequested:hostCancellationRequested,
-    finishHeadingToleranceRadians:cfg.FleetTaskFinishHeadingToleranceDegrees*System.Math.PI/180.0,
-    stationBudgetSeconds:cfg.FleetTaskStationPlanningBudgetSeconds,
+    headingToleranceRadians:cfg.FleetTaskFinishHeadingToleranceDegrees*System.Math.PI/180.0,
+    stationPlanningBudgetSeconds:cfg.FleetTaskStationPlanningBudgetSeconds,
     continuationBudgetSeconds:continuationBudgetSeconds,
     planningStartMaximumDistanceMeters:cfg.FleetTaskPlanningStartMaximumDistanceMeters,
     roadJoinTolerance:roadJoinTolerance,
-    diagnostics:diagnostics,
-    transitionHeadingToleranceRadians:cfg.FleetTaskRoadJoinMaximumTransitionHeadingDifferenceDegrees*
+    diagnosticLog:diagnostics,
+    maximumTransitionHeadingDifferenceRadians:cfg.FleetTaskRoadJoinMaximumTransitionHeadingDifferenceDegrees*
         System.Math.PI/180.0,
-    presentationLog:null,
-    recorder:recorder,
-    startAlignmentToleranceRadians:
+    diagnosticSink:null,
+    recording:recorder,
+    startAlignmentHeadingToleranceRadians:
         cfg.FleetTaskStartAlignmentHeadingToleranceDegrees*System.Math.PI/180.0,
-    shortRoadTurningRadiusWarningMeters:cfg.FleetTaskRoadTurningRadiusWarningMeters,
-    minimumTurningRadiusMeters:vehicle.MinimumTurningRadiusMeters.Value,
-    presentationBegin:null,
-    acquireAdmission:motion.AcquireTaskReservation,
+    roadTurningRadiusWarningMeters:cfg.FleetTaskRoadTurningRadiusWarningMeters,
+    planningMinimumTurningRadiusMeters:vehicle.MinimumTurningRadiusMeters.Value,
+    acquireMotionReservation:motion.AcquireTaskReservation,
     referencePolicy:QueueReferencePolicy.FleetCenter(binding.ReadCenterPose),
-    adaptive:false,
-    satisfiesAdaptiveOccupancy:null,
-    captureContinuation:(preparation,previous,token)=>motion.CaptureExtensionAsync(
+    captureAdaptive:(preparation,previous,token)=>motion.CaptureExtensionAsync(
         continuationBudgetSeconds,preparation,previous,token)));
 }
 catch(System.Exception ex)

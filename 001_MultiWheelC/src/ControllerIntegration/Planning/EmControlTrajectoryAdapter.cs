@@ -4,6 +4,7 @@ using VehicleMotionControl.Primitives;
 using VehicleMotionControl.Trajectory;
 using ParkingRobot.Planning.CoarsePath;
 using ParkingRobot.Planning.EMPlanner;
+using Pose2D = VehicleMotionControl.Primitives.Pose2D;
 
 namespace MultiWheelC.ControllerIntegration.Planning;
 
@@ -29,7 +30,7 @@ public sealed class EmControlTrajectoryAdapter
         var direction = trajectory.Metadata.Direction;
         // Only Forward or Backward is accepted. Every point must match it, and a zero velocity is
         // allowed in either direction.
-        if (direction is not TravelDirection.Forward and not TravelDirection.Backward)
+        if (direction is not TravelDirection.Forward and not TravelDirection.Reverse)
         {
             throw new ArgumentException(
                 "控制轨迹必须声明前进或倒车方向。",
@@ -45,7 +46,7 @@ public sealed class EmControlTrajectoryAdapter
                     nameof(trajectory));
             }
             if ((direction == TravelDirection.Forward && emPoint.SignedLongitudinalVelocity < 0.0)
-                || (direction == TravelDirection.Backward && emPoint.SignedLongitudinalVelocity > 0.0))
+                || (direction == TravelDirection.Reverse && emPoint.SignedLongitudinalVelocity > 0.0))
             {
                 throw new ArgumentException(
                     "控制轨迹的速度符号必须与声明方向一致。",
@@ -63,7 +64,7 @@ public sealed class EmControlTrajectoryAdapter
 
             // Trajectory2D uses curvature in the motion direction.
             // A backward arc has a sign opposite to the vehicle curvature from E/M.
-            var curvature = emPoint.Direction == TravelDirection.Backward
+            var curvature = emPoint.Direction == TravelDirection.Reverse
                 ? -emPoint.VehicleCurvature
                 : emPoint.VehicleCurvature;
 

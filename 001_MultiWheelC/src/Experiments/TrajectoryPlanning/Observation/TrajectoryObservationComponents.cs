@@ -9,7 +9,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
 {
     public sealed class TrajectoryObservationSettings
     {
-        public EmPlanningScope PlanningScope { get; set; } = EmPlanningScope.ObstacleFree;
+        public EmPlanningScope PlanningScope { get; set; } = EmPlanningScope.RollingHorizon;
 
         /// <summary>Additional rectangular map margin around the start and goal bounds.</summary>
         public double MapPaddingMeters { get; set; } = 2.0;
@@ -325,7 +325,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
                 sources = new IMapObstacleSource[]
                 {
                     new ManualObstacleSource("trajectory-observer-manual", obstacleSnapshotVersion,
-                        complete: true, obstacles: obstacleList),
+                        isRequired: true, obstacles: obstacleList),
                 };
             }
 

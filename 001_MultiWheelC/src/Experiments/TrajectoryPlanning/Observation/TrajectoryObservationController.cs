@@ -97,7 +97,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
         /// coordinator's own publication is not read in that scope.
         /// </summary>
         public EmTrajectory PublishedTrajectory =>
-            settings.PlanningScope == EmPlanningScope.FullDirectionPath
+            settings.PlanningScope == EmPlanningScope.FullDirectionSegment
                 ? activeFullDirectionTrajectory
                 : coordinator.PublishedTrajectory;
 
@@ -121,7 +121,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
         {
             // Full-direction scope makes one attempt per active segment and one per pending
             // segment. A failed attempt is not retried until the target index changes.
-            if (settings.PlanningScope == EmPlanningScope.FullDirectionPath)
+            if (settings.PlanningScope == EmPlanningScope.FullDirectionSegment)
             {
                 // A segment change re-arms the single attempt.
                 if (plannedSegmentIndex != ActiveSegment.SegmentIndex)
@@ -183,7 +183,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
             int requestedSegmentIndex = ActiveSegment.SegmentIndex;
             int pendingSegmentIndex = -1;
             bool planningNextFullDirectionSegment =
-                settings.PlanningScope == EmPlanningScope.FullDirectionPath &&
+                settings.PlanningScope == EmPlanningScope.FullDirectionSegment &&
                 TryGetPendingFullDirectionSegmentIndex(out pendingSegmentIndex);
 
             if (planningNextFullDirectionSegment)
@@ -274,7 +274,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
             if (deadline.DeadlineCancellationRequested)
             {
                 EmPlanningResult failure = deadline.CreateFailure(
-                    EmPlanningStatus.CycleDeadlineMissed,
+                    EmPlanningStatus.CycleDeadlineExpired,
                     "cycleDeadlineExpired=true;phase=request;" +
                     $"remainingMs={cycleRemaining.TotalMilliseconds.ToString("F3", CultureInfo.InvariantCulture)}");
                 return new PlanningCycleResult(
@@ -288,7 +288,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
             // Only an active-segment solve in full-direction scope publishes into the visible
             // route. Pending and step-mode results stay inside their coordinators.
             Action<EmTrajectory> publishFullDirectionWhenSelected =
-                settings.PlanningScope == EmPlanningScope.FullDirectionPath && !planningNextFullDirectionSegment
+                settings.PlanningScope == EmPlanningScope.FullDirectionSegment && !planningNextFullDirectionSegment
                     ? trajectory => activeFullDirectionTrajectory = trajectory
                     : null;
 
@@ -317,7 +317,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
 
             // At the direction wait the tracker is not updated at all until the exact next-segment
             // plan exists, so the vehicle holds at the gate.
-            if (settings.PlanningScope == EmPlanningScope.FullDirectionPath &&
+            if (settings.PlanningScope == EmPlanningScope.FullDirectionSegment &&
                 segmentTracker.State.Phase == TrajectoryObservationSegmentPhase.WaitingForDirection &&
                 !HasPendingFullDirectionTrajectory())
             {
@@ -330,7 +330,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
             TrajectoryObservationSegmentUpdate update = segmentTracker.Update(now, state, previousTrajectory);
             if (!update.Advanced) return false;
 
-            if (settings.PlanningScope == EmPlanningScope.FullDirectionPath)
+            if (settings.PlanningScope == EmPlanningScope.FullDirectionSegment)
             {
                 EmTrajectory pendingTrajectory = pendingFullDirectionCoordinator.PublishedTrajectory;
                 previousTrajectoryForVisualization = previousTrajectory;
@@ -411,7 +411,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
             pendingSegmentIndex = -1;
             // Pending only during the direction wait and only when a next segment exists. The last
             // segment never has one.
-            if (settings.PlanningScope != EmPlanningScope.FullDirectionPath ||
+            if (settings.PlanningScope != EmPlanningScope.FullDirectionSegment ||
                 segmentTracker.State.Phase != TrajectoryObservationSegmentPhase.WaitingForDirection ||
                 segmentTracker.State.ActiveSegmentIndex + 1 >= bootstrap.Segments.Count)
             {

@@ -167,12 +167,12 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
                 DirectionSegmentView segment = segments[index];
                 if (segment.Points.Count == 0) continue;
                 SmoothedPathPoint point = segment.Points[segment.Points.Count - 1];
-                if (segment.EndBoundary.BoundaryType == EmBoundaryType.GearSwitching)
+                if (segment.EndBoundary.BoundaryType == EmBoundaryType.GearSwitchApproach)
                 {
                     // SegmentIndex is shown one-based: index 0 is labelled 1.
                     DrawDiamondMarker(point, Color.Orange, "换向点 " + (segment.SegmentIndex + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) + " / s_end");
                 }
-                else if (segment.EndBoundary.BoundaryType == EmBoundaryType.FinalGoal)
+                else if (segment.EndBoundary.BoundaryType == EmBoundaryType.Goal)
                 {
                     DrawCrossMarker(point, Color.OrangeRed, "终点 / s_end");
                 }

@@ -43,7 +43,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
         {
             // A null trajectory, or any other terminal type, never reports waiting.
             if (trajectory is null ||
-                trajectory.Metadata.TerminalType != EmTerminalType.WaitForDirectionSwitch)
+                trajectory.Metadata.TerminalType != EmTerminalType.GearSwitch)
             {
                 return new TrajectoryObservationRuntimeState(waitingAtGearSwitch: false);
             }

@@ -179,12 +179,12 @@ public sealed class TrajectoryObservationSegmentTracker {
 
     private bool IsEligibleTerminal(DateTimeOffset now, VehicleMotionState measuredState, EmTrajectory trajectory, DirectionSegmentView current) {
         // && binds tighter than ||, so the last two comparisons together mean the terminal type is
-        // neither Unfinished nor Failed.
+        // neither GearSwitch nor Goal.
         if (trajectory == null ||
             trajectory.Metadata.SegmentIndex != current.SegmentIndex ||
             trajectory.Metadata.Direction != current.Direction ||
-            trajectory.Metadata.TerminalType != EmTerminalType.Unfinished &&
-            trajectory.Metadata.TerminalType != EmTerminalType.Failed) {
+            trajectory.Metadata.TerminalType != EmTerminalType.GearSwitch &&
+            trajectory.Metadata.TerminalType != EmTerminalType.Goal) {
             return false;
         }
 
@@ -201,9 +201,9 @@ public sealed class TrajectoryObservationSegmentTracker {
         if (!projector.TryProject(measuredState.Pose, current, current.LengthMeters, current.LengthMeters, settings.GearSwitchProjectionToleranceMeters, current.LengthMeters, out projection)) {
             return false;
         }
-        // A Failed terminal qualifies only on the last segment. On any other segment it never
+        // A Goal terminal qualifies only on the last segment. On any other segment it never
         // starts a direction change.
-        if (trajectory.Metadata.TerminalType == EmTerminalType.Failed) return State.ActiveSegmentIndex + 1 >= segments.Count;
+        if (trajectory.Metadata.TerminalType == EmTerminalType.Goal) return State.ActiveSegmentIndex + 1 >= segments.Count;
         if (State.ActiveSegmentIndex + 1 >= segments.Count) return true;
 
         var next = segments[State.ActiveSegmentIndex + 1];

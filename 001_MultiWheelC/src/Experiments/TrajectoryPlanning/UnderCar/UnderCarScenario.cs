@@ -130,7 +130,7 @@ public sealed class UnderCarScenario
     public void ValidatePublishedTrajectory(EmTrajectory trajectory)
     {
         // Needs at least one point and a GoalStop terminal.
-        if (trajectory == null || trajectory.Points.Count == 0 || trajectory.Metadata.TerminalType != EmTerminalType.GoalStop)
+        if (trajectory == null || trajectory.Points.Count == 0 || trajectory.Metadata.TerminalType != EmTerminalType.Goal)
             throw new InvalidOperationException("钻车轨迹必须以目标停车结束。");
 
         var final = trajectory.Points[trajectory.Points.Count - 1];
