@@ -30,12 +30,11 @@ public sealed class EstablishFleetLayout : MovementDefinition
         PilotDefinition pilot = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self;
         FleetRuntime fleet = pilot?.Fleet ?? throw new InvalidOperationException(
             "车队通信尚未待命，请检查车号、通信状态和C初始化后再建立布局。");
-        // Only Ready, Completed or Established may start a capture. Any other state means a
-        // session is still running and has to be stopped first.
+        // Only Idle, Stopped or Faulted (no session, as FleetRuntime's reestablishment requires)
+        // may start a capture. Any other state means a session is still running and has to be
+        // stopped first.
         FleetRuntimeState initialState = fleet.State;
-        if (initialState != FleetRuntimeState.Ready &&
-            initialState != FleetRuntimeState.Completed &&
-            initialState != FleetRuntimeState.Established)
+        if (initialState is not (FleetRuntimeState.Idle or FleetRuntimeState.Stopped or FleetRuntimeState.Faulted))
             throw new InvalidOperationException($"当前车队状态为{fleet.State}，请先停止会话再建立布局。{fleet.LastError}");
 
         // A new non-null Setup instance, different from this one, is the signal that the layout
@@ -82,7 +81,7 @@ public sealed class EstablishFleetLayout : MovementDefinition
                         requested = true;
                     if (finalState == FleetRuntimeState.Stopped && requested)
                         throw new OperationCanceledException("车队布局采集已被停止。");
-                    if (finalState is not FleetRuntimeState.Ready and not FleetRuntimeState.Stopped and not FleetRuntimeState.Reestablishing &&
+                    if (finalState is not FleetRuntimeState.Idle and not FleetRuntimeState.Stopped and not FleetRuntimeState.Reestablishing &&
                         finalState != FleetRuntimeState.Capturing)
                         throw new InvalidOperationException($"采集期间车队状态被切换为{finalState}。");
                     // The clock runs from the request, so the pending wait and the capture share

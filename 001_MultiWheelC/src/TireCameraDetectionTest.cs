@@ -106,7 +106,7 @@ public abstract class TireCameraDetectionTest : MovementTest
 				waitForInitialFrame = false;
 
 				var filters = CreateFilters(currentX, currentY, roiPainter);
-				var segment = TireCameraDetect.Detect(currentX, filters, _cameraName, resultSession, waitForNewFrame: true, frameWaiter: frameWaiter);
+				var segment = TireCameraDetect.Detect(currentX, filters, _cameraName, resultSession, allowReacquisition: false, input: frameWaiter);
 				rangePainter.Clear();
 				if (segment != null)
 				{

@@ -35,6 +35,9 @@ public sealed class HostLayout
         public Camera3D Camera;
         public string FrameFile;
         public int IntervalMs = 100;
+        /// <summary>World scene (boxes) seen from the simulated pose instead of fixed frames.</summary>
+        public List<float[]> SceneBoxes;
+        public float FovDeg = 90;
     }
 
     public Layout Layout { get; } = new();
@@ -77,6 +80,8 @@ public sealed class HostLayout
                     Camera = camera,
                     FrameFile = (string)item["frameFile"] is { Length: > 0 } f ? Path.Combine(baseDir, f) : null,
                     IntervalMs = (int?)item["frameIntervalMs"] ?? 100,
+                    SceneBoxes = (string)item["sceneFile"] is { Length: > 0 } scene ? ReadScene(Path.Combine(baseDir, scene)) : null,
+                    FovDeg = (float?)item["fovDeg"] ?? 90,
                 });
             }
             if (component is ScanFileLidar2D lidar && !string.IsNullOrEmpty(lidar.scanFile))
@@ -137,7 +142,13 @@ public sealed class HostLayout
     public void StartSensors()
     {
         _stop = false;
-        foreach (var driver in _cameras.Where(d => d.FrameFile != null))
+        foreach (var driver in _cameras.Where(d => d.SceneBoxes != null))
+        {
+            var thread = new Thread(() => RunSceneCamera(driver)) { IsBackground = true, Name = "Camera3D " + driver.Camera.name };
+            _threads.Add(thread);
+            thread.Start();
+        }
+        foreach (var driver in _cameras.Where(d => d.FrameFile != null && d.SceneBoxes == null))
         {
             if (!File.Exists(driver.FrameFile))
             {
@@ -182,6 +193,79 @@ public sealed class HostLayout
                 stat.height = frame.height;
                 stat.lastCapture = frame;
                 Monitor.PulseAll(stat.notify);
+            }
+            Thread.Sleep(driver.IntervalMs);
+        }
+    }
+
+    /// <summary>
+    /// Scene file: one box per line "box X0 Y0 X1 Y1 HEIGHT" (world frame, mm, standing on the ground
+    /// z = 0); lines starting with # are comments.
+    /// </summary>
+    public static List<float[]> ReadScene(string path) => File.ReadLines(path)
+        .Select(l => l.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+        .Where(p => p.Length == 6 && p[0] == "box")
+        .Select(p => p.Skip(1).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToList();
+
+    /// <summary>
+    /// A camera over a world scene: every interval it samples the flat ground around the camera
+    /// (100 mm grid) and the vertical faces of the scene's boxes (20 mm wide, 25 mm high), moves
+    /// them into the camera frame by the simulated pose (DetourInterface.lastLocation) and the
+    /// camera mount, keeps those within the horizontal field of view and publishes them as one
+    /// frame of N x 1 points.
+    /// </summary>
+    void RunSceneCamera(CameraDriver driver)
+    {
+        var camera = driver.Camera;
+        var stat = camera.stat;
+        long counter = 0;
+        double rad = Math.PI / 180;
+        float cr = (float)Math.Cos(camera.roll * rad), sr = (float)Math.Sin(camera.roll * rad);
+        float cp = (float)Math.Cos(camera.pitch * rad), sp = (float)Math.Sin(camera.pitch * rad);
+        float cy = (float)Math.Cos(camera.th * rad), sy = (float)Math.Sin(camera.th * rad);
+        while (!_stop)
+        {
+            var pose = ClumsyCore.Interfaces.DetourInterface.lastLocation;
+            if (pose != null)
+            {
+                float pc = (float)Math.Cos(pose.th * rad), ps = (float)Math.Sin(pose.th * rad);
+                var points = new List<Vector3>();
+                void Add(float wx, float wy, float wz)
+                {
+                    // world -> car -> camera (the inverse of the mount transform the readers use)
+                    float dx = wx - (float)pose.x, dy = wy - (float)pose.y;
+                    float bx = dx * pc + dy * ps - camera.x, by = -dx * ps + dy * pc - camera.y, bz = wz - camera.z;
+                    float x2 = bx * cy + by * sy, y1 = -bx * sy + by * cy;
+                    float X = x2 * cp - bz * sp, z1 = x2 * sp + bz * cp;
+                    var p = new Vector3(X, y1 * cr + z1 * sr, -y1 * sr + z1 * cr);
+                    if (p.X > 0 && Math.Abs(Math.Atan2(p.Y, p.X)) <= driver.FovDeg * rad / 2) points.Add(p);
+                }
+                // ground ahead of the camera, in the car frame
+                for (float gx = 0; gx <= 4000; gx += 100)
+                for (float gy = -1500; gy <= 1500; gy += 100)
+                {
+                    float cx = camera.x + gx * cy - gy * sy, cyy = camera.y + gx * sy + gy * cy;
+                    Add((float)pose.x + cx * pc - cyy * ps, (float)pose.y + cx * ps + cyy * pc, 0);
+                }
+                foreach (var b in driver.SceneBoxes)
+                    for (float h = 0; h <= b[4]; h += 25)
+                    {
+                        for (float x = b[0]; x <= b[2]; x += 20) { Add(x, b[1], h); Add(x, b[3], h); }
+                        for (float y = b[1]; y <= b[3]; y += 20) { Add(b[0], y, h); Add(b[2], y, h); }
+                    }
+                var xyz = points.ToArray();
+                var frame = new Camera3D.Camera3DFrame
+                {
+                    XYZs = xyz, depths = xyz.Select(p => p.Length()).ToArray(), colors = new (int, int, int)[xyz.Length],
+                    width = xyz.Length, height = 1, counter = ++counter, st_time = ClumsyCore.G.watch.ElapsedMilliseconds,
+                };
+                lock (stat.notify)
+                {
+                    stat.width = frame.width;
+                    stat.height = frame.height;
+                    stat.lastCapture = frame;
+                    Monitor.PulseAll(stat.notify);
+                }
             }
             Thread.Sleep(driver.IntervalMs);
         }

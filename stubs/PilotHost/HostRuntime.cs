@@ -56,9 +56,13 @@ public sealed class HostRuntime : IDisposable
     /// drivers, creates the pilot and its config (defaults when the file is absent), publishes them as
     /// Self/Conf and calls StandardInit().
     /// </summary>
+    /// <summary>Set by `--car N`: the car number the simulated lower layer reports instead of the layout's.</summary>
+    public static int? CarNumOverride;
+
     public static HostRuntime Start(string configPath, string layoutPath)
     {
         var layout = HostLayout.Load(layoutPath);
+        if (CarNumOverride is int carNum) layout.Simulation.CarNum = carNum;
         Configuration.conf = new ConfigRoot { layout = layout.Layout };
 
         Type pilotType = PluginAssembly.GetTypes().Single(t =>
@@ -168,6 +172,14 @@ public sealed class HostRuntime : IDisposable
                 : text is "0" or "false" or "False" ? false
                 : throw new FormatException(text);
         if (type.IsEnum) return Enum.Parse(type, text);
+        // An array (e.g. AckermannGo's params float[] typeInfo) is given comma-separated.
+        if (type.IsArray)
+        {
+            string[] items = text.Length == 0 ? [] : text.Split(',');
+            var array = Array.CreateInstance(type.GetElementType(), items.Length);
+            for (int i = 0; i < items.Length; i++) array.SetValue(ConvertArgument(items[i], type.GetElementType()), i);
+            return array;
+        }
         return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
     }
 

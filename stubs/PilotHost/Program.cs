@@ -11,7 +11,9 @@ public static class Program
     const string Usage =
         "usage: PilotHost [--config FILE] [--layout FILE] [--hold SECONDS] list\n" +
         "       PilotHost [--config FILE] [--layout FILE] run \"<test name>\"\n" +
-        "       PilotHost [--config FILE] [--layout FILE] agv <Method> [args...]";
+        "       PilotHost [--config FILE] [--layout FILE] agv <Method> [args...]\n" +
+        "       PilotHost [--config FILE] [--layout FILE] [--car N] serve [SECONDS]   (stays up, e.g. as the fleet peer)\n" +
+        "       PilotHost [--config FILE] [--layout FILE] press <component> <method> [SECONDS]   (a layout component's button)";
 
     /// <summary>
     /// The process ends when the job has ended, even though the plug-in leaves foreground threads
@@ -37,6 +39,7 @@ public static class Program
         {
             if (args[i] == "--config" && i + 1 < args.Length) configPath = args[++i];
             else if (args[i] == "--layout" && i + 1 < args.Length) layoutPath = args[++i];
+            else if (args[i] == "--car" && i + 1 < args.Length) HostRuntime.CarNumOverride = int.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
             else if (args[i] == "--hold" && i + 1 < args.Length) holdSeconds = double.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
             else rest.Add(args[i]);
         }
@@ -97,6 +100,38 @@ public static class Program
                     return 1;
                 }
                 if (result != null) Console.WriteLine($"[host] AGV.{rest[1]} returned {result}");
+                host.PrintState();
+                return 0;
+            }
+            case "press" when rest.Count >= 3:
+            {
+                // A [MethodMember] button of a layout component, pressed after SECONDS (default 1)
+                // of sensor data; its status is printed before and after.
+                using var host = HostRuntime.Start(configPath, layoutPath);
+                var component = ClumsyCore.Configuration.conf.layout.FindByName<ClumsyCore.LayoutDefinition.Component>(rest[1]);
+                var method = component?.GetType().GetMethod(rest[2], Type.EmptyTypes);
+                if (method?.GetCustomAttributes(typeof(ClumsyCore.MethodMemberAttribute), true).Length is not > 0)
+                {
+                    Console.Error.WriteLine($"no layout component \"{rest[1]}\" with a button {rest[2]}()");
+                    return 2;
+                }
+                Thread.Sleep(TimeSpan.FromSeconds(rest.Count >= 4 ? double.Parse(rest[3], System.Globalization.CultureInfo.InvariantCulture) : 1));
+                Console.WriteLine($"[host] {rest[1]} status: {Newtonsoft.Json.JsonConvert.SerializeObject(component.getStatus())}");
+                method.Invoke(component, null);
+                Console.WriteLine($"[host] pressed {rest[1]}.{rest[2]}(); status: {Newtonsoft.Json.JsonConvert.SerializeObject(component.getStatus())}");
+                host.PrintState();
+                return 0;
+            }
+            case "serve":
+            {
+                // The host with nothing to run: the pilot's own background work (e.g. the automatic
+                // fleet standby) keeps going until SECONDS have passed or Ctrl-C.
+                using var host = HostRuntime.Start(configPath, layoutPath);
+                using var stop = new CancellationTokenSource();
+                using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, ctx => { ctx.Cancel = true; stop.Cancel(); });
+                double seconds = rest.Count >= 2 ? double.Parse(rest[1], System.Globalization.CultureInfo.InvariantCulture) : -1;
+                Console.WriteLine("[host] serving" + (seconds >= 0 ? $" {seconds} s" : "") + " (Ctrl-C ends)");
+                stop.Token.WaitHandle.WaitOne(seconds >= 0 ? TimeSpan.FromSeconds(seconds) : Timeout.InfiniteTimeSpan);
                 host.PrintState();
                 return 0;
             }

@@ -2,6 +2,9 @@ using System.Diagnostics;
 using System.Numerics;
 using ClumsyCore;
 using ClumsyCore.Pilot;
+using MDCSToolBox.Clumsy.Pilot.MultiWheel;
+using MultiWheelC.ControllerIntegration;
+using VehicleMotionControl.Control.Omnidirectional;
 using VehicleMotionControl.Primitives;
 using VehicleMotionControl.Trajectory;
 
@@ -22,6 +25,99 @@ internal sealed class CarAccGo : MovementDefinition
     public bool SoftStart;
     public float MaxSpeed = 0.3f;
     public CarAccessDiagnosticLogger? Diagnostics;
+
+    /// <summary>
+    /// Drives in the world frame from Src to Dst. A moving handoff continues on the PlanHandoff
+    /// path when SoftStart is set and there is room; otherwise the body is braked to a stop and the
+    /// exit is planned from the pose where it stopped. Ends with one false when the goal is reached.
+    /// </summary>
+    public override IEnumerable<bool> Get()
+    {
+        var pilot = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self
+            ?? throw new InvalidOperationException("C层尚未初始化。");
+        var conf = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf
+            ?? throw new InvalidOperationException("C层配置尚未加载。");
+        var chassis = pilot.MotionChassis
+            ?? throw new InvalidOperationException("底盘尚未初始化。");
+        long resetVersion = pilot.MotionResetVersion;
+        var lease = MotionOwnershipCoordinator.AcquireSingleOutput(pilot);
+        try
+        {
+            Vector2 src = Src;
+            double yaw = BodyYawRadians;
+            Trajectory2D trajectory = SoftStart && HandoffSpeed > SpeedTolerance
+                ? PlanHandoff(Src, Dst, BodyYawRadians, EntryBodyDirection, HandoffSpeed, MaxSpeed)
+                : null;
+            if (trajectory == null)
+            {
+                if (!RelativeLineGeometry.IsBodyStationary(pilot))
+                {
+                    foreach (var flag in BrakeForReplan(pilot)) yield return flag;
+                    var stopped = DetourPoseReader.Read();
+                    src = new Vector2((float)(stopped.XMeters * 1000.0), (float)(stopped.YMeters * 1000.0));
+                    yaw = stopped.YawRadians;
+                }
+                if (Vector2.Distance(src, Dst) < MinimumMoveMm)
+                {
+                    Diagnostics?.Record("CarAccGo", phase: "Arrived", detail: $"len={Vector2.Distance(src, Dst):F1}");
+                    yield return false;
+                    yield break;
+                }
+                trajectory = CreateWorldExitTrajectory(src, Dst, yaw, EntryBodyDirection, MaxSpeed);
+            }
+            Diagnostics?.RecordTrajectory(trajectory, "CarAccGo");
+            var painter = UI.GetPainter("CarAccGo", true);
+            painter.Clear();
+            for (int i = 1; i < trajectory.Count; i++)
+            {
+                var a = trajectory.Points[i - 1].PoseInWorld;
+                var b = trajectory.Points[i].PoseInWorld;
+                painter.DrawLine(System.Drawing.Color.Cyan, (float)(a.XMeters * 1000), (float)(a.YMeters * 1000),
+                    (float)(b.XMeters * 1000), (float)(b.YMeters * 1000), false, false);
+            }
+
+            var options = CarAccessTrackingOptions.Create(conf.CarAccGoalReachMm);
+            var controller = new PoseTrackingController(MaxSpeed, 0.2, 0.2, options);
+            controller.Start(trajectory);
+            var clock = Stopwatch.StartNew();
+            var terminalClock = new Stopwatch();
+            while (true)
+            {
+                pilot.ValidateMotionReset(resetVersion);
+                if (!ReferenceEquals(pilot.MotionChassis, chassis))
+                    throw new InvalidOperationException("世界系出场期间底盘已重新初始化。");
+                double dt = clock.Elapsed.TotalSeconds;
+                clock.Restart();
+                if (dt <= 0)
+                {
+                    yield return true;
+                    continue;
+                }
+                pilot.RequireFreshMotorFeedback();
+                var actual = new Twist2D(pilot.ActualBodyVx, pilot.ActualBodyVy, pilot.ActualBodyOmega);
+                var pose = DetourPoseReader.Read();
+                var command = controller.Compute(pose, actual, pilot.ActualBodyVelocityValid, dt);
+                if (controller.IsInTerminalApproach) terminalClock.Start();
+                CarAccMonitor.CheckTerminal(true, controller.IsGoalReached, terminalClock, 10.0);
+                string state = controller.IsGoalReached ? "GoalReached" : chassis.Update(command, dt).ToString();
+                Diagnostics?.RecordTracking("CarAccGo", dt, pose, actual, command, controller, trajectory, state);
+                if (controller.IsGoalReached)
+                {
+                    chassis.Stop();
+                    Diagnostics?.Record("CarAccGo", phase: "Arrived",
+                        detail: $"pose=({pose.XMeters * 1000:F1},{pose.YMeters * 1000:F1});dst=({Dst.X:F1},{Dst.Y:F1})");
+                    yield return false;
+                    yield break;
+                }
+                yield return true;
+            }
+        }
+        finally
+        {
+            chassis.Stop();
+            lease.Dispose();
+        }
+    }
 
     private static IEnumerable<bool> BrakeForReplan(PilotDefinition pilot)
     {

@@ -43,6 +43,9 @@ public static class FleetFrameCodec
         private readonly long _timeoutTicks;
         private readonly List<byte> _buffer = new();
         private long _partialSince;
+        // Set after a rejected frame, so the rest of that frame skipped on the way to the next
+        // magic is not counted a second time.
+        private bool _resyncing;
 
         public Decoder(int timeoutMilliseconds)
         {
@@ -77,14 +80,16 @@ public static class FleetFrameCodec
                 if (start > 0)
                 {
                     _buffer.RemoveRange(0, start);
-                    RejectedFrames++;
+                    if (!_resyncing) RejectedFrames++;
                 }
+                _resyncing = false;
                 if (_buffer.Count < HeaderLength) break;
                 int length = BinaryPrimitives.ReadInt32LittleEndian(Slice(19, 4));
                 if (length < 0 || length > MaximumPayloadLength || _buffer[18] > 1)
                 {
                     _buffer.RemoveRange(0, 2);
                     RejectedFrames++;
+                    _resyncing = true;
                     continue;
                 }
                 if (_buffer.Count < length + Overhead) break;
@@ -94,6 +99,7 @@ public static class FleetFrameCodec
                 {
                     _buffer.RemoveRange(0, 2);
                     RejectedFrames++;
+                    _resyncing = true;
                     continue;
                 }
                 _buffer.RemoveRange(0, length + Overhead);

@@ -1,18 +1,25 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
 
 namespace MultiWheelC.Fleet;
 
 /// <summary>
 /// The fleet link over HTTP: this vehicle listens on its own address and answers each POST body
 /// with the receive callback's reply; ExchangeAsync POSTs to the peer's address and returns the
-/// reply body. Both addresses are base URLs such as http://127.0.0.1:18080/.
+/// reply body. Both addresses are base URLs such as http://127.0.0.1:18080/. The listening side is
+/// a plain HTTP/1.1 responder on a TCP listener (keep-alive, Content-Length bodies).
 /// </summary>
 public sealed class FleetHttpChannel : IFleetChannel
 {
+    private const int MaximumHeaderBytes = 16 * 1024;
+    private const int MaximumBodyBytes = 1024 * 1024;
     private readonly HttpClient _client;
     private readonly object _sync = new();
-    private HttpListener? _listener;
+    private readonly ConcurrentDictionary<TcpClient, byte> _connections = new();
+    private TcpListener? _listener;
     private Task? _loop;
     private volatile bool _running;
     private bool _disposed;
@@ -39,8 +46,9 @@ public sealed class FleetHttpChannel : IFleetChannel
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
             if (_running) throw new InvalidOperationException("车队HTTP通道已启动。");
-            var listener = new HttpListener();
-            listener.Prefixes.Add(LocalAddress.ToString());
+            // A host name other than an IP address listens on every interface.
+            var listener = new TcpListener(IPAddress.TryParse(LocalAddress.Host, out IPAddress? ip) ? ip : IPAddress.Any,
+                LocalAddress.Port);
             listener.Start();
             _listener = listener;
             _running = true;
@@ -66,19 +74,20 @@ public sealed class FleetHttpChannel : IFleetChannel
         }
     }
 
-    private async Task ServeAsync(HttpListener listener, Func<byte[], byte[]> receive)
+    private async Task ServeAsync(TcpListener listener, Func<byte[], byte[]> receive)
     {
         try
         {
             while (_running)
             {
-                HttpListenerContext context = await listener.GetContextAsync().ConfigureAwait(false);
-                _ = Task.Run(() => Answer(context, receive));
+                TcpClient connection = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
+                _connections[connection] = 0;
+                _ = Task.Run(() => Serve(connection, receive));
             }
         }
-        catch (Exception error) when (error is HttpListenerException or ObjectDisposedException or InvalidOperationException)
+        catch (Exception error) when (error is SocketException or ObjectDisposedException or InvalidOperationException)
         {
-            // Stopping the listener ends GetContextAsync; anything else while running is a fault.
+            // Stopping the listener ends the accept; anything else while running is a fault.
             if (_running)
             {
                 _running = false;
@@ -87,32 +96,91 @@ public sealed class FleetHttpChannel : IFleetChannel
         }
     }
 
-    private static void Answer(HttpListenerContext context, Func<byte[], byte[]> receive)
+    /// <summary>Answers the requests of one connection in turn until the peer closes it.</summary>
+    private void Serve(TcpClient connection, Func<byte[], byte[]> receive)
     {
-        var response = context.Response;
         try
         {
-            using var body = new MemoryStream();
-            context.Request.InputStream.CopyTo(body);
-            byte[] reply = receive(body.ToArray()) ?? Array.Empty<byte>();
-            response.ContentType = "application/octet-stream";
-            response.ContentLength64 = reply.Length;
-            response.OutputStream.Write(reply, 0, reply.Length);
+            connection.NoDelay = true;
+            using var stream = new BufferedStream(connection.GetStream());
+            while (_running && ReadHeader(stream) is string header)
+            {
+                string[] lines = header.Split("\r\n");
+                int length = 0;
+                bool close = false;
+                foreach (string line in lines.Skip(1))
+                {
+                    int colon = line.IndexOf(':');
+                    if (colon <= 0) continue;
+                    string name = line[..colon].Trim(), value = line[(colon + 1)..].Trim();
+                    if (name.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)
+                        && (!int.TryParse(value, out length) || length < 0 || length > MaximumBodyBytes))
+                        throw new InvalidDataException("车队HTTP请求长度无效。");
+                    if (name.Equals("Connection", StringComparison.OrdinalIgnoreCase)
+                        && value.Equals("close", StringComparison.OrdinalIgnoreCase))
+                        close = true;
+                }
+                var body = new byte[length];
+                stream.ReadExactly(body);
+                string status = "200 OK";
+                byte[] reply;
+                if (!lines[0].StartsWith("POST ", StringComparison.Ordinal))
+                {
+                    status = "405 Method Not Allowed";
+                    reply = Array.Empty<byte>();
+                }
+                else
+                {
+                    try { reply = receive(body) ?? Array.Empty<byte>(); }
+                    catch (Exception)
+                    {
+                        // The peer sees the failure as an error status and reports it on its side.
+                        status = "500 Internal Server Error";
+                        reply = Array.Empty<byte>();
+                    }
+                }
+                stream.Write(Encoding.ASCII.GetBytes(
+                    $"HTTP/1.1 {status}\r\nContent-Type: application/octet-stream\r\nContent-Length: {reply.Length}\r\n" +
+                    (close ? "Connection: close\r\n" : "") + "\r\n"));
+                stream.Write(reply);
+                stream.Flush();
+                if (close) break;
+            }
         }
-        catch (Exception)
+        catch (Exception error) when (error is IOException or SocketException or ObjectDisposedException or InvalidDataException)
         {
-            // The peer sees the failure as an error status and reports it on its side.
-            response.StatusCode = (int)HttpStatusCode.InternalServerError;
+            // A broken or malformed connection ends only itself; the peer retries on a new one.
         }
         finally
         {
-            try { response.Close(); } catch (Exception) { }
+            _connections.TryRemove(connection, out _);
+            connection.Dispose();
+        }
+    }
+
+    /// <summary>The request line and headers up to the blank line; null when the peer closed the connection.</summary>
+    private static string? ReadHeader(Stream stream)
+    {
+        var bytes = new List<byte>(256);
+        while (true)
+        {
+            int next = stream.ReadByte();
+            if (next < 0)
+            {
+                if (bytes.Count == 0) return null;
+                throw new EndOfStreamException("车队HTTP请求头不完整。");
+            }
+            bytes.Add((byte)next);
+            int n = bytes.Count;
+            if (n >= 4 && bytes[n - 4] == '\r' && bytes[n - 3] == '\n' && bytes[n - 2] == '\r' && bytes[n - 1] == '\n')
+                return Encoding.ASCII.GetString(bytes.ToArray(), 0, n - 4);
+            if (n > MaximumHeaderBytes) throw new InvalidDataException("车队HTTP请求头过长。");
         }
     }
 
     public void Dispose()
     {
-        HttpListener? listener;
+        TcpListener? listener;
         lock (_sync)
         {
             if (_disposed) return;
@@ -121,7 +189,8 @@ public sealed class FleetHttpChannel : IFleetChannel
             listener = _listener;
             _listener = null;
         }
-        try { listener?.Close(); } catch (Exception) { }
+        try { listener?.Stop(); } catch (Exception) { }
+        foreach (TcpClient connection in _connections.Keys) connection.Dispose();
         _client.Dispose();
     }
 

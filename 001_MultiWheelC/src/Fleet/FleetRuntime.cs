@@ -112,6 +112,7 @@ public sealed class FleetRuntime
     private Task _sending = Task.CompletedTask;
     private string _coastStopReason = "";
     private VelocityRequest? _automaticRequest;
+    private FormationVelocityRequest? _formationVelocity;
 
     private int _motorResetRequested;
     private bool _communicationHold;
@@ -347,7 +348,53 @@ public sealed class FleetRuntime
     public void SubmitVelocity(Twist2D velocity)
     {
         RequireLeader();
+        Volatile.Write(ref _formationVelocity, null);
         Volatile.Write(ref _automaticRequest, new VelocityRequest(velocity, _clock.GetTimestamp()));
+    }
+
+    /// <summary>
+    /// Starts an automatic session that holds the fleet velocity for the given time once Driving,
+    /// then brings both vehicles to rest; the session then rests in Ready (FleetConstantVelocity).
+    /// </summary>
+    public void RequestFormationVelocity(Twist2D velocity, double durationSeconds, DateTime requestedAtUtc)
+    {
+        RequireLeader();
+        if (Setup is null)
+        {
+            throw new InvalidOperationException("请先完成车队布局。");
+        }
+        Volatile.Write(ref _formationVelocity, new FormationVelocityRequest(velocity, durationSeconds, requestedAtUtc));
+        RequestStart(FleetInputSource.Automatic);
+    }
+
+    /// <summary>
+    /// Feeds a timed formation velocity as the automatic input. Returns true once it has ended with
+    /// both vehicles still, which holds the session in Ready at zero speed.
+    /// </summary>
+    private bool UpdateFormationVelocity(FleetReport report, double dt)
+    {
+        FormationVelocityRequest? formation = Volatile.Read(in _formationVelocity);
+        if (formation is null || _inputSource != FleetInputSource.Automatic)
+        {
+            return false;
+        }
+        if (State == FleetRuntimeState.Driving)
+        {
+            formation.DrivingSince ??= _clock.GetTimestamp();
+        }
+        bool elapsed = formation.DrivingSince is long since
+            && _clock.GetElapsedTime(since).TotalSeconds >= formation.DurationSeconds;
+        if (formation.Completed || (elapsed && State == FleetRuntimeState.Preparing && IsStationary && report.IsStationary))
+        {
+            formation.Completed = true;
+            _preparingVelocity = Twist2D.Zero;
+            _chassis.Update(Twist2D.Zero, dt);
+            State = FleetRuntimeState.Ready;
+            return true;
+        }
+        Volatile.Write(ref _automaticRequest,
+            new VelocityRequest(elapsed ? Twist2D.Zero : formation.Velocity, _clock.GetTimestamp()));
+        return false;
     }
 
     public void RequestStop() => Interlocked.Exchange(ref _stopRequested, 1);
@@ -902,7 +949,15 @@ public sealed class FleetRuntime
         {
             if (report?.SessionId == _session && report.LastAppliedCommandSequence >= _configuration!.Sequence)
             {
-                State = FleetRuntimeState.Ready;
+                // A pending formation velocity goes straight to preparation: Ready is its completion.
+                if (Volatile.Read(in _formationVelocity) is { Completed: false } formation)
+                {
+                    BeginPreparation(formation.Velocity);
+                }
+                else
+                {
+                    State = FleetRuntimeState.Ready;
+                }
             }
             else if (_clock.GetElapsedTime(_phaseStarted).TotalSeconds > 1.0)
             {
@@ -923,6 +978,10 @@ public sealed class FleetRuntime
         if (report.Fault.Length != 0)
         {
             throw new InvalidOperationException("从车故障：" + report.Fault);
+        }
+        if (UpdateFormationVelocity(report, dt))
+        {
+            return;
         }
         Twist2D request = ReadRequest(out long? automaticReceivedAt);
         // ReadRequest can stop the session, so the state is checked again.
@@ -995,10 +1054,10 @@ public sealed class FleetRuntime
         if (State == FleetRuntimeState.Preparing)
         {
             (Twist2D leaderBody, _) = FleetKinematics.Decompose(Layout!, _preparingVelocity);
-            // Driving starts only once the leader chassis reports Saturated for the prepared
-            // setpoint and the follower reports ready on the same revision.
+            // Driving starts only once the leader chassis reports NotReady (aligned, waiting for
+            // permission) for the prepared setpoint and the follower reports ready on the same revision.
             MultiSteerSetpointStatus prep = _chassis.UpdateFleet(leaderBody, false, dt);
-            if (prep == MultiSteerSetpointStatus.Saturated && report.Ready && report.PreparedMotionRevision == _revision)
+            if (prep == MultiSteerSetpointStatus.NotReady && report.Ready && report.PreparedMotionRevision == _revision)
             {
                 State = FleetRuntimeState.Driving;
             }
@@ -1428,7 +1487,7 @@ public sealed class FleetRuntime
             _blocked = true;
         }
         _followerReady = !_blocked && _sawPreparation
-            && (status is MultiSteerSetpointStatus.Running or MultiSteerSetpointStatus.Saturated
+            && (status is MultiSteerSetpointStatus.Running or MultiSteerSetpointStatus.NotReady
                 || trackingContinues);
         State = canMove && !_blocked ? FleetRuntimeState.Driving : FleetRuntimeState.Blocked;
         if (State == FleetRuntimeState.Driving && !IsZero(baseVelocity))
@@ -2040,6 +2099,7 @@ public sealed class FleetRuntime
         }
         Interlocked.Exchange(ref _startRequested, 0);
         Volatile.Write(ref _automaticRequest, null);
+        Volatile.Write(ref _formationVelocity, null);
         if (_ownsMotion)
         {
             _chassis.Stop();
@@ -2178,6 +2238,15 @@ public sealed class FleetRuntime
         + a.VyMetersPerSecond * b.VyMetersPerSecond;
 
     private sealed record VelocityRequest(Twist2D Velocity, long ReceivedAt);
+
+    private sealed class FormationVelocityRequest(Twist2D velocity, double durationSeconds, DateTime requestedAtUtc)
+    {
+        public Twist2D Velocity { get; } = velocity;
+        public double DurationSeconds { get; } = durationSeconds;
+        public DateTime RequestedAtUtc { get; } = requestedAtUtc;
+        public long? DrivingSince { get; set; }
+        public bool Completed { get; set; }
+    }
 
     internal sealed record FaultDiagnostic(DateTime OccurredAtUtc, string Reason);
 

@@ -4,7 +4,7 @@ public sealed partial class FleetTransport
 {
  internal async Task<FleetLeadershipReply>RequestLeadershipAsync()
  {
-  FleetLeadershipRequest request;long started;CancellationTokenSource cancellation;
+  FleetLeadershipRequest request;long started;CancellationTokenSource cancellation;FleetLeadershipReply?accepted=null;
   lock(_sync){EnsureRunning();request=_localLeadershipRequest??throw new InvalidOperationException("本车尚未发起建队请求。");
    // This timestamp starts the 3-second budget for the whole request.
    started=_clock.GetTimestamp();cancellation=_leadershipCancellation=new();}
@@ -17,7 +17,8 @@ public sealed partial class FleetTransport
     await Task.Delay(250,cancellation.Token).ConfigureAwait(false);
     EnsureRequestCurrent();
     try{var reply=await ExchangeAsync(FleetBinaryCodec.Encode(request),cancellation.Token).ConfigureAwait(false);
-     if(reply is FleetLeadershipReply leadership)return leadership;throw new IOException("建队请求回复类型或车号不匹配。");}
+     // A reply the peer has not accepted yet (its loop decides on the next cycle) is asked again.
+     if(reply is FleetLeadershipReply leadership){if(leadership.Accepted)return accepted=leadership;continue;}throw new IOException("建队请求回复类型或车号不匹配。");}
     catch(Exception error)
     {
      lock(_sync)
@@ -36,8 +37,9 @@ public sealed partial class FleetTransport
   finally
   {
    cancellation.Dispose();
-   // Clear only this call's own request and token, so a newer request is left intact.
-   lock(_sync){if(_localLeadershipRequest==request)_localLeadershipRequest=null;if(ReferenceEquals(_leadershipCancellation,cancellation))_leadershipCancellation=null;}
+   // Clear only this call's own request and token, so a newer request is left intact. A replied
+   // request stays until ApplyLocalLeadership has matched the reply against it.
+   lock(_sync){if(_localLeadershipRequest==request&&accepted is null)_localLeadershipRequest=null;if(ReferenceEquals(_leadershipCancellation,cancellation))_leadershipCancellation=null;}
   }
 
   void EnsureRequestCurrent(){

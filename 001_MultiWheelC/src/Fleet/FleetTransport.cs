@@ -247,7 +247,7 @@ public sealed partial class FleetTransport : IDisposable{
    // The reply must echo this vehicle's current request ID and make this vehicle the leader.
    if(request is null||!reply.Accepted||reply.RequestId!=request.RequestId||reply.LeaderVehicleId!=LocalVehicleId||reply.FollowerVehicleId!=_peerVehicleId)
     throw new InvalidOperationException("建队角色请求已取消或不匹配。");
-   ChangeRolesLocked(reply.LeaderVehicleId,reply.FollowerVehicleId);
+   ChangeRolesLocked(reply.LeaderVehicleId,reply.FollowerVehicleId);_localLeadershipRequest=null;
   }
  }
 

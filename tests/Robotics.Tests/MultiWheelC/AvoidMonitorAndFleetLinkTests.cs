@@ -1,0 +1,80 @@
+using System.Net;
+using System.Net.Sockets;
+using MultiWheelC;
+using MultiWheelC.Fleet;
+using VehicleMotionControl.Primitives;
+
+namespace Robotics.Tests.MultiWheelC;
+
+[Collection("PilotHost")]
+public sealed class AvoidMonitorTests(PilotHostFixture f)
+{
+    /// <summary>StandardInit's avoid monitor: once a host limit appears, every row lines up with the header.</summary>
+    [Fact]
+    public void AvoidMonitor_HostLimit_WritesRowsUnderTheHeader()
+    {
+        var conf = PilotDefinition.Conf;
+        var since = DateTime.UtcNow.AddSeconds(-1);
+        conf.AvoidMonitorRecordingEnabled = true;
+        f.Pilot.ThresSpeed = 0.5f;
+        try { Thread.Sleep(300); }
+        finally { f.Pilot.ThresSpeed = 1f; conf.AvoidMonitorRecordingEnabled = false; }
+        Thread.Sleep(200);
+        string file = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "log", "avoid"), $"*_Car{f.Pilot.CarNum}.csv")
+            .Single(p => File.GetLastWriteTimeUtc(p) >= since);
+        string[] lines = File.ReadAllLines(file);
+        string[] header = lines[1].Split(',');
+        string[][] rows = lines.Skip(2).Select(l => l.Split(',')).ToArray();
+        Assert.NotEmpty(rows);
+        Assert.All(rows, r => Assert.Equal(header.Length, r.Length));
+        Assert.Contains(rows, r => r[Array.IndexOf(header, "LimitMask")] == "1" && r[Array.IndexOf(header, "ThresSpeed")] == "0.5");
+    }
+}
+
+public sealed class FleetLinkTests
+{
+    [Fact]
+    public void FrameCodec_SplitAndCorruptInput_DecodesOnlyIntactFrames()
+    {
+        var id = Guid.NewGuid();
+        byte[] bad = FleetFrameCodec.Encode(Guid.NewGuid(), false, [9, 9]);
+        bad[^1] ^= 0xFF;
+        byte[] stream = [.. bad, .. FleetFrameCodec.Encode(id, true, [1, 2, 3])];
+        var decoder = new FleetFrameCodec.Decoder(1000);
+        var frames = decoder.Feed(stream.AsSpan(0, 30)).Concat(decoder.Feed(stream.AsSpan(30))).ToList();
+        var frame = Assert.Single(frames);
+        Assert.Equal((id, true), (frame.RequestId, frame.IsResponse));
+        Assert.Equal([1, 2, 3], frame.Payload);
+        Assert.Equal(1, decoder.RejectedFrames);
+    }
+
+    [Fact]
+    public void Kinematics_FleetTurn_GivesEachVehicleItsRigidBodyVelocity()
+    {
+        // The follower sits 1 m behind the origin facing backwards: fleet Vy -0.5 m/s is body Vy +0.5 m/s.
+        var layout = new FleetLayout(1, new Pose2D(1, 0, 0), 2, new Pose2D(-1, 0, Math.PI));
+        var (leader, follower) = FleetKinematics.Decompose(layout, new Twist2D(0, 0, 0.5));
+        Assert.Equal((0, 0.5), (Math.Round(leader.VxMetersPerSecond, 9), Math.Round(leader.VyMetersPerSecond, 9)));
+        Assert.Equal((0, 0.5), (Math.Round(follower.VxMetersPerSecond, 9), Math.Round(follower.VyMetersPerSecond, 9)));
+    }
+
+    [Fact]
+    public async Task HttpChannel_ExchangesWithPeerOnLoopback()
+    {
+        int portA = FreePort(), portB = FreePort();
+        using var a = new FleetHttpChannel($"http://127.0.0.1:{portA}/", $"http://127.0.0.1:{portB}/", 2000);
+        using var b = new FleetHttpChannel($"http://127.0.0.1:{portB}/", $"http://127.0.0.1:{portA}/", 2000);
+        a.Start(payload => payload);
+        b.Start(payload => [.. payload, 42]);
+        Assert.Equal([7, 42], await a.ExchangeAsync([7]));
+    }
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
