@@ -33,6 +33,8 @@ public sealed class CartRuntime : IDisposable
     }
 
     public CartDefinition Cart { get; }
+    /// <summary>The IO link to the upper host when the hosts are joined (params "PilotLinkPort"), else null.</summary>
+    public PilotLink Link { get; set; }
     public object ManualController { get; }
     public bool ManualControllerOpen { get; set; }
     public string ManualControllerStatus => (string)ManualController?.GetType().GetField("statusText")?.GetValue(ManualController);
@@ -114,12 +116,14 @@ public sealed class CartRuntime : IDisposable
         CartDefinition.ExpirePriority();
         // IO sync: the upper host's [AsUpperIO] values are written again before every scan.
         foreach (var (field, value) in _upperIo) field.SetValue(Cart, value);
+        Link?.BeforeScan();
         foreach (var routine in _routines)
         {
             if (now < routine.NextAt) continue;
             routine.NextAt = now + routine.Interval;
             Invoke(routine.Logic.GetType().Name, () => routine.Operation.Invoke(routine.Logic, new object[] { routine.Iteration++ }));
         }
+        Link?.AfterScan();
         if (ManualController == null || !ManualControllerOpen || now < _nextManualScan) return;
         _nextManualScan = now + ManualScanMilliseconds;
         if (CartDefinition.testPriority(ManualControllerPriority, ManualControllerPriorityDesc))

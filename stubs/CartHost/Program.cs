@@ -4,6 +4,7 @@
 //   set FIELD=VALUE       cart field, e.g. an [AsUpperIO] input        remote on|off     open/close the manual controller
 //   remote ITEM.M=VALUE   manual controller item, e.g. SpeedPad.y=0.5  press NAME        [IOObjectUtility] button
 //   wait MS               run the scan loop                            print F[,F...]    print fields
+//   joined MS             run the scan loop until the next joined upper host has left (at most MS)
 //   print lower|upper|monitor|params   print all fields of that kind; print remote: the manual controller's status   feed NAME         print a DObject feed's post count
 using CartActivator;
 using CartHost;
@@ -36,8 +37,12 @@ Directory.SetCurrentDirectory(workdir);
 var cartType = CartRuntime.FindCartType(typeof(MedullaAdapter.ParkingCartDefinition).Assembly, cartName);
 Console.WriteLine($"[host] cart {cartType.Name}, params {paramsPath}, working directory {workdir}");
 using var runtime = new CartRuntime(cartType);
-if (File.Exists(paramsPath)) runtime.ApplyInitParams(JObject.Parse(File.ReadAllText(paramsPath)));
+var hostParams = File.Exists(paramsPath) ? JObject.Parse(File.ReadAllText(paramsPath)) : new JObject();
+// "PilotLinkPort": the 127.0.0.1 port the upper host (PilotHost) joins on, see README "Joined hosts"; absent = runs alone.
+hostParams.Remove("PilotLinkPort", out var pilotLinkPort);
+runtime.ApplyInitParams(hostParams);
 runtime.Initialize();
+if (pilotLinkPort != null) runtime.Link = new PilotLink((MDCSToolBox.Medulla.Chassis.MultiWheel.MultiWheelCartDefinition)runtime.Cart, pilotLinkPort.Value<int>());
 
 for (int i = 0; i < tokens.Count; i++)
 {
@@ -51,6 +56,10 @@ for (int i = 0; i < tokens.Count; i++)
             case "remote": Assign(argument, runtime.SetControl); i++; break;
             case "press": runtime.Press(argument); Console.WriteLine($"[host] pressed {argument}"); i++; break;
             case "wait": runtime.Run(int.Parse(argument)); i++; break;
+            case "joined": // scan until the joined upper host has come and gone, at most MS (README "Joined hosts")
+                for (long end = Environment.TickCount64 + int.Parse(argument), sessions = runtime.Link?.Sessions ?? -1;
+                     Environment.TickCount64 < end && runtime.Link?.Sessions == sessions;) runtime.Run(100);
+                i++; break;
             case "feed":
                 Console.WriteLine($"{argument}.PostCount = {DObject.Find(argument)?.PostCount ?? 0}"); i++; break;
             case "print":
@@ -74,6 +83,7 @@ for (int i = 0; i < tokens.Count; i++)
     catch (Exception ex) { Console.WriteLine($"[host] {command} {argument}: {ex.GetBaseException().Message}"); }
 }
 Console.WriteLine("[host] shutdown");
+runtime.Link?.Dispose();
 runtime.Dispose();
 Console.WriteLine($"HardwareCommunicationStatus = {runtime.Format("HardwareCommunicationStatus")}");
 

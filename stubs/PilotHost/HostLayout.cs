@@ -209,7 +209,7 @@ public sealed class HostLayout
 
     /// <summary>
     /// A camera over a world scene: every interval it samples the flat ground around the camera
-    /// (100 mm grid) and the vertical faces of the scene's boxes (20 mm wide, 25 mm high), moves
+    /// (100 mm grid) and the vertical faces of the scene's boxes (20 mm wide, 50 mm high), moves
     /// them into the camera frame by the simulated pose (DetourInterface.lastLocation) and the
     /// camera mount, keeps those within the horizontal field of view and publishes them as one
     /// frame of N x 1 points.
@@ -241,14 +241,14 @@ public sealed class HostLayout
                     if (p.X > 0 && Math.Abs(Math.Atan2(p.Y, p.X)) <= driver.FovDeg * rad / 2) points.Add(p);
                 }
                 // ground ahead of the camera, in the car frame
-                for (float gx = 0; gx <= 4000; gx += 100)
-                for (float gy = -1500; gy <= 1500; gy += 100)
+                for (float gx = 0; gx <= 3000; gx += 100)
+                for (float gy = -1200; gy <= 1200; gy += 100)
                 {
                     float cx = camera.x + gx * cy - gy * sy, cyy = camera.y + gx * sy + gy * cy;
                     Add((float)pose.x + cx * pc - cyy * ps, (float)pose.y + cx * ps + cyy * pc, 0);
                 }
                 foreach (var b in driver.SceneBoxes)
-                    for (float h = 0; h <= b[4]; h += 25)
+                    for (float h = 0; h <= b[4]; h += 50)
                     {
                         for (float x = b[0]; x <= b[2]; x += 20) { Add(x, b[1], h); Add(x, b[3], h); }
                         for (float y = b[1]; y <= b[3]; y += 20) { Add(b[0], y, h); Add(b[2], y, h); }

@@ -84,7 +84,8 @@ public sealed class HostRuntime : IDisposable
 
         var simulator = new ChassisSimulator(layout.Simulation, layout.CreateChassis(), pilot);
         BasicPilotBase.ChassisFactory = () => simulator.Chassis;
-        simulator.Start();
+        // Joined with CartHost (config "CartLinkAddress", README "Joined hosts"): the cart's feedback replaces the simulation.
+        if (CartLink.FromConfig(configPath, pilot, simulator.Chassis, layout.Simulation) == null) simulator.Start();
         layout.StartSensors();
         // The lower layer must have published feedback before the plug-in starts its motions.
         Thread.Sleep(100);

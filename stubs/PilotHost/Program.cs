@@ -119,6 +119,8 @@ public static class Program
                 Console.WriteLine($"[host] {rest[1]} status: {Newtonsoft.Json.JsonConvert.SerializeObject(component.getStatus())}");
                 method.Invoke(component, null);
                 Console.WriteLine($"[host] pressed {rest[1]}.{rest[2]}(); status: {Newtonsoft.Json.JsonConvert.SerializeObject(component.getStatus())}");
+                Thread.Sleep(500);
+                Console.WriteLine($"[host] {rest[1]} status 0.5 s later: {Newtonsoft.Json.JsonConvert.SerializeObject(component.getStatus())}");
                 host.PrintState();
                 return 0;
             }

@@ -184,7 +184,13 @@ internal sealed class LongitudinalSolutionValidator
             return false;
         }
 
-        validated = new LongitudinalCandidate(candidate.KnotTimes, candidate.S, candidate.U, candidate.A, candidate.J);
+        // The start was checked to lie within the boundary tolerances; the published candidate starts
+        // exactly at the measured state, so a trajectory planned from a handoff joins it exactly.
+        double[] s = candidate.S.ToArray(), u = candidate.U.ToArray(), a = candidate.A.ToArray();
+        s[0] = 0.0;
+        u[0] = input.InitialProgressSpeedMetersPerSecond;
+        a[0] = input.InitialAccelerationMetersPerSecondSquared;
+        validated = new LongitudinalCandidate(candidate.KnotTimes, s, u, a, candidate.J);
         status = EmPlanningStatus.Success;
         return true;
     }
