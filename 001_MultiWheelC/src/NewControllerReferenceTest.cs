@@ -227,7 +227,7 @@ namespace MultiWheelC
                     0.0f,
                     0.0f);
                 VehicleState finalVehicleState;
-                if (_stateProvider.TryGetState(out finalVehicleState))
+                if (stateProvider.TryGetState(out finalVehicleState))
                     recorder.UpdateProcessedState(finalVehicleState);
             }
             finally

@@ -207,7 +207,7 @@ namespace MultiWheelC
                 // cycle.
                 Thread.Sleep(400);
                 recorder.UpdateCommand(0f, 0f);
-                if (_stateProvider.TryGetState(out VehicleState finalState))
+                if (stateProvider.TryGetState(out VehicleState finalState))
                     recorder.UpdateProcessedState(finalState);
             }
             finally
