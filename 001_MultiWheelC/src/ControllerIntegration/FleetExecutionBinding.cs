@@ -328,7 +328,7 @@ public sealed class FleetExecutionBinding
                 // prior session in a running or stopped state. Until then the phase stays paused.
                 if (session == Guid.Empty && report is not null &&
                     report.SessionId != Guid.Empty && report.SessionId != priorSession &&
-                    value is FleetRuntimeState.Driving or FleetRuntimeState.Ready
+                    value is FleetRuntimeState.Driving or FleetRuntimeState.Preparing or FleetRuntimeState.Ready
                         or FleetRuntimeState.Stopped or FleetRuntimeState.ObservationPaused)
                     session = report.SessionId;
                 if (session == Guid.Empty) return VehicleControlCycleMode.Paused;
@@ -339,9 +339,9 @@ public sealed class FleetExecutionBinding
                     throw new InvalidOperationException("Fleet was reconfigured during this task phase.");
                 if (value == FleetRuntimeState.ObservationPaused)
                     return VehicleControlCycleMode.Paused;
-                if (value is not (FleetRuntimeState.Driving or FleetRuntimeState.Ready or FleetRuntimeState.Stopped))
+                if (value is not (FleetRuntimeState.Driving or FleetRuntimeState.Preparing or FleetRuntimeState.Ready or FleetRuntimeState.Stopped))
                     throw new InvalidOperationException("Fleet phase ended without its matching stop request.");
-                return value switch { FleetRuntimeState.Driving => VehicleControlCycleMode.Executing,
+                return value switch { FleetRuntimeState.Driving => VehicleControlCycleMode.Executing, FleetRuntimeState.Preparing => VehicleControlCycleMode.Preparing,
                     FleetRuntimeState.Ready => VehicleControlCycleMode.Paused, _ => VehicleControlCycleMode.Stop };
             }
         }
