@@ -13,7 +13,7 @@ public sealed class AprilTagRelativePoseProvider
 
     public bool IsTemporaryMiss { get; private set; }
     public AprilTagHeadingSource? Source { get; private set; }
-    public bool IsHeld => Source == AprilTagHeadingSource.RotationMatrixHold;
+    public bool IsHeld => Source == AprilTagHeadingSource.SingleHeld;
     public string LastFailureReason { get; private set; } = string.Empty;
 
     public AprilTagRelativePoseProvider(
@@ -72,7 +72,7 @@ public sealed class AprilTagRelativePoseProvider
             }
 
             // Held headings are accepted and make IsHeld true.
-            if (m1Pose.Source is not AprilTagHeadingSource.RotationMatrix and not AprilTagHeadingSource.RotationMatrixHold)
+            if (m1Pose.Source is not AprilTagHeadingSource.DualRgbd and not AprilTagHeadingSource.DualRgbFallback and not AprilTagHeadingSource.SingleHeld)
                 return Fail("检测位姿来源无法识别。");
 
             twoLegPoseInObserver = new Pose2D(

@@ -19,10 +19,13 @@ public class AprilTagRelativePoseTrackerTests
         var tracker = Tracker();
 
         Assert.True(tracker.TryGetPose(Frame(T0, (1, 1.2f, 0.1f, AprilTagPoseSource.Rgbd), (2, 0.855f, 0.1f, AprilTagPoseSource.Rgbd)), T0, out var pose));
-        Assert.Equal(AprilTagHeadingSource.RotationMatrix, pose.Source);
+        Assert.Equal(AprilTagHeadingSource.DualRgbd, pose.Source);
         Assert.Equal(1.0275, pose.CenterMeters.X, 3);
         Assert.Equal(0.1, pose.CenterMeters.Y, 3);
         Assert.Equal(Math.PI / 2, pose.YawRadians, 3);
+        // Two RGB-only tags (no depth) are the fallback pair.
+        Assert.True(tracker.TryGetPose(Frame(T0, (1, 1.2f, 0.1f, AprilTagPoseSource.Rgb), (2, 0.855f, 0.1f, AprilTagPoseSource.Rgb)), T0, out pose));
+        Assert.Equal(AprilTagHeadingSource.DualRgbFallback, pose.Source);
 
         // 0.36 m apart is outside 0.345 ± 0.010.
         Assert.False(tracker.TryGetPose(Frame(T0, (1, 1.2f, 0f, AprilTagPoseSource.Rgbd), (2, 0.84f, 0f, AprilTagPoseSource.Rgbd)), T0, out _));
@@ -37,7 +40,7 @@ public class AprilTagRelativePoseTrackerTests
 
         var t1 = T0.AddMilliseconds(100);
         Assert.True(tracker.TryGetPose(Frame(t1, (2, 0.9f, 0.2f, AprilTagPoseSource.Rgb)), t1, out var held));
-        Assert.Equal(AprilTagHeadingSource.RotationMatrixHold, held.Source);
+        Assert.Equal(AprilTagHeadingSource.SingleHeld, held.Source);
         Assert.Equal(1.0725, held.CenterMeters.X, 3);
         Assert.Equal(Math.PI / 2, held.YawRadians, 3);
 

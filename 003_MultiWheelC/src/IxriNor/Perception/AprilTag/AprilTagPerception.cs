@@ -34,7 +34,7 @@ public sealed class AprilTagPerception : IDisposable
         if (age < TimeSpan.Zero || age > _options.TargetPoseMaxAge) return false;
         // A held pose expires on the age of the pair that gave its heading, not on its own capture
         // time, so the heading cannot outlive TargetSingleHold.
-        if (snapshot.Pose.Source == AprilTagHeadingSource.RotationMatrixHold &&
+        if (snapshot.Pose.Source == AprilTagHeadingSource.SingleHeld &&
             now - snapshot.HeadingCapturedAtUtc > _options.TargetSingleHold)
             return false;
         pose = snapshot.Pose;
@@ -207,9 +207,9 @@ public sealed class AprilTagPerception : IDisposable
                 TargetPoseSnapshot? targetPose = null;
                 if (targetTracker is not null && targetTracker.TryGetPose(result, DateTime.UtcNow, out var relativePose))
                 {
-                    // Only pair poses advance the heading time. RotationMatrixHold snapshots carry the
+                    // Only pair poses advance the heading time. SingleHeld snapshots carry the
                     // time of the last pair.
-                    if (relativePose.Source != AprilTagHeadingSource.RotationMatrixHold)
+                    if (relativePose.Source != AprilTagHeadingSource.SingleHeld)
                         lastPairCaptureUtc = relativePose.CapturedAtUtc;
                     targetPose = new TargetPoseSnapshot(relativePose, lastPairCaptureUtc);
                 }
@@ -372,11 +372,15 @@ public sealed class AprilTagRelativePoseTracker
             // atan2 = π/2, and the sum π wraps to -π. Vector (1, 0) gives π/2.
             var yaw = Math.Atan2(vector.Y, vector.X) + Math.PI / 2;
             if (yaw >= Math.PI) yaw -= Math.PI * 2;
+            var source = leftObservation.PoseSource == AprilTagPoseSource.Rgb &&
+                         rightObservation.PoseSource == AprilTagPoseSource.Rgb
+                ? AprilTagHeadingSource.DualRgbFallback
+                : AprilTagHeadingSource.DualRgbd;
             _lastPairCapture = capture;
             _lastPairVector = vector;
             _lastPairYaw = yaw;
             _hasPair = true;
-            pose = new AprilTagRelativePose((leftPosition + rightPosition) / 2, yaw, capture, AprilTagHeadingSource.RotationMatrix);
+            pose = new AprilTagRelativePose((leftPosition + rightPosition) / 2, yaw, capture, source);
             LastFailureReason = string.Empty;
             return true;
         }
@@ -395,7 +399,7 @@ public sealed class AprilTagRelativePoseTracker
         // _lastPairVector runs from right to left, so a lone right tag is shifted by +half of it
         // and a lone left tag by -half to reach the pair centre.
         var center = left is null ? singlePosition + _lastPairVector / 2 : singlePosition - _lastPairVector / 2;
-        pose = new AprilTagRelativePose(center, _lastPairYaw, capture, AprilTagHeadingSource.RotationMatrixHold);
+        pose = new AprilTagRelativePose(center, _lastPairYaw, capture, AprilTagHeadingSource.SingleHeld);
         LastFailureReason = string.Empty;
         return true;
     }

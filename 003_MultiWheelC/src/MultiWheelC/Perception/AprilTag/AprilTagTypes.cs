@@ -29,11 +29,12 @@ public readonly struct AprilTagObservation
     }
 }
 
-/// <summary>整车航向的来源：两Tag同帧求得，或单Tag沿用上次两Tag航向。</summary>
+/// <summary>整车航向的来源。</summary>
 public enum AprilTagHeadingSource
 {
-    RotationMatrix,
-    RotationMatrixHold,
+    DualRgbd,
+    DualRgbFallback,
+    SingleHeld,
 }
 
 /// <summary>参评Tag的深度来源；RGB只代表深度缺失时的单目补点。</summary>
