@@ -101,13 +101,13 @@ namespace MultiWheelC
             // records made in the same millisecond.
             var path = Path.Combine(directory, FormattableString.Invariant(
                 $"jump_{time:yyyyMMdd_HHmmss_fff}_{tick}_Car{pilot.CarNum}.txt"));
-            var text =
-                FormattableString.Invariant($"时间: {time:yyyy-MM-dd HH:mm:ss.fff}\r\n") +
-                FormattableString.Invariant($"跳变: {error:F3} m\r\n") +
-                FormattableString.Invariant($"跳变前: x={before.XMeters:F3} y={before.YMeters:F3} m\r\n") +
-                FormattableString.Invariant($"跳变后: x={after.XMeters:F3} y={after.YMeters:F3} m\r\n") +
-                FormattableString.Invariant($"朝向: {after.YawRadians * 180.0 / Math.PI:F1}°\r\n") +
-                FormattableString.Invariant($"速度: vx={velocity.VxMetersPerSecond:F3} vy={velocity.VyMetersPerSecond:F3} m/s\r\n");
+            var text = string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                $"时间: {time:yyyy-MM-dd HH:mm:ss.fff}\r\n" +
+                $"跳变: {error:F3} m\r\n" +
+                $"跳变前: x={before.XMeters:F3} y={before.YMeters:F3} m\r\n" +
+                $"跳变后: x={after.XMeters:F3} y={after.YMeters:F3} m\r\n" +
+                $"朝向: {after.YawRadians * 180.0 / Math.PI:F1}°\r\n" +
+                $"速度: vx={velocity.VxMetersPerSecond:F3} vy={velocity.VyMetersPerSecond:F3} m/s\r\n");
             // The status names the path before the write finishes; a failure overwrites it later.
             pilot.DetourJumpStatus = "已记录 " + path;
             // The write runs off the caller's thread so Observe does not wait on disk.

@@ -197,10 +197,11 @@ namespace MultiWheelC.BlindWalk
             // instead of throwing.
             if (self == null)
                 return "AlarmLevel=;AlarmInfo=;enc=-";
-            return FormattableString.Invariant($"AlarmLevel={self.AlarmLevel};AlarmInfo={self.AlarmInfo};") +
-                FormattableString.Invariant($"vx={self.ActualBodyVx:F4};vy={self.ActualBodyVy:F4};w={self.ActualBodyOmega:F4};") +
-                FormattableString.Invariant($"vValid={(self.ActualBodyVelocityValid ? 1 : 0)};") +
-                FormatEncoderSnapshot(self);
+            return string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                $"AlarmLevel={self.AlarmLevel};AlarmInfo={self.AlarmInfo};" +
+                $"vx={self.ActualBodyVx:F4};vy={self.ActualBodyVy:F4};w={self.ActualBodyOmega:F4};" +
+                $"vValid={(self.ActualBodyVelocityValid ? 1 : 0)};" +
+                $"{FormatEncoderSnapshot(self)}");
         }
 
         private static string FormatEncoderSnapshot(PilotDefinition self)
@@ -209,10 +210,11 @@ namespace MultiWheelC.BlindWalk
                 return "enc=-";
             // The eight positions use a fixed key order so log lines can be compared field by
             // field.
-            return FormattableString.Invariant($"LFL={self.LFLActualPos:F1};LFR={self.LFRActualPos:F1};") +
-                FormattableString.Invariant($"RFL={self.RFLActualPos:F1};RFR={self.RFRActualPos:F1};") +
-                FormattableString.Invariant($"LRL={self.LRLActualPos:F1};LRR={self.LRRActualPos:F1};") +
-                FormattableString.Invariant($"RRL={self.RRLActualPos:F1};RRR={self.RRRActualPos:F1}");
+            return string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                $"LFL={self.LFLActualPos:F1};LFR={self.LFRActualPos:F1};" +
+                $"RFL={self.RFLActualPos:F1};RFR={self.RFRActualPos:F1};" +
+                $"LRL={self.LRLActualPos:F1};LRR={self.LRRActualPos:F1};" +
+                $"RRL={self.RRLActualPos:F1};RRR={self.RRRActualPos:F1}");
         }
 
         private static string TrimInfo(string info)
