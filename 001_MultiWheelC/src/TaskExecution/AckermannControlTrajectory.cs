@@ -294,7 +294,7 @@ namespace MultiWheelC.TaskExecution
                     throw new ArgumentException("Control conversion requires one direction segment with consistent signed speed.", nameof(trajectory));
                 // A non-default boundary type is allowed only at the terminal PathS.
                 if (point.PathS < terminal.PathS && point.BoundaryType != EmBoundaryType.None)
-                    throw new ArgumentException("An action or terminal boundary cannot occur inside a continuous control trajectory.", nameof(trajectory));
+                    throw new ArgumentException("A terminal boundary cannot occur inside a continuous control trajectory.", nameof(trajectory));
                 if (!trailingBoundary && point.PathS > first.PathS && point.SignedLongitudinalVelocity == 0.0)
                     throw new ArgumentException("An internal stop requires a separate execution phase.", nameof(trajectory));
                 if (previous != null && (point.TimeFromStart <= previous.TimeFromStart || point.PathS < previous.PathS))

@@ -189,7 +189,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
             || optimized.Metadata.Direction != TravelDirection.Forward)
         {
             throw new InvalidOperationException(
-                "Path connection returned a candidate with mismatching identity, direction or terminal mode.");
+                "Path connection returned a candidate with mismatching identity or direction.");
         }
 
         // The heading is not compared, because the connection planner may choose the start
@@ -362,7 +362,7 @@ public sealed class AckermannEmPlanner : IAckermannPlanner
             || optimized.Metadata.Direction != reference.Segment.Direction)
         {
             throw new InvalidOperationException(
-                "EM returned a candidate with mismatching identity, direction or terminal mode.");
+                "EM returned a candidate with mismatching identity or direction.");
         }
         // The trimmed reference starts at S 0 on the origin, so the last execution point's
         // ReferenceS is the distance actually planned. Adding the origin gives route S: an origin
