@@ -1,16 +1,15 @@
 /* Stand-in for the USB-CAN adapter's libcontrolcan.so (the VCI API exactly as 004's CanCommunication declares it).
  * No adapter: behind the two channels sit plain simulated CAN nodes.
- *   drive channel (CONTROLCAN_DRIVE_CHANNEL, default 0): drives 1-8, steering encoders 9-12;
+ *   drive channel 0: drives 1-8, steering encoders 9-12;
  *   the other channel: arm drives 20-21, the ultrasonic controller (0x301 in, 0x401/0x6DF/0x6E0 out).
  * Drives: NMT start/stop/pre-operational/reset, the CiA-402 control-word sequence (0x06, 0x07, 0x0F, fault
  * reset 0x86), TPDO 0x180+n [status][error][mode][current] and 0x280+n [position][velocity] every period while
  * operational, velocity = the commanded one while enabled, position integrated; node-guarding replies (RTR
  * 0x700+n) with the toggle bit. CONTROLCAN_STARTUP_FAULT=<hex code> starts every drive in fault with that EMCY code.
- * Encoders: each module turns at (vRight - vLeft) / track from its two wheel speeds (wheel diameter, reduction
- * ratio and track from CONTROLCAN_WHEEL_DIAMETER_MM 85, CONTROLCAN_REDUCTION_RATIO 8, CONTROLCAN_MODULE_TRACK_MM
- * 160); counts = (CONTROLCAN_STEERING_ZERO_DEG, default 180, + angle) / 360 * 5 * 4096.
- * Ultrasonic: query reply, matrix-setting echo, then matrix distances (cm) every 100 ms, read from the file
- * CONTROLCAN_ULTRASONIC_FILE (re-read each time) or the list CONTROLCAN_ULTRASONIC_CM, default 200 each. */
+ * Encoders: each module turns at (vRight - vLeft) / track from its two wheel speeds (wheel diameter 85 mm, reduction
+ * ratio 8, track 160 mm); counts = (180 + angle) / 360 * 5 * 4096.
+ * Ultrasonic: query reply, matrix-setting echo, then matrix distances (cm) every 100 ms, read from the list
+ * CONTROLCAN_ULTRASONIC_CM, default 200 each. */
 #include <math.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -53,7 +52,6 @@ static double angle[4], t_last, t_open, t_pdo, t_sonic;
 static int drive_ch, sonic_matrix, sonic_probes;
 
 static double now_s(void) { struct timespec t; clock_gettime(CLOCK_MONOTONIC, &t); return t.tv_sec + t.tv_nsec * 1e-9; }
-static double env_num(const char *name, double fallback) { const char *v = getenv(name); return v && *v ? strtod(v, NULL) : fallback; }
 
 static void push(int ch, uint32_t id, const uint8_t *data, int len)
 {
@@ -78,7 +76,7 @@ static void power_on(drive_t *d)
 static void reset_all(void)
 {
     memset(chans, 0, sizeof chans);
-    drive_ch = (int)env_num("CONTROLCAN_DRIVE_CHANNEL", 0) ? 1 : 0;
+    drive_ch = 0;
     for (int i = 0; i < NDRIVE; i++) {
         drives[i].node = i < 8 ? i + 1 : i + 12;
         drives[i].ch = i < 8 ? drive_ch : 1 - drive_ch;
@@ -110,20 +108,18 @@ static void control(drive_t *d, uint16_t cw)
 static double wheel_speed(const drive_t *d) /* m/s of the motor's wheel, in the motor's own sense */
 {
     double rpm = d->velocity * 1875.0 / 33554432.0;
-    return rpm * M_PI * env_num("CONTROLCAN_WHEEL_DIAMETER_MM", 85) / env_num("CONTROLCAN_REDUCTION_RATIO", 8) / 60000.0;
+    return rpm * M_PI * 85 / 8 / 60000.0;
 }
 
 static void read_distances(uint8_t *cm)
 {
     char buf[512] = "";
-    const char *path = getenv("CONTROLCAN_ULTRASONIC_FILE"), *list = getenv("CONTROLCAN_ULTRASONIC_CM");
-    FILE *f = path ? fopen(path, "r") : NULL;
-    if (f) { buf[fread(buf, 1, sizeof buf - 1, f)] = 0; fclose(f); }
-    else if (list) snprintf(buf, sizeof buf, "%s", list);
+    const char *list = getenv("CONTROLCAN_ULTRASONIC_CM");
+    if (list) snprintf(buf, sizeof buf, "%s", list);
     char *p = buf;
     for (int i = 0; i < 12; i++) {
         char *end; long v = strtol(p, &end, 10);
-        if (end == p) { cm[i] = i == 0 || (!path && !list) ? 200 : cm[i - 1]; continue; }
+        if (end == p) { cm[i] = i == 0 || !list ? 200 : cm[i - 1]; continue; }
         cm[i] = (uint8_t)(v < 0 ? 0 : v > 255 ? 255 : v);
         p = end; while (*p == ',' || *p == ' ' || *p == '\n' || *p == '\t' || *p == ';') p++;
     }
@@ -139,10 +135,10 @@ static void advance(void)
         d->velocity = d->status == ENABLED && d->nmt == 5 && d->mode == -3 ? d->command : 0;
         d->position += d->velocity * 1875.0 / 33554432.0 / 60.0 * 65536.0 * dt;
     }
-    double track = env_num("CONTROLCAN_MODULE_TRACK_MM", 160) / 1000.0;
+    double track = 0.160;
     for (int m = 0; m < 4; m++) /* left wheel = +motor 2m+1, right wheel = -motor 2m+2 (the cart's direction signs) */
         angle[m] += (-wheel_speed(&drives[2 * m + 1]) - wheel_speed(&drives[2 * m])) / track * 180.0 / M_PI * dt;
-    double period = env_num("CONTROLCAN_PERIOD_MS", 20) / 1000.0;
+    double period = 0.020;
     if (t - t_pdo >= period) {
         t_pdo = t;
         uint8_t p[8];
@@ -156,7 +152,7 @@ static void advance(void)
             push(d->ch, 0x280 + d->node, p, 8);
         }
         /* encoder nodes 9-12 = LF, RF, LR, RR; modules in drive order LF(1,2), RF(3,4), LR(5,6), RR(7,8) */
-        double zero = env_num("CONTROLCAN_STEERING_ZERO_DEG", 180);
+        double zero = 180;
         for (int m = 0; m < 4; m++) {
             memset(p, 0, 8);
             put32(p, (uint32_t)llround((zero + angle[m]) / 360.0 * 5.0 * 4096.0));

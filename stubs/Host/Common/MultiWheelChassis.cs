@@ -25,8 +25,6 @@ namespace CommonUsage.Chassis
         public bool PreferMinimumSteeringTravel;
         public bool LastRotateAligned;
         public string LastMotionDecomposeFailureReason;
-        /// <summary>Interval passed with the last legacy command (null when none).</summary>
-        public TimeSpan? LastCommandInterval;
 
         public List<SteerWheel> GetSteerWheels() => _wheels;
 
@@ -40,7 +38,6 @@ namespace CommonUsage.Chassis
         {
             lock (_sync)
             {
-                LastCommandInterval = interval;
                 float yaw = -_originBias.Z * MathF.PI / 180f;
                 float c = MathF.Cos(yaw), s = MathF.Sin(yaw);
                 float omega = wDeg * MathF.PI / 180f;

@@ -1,5 +1,5 @@
 // Stand-in for the upper host's ClumsyCore.DriveTask: runs a movement coroutine on its own thread, one MoveNext() per tick.
-// Hooks: DriveTask.TickInterval (static, tick period); DriveTask.Ended (static, called when any task has ended).
+// Hook: DriveTask.TickInterval (static, tick period).
 using System.Threading;
 
 namespace ClumsyCore
@@ -16,7 +16,6 @@ namespace ClumsyCore
         public const int StoppedByRequest = 1;
 
         public static TimeSpan TickInterval = TimeSpan.FromMilliseconds(20);
-        public static Action<DriveTask> Ended;
 
         private static readonly List<DriveTask> Running = new();
         private readonly ManualResetEventSlim _done = new(false);
@@ -84,7 +83,6 @@ namespace ClumsyCore
                 }
                 lock (Running) Running.Remove(this);
                 _done.Set();
-                try { Ended?.Invoke(this); } catch (Exception ex) { Foundation.Chronicle.Log(ex.ToString()); }
             }
         }
     }
