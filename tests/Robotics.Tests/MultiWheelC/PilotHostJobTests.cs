@@ -162,6 +162,15 @@ public sealed class PilotHostJobTests(PilotHostFixture f)
     }
 
     [Fact]
+    public void NewControllerStraight_StopWhileTracking_EndsWithoutFaultAndSavesCsv()
+    {
+        var since = DateTime.UtcNow;
+        // TestStop clears the test's provider while Test() still waits on the drive task.
+        Assert.True(Run(new NewControllerStraight4mTest(), "0\n", stopAfterMs: 2000));
+        Assert.Equal(2, NewFiles(TrackingExperimentRecorder.DefaultOutputDirectory, since).Length);
+    }
+
+    [Fact]
     public void UltrasonicAndGaSwitches_TestsAndAgvMethodsSetTheShields()
     {
         Assert.True(Run("超声避障-关（临时）"));
