@@ -1,5 +1,6 @@
 // Stand-in for the lower "cart" host's MDCSToolBox.Medulla.Chassis.MultiWheel.MultiWheelAlarmRoutine<T> (see README.md,
-// "Stand-ins"): collects the alarms SetOtherAlarms registers into AlarmLevel and AlarmInfo.
+// "Stand-ins"): raises level-2 alarms for the base fields it owns (EmergencyPressed, the wheel drives' *ErrorCode) and
+// collects them with the alarms SetOtherAlarms registers into AlarmLevel and AlarmInfo.
 using CartActivator;
 
 namespace MDCSToolBox.Medulla.Chassis.MultiWheel;
@@ -19,6 +20,15 @@ public abstract class MultiWheelAlarmRoutine<T> : LadderLogic<T> where T : Multi
         if (!_initialized)
         {
             _initialized = true;
+            AddAlarm("急停", 2, () => cart.EmergencyPressed != 0);
+            AddAlarm("左前左轮驱动报警", 2, () => cart.LeftFrontLeftErrorCode != 0);
+            AddAlarm("左前右轮驱动报警", 2, () => cart.LeftFrontRightErrorCode != 0);
+            AddAlarm("左后左轮驱动报警", 2, () => cart.LeftRearLeftErrorCode != 0);
+            AddAlarm("左后右轮驱动报警", 2, () => cart.LeftRearRightErrorCode != 0);
+            AddAlarm("右前左轮驱动报警", 2, () => cart.RightFrontLeftErrorCode != 0);
+            AddAlarm("右前右轮驱动报警", 2, () => cart.RightFrontRightErrorCode != 0);
+            AddAlarm("右后左轮驱动报警", 2, () => cart.RightRearLeftErrorCode != 0);
+            AddAlarm("右后右轮驱动报警", 2, () => cart.RightRearRightErrorCode != 0);
             SetOtherAlarms();
         }
         int level = 0;
