@@ -80,7 +80,8 @@ for (int i = 0; i < tokens.Count; i++)
             default: Console.WriteLine($"[host] unknown command {command}"); break;
         }
     }
-    catch (Exception ex) { Console.WriteLine($"[host] {command} {argument}: {ex.GetBaseException().Message}"); }
+    // Only commands with an argument throw, before their i++: skip the argument so it is not run as a command.
+    catch (Exception ex) { Console.WriteLine($"[host] {command} {argument}: {ex.GetBaseException().Message}"); i++; }
 }
 Console.WriteLine("[host] shutdown");
 runtime.Link?.Dispose();
