@@ -48,7 +48,8 @@ public sealed class CartLink
 
     /// <summary>
     /// Joins the cart host when the config file names "CartLinkAddress": connects, starts the exchange and waits
-    /// for the cart's first answer. Null when the setting is absent (PilotHost runs alone).
+    /// for the cart's first answer. Null when the setting is absent (PilotHost runs alone); exits with 1 when the cart
+    /// host can't be reached.
     /// </summary>
     public static CartLink FromConfig(string configPath, BasicPilotBase pilot, MultiWheelChassis chassis, SimulationSettings settings)
     {
@@ -56,7 +57,12 @@ public sealed class CartLink
         if (string.IsNullOrEmpty(address)) return null;
         int colon = address.LastIndexOf(':');
         var client = new TcpClient { NoDelay = true };
-        client.Connect(address[..colon], int.Parse(address[(colon + 1)..]));
+        try { client.Connect(address[..colon], int.Parse(address[(colon + 1)..])); }
+        catch (SocketException ex)
+        {
+            Console.Error.WriteLine($"[link] the cart host at {address} can't be reached: {ex.Message}");
+            Environment.Exit(1);
+        }
         var link = new CartLink(pilot, chassis, settings, client);
         new Thread(link.Loop) { IsBackground = true, Name = "CartLink" }.Start();
         var clock = Stopwatch.StartNew();
