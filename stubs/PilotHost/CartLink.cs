@@ -6,12 +6,12 @@
 // ClumsyControl; the pose (DetourInterface.lastLocation) is integrated from the cart's ActualBodyVx/Vy/Omega.
 using System.Diagnostics;
 using System.Net.Sockets;
-using System.Reflection;
 using ClumsyCore.Interfaces;
 using CommonUsage.Chassis;
 using MDCSToolBox.Clumsy.Pilot;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using static HostLink.LinkFields;
 
 namespace PilotHost;
 
@@ -137,26 +137,6 @@ public sealed class CartLink
             host.ClumsyControl = message["clumsy"]?.Value<bool>() ?? false;
             var command = chassis?.GetCarSpeed(false);
             if (command != null) (host.ClumsySpeedX, host.ClumsySpeedY, host.ClumsySpeedW) = (command.Vx, command.Vy, command.Vw);
-        }
-    }
-
-    /// <summary>The fields of an IO kind ("AsUpperIO"/"AsLowerIO"), found by the attribute's name as the hosts match them.</summary>
-    public static IEnumerable<FieldInfo> IoFields(object definition, string kind) =>
-        definition.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)
-            .Where(f => f.GetCustomAttributes(true).Any(a => a.GetType().Name is var n && (n == kind || n == kind + "Attribute")));
-
-    public static JObject Collect(object definition, string kind) =>
-        new(IoFields(definition, kind).Select(f => new JProperty(f.Name, JToken.FromObject(f.GetValue(definition) ?? JValue.CreateNull()))));
-
-    /// <summary>Sets the fields of that IO kind the values name; names the definition lacks or values that don't convert are skipped.</summary>
-    public static void Apply(object definition, JObject values, string kind)
-    {
-        if (values == null) return;
-        foreach (var field in IoFields(definition, kind))
-        {
-            if (values[field.Name] is not { } value) continue;
-            try { field.SetValue(definition, value.ToObject(field.FieldType)); }
-            catch (Exception ex) when (ex is FormatException or InvalidCastException or ArgumentException or OverflowException or JsonException) { }
         }
     }
 }
