@@ -44,7 +44,7 @@ public sealed class ChassisSimulator
     double _x, _y, _th; // mm, mm, rad
     double _vx, _vy, _w; // body frame, m/s and rad/s
     double _leftArm, _rightArm;
-    int _sequence, _ultrasonicSequence;
+    int _sequence, _ultrasonicSequence, _odometryTag;
 
     public ChassisSimulator(SimulationSettings settings, MultiWheelChassis chassis, object pilot)
     {
@@ -128,7 +128,9 @@ public sealed class ChassisSimulator
                 float command = Math.Clamp(wheel.GetSendAngle(), wheel.AngleLowerLimit, wheel.AngleUpperLimit);
                 float step = (float)Math.Clamp(command - angle, -rate, rate);
                 angle += step;
-                float speed = wheel.FeedbackSpeed + (float)((wheel.GetSendSpeed() - wheel.FeedbackSpeed) * lag);
+                // The lower layer caps each module's speed at the pilot's avoidance limit TheoryThresSpeed (m/s).
+                float cap = Math.Max(0f, ReadFloat("TheoryThresSpeed"));
+                float speed = wheel.FeedbackSpeed + (float)((Math.Clamp(wheel.GetSendSpeed(), -cap, cap) - wheel.FeedbackSpeed) * lag);
                 if (!float.IsFinite(speed)) speed = 0;
                 wheel.FeedbackAngle = angle;
                 wheel.FeedbackSpeed = speed;
@@ -209,6 +211,12 @@ public sealed class ChassisSimulator
         Write("UltrasonicRxSequence", ++_ultrasonicSequence);
         Write("UltrasonicRxMillis", _ultrasonicSequence * Settings.CycleMs);
         Write("UltrasonicMRxUnixMs", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        // The GA review's odometry packet: vx, vy (mm/s) and omega (mrad/s) as signed 16-bit fields, and the UTC
+        // ms it was solved at, both words tagged alike in their top 16 bits (1..0xFFFF).
+        long tag = (long)(_odometryTag = _odometryTag % 0xFFFF + 1) << 48;
+        long Field(double v, int shift) => (long)(ushort)(short)Math.Round(v * 1000) << shift;
+        Write("GaReviewOdomData", tag | Field(_vx, 0) | Field(_vy, 16) | Field(_w, 32));
+        Write("GaReviewOdomTime", tag | DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
     }
 
     /// <summary>Sets a lower-layer IO field of the pilot by name (the host copies IO by name).</summary>

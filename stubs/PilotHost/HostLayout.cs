@@ -256,7 +256,7 @@ public sealed class HostLayout
                 var xyz = points.ToArray();
                 var frame = new Camera3D.Camera3DFrame
                 {
-                    XYZs = xyz, depths = xyz.Select(p => p.Length()).ToArray(), colors = new (int, int, int)[xyz.Length],
+                    XYZs = xyz, depths = xyz.Select(p => p.X).ToArray(), colors = new (int, int, int)[xyz.Length],
                     width = xyz.Length, height = 1, counter = ++counter, st_time = ClumsyCore.G.watch.ElapsedMilliseconds,
                 };
                 lock (stat.notify)
@@ -302,7 +302,7 @@ public sealed class HostLayout
             float F(int i) => float.Parse(parts[i], CultureInfo.InvariantCulture);
             var p = new Vector3(F(0), F(1), F(2));
             current.XYZs[index] = p;
-            current.depths[index] = float.IsFinite(p.X) ? p.Length() : 0;
+            current.depths[index] = float.IsFinite(p.X) ? p.X : 0;
             if (parts.Length >= 6) current.colors[index] = ((int)F(3), (int)F(4), (int)F(5));
             index++;
         }

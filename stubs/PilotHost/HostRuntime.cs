@@ -19,6 +19,9 @@ public sealed class HostRuntime : IDisposable
     public object Config { get; }
     public ChassisSimulator Simulator { get; }
     public HostLayout Layout { get; }
+    /// <summary>The AGV script object the scheduler calls for this host session.</summary>
+    public object Script { get; } = Activator.CreateInstance(PluginAssembly.GetTypes().Single(t =>
+        !t.IsAbstract && typeof(ClumsyDance.SimpleAgvInterface).IsAssignableFrom(t)));
 
     readonly Dictionary<FieldInfo, object> _upperAtStart;
 
@@ -90,6 +93,10 @@ public sealed class HostRuntime : IDisposable
         // The lower layer must have published feedback before the plug-in starts its motions.
         Thread.Sleep(100);
         pilot.StandardInit();
+        // Config "PicoHttpPort": the host's HTTP server for the pilot's handlers (e.g. /getOptimizedPath) on 127.0.0.1.
+        if (File.Exists(configPath) && (int?)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(configPath))["PicoHttpPort"] is int port)
+            try { PicoHttpServer.Start(port); Console.WriteLine($"[host] PicoHttpServer on http://127.0.0.1:{port}/"); }
+            catch (System.Net.HttpListenerException e) { Console.WriteLine($"[host] PicoHttpServer: port {port}: {e.Message}"); }
         Console.WriteLine($"[host] StandardInit done: {pilotType.FullName}, car {layout.Simulation.CarNum}");
         return new HostRuntime(pilot, config, simulator, layout);
     }
@@ -137,13 +144,11 @@ public sealed class HostRuntime : IDisposable
 
     /// <summary>
     /// Calls the AGV script method with this name and number of arguments, the strings converted to
-    /// the parameter types. Instance methods run on a new script object, as a scheduler task would.
+    /// the parameter types. Instance methods run on the host's one script object, as the scheduler's calls do.
     /// </summary>
     public object InvokeAgv(string method, string[] args)
     {
-        Type agvType = PluginAssembly.GetTypes().Single(t =>
-            !t.IsAbstract && typeof(ClumsyDance.SimpleAgvInterface).IsAssignableFrom(t));
-        var candidates = agvType.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)
+        var candidates = Script.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)
             .Where(m => m.Name == method && m.GetParameters().Length == args.Length).ToList();
         if (candidates.Count == 0)
             throw new MissingMethodException($"AGV has no public method {method} with {args.Length} argument(s).");
@@ -156,7 +161,7 @@ public sealed class HostRuntime : IDisposable
                 values = m.GetParameters().Select((p, i) => ConvertArgument(args[i], p.ParameterType)).ToArray();
             }
             catch (FormatException e) { last = e; continue; }
-            object target = m.IsStatic ? null : Activator.CreateInstance(agvType);
+            object target = m.IsStatic ? null : Script;
             Console.WriteLine($"[host] AGV.{method}({string.Join(", ", args)})");
             object result = m.Invoke(target, values);
             if (result is Task task) task.GetAwaiter().GetResult();
@@ -190,6 +195,8 @@ public sealed class HostRuntime : IDisposable
         var l = ClumsyCore.Interfaces.DetourInterface.lastLocation;
         if (l != null)
             Console.WriteLine(FormattableString.Invariant($"[host] pose x={l.x:F1} mm y={l.y:F1} mm th={l.th:F2} deg"));
+        Console.WriteLine(FormattableString.Invariant(
+            $"[host] module angles (layout order) {string.Join(" ", Simulator.Chassis.GetSteerWheels().Select(w => $"{w.ReadAngle():F1}"))} deg; OpenChargeByClumsy = {Pilot.OpenChargeByClumsy}"));
         foreach (var f in Pilot.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)
                      .Where(f => f.GetCustomAttribute<FieldMemberAttribute>() != null && f.FieldType == typeof(string)))
             Console.WriteLine($"[host] {f.Name} = {f.GetValue(Pilot)}");

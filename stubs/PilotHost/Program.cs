@@ -13,7 +13,8 @@ public static class Program
         "       PilotHost [--config FILE] [--layout FILE] run \"<test name>\"\n" +
         "       PilotHost [--config FILE] [--layout FILE] agv <Method> [args...]\n" +
         "       PilotHost [--config FILE] [--layout FILE] [--car N] serve [SECONDS]   (stays up, e.g. as the fleet peer)\n" +
-        "       PilotHost [--config FILE] [--layout FILE] press <component> <method> [SECONDS]   (a layout component's button)";
+        "       PilotHost [--config FILE] [--layout FILE] press <component> <method> [SECONDS]   (a layout component's button)\n" +
+        "       PilotHost [--config FILE] [--layout FILE] --script FILE   (run/agv/press/stations/wait lines in one host; '&' = don't wait)";
 
     /// <summary>
     /// The process ends when the job has ended, even though the plug-in leaves foreground threads
@@ -35,14 +36,17 @@ public static class Program
         // The real host keeps running after a job returns; --hold keeps this one (and the work the
         // job left running, e.g. EM闭环测试's session) alive that long, or until Ctrl-C.
         double holdSeconds = 0;
+        string script = null;
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--config" && i + 1 < args.Length) configPath = args[++i];
             else if (args[i] == "--layout" && i + 1 < args.Length) layoutPath = args[++i];
             else if (args[i] == "--car" && i + 1 < args.Length) HostRuntime.CarNumOverride = int.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
             else if (args[i] == "--hold" && i + 1 < args.Length) holdSeconds = double.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
+            else if (args[i] == "--script" && i + 1 < args.Length) script = args[++i];
             else rest.Add(args[i]);
         }
+        if (script != null) return RunScript(configPath, layoutPath, File.ReadAllLines(script));
         if (rest.Count == 0)
         {
             Console.Error.WriteLine(Usage);
@@ -57,10 +61,11 @@ public static class Program
                 return 0;
             case "run" when rest.Count >= 2:
             {
-                var test = HostRuntime.FindTest(rest[1]);
-                if (test == null)
+                Func<ClumsyCore.Pilot.MovementTest> create;
+                try { create = TestFactory(rest.Skip(1).ToList()); }
+                catch (Exception e)
                 {
-                    Console.Error.WriteLine($"no movement test named \"{rest[1]}\"; see `list`.");
+                    Console.Error.WriteLine(e.Message);
                     return 2;
                 }
                 using var host = HostRuntime.Start(configPath, layoutPath);
@@ -71,16 +76,7 @@ public static class Program
                     Console.WriteLine("[host] Ctrl-C: TestStop()");
                     stop.Cancel();
                 });
-                // Further arguments FIELD=VALUE set the test's public fields, as the host's property
-                // grid does before Test().
-                var instance = (ClumsyCore.Pilot.MovementTest)Activator.CreateInstance(test);
-                foreach (var assignment in rest.Skip(2))
-                {
-                    var parts = assignment.Split('=', 2);
-                    var field = test.GetField(parts[0]) ?? throw new ArgumentException($"{test.Name} has no field {parts[0]}");
-                    field.SetValue(instance, HostRuntime.ConvertArgument(parts.Length > 1 ? parts[1] : "", field.FieldType));
-                }
-                bool ok = host.RunTest(instance, stop.Token);
+                bool ok = host.RunTest(create(), stop.Token);
                 if (holdSeconds > 0 && !stop.IsCancellationRequested)
                 {
                     Console.WriteLine($"[host] holding {holdSeconds} s (Ctrl-C ends the hold)");
@@ -92,35 +88,18 @@ public static class Program
             case "agv" when rest.Count >= 2:
             {
                 using var host = HostRuntime.Start(configPath, layoutPath);
-                object result;
-                try { result = host.InvokeAgv(rest[1], rest.Skip(2).ToArray()); }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine($"[host] AGV.{rest[1]} failed: {(e.InnerException ?? e).Message}");
-                    return 1;
-                }
-                if (result != null) Console.WriteLine($"[host] AGV.{rest[1]} returned {result}");
+                bool ok = Agv(host, rest.Skip(1).ToList());
                 host.PrintState();
-                return 0;
+                return ok ? 0 : 1;
             }
             case "press" when rest.Count >= 3:
             {
-                // A [MethodMember] button of a layout component, pressed after SECONDS (default 1)
-                // of sensor data; its status is printed before and after.
+                // A layout component's button, pressed after SECONDS (default 1) of sensor data.
                 using var host = HostRuntime.Start(configPath, layoutPath);
-                var component = ClumsyCore.Configuration.conf.layout.FindByName<ClumsyCore.LayoutDefinition.Component>(rest[1]);
-                var method = component?.GetType().GetMethod(rest[2], Type.EmptyTypes);
-                if (method?.GetCustomAttributes(typeof(ClumsyCore.MethodMemberAttribute), true).Length is not > 0)
-                {
-                    Console.Error.WriteLine($"no layout component \"{rest[1]}\" with a button {rest[2]}()");
-                    return 2;
-                }
                 Thread.Sleep(TimeSpan.FromSeconds(rest.Count >= 4 ? double.Parse(rest[3], System.Globalization.CultureInfo.InvariantCulture) : 1));
-                Console.WriteLine($"[host] {rest[1]} status: {Newtonsoft.Json.JsonConvert.SerializeObject(component.getStatus())}");
-                method.Invoke(component, null);
-                Console.WriteLine($"[host] pressed {rest[1]}.{rest[2]}(); status: {Newtonsoft.Json.JsonConvert.SerializeObject(component.getStatus())}");
+                if (!Press(rest[1], rest[2])) return 2;
                 Thread.Sleep(500);
-                Console.WriteLine($"[host] {rest[1]} status 0.5 s later: {Newtonsoft.Json.JsonConvert.SerializeObject(component.getStatus())}");
+                Console.WriteLine($"[host] {rest[1]} status 0.5 s later: {Newtonsoft.Json.JsonConvert.SerializeObject(ClumsyCore.Configuration.conf.layout.FindByName<ClumsyCore.LayoutDefinition.Component>(rest[1]).getStatus())}");
                 host.PrintState();
                 return 0;
             }
@@ -141,5 +120,114 @@ public static class Program
                 Console.Error.WriteLine(Usage);
                 return 2;
         }
+    }
+
+    /// <summary>
+    /// `run "<name>" FIELD=VALUE…`: the test found and its public fields' values read now, so a bad name or
+    /// field stops before the host starts; the factory creates the test with those fields set, as the host's
+    /// property grid does before Test().
+    /// </summary>
+    static Func<ClumsyCore.Pilot.MovementTest> TestFactory(List<string> words)
+    {
+        var test = HostRuntime.FindTest(words[0]) ?? throw new ArgumentException($"no movement test named \"{words[0]}\"; see `list`.");
+        var values = words.Skip(1).Select(a => a.Split('=', 2)).Select(p =>
+        {
+            var field = test.GetField(p[0]) ?? throw new ArgumentException($"{test.Name} has no field {p[0]}");
+            return (field, value: HostRuntime.ConvertArgument(p.Length > 1 ? p[1] : "", field.FieldType));
+        }).ToList();
+        return () =>
+        {
+            var instance = (ClumsyCore.Pilot.MovementTest)Activator.CreateInstance(test);
+            foreach (var (field, value) in values) field.SetValue(instance, value);
+            return instance;
+        };
+    }
+
+    /// <summary>`agv <Method> [args…]` on the host's script object; false when the call failed.</summary>
+    static bool Agv(HostRuntime host, List<string> words)
+    {
+        object result;
+        try { result = host.InvokeAgv(words[0], words.Skip(1).ToArray()); }
+        catch (Exception e)
+        {
+            Console.WriteLine($"[host] AGV.{words[0]} failed: {(e.InnerException ?? e).Message}");
+            return false;
+        }
+        Console.WriteLine($"[host] AGV.{words[0]} " + (result != null ? $"returned {result}" : "done"));
+        return true;
+    }
+
+    /// <summary>A [MethodMember] button of a layout component, its status printed before and after; false when there is none.</summary>
+    static bool Press(string name, string button)
+    {
+        var component = ClumsyCore.Configuration.conf.layout.FindByName<ClumsyCore.LayoutDefinition.Component>(name);
+        var method = component?.GetType().GetMethod(button, Type.EmptyTypes);
+        if (method?.GetCustomAttributes(typeof(ClumsyCore.MethodMemberAttribute), true).Length is not > 0)
+        {
+            Console.Error.WriteLine($"no layout component \"{name}\" with a button {button}()");
+            return false;
+        }
+        Console.WriteLine($"[host] {name} status: {Newtonsoft.Json.JsonConvert.SerializeObject(component.getStatus())}");
+        method.Invoke(component, null);
+        Console.WriteLine($"[host] pressed {name}.{button}(); status: {Newtonsoft.Json.JsonConvert.SerializeObject(component.getStatus())}");
+        return true;
+    }
+
+    /// <summary>
+    /// `--script FILE`: one host and one AGV script object for all lines, as the real host keeps running. One
+    /// command a line ('#' starts a comment): run "<name>" [FIELD=VALUE…], agv <Method> [args…], press
+    /// <component> <method>, stations <id,id…> (the scheduler's early-finish stations for the script:
+    /// AckermannTaskForEarlyFinish), wait MS. A line ending in '&' starts its job without waiting for its end;
+    /// at the end the script waits for the jobs it started. Ctrl-C calls TestStop() of the running tests.
+    /// </summary>
+    static int RunScript(string configPath, string layoutPath, string[] lines)
+    {
+        using var host = HostRuntime.Start(configPath, layoutPath);
+        using var stop = new CancellationTokenSource();
+        using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, ctx => { ctx.Cancel = true; stop.Cancel(); });
+        var started = new List<Thread>();
+        bool ok = true;
+        foreach (var line in lines)
+        {
+            var words = line.Split('#')[0].Split((char[])null, StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (words.Count == 0) continue;
+            bool background = words[^1] == "&";
+            if (background) words.RemoveAt(words.Count - 1);
+            Console.WriteLine("[script] " + string.Join(' ', words) + (background ? " &" : ""));
+            Func<bool> job;
+            try
+            {
+                var create = words[0] == "run" ? TestFactory(words.Skip(1).ToList()) : null;
+                job = words[0] switch
+                {
+                    "run" => () => host.RunTest(create(), stop.Token),
+                    "agv" => () => Agv(host, words.Skip(1).ToList()),
+                    "press" => () => Press(words[1], words[2]),
+                    "stations" => () => ((MultiWheelC.PilotDefinition)host.Pilot).AckermannTaskForEarlyFinish(((ClumsyDance.SimpleAgvInterface)host.Script).token, words[1]) != null,
+                    "wait" => () => { stop.Token.WaitHandle.WaitOne(int.Parse(words[1])); return true; },
+                    _ => throw new ArgumentException("unknown command " + words[0]),
+                };
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine($"[script] {e.Message}");
+                ok = false;
+                continue;
+            }
+            void Run()
+            {
+                try { if (!job()) ok = false; }
+                catch (Exception e) { Console.WriteLine($"[script] {words[0]} failed: {(e.InnerException ?? e).Message}"); ok = false; }
+            }
+            if (!background) Run();
+            else
+            {
+                started.Add(new Thread(Run) { Name = "script " + words[0] });
+                started[^1].Start();
+            }
+        }
+        started.ForEach(t => t.Join());
+        host.PrintState();
+        return ok ? 0 : 1;
     }
 }
