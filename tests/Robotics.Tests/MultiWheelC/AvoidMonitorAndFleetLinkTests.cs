@@ -1,10 +1,33 @@
 using System.Net;
 using System.Net.Sockets;
+using ClumsyCore;
 using MultiWheelC;
+using MultiWheelC.BlindWalk;
 using MultiWheelC.Fleet;
+using PilotHost;
 using VehicleMotionControl.Primitives;
 
 namespace Robotics.Tests.MultiWheelC;
+
+/// <summary>
+/// General avoidance on the box scene (layout-box.json: a box's near face 3 m ahead of the start): the GA review
+/// confirms the approaching box, GaSpeed falls to 0 and the lower layer stops the vehicle before it.
+/// </summary>
+[Collection("PilotHostCar")]
+public sealed class GaBoxTests
+{
+    [Fact]
+    public void BlindWalkTowardBox_GaStopsBeforeIt()
+    {
+        using var host = HostRuntime.Start(Path.Combine(AppContext.BaseDirectory, "pilot-config.json"), Path.Combine(AppContext.BaseDirectory, "layout-box.json"));
+        UI.Input = new StringReader("3000\n0\n");
+        using var stop = new CancellationTokenSource(20000);
+        Assert.True(host.RunTest(new TestBlindWalk(), stop.Token));
+        Assert.Equal(0f, ((PilotDefinition)host.Pilot).GaSpeed);
+        // The front (x + 1000 mm) stays short of the box, after slowing from 1 m on.
+        Assert.InRange(host.Simulator.Pose.X, 1000, 1999);
+    }
+}
 
 [Collection("PilotHost")]
 public sealed class AvoidMonitorTests(PilotHostFixture f)

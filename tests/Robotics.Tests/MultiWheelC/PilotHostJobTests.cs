@@ -233,6 +233,27 @@ public sealed class PilotHostJobTests(PilotHostFixture f)
         RecordThenStop("Ga2D监测（详细）", "停止Ga2D监测记录", Log("log", "ga2d"));
 
     [Fact]
+    public void FleetManualRecording_RecordsUntilStopped() =>
+        RecordThenStop("双车遥控记录（CSV+相机故障帧，只记录）", "停止双车遥控记录（本车CSV+相机故障帧）", Log("logs", "motion-tests"));
+
+    /// <summary>Front probes at 20 cm: ultrasonic avoidance sets SonicSpeed 0, so the lower layer holds a blind walk.</summary>
+    [Fact]
+    public void UltrasonicObstacleAhead_HoldsBlindWalk()
+    {
+        var start = Pose();
+        var settings = f.Host.Simulator.Settings;
+        var clear = settings.UltrasonicDistanceCm;
+        settings.UltrasonicDistanceCm = [20, 20, 20, 255, 255, 255];
+        try
+        {
+            Assert.True(Run("纯盲走", "1000\n0\n", stopAfterMs: 3000));
+            Assert.Equal(0f, f.Pilot.SonicSpeed);
+        }
+        finally { settings.UltrasonicDistanceCm = clear; }
+        Assert.InRange(Moved(start), 0, 50);
+    }
+
+    [Fact]
     public void DetourStaticDiagnostic_SamplesForItsDurationAndSavesCsv()
     {
         var since = DateTime.UtcNow;

@@ -78,11 +78,18 @@ public sealed class PlannedMotionTests(PilotHostFixture f)
     }
 
     [Fact]
-    public void AckermannGo_DrivesToStation_ReleasesSourceKeepsTarget()
+    public void AckermannGo_DrivesToStation_ReleasesSourceKeepsTarget_ServesPathMeanwhile()
     {
+        // The pilot's /getOptimizedPath on the host's HTTP server (pilot-config.json "PicoHttpPort").
+        using var http = new HttpClient();
+        string OptimizedPath() => http.GetStringAsync("http://127.0.0.1:18090/getOptimizedPath").GetAwaiter().GetResult();
+        Assert.Equal("{\"points\":[]}", OptimizedPath());
         var src = Ahead(0);
         var dst = Ahead(2000);
-        Go(new AGV(), src, 811, dst, 812);
+        var go = Task.Run(() => Go(new AGV(), src, 811, dst, 812));
+        Assert.True(SpinWait.SpinUntil(() => OptimizedPath().StartsWith("{\"points\":[["), 30000));
+        go.GetAwaiter().GetResult();
+        Assert.Equal("{\"points\":[]}", OptimizedPath());
         Assert.InRange(Distance(dst.X, dst.Y), 0, 60);
         Assert.False(Held(811));
         Assert.True(Held(812));
