@@ -518,7 +518,9 @@ public sealed class PathGeometryAnalyzer
         var index = 1;
         // The segment is split into equal intervals no longer than the spacing, so the last
         // interval is not a short remainder: the chord headings of the interior points then stay
-        // centred and the curvature estimated at the end of an arc stays exact.
+        // centred and the curvature estimated at the end of an arc stays exact. (At a fixed spacing
+        // a 0.025 m remainder read 1.5 1/m at the end of a 1 1/m arc, so a valid coarse path
+        // failed validation and smoothing returned InvalidInput.)
         var intervalCount = Math.Max(1d, Math.Ceiling(((end - start) / spacingMeters) - MinimumDistanceMeters));
         var step = (end - start) / intervalCount;
         var targetIndex = 1;
