@@ -123,7 +123,9 @@ public sealed class TrustedReferencePath
         var headingDifference=Math.Abs(LateralPathInterpolator.NormalizeYaw(leftYaw-rightYaw));
         var curvatureDifference=Math.Abs(leftCurvature-rightCurvature);
         var accepted=headingDifference<=JoinHeadingToleranceRadians&&curvatureDifference<=JoinCurvatureTolerancePerMeter;
-        diagnostic=FormattableString.Invariant($"mixedJoin S={s:R}m;headingDifferenceDeg={headingDifference*180/Math.PI:R};headingLimitDeg={JoinHeadingToleranceRadians*180/Math.PI:R};curvatureDifferencePerMeter={curvatureDifference:R};curvatureLimitPerMeter={JoinCurvatureTolerancePerMeter:R};decision={(accepted?"pass":"stop")}");
+        diagnostic=string.Create(CultureInfo.InvariantCulture, $"mixedJoin S={s:R}m;headingDifferenceDeg={headingDifference*180/Math.PI:R};" +
+            $"headingLimitDeg={JoinHeadingToleranceRadians*180/Math.PI:R};curvatureDifferencePerMeter={curvatureDifference:R};" +
+            $"curvatureLimitPerMeter={JoinCurvatureTolerancePerMeter:R};decision={(accepted?"pass":"stop")}");
         return accepted;
     }
 
