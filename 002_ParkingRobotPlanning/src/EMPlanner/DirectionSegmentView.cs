@@ -7,7 +7,8 @@ using ParkingRobot.Planning.PathSmoothing;
 namespace ParkingRobot.Planning.EMPlanner;
 
 /// <summary>
-/// End of a direction segment or of a planning window, in segment-local S and in source path S.
+/// End of a direction segment or of a planning window, in segment-local S. The source path S is
+/// taken and not kept.
 /// </summary>
 public sealed class ReferenceBoundary
 {
@@ -20,7 +21,6 @@ public sealed class ReferenceBoundary
         SegmentIndex = segmentIndex;
         SegmentLocalS = segmentLocalS;
         BoundaryType = boundaryType;
-        SourceArcLength = sourceArcLength;
     }
 
     public int SegmentIndex { get; }
@@ -28,8 +28,6 @@ public sealed class ReferenceBoundary
     public double SegmentLocalS { get; }
 
     public EmBoundaryType BoundaryType { get; }
-
-    public double SourceArcLength { get; }
 }
 
 /// <summary>
