@@ -1,3 +1,5 @@
+using MultiWheelC;
+using MultiWheelC.Experiments.TrajectoryPlanning.UnderCar;
 using ParkingRobot.Planning.CoarsePath;
 using ParkingRobot.Planning.CoarsePath.Facade;
 using ParkingRobot.Planning.Mapping;
@@ -33,6 +35,28 @@ public class CoarsePathPlanningTests
         Assert.True(result.Segments.Count >= 2);
         Assert.Contains(result.Segments, segment => segment.Direction == TravelDirection.Reverse);
         Assert.All(result.Segments.Skip(1), segment => Assert.True(result.Path[segment.StartIndex].IsGearSwitchPoint));
+    }
+
+    /// <summary>
+    /// 001's 钻车测试 job from (0, 0, 0): goal 4 m ahead, offset sideways and turned by the
+    /// steering, tyres beside it, 20 mm / 1° goal tolerance on the 100 mm grid. A goal and its
+    /// mirror image about the start heading both plan.
+    /// </summary>
+    [Theory]
+    [InlineData(0.15, 10.0)]
+    [InlineData(-0.15, -10.0)]
+    public void Plan_ReachesTheUnderCarGoalAndItsMirrorImage(double offsetMeters, double steeringDegrees)
+    {
+        var request = new UnderCarMovementTest().CreateRequest(new UnderCarScenarioInput(offsetMeters, steeringDegrees));
+        UnderCarScenario scene = request.UnderCarInput.CreateScene(new Pose2D(0.0, 0.0, 0.0));
+
+        PlanningResult result = new CoarsePathPlanningService().Plan(
+            scene.CreateBootstrapJob(request.Settings, request.ObstacleSnapshotVersion)).PlanningResult;
+
+        Assert.Equal(PlanningStatus.Success, result.Status);
+        CoarsePathPoint end = result.Path[result.Path.Count - 1];
+        Assert.True(Math.Sqrt(Math.Pow(end.X - scene.Goal.X, 2) + Math.Pow(end.Y - scene.Goal.Y, 2)) <= 0.020);
+        Assert.True(Math.Abs(Math.IEEERemainder(end.Heading - scene.Goal.Heading, 2.0 * Math.PI)) <= Math.PI / 180.0);
     }
 
     [Fact]

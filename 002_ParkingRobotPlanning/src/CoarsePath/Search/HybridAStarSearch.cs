@@ -5,10 +5,10 @@ using ParkingRobot.Planning.Utils;
 namespace ParkingRobot.Planning.CoarsePath.Search;
 
 /// <summary>
-/// The Hybrid A* search loop. States are keyed by cell (about half a primitive long), heading bin,
-/// travel direction and curvature level; each expansion tries the adjacent curvature levels in every
-/// permitted direction. The heuristic is the larger of the grid distance around obstacles and a
-/// free-space cost that accounts for heading and reversing.
+/// The Hybrid A* search loop. States are keyed by cell (about half a primitive long) and heading
+/// bin, both centred on the start pose, travel direction and curvature level; each expansion tries
+/// the adjacent curvature levels in every permitted direction. The heuristic is the larger of the
+/// grid distance around obstacles and a free-space cost that accounts for heading and reversing.
 /// The root is node 0 with parent -1 and no primitive. A node is accepted as the goal when it is
 /// popped and its incoming primitive stopped inside the goal tolerance, so the returned chain can be
 /// replayed by <see cref="Output.PathBacktracker"/>.
@@ -70,6 +70,8 @@ internal sealed class HybridAStarSearch
         private GridDijkstraHeuristic? _heuristic;
         private double[] _freeSpaceCost = Array.Empty<double>();
         private double _freeSpaceCellMeters;
+        private int _freeSpaceColumnOrigin;
+        private int _freeSpaceRowOrigin;
         private int _freeSpaceColumns;
         private int _freeSpaceRows;
         private int _expanded;
@@ -88,9 +90,11 @@ internal sealed class HybridAStarSearch
             _map = request.Map;
             _performance = _configuration.EnablePerformanceDiagnostics ? new SearchPerformanceAccumulator() : null;
             _diagnostics = new SearchDiagnosticAccumulator(_performance);
-            // Closed-set cells are about half a primitive long: finer cells only add near-duplicate
-            // states, since one expansion moves a whole primitive.
-            _cellFactor = Math.Max(1, (int)Math.Ceiling((_configuration.PrimitiveLengthMeters / (2.0 * request.Map.ResolutionMeters)) - 1e-9));
+            // Closed-set cells are the whole number of map cells nearest half a primitive: finer
+            // cells only add near-duplicate states, since one expansion moves a whole primitive.
+            // (Rounded up, a 0.1 m map gave 0.2 m cells, and tight goals found there at 0.05 m went
+            // unreached.)
+            _cellFactor = Math.Max(1, (int)Math.Round(_configuration.PrimitiveLengthMeters / (2.0 * request.Map.ResolutionMeters), MidpointRounding.AwayFromZero));
             _headingBinCount = Math.Max(1, (int)Math.Ceiling((2.0 * Math.PI / _configuration.HeadingResolutionRadians) - 1e-9));
         }
 
@@ -150,7 +154,7 @@ internal sealed class HybridAStarSearch
             int rootLevel = NearestLevel(_request.StartVehicleCurvature);
             HybridAStarNode root = new(
                 0,
-                new HybridAStarNodeKey(startRow / _cellFactor, startCol / _cellFactor, HeadingBin(_request.Start.Heading), rootDirection, rootLevel),
+                Key(_request.Start, rootDirection, rootLevel),
                 _request.Start,
                 -1,
                 null,
@@ -251,7 +255,7 @@ internal sealed class HybridAStarSearch
                         continue;
                     }
 
-                    HybridAStarNodeKey key = new(row / _cellFactor, col / _cellFactor, HeadingBin(end.Heading), direction, level);
+                    HybridAStarNodeKey key = Key(end, direction, level);
                     double stepCost = _owner._costCalculator.Calculate(
                         primitive.ActualLengthMeters,
                         direction,
@@ -356,12 +360,12 @@ internal sealed class HybridAStarSearch
         /// </summary>
         private bool TryBuildFreeSpaceHeuristic(out PlanningOperationStopReason stopReason)
         {
-            double width = (_map.Bounds.XMax - _map.Bounds.XMin) / 1000.0;
-            double height = (_map.Bounds.YMax - _map.Bounds.YMin) / 1000.0;
             double length = _configuration.PrimitiveLengthMeters;
             _freeSpaceCellMeters = Math.Max(length, _map.ResolutionMeters);
-            _freeSpaceColumns = Math.Max(1, (int)Math.Ceiling(width / _freeSpaceCellMeters));
-            _freeSpaceRows = Math.Max(1, (int)Math.Ceiling(height / _freeSpaceCellMeters));
+            _freeSpaceColumnOrigin = Cell(_map.Bounds.XMin / 1000.0, _request.Start.X, _freeSpaceCellMeters);
+            _freeSpaceRowOrigin = Cell(_map.Bounds.YMin / 1000.0, _request.Start.Y, _freeSpaceCellMeters);
+            _freeSpaceColumns = Cell(_map.Bounds.XMax / 1000.0, _request.Start.X, _freeSpaceCellMeters) - _freeSpaceColumnOrigin + 1;
+            _freeSpaceRows = Cell(_map.Bounds.YMax / 1000.0, _request.Start.Y, _freeSpaceCellMeters) - _freeSpaceRowOrigin + 1;
             long count = (long)_freeSpaceColumns * _freeSpaceRows * _headingBinCount;
             stopReason = PlanningOperationStopReason.None;
             if (count > 4_000_000)
@@ -428,8 +432,8 @@ internal sealed class HybridAStarSearch
                 return -1;
             }
 
-            int column = (int)Math.Floor(((pose.X * 1000.0) - _map.Bounds.XMin) / 1000.0 / _freeSpaceCellMeters);
-            int row = (int)Math.Floor(((pose.Y * 1000.0) - _map.Bounds.YMin) / 1000.0 / _freeSpaceCellMeters);
+            int column = Cell(pose.X, _request.Start.X, _freeSpaceCellMeters) - _freeSpaceColumnOrigin;
+            int row = Cell(pose.Y, _request.Start.Y, _freeSpaceCellMeters) - _freeSpaceRowOrigin;
             if (column < 0 || column >= _freeSpaceColumns || row < 0 || row >= _freeSpaceRows)
             {
                 return -1;
@@ -452,10 +456,26 @@ internal sealed class HybridAStarSearch
                 AngleMath.NormalizeRadians(heading));
         }
 
+        /// <summary>
+        /// Cells and heading bins (and the free-space table's cells) are centred on the start pose.
+        /// Counted from the map edge and from -π, their edges ran through a grid-aligned start and
+        /// heading 0, so the states leaving the start to one side shared keys with the straight-on
+        /// states and were pruned, their mirror images were not: 钻车测试 at -0.15 m / -10°
+        /// exhausted the open list where +0.15 m / +10° planned.
+        /// </summary>
+        private HybridAStarNodeKey Key(Pose2D pose, TravelDirection direction, int level)
+        {
+            double cell = _cellFactor * _map.ResolutionMeters;
+            return new HybridAStarNodeKey(
+                Cell(pose.Y, _request.Start.Y, cell), Cell(pose.X, _request.Start.X, cell), HeadingBin(pose.Heading), direction, level);
+        }
+
+        private static int Cell(double value, double origin, double size) => (int)Math.Floor(((value - origin) / size) + 0.5);
+
         private int HeadingBin(double heading)
         {
-            double normalized = AngleMath.NormalizeRadians(heading) + Math.PI;
-            int bin = (int)Math.Floor(normalized / _configuration.HeadingResolutionRadians);
+            double relative = AngleMath.NormalizeRadians(heading - _request.Start.Heading);
+            int bin = (int)Math.Floor((relative / _configuration.HeadingResolutionRadians) + 0.5);
             return ((bin % _headingBinCount) + _headingBinCount) % _headingBinCount;
         }
 
