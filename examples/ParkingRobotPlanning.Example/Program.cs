@@ -1,6 +1,6 @@
-// Example for 002: on a 6 m x 4 m map with one box, plan the coarse path (Hybrid A*), smooth it
-// (Local G2) and plan the EM trajectory of its first direction segment to a stop at the goal
-// (lateral and longitudinal QPs solved by OSQP). Prints a summary of each stage.
+// Example for 002: on a 6 m x 4 m map with one box, plan the coarse path (Hybrid A*), smooth its
+// curvature steps (Local G2) and plan the EM trajectory of its first direction segment to a stop at
+// the goal (lateral and longitudinal QPs solved by OSQP). Prints a summary of each stage.
 using ParkingRobot.Planning.CoarsePath;
 using ParkingRobot.Planning.CoarsePath.Facade;
 using ParkingRobot.Planning.EMPlanner;
@@ -42,7 +42,14 @@ if (coarse.PlanningResult.Status != PlanningStatus.Success)
 PlanningGridMap map = coarse.MapResult.Map;
 PathSmoothingResult smoothed = new PathSmoothingService().Smooth(new PathSmoothingRequest(
     coarse.PlanningResult.Path, coarse.PlanningResult.Segments, map, vehicle, new PathSmoothingConfiguration()));
-Console.WriteLine($"smoothing: {smoothed.Status}, length {smoothed.Path[^1].ArcLength:F2} m");
+Console.WriteLine($"smoothing: {smoothed.Status}, length {smoothed.Path[^1].ArcLength:F2} m, " +
+    $"{smoothed.RegionReports.Count(r => r.Status == PathSmoothingRegionStatus.Improved)} of {smoothed.RegionReports.Count} regions smoothed");
+foreach (PathSmoothingRegionReport region in smoothed.RegionReports)
+{
+    Console.WriteLine($"  {region.StartArcLengthMeters:F2}-{region.EndArcLengthMeters:F2} m: " + (region.Status == PathSmoothingRegionStatus.Improved
+        ? $"peak curvature rate {region.RawPeakCurvatureDerivativePerSquareMeter:F2} -> {region.ResultPeakCurvatureDerivativePerSquareMeter:F2} 1/m², deviation {region.MaximumDeviationMeters:F3} m"
+        : $"kept ({region.FailureReason})"));
+}
 
 DateTimeOffset now = DateTimeOffset.UtcNow;
 var request = new EmPlanningRequest(

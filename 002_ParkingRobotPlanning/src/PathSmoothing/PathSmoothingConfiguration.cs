@@ -38,13 +38,19 @@ namespace ParkingRobot.Planning.PathSmoothing
     /// </summary>
     public sealed class LocalG2QuinticOptions
     {
-        /// <summary>Shortest window around a curvature transition, in metres; transitions this close share one region.</summary>
+        /// <summary>
+        /// Twice the least a window reaches past its first and last transition, in metres (where
+        /// the segment and the neighbouring regions leave room).
+        /// </summary>
         public double MinimumWindowLengthMeters { get; set; } = 0.2;
 
-        /// <summary>Window length tried first, in metres.</summary>
+        /// <summary>
+        /// Twice the most a window reaches past its first and last transition, in metres; a
+        /// transition this close to the previous one shares its region.
+        /// </summary>
         public double PreferredWindowLengthMeters { get; set; } = 0.5;
 
-        /// <summary>Longest window, in metres.</summary>
+        /// <summary>Longest stretch of transitions one region covers, in metres.</summary>
         public double MaximumWindowLengthMeters { get; set; } = 1.0;
 
         /// <summary>Largest distance of a candidate vertex from the raw window, in metres.</summary>

@@ -1,4 +1,5 @@
 using ParkingRobot.Planning.CoarsePath;
+using ParkingRobot.Planning.CoarsePath.Facade;
 using ParkingRobot.Planning.PathSmoothing;
 using ParkingRobot.Planning.Preparation;
 
@@ -9,11 +10,15 @@ public class PlanningBootstrapperTests
     [Fact]
     public void Bootstrap_PlansAndSmoothsWithinTheDeadline()
     {
-        PlanningBootstrapResult result = new PlanningBootstrapper().Bootstrap(PlanningScenario.Job(PlanningScenario.CentralBlock()));
+        // Around the block to (5, 2.4) the coarse path steps its curvature by 0.5 1/m between arcs.
+        CoarsePathPlanningJob job = PlanningScenario.Job(PlanningScenario.CentralBlock());
+        job.Goal = new Pose2D(5.0, 2.4, 0.0);
+
+        PlanningBootstrapResult result = new PlanningBootstrapper().Bootstrap(job);
 
         Assert.True(result.Succeeded, result.FailureReason);
         Assert.Equal(PlanningStatus.Success, result.CoarseResult.PlanningResult.Status);
-        Assert.NotEmpty(result.SmoothedPath.Path);
+        Assert.Equal(PathSmoothingStatus.Complete, result.SmoothedPath.Status);
         Assert.Equal(result.SmoothedPath.Segments.Count, result.Segments.Count);
         Assert.Same(result.CoarseResult.MapResult.Map, result.Map);
     }

@@ -4,7 +4,8 @@ namespace ParkingRobot.Planning.PathSmoothing.LocalG2;
 
 /// <summary>
 /// A step in vehicle curvature between two neighbouring raw points of one direction segment. The
-/// pose is where the step happens; the arc length is local to the segment.
+/// pose is where the step happens; the arc length is local to the segment. The two point indices
+/// are taken and not kept.
 /// </summary>
 internal sealed class CurvatureTransition
 {
@@ -20,8 +21,6 @@ internal sealed class CurvatureTransition
         double rightVehicleCurvaturePerMeter)
     {
         SegmentIndex = segmentIndex;
-        LeftPointIndex = leftPointIndex;
-        RightPointIndex = rightPointIndex;
         LocalArcLengthMeters = localArcLengthMeters;
         X = x;
         Y = y;
@@ -31,10 +30,6 @@ internal sealed class CurvatureTransition
     }
 
     internal int SegmentIndex { get; }
-
-    internal int LeftPointIndex { get; }
-
-    internal int RightPointIndex { get; }
 
     internal double LocalArcLengthMeters { get; }
 
@@ -51,7 +46,8 @@ internal sealed class CurvatureTransition
 
 /// <summary>
 /// One window [start, end] (segment-local arc) tried for a region. Left is measured from the start
-/// to the first transition, right from the last transition to the end.
+/// to the first transition, right from the last transition to the end. The variant index is taken
+/// and not kept.
 /// </summary>
 internal sealed class LocalG2WindowVariant
 {
@@ -62,14 +58,11 @@ internal sealed class LocalG2WindowVariant
         double leftWindowLengthMeters,
         double rightWindowLengthMeters)
     {
-        VariantIndex = variantIndex;
         StartArcLengthMeters = startArcLengthMeters;
         EndArcLengthMeters = endArcLengthMeters;
         LeftWindowLengthMeters = leftWindowLengthMeters;
         RightWindowLengthMeters = rightWindowLengthMeters;
     }
-
-    internal int VariantIndex { get; }
 
     internal double StartArcLengthMeters { get; }
 
@@ -81,8 +74,9 @@ internal sealed class LocalG2WindowVariant
 }
 
 /// <summary>
-/// Transitions of one segment smoothed together, with the span every variant stays inside and the
-/// window variants to try (the first one is the reported window).
+/// Transitions of one segment smoothed together (from the planner one: the net step of a group of
+/// raw transitions, on the window end), with the span every variant stays inside and the window
+/// variants to try (the first one is the reported window).
 /// </summary>
 internal sealed class LocalG2SmoothingRegion
 {

@@ -1,13 +1,21 @@
+using ParkingRobot.Planning.PathSmoothing.Processing;
 using ParkingRobot.Planning.Utils;
 
 namespace ParkingRobot.Planning.PathSmoothing.LocalG2;
 
 /// <summary>
-/// Groups curvature transitions into regions and gives each region its window variants.
-/// Transitions of one segment no farther apart than the minimum window length share a region.
-/// Each variant extends the same half length before the first and after the last transition
-/// (preferred, then minimum, then maximum window length), clipped to the segment and to half the
+/// Groups curvature transitions into regions, one window each. A transition within the preferred
+/// window length of the previous one joins its region while the region spans no more than the
+/// maximum window length. The window reaches past the first and the last transition by a quarter
+/// of the region's span (a quintic across a curvature bump peaks at 1.5 times its mean curvature,
+/// so it needs half as much length again to stay within the raw curvature), at least half the
+/// minimum and at most half the preferred window length, clipped to the segment and to half the
 /// gap to the neighbouring regions, so windows of different regions never overlap.
+/// The builder puts a node at every region transition inside the window, at the raw pose and with
+/// a curvature between the transition's two raw values; from the raw pose the candidate must then
+/// first bend the other way, which the evaluator's curvature-range gate rejects. So a region
+/// carries one transition, on the window end: the net step from the curvature before its first
+/// transition to the curvature after its last, which the builder spans with one quintic.
 /// </summary>
 internal sealed class LocalG2WindowPlanner
 {
@@ -52,7 +60,8 @@ internal sealed class LocalG2WindowPlanner
 
             if (previous != null &&
                 previous.SegmentIndex == transition.SegmentIndex &&
-                transition.LocalArcLengthMeters - previous.LocalArcLengthMeters <= options.MinimumWindowLengthMeters)
+                transition.LocalArcLengthMeters - previous.LocalArcLengthMeters <= options.PreferredWindowLengthMeters &&
+                transition.LocalArcLengthMeters - current![0].LocalArcLengthMeters <= options.MaximumWindowLengthMeters)
             {
                 current!.Add(transition);
             }
@@ -83,44 +92,41 @@ internal sealed class LocalG2WindowPlanner
                 highest = (last + clusters[index + 1][0].LocalArcLengthMeters) / 2d;
             }
 
-            var variants = new List<LocalG2WindowVariant>();
-            double spanStart = double.PositiveInfinity;
-            double spanEnd = double.NegativeInfinity;
-            foreach (double length in new[] { options.PreferredWindowLengthMeters, options.MinimumWindowLengthMeters, options.MaximumWindowLengthMeters })
+            double reach = Math.Clamp(
+                (last - first) / 4d,
+                options.MinimumWindowLengthMeters / 2d,
+                options.PreferredWindowLengthMeters / 2d);
+            double start = Math.Max(lowest, first - reach);
+            double end = Math.Min(highest, last + reach);
+            if (end - start <= ArcToleranceMeters)
             {
-                double start = Math.Max(lowest, first - (length / 2d));
-                double end = Math.Min(highest, last + (length / 2d));
-                if (end - start <= ArcToleranceMeters || Contains(variants, start, end))
-                {
-                    continue;
-                }
-
-                variants.Add(new LocalG2WindowVariant(variants.Count, start, end, first - start, end - last));
-                spanStart = Math.Min(spanStart, start);
-                spanEnd = Math.Max(spanEnd, end);
+                continue;
             }
 
-            if (variants.Count > 0)
+            if (!PathReferenceInterpolator.TryInterpolateByArcLength(segment.Points, end, out SmoothingPoint2D endPoint, out reason))
             {
-                planned.Add(new LocalG2SmoothingRegion(segment.SegmentIndex, cluster.ToArray(), spanStart, spanEnd, variants));
+                return false;
             }
+
+            var net = new CurvatureTransition(
+                segment.SegmentIndex,
+                0,
+                0,
+                end,
+                endPoint.X,
+                endPoint.Y,
+                endPoint.Heading,
+                cluster[0].LeftVehicleCurvaturePerMeter,
+                cluster[cluster.Count - 1].RightVehicleCurvaturePerMeter);
+            planned.Add(new LocalG2SmoothingRegion(
+                segment.SegmentIndex,
+                new[] { net },
+                start,
+                end,
+                new[] { new LocalG2WindowVariant(0, start, end, first - start, end - last) }));
         }
 
         regions = planned.AsReadOnly();
         return true;
-    }
-
-    private static bool Contains(List<LocalG2WindowVariant> variants, double start, double end)
-    {
-        foreach (LocalG2WindowVariant variant in variants)
-        {
-            if (Math.Abs(variant.StartArcLengthMeters - start) <= ArcToleranceMeters &&
-                Math.Abs(variant.EndArcLengthMeters - end) <= ArcToleranceMeters)
-            {
-                return true;
-            }
-        }
-
-        return false;
     }
 }

@@ -4,17 +4,22 @@ namespace ParkingRobot.Planning.PathSmoothing.LocalG2;
 
 /// <summary>
 /// Planar quintic Hermite curve on u in [0, 1] that matches position, first and second derivative
-/// at both ends. Stored in power form: p(u) = c0 + c1·u + ... + c5·u⁵ per coordinate.
+/// at both ends. Stored in power form: p(u) = c0 + c1·u + ... + c5·u⁵ per coordinate, with the end
+/// conditions at u = 1 kept as given: the coefficient sum leaves a rounding residue there (about
+/// 1e-15 for a zero end curvature), and the builder's derivative certification counts the segment
+/// between two control points that close as touching the origin and rejects the curve.
 /// </summary>
 internal sealed class QuinticHermiteCurve2D
 {
     private readonly double[] _x;
     private readonly double[] _y;
+    private readonly double[] _end;
 
-    private QuinticHermiteCurve2D(double[] x, double[] y)
+    private QuinticHermiteCurve2D(double[] x, double[] y, double[] end)
     {
         _x = x;
         _y = y;
+        _end = end;
     }
 
     /// <summary>
@@ -39,12 +44,18 @@ internal sealed class QuinticHermiteCurve2D
             }
         }
 
-        curve = new QuinticHermiteCurve2D(x, y);
+        curve = new QuinticHermiteCurve2D(x, y, new[] { x1, y1, dx1, dy1, ddx1, ddy1 });
         return true;
     }
 
     internal void Evaluate(double u, out double x, out double y, out double dx, out double dy, out double ddx, out double ddy)
     {
+        if (u == 1.0)
+        {
+            (x, y, dx, dy, ddx, ddy) = (_end[0], _end[1], _end[2], _end[3], _end[4], _end[5]);
+            return;
+        }
+
         EvaluateAxis(_x, u, out x, out dx, out ddx);
         EvaluateAxis(_y, u, out y, out dy, out ddy);
     }
