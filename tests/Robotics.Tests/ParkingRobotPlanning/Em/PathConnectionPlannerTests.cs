@@ -6,8 +6,14 @@ namespace Robotics.Tests.ParkingRobotPlanning;
 
 public class PathConnectionPlannerTests
 {
-    [Fact]
-    public void Plan_ConnectsAnOffsetStartToTheTaskPath()
+    /// <summary>
+    /// A continuous connection runs on to the task end (5, 1); a task that needs a stop at the
+    /// connection (not continuous-compatible) ends at rest on the task start (2, 1).
+    /// </summary>
+    [Theory]
+    [InlineData(true, PathConnectionMode.Continuous, 5.0)]
+    [InlineData(false, PathConnectionMode.StopAtConnection, 2.0)]
+    public void Plan_ConnectsAnOffsetStartToTheTaskPath(bool continuousCompatible, PathConnectionMode mode, double endX)
     {
         DateTimeOffset now = DateTimeOffset.UtcNow;
         var points = Enumerable.Range(0, 31).Select(i => new FrenetReferencePoint(
@@ -19,14 +25,14 @@ public class PathConnectionPlannerTests
         EmPlanningRequest task = EmPlanningRequest.ForTrustedPath(path, PlanningScenario.Vehicle(), origin,
             EmPlannerConfiguration.CreateDefault(), null, now, now, "trajectory-1", "task-1", null, EmPlanningScope.FullDirectionSegment);
 
-        PathConnectionResult result = new PathConnectionPlanner(new OsqpNativeSolver()).Plan(new PathConnectionRequest(task, start, true, null));
+        PathConnectionResult result = new PathConnectionPlanner(new OsqpNativeSolver()).Plan(
+            new PathConnectionRequest(task, start, continuousCompatible, null));
 
         Assert.True(result.PlanningResult.Status is EmPlanningStatus.Success or EmPlanningStatus.SuccessWithFallback,
             result.PlanningResult.FailureReason + ";" + result.ContinuousFailureReason);
         EmTrajectoryPoint first = result.PlanningResult.Trajectory.Points[0], last = result.PlanningResult.Trajectory.Points[^1];
+        Assert.Equal(mode, result.Mode);
         Assert.True(Math.Abs(first.X) < 1e-3 && Math.Abs(first.Y - 1.2) < 1e-3);
-        // A continuous connection runs on to the task end; the fallback stops on the task start.
-        double endX = result.Mode == PathConnectionMode.Continuous ? 5.0 : 2.0;
         Assert.True(Math.Abs(last.X - endX) < 1e-3 && Math.Abs(last.Y - 1.0) < 1e-3 && last.Speed < 1e-6);
     }
 }
