@@ -145,8 +145,10 @@ public sealed class HostRuntime : IDisposable
     /// <summary>
     /// Calls the AGV script method with this name and number of arguments, the strings converted to
     /// the parameter types. Instance methods run on the host's one script object, as the scheduler's calls do.
+    /// The call returns once its phases are queued; with <paramref name="wait"/> this then waits until the host
+    /// queue is idle and throws the first failure of the phases the call queued.
     /// </summary>
-    public object InvokeAgv(string method, string[] args)
+    public object InvokeAgv(string method, string[] args, bool wait = true)
     {
         var candidates = Script.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)
             .Where(m => m.Name == method && m.GetParameters().Length == args.Length).ToList();
@@ -163,8 +165,14 @@ public sealed class HostRuntime : IDisposable
             catch (FormatException e) { last = e; continue; }
             object target = m.IsStatic ? null : Script;
             Console.WriteLine($"[host] AGV.{method}({string.Join(", ", args)})");
-            object result = m.Invoke(target, values);
+            object result = null;
+            Task queued = ClumsyDance.SimpleAgvInterface.Track("AGV." + method, () => result = m.Invoke(target, values));
             if (result is Task task) task.GetAwaiter().GetResult();
+            if (wait)
+            {
+                ClumsyDance.SimpleAgvInterface.WaitIdle();
+                queued.GetAwaiter().GetResult();
+            }
             return result is Task ? null : result;
         }
         throw last ?? new ArgumentException("arguments do not fit " + method);

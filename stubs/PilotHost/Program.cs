@@ -143,17 +143,20 @@ public static class Program
         };
     }
 
-    /// <summary>`agv <Method> [args…]` on the host's script object; false when the call failed.</summary>
-    static bool Agv(HostRuntime host, List<string> words)
+    /// <summary>
+    /// `agv <Method> [args…]` on the host's script object; false when the call or (with <paramref name="wait"/>:
+    /// waiting until the host queue is idle) a phase it queued failed.
+    /// </summary>
+    static bool Agv(HostRuntime host, List<string> words, bool wait = true)
     {
         object result;
-        try { result = host.InvokeAgv(words[0], words.Skip(1).ToArray()); }
+        try { result = host.InvokeAgv(words[0], words.Skip(1).ToArray(), wait); }
         catch (Exception e)
         {
-            Console.WriteLine($"[host] AGV.{words[0]} failed: {(e.InnerException ?? e).Message}");
+            Console.WriteLine($"[host] AGV.{words[0]} failed: {((e as System.Reflection.TargetInvocationException)?.InnerException ?? e).Message}");
             return false;
         }
-        Console.WriteLine($"[host] AGV.{words[0]} " + (result != null ? $"returned {result}" : "done"));
+        Console.WriteLine($"[host] AGV.{words[0]} " + (result != null ? $"returned {result}" : wait ? "done" : "queued"));
         return true;
     }
 
@@ -177,8 +180,10 @@ public static class Program
     /// `--script FILE`: one host and one AGV script object for all lines, as the real host keeps running. One
     /// command a line ('#' starts a comment): run "<name>" [FIELD=VALUE…], agv <Method> [args…], press
     /// <component> <method>, stations <id,id…> (the scheduler's early-finish stations for the script:
-    /// AckermannTaskForEarlyFinish), wait MS. A line ending in '&' starts its job without waiting for its end;
-    /// at the end the script waits for the jobs it started. Ctrl-C calls TestStop() of the running tests.
+    /// AckermannTaskForEarlyFinish), wait MS. A line ending in '&' starts its job and goes on at once; an `agv` call
+    /// is made on the script's thread, so the calls keep the script's order, and without '&' the script goes on
+    /// once the host queue is idle. At the end the script waits for the jobs it started and the host queue.
+    /// Ctrl-C calls TestStop() of the running tests.
     /// </summary>
     static int RunScript(string configPath, string layoutPath, string[] lines)
     {
@@ -186,6 +191,7 @@ public static class Program
         using var stop = new CancellationTokenSource();
         using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, ctx => { ctx.Cancel = true; stop.Cancel(); });
         var started = new List<Thread>();
+        int failedBefore = ClumsyDance.SimpleAgvInterface.FailedPhases;
         bool ok = true;
         foreach (var line in lines)
         {
@@ -201,7 +207,7 @@ public static class Program
                 job = words[0] switch
                 {
                     "run" => () => host.RunTest(create(), stop.Token),
-                    "agv" => () => Agv(host, words.Skip(1).ToList()),
+                    "agv" => () => Agv(host, words.Skip(1).ToList(), !background),
                     "press" => () => Press(words[1], words[2]),
                     "stations" => () => ((MultiWheelC.PilotDefinition)host.Pilot).AckermannTaskForEarlyFinish(((ClumsyDance.SimpleAgvInterface)host.Script).token, words[1]) != null,
                     "wait" => () => { stop.Token.WaitHandle.WaitOne(int.Parse(words[1])); return true; },
@@ -219,7 +225,7 @@ public static class Program
                 try { if (!job()) ok = false; }
                 catch (Exception e) { Console.WriteLine($"[script] {words[0]} failed: {(e.InnerException ?? e).Message}"); ok = false; }
             }
-            if (!background) Run();
+            if (!background || words[0] == "agv") Run();
             else
             {
                 started.Add(new Thread(Run) { Name = "script " + words[0] });
@@ -227,6 +233,8 @@ public static class Program
             }
         }
         started.ForEach(t => t.Join());
+        ClumsyDance.SimpleAgvInterface.WaitIdle();
+        if (ClumsyDance.SimpleAgvInterface.FailedPhases > failedBefore) ok = false;
         host.PrintState();
         return ok ? 0 : 1;
     }

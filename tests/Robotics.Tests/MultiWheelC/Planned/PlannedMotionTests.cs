@@ -51,6 +51,11 @@ public sealed class PlannedMotionTests(PilotHostFixture f)
 
     static bool Held(int id) { lock (SimpleAgvInterface.Stations) return SimpleAgvInterface.Stations.Contains(id); }
 
+    /// <summary>The script calls return once their phases are queued; the task ends when those phases have ended.</summary>
+    static Task Queued(Action calls) => SimpleAgvInterface.Track("AGV", calls);
+
+    static void Done(Action calls) => Queued(calls).GetAwaiter().GetResult();
+
     [Fact]
     public void EmClosedLoop_PlansAroundObstacleTracksToGoal_SavesCsvAndPlot()
     {
@@ -86,7 +91,7 @@ public sealed class PlannedMotionTests(PilotHostFixture f)
         Assert.Equal("{\"points\":[]}", OptimizedPath());
         var src = Ahead(0);
         var dst = Ahead(2000);
-        var go = Task.Run(() => Go(new AGV(), src, 811, dst, 812));
+        var go = Queued(() => Go(new AGV(), src, 811, dst, 812));
         Assert.True(SpinWait.SpinUntil(() => OptimizedPath().StartsWith("{\"points\":[["), 30000));
         go.GetAwaiter().GetResult();
         Assert.Equal("{\"points\":[]}", OptimizedPath());
@@ -126,12 +131,36 @@ public sealed class PlannedMotionTests(PilotHostFixture f)
     }
 
     [Fact]
+    public void AgvAckermannGo_TwoCallsBackToBack_PassTheMiddleStationWithoutStopping()
+    {
+        var agv = new AGV();
+        var s = new[] { Ahead(0), Ahead(1500), Ahead(3000) };
+        // The second call's prepare authorizes 863 while the first drives, so the plan runs on through 862.
+        var drive = Queued(() =>
+        {
+            Go(agv, s[0], 861, s[1], 862);
+            Go(agv, s[1], 862, s[2], 863);
+        });
+        double slowest = double.MaxValue;
+        while (!drive.IsCompleted)
+        {
+            if (Distance(s[0].X, s[0].Y) > 500 && Distance(s[2].X, s[2].Y) > 500) slowest = Math.Min(slowest, f.Pilot.ActualBodyVx);
+            Thread.Sleep(20);
+        }
+        drive.GetAwaiter().GetResult();
+        Assert.InRange(Distance(s[2].X, s[2].Y), 0, 60);
+        Assert.True(slowest > 0.1, $"stopped on the way (slowest {slowest} m/s)");
+        Assert.False(Held(862));
+        Assert.True(Held(863));
+    }
+
+    [Fact]
     public void StopAckermann_StopsOnTheWay_RetainsBothStations()
     {
         var agv = new AGV();
         var src = Ahead(0);
         var dst = Ahead(3000);
-        var go = Task.Run(() => Go(agv, src, 821, dst, 822));
+        var go = Queued(() => Go(agv, src, 821, dst, 822));
         Assert.True(SpinWait.SpinUntil(() => Distance(src.X, src.Y) > 300, 30000));
         agv.StopAckermann();
         Assert.ThrowsAny<Exception>(() => go.GetAwaiter().GetResult());
@@ -157,26 +186,31 @@ public sealed class PlannedMotionTests(PilotHostFixture f)
         var s4 = Ahead(5000);
         // Unavailable before any segment has run: no bound script.
         Assert.Throws<InvalidOperationException>(agv.RequestAckermannEarlyFinish);
-        Go(agv, s1, 831, s2, 832);
-        var second = Task.Run(() => Go(agv, s2, 832, s3, 833));
-        Assert.True(SpinWait.SpinUntil(() => Distance(s2.X, s2.Y) > 200, 30000));
-        var third = Task.Run(() => Go(agv, s3, 833, s4, 834));
+        // Given back to back, the calls are prepared ahead: while 831→832 runs, 833 is one station beyond its target,
+        // and the script was bound when its first call was queued.
+        var drive = Queued(() =>
+        {
+            Go(agv, s1, 831, s2, 832);
+            Go(agv, s2, 832, s3, 833);
+            Go(agv, s3, 833, s4, 834);
+        });
         Thread.Sleep(300);
         f.Pilot.AckermannTaskForEarlyFinish(agv.token, "833").RequestAckermannEarlyFinish();
-        Assert.True(Task.WaitAll([second, third], 60000));
+        Assert.True(drive.Wait(60000));
         Assert.InRange(Distance(s3.X, s3.Y), 0, 60);
         Assert.True(SpinWait.SpinUntil(() => f.Pilot.AckermannEarlyFinishStatus.Contains("\"stopped\""), 5000));
         Assert.Contains("\"stationId\":833", f.Pilot.AckermannEarlyFinishStatus);
-        Assert.False(Held(834));
+        // 834's prepare locked it before the landing was chosen; 001 hands it to the scheduler as withdrawn.
+        Assert.Contains("\"withdrawStationIds\":[834]", f.Pilot.AckermannEarlyFinishStatus);
     }
 
     [Fact]
     public void SingleRotate_RelativeAndAbsolute_RefusedWhileResetPending()
     {
         double start = Pose().th;
-        new AGV().SingleRotate(false, 60);
+        Done(() => new AGV().SingleRotate(false, 60));
         Assert.InRange(Math.IEEERemainder(Pose().th - start - 60, 360), -4, 4);
-        new AGV().SingleRotate(true, -30);
+        Done(() => new AGV().SingleRotate(true, -30));
         Assert.InRange(Math.IEEERemainder(Pose().th + 30, 360), -4, 4);
 
         f.Pilot.MotionResetPending = true;
@@ -194,9 +228,9 @@ public sealed class PlannedMotionTests(PilotHostFixture f)
     [Fact]
     public void SetChargeRequest_SetsHostFlagAtStandstill()
     {
-        new AGV().SetChargeRequest(true);
+        Done(() => new AGV().SetChargeRequest(true));
         Assert.True(f.Pilot.OpenChargeByClumsy);
-        new AGV().SetChargeRequest(false);
+        Done(() => new AGV().SetChargeRequest(false));
         Assert.False(f.Pilot.OpenChargeByClumsy);
     }
 }
