@@ -56,6 +56,19 @@ public sealed class PlannedMotionTests(PilotHostFixture f)
 
     static void Done(Action calls) => Queued(calls).GetAwaiter().GetResult();
 
+    /// <summary>Waits for the drive to end; the slowest forward speed seen more than 500 mm from both ends.</summary>
+    double SlowestUntilDone(Task drive, (float X, float Y) from, (float X, float Y) to)
+    {
+        double slowest = double.MaxValue;
+        while (!drive.IsCompleted)
+        {
+            if (Distance(from.X, from.Y) > 500 && Distance(to.X, to.Y) > 500) slowest = Math.Min(slowest, f.Pilot.ActualBodyVx);
+            Thread.Sleep(20);
+        }
+        drive.GetAwaiter().GetResult();
+        return slowest;
+    }
+
     [Fact]
     public void EmClosedLoop_PlansAroundObstacleTracksToGoal_SavesCsvAndPlot()
     {
@@ -117,13 +130,7 @@ public sealed class PlannedMotionTests(PilotHostFixture f)
         Enqueue(2);
         Task drive;
         lock (done) drive = Task.WhenAll(done);
-        double slowest = double.MaxValue;
-        while (!drive.IsCompleted)
-        {
-            if (Distance(s[0].X, s[0].Y) > 500 && Distance(s[3].X, s[3].Y) > 500) slowest = Math.Min(slowest, f.Pilot.ActualBodyVx);
-            Thread.Sleep(20);
-        }
-        drive.GetAwaiter().GetResult();
+        double slowest = SlowestUntilDone(drive, s[0], s[3]);
         Assert.InRange(Distance(s[3].X, s[3].Y), 0, 60);
         // The continuation joined the running reference exactly: no stop at station 843.
         Assert.True(slowest > 0.1, $"stopped on the way (slowest {slowest} m/s)");
@@ -141,13 +148,7 @@ public sealed class PlannedMotionTests(PilotHostFixture f)
             Go(agv, s[0], 861, s[1], 862);
             Go(agv, s[1], 862, s[2], 863);
         });
-        double slowest = double.MaxValue;
-        while (!drive.IsCompleted)
-        {
-            if (Distance(s[0].X, s[0].Y) > 500 && Distance(s[2].X, s[2].Y) > 500) slowest = Math.Min(slowest, f.Pilot.ActualBodyVx);
-            Thread.Sleep(20);
-        }
-        drive.GetAwaiter().GetResult();
+        double slowest = SlowestUntilDone(drive, s[0], s[2]);
         Assert.InRange(Distance(s[2].X, s[2].Y), 0, 60);
         Assert.True(slowest > 0.1, $"stopped on the way (slowest {slowest} m/s)");
         Assert.False(Held(862));
