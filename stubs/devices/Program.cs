@@ -90,5 +90,6 @@ while (!exit.Wait(100))
     foreach (var line in lines[applied..]) Apply(line);
     applied = lines.Length;
 }
-remote?.Dispose(); battery?.Dispose();
+// A serial port whose socat has ended can block in Dispose for good; the process ends without waiting for it.
+Task.Run(() => { remote?.Dispose(); battery?.Dispose(); }).Wait(1000);
 remoteLink?.Dispose(); batteryLink?.Dispose();
