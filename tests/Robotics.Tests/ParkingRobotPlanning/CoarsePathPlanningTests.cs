@@ -40,11 +40,13 @@ public class CoarsePathPlanningTests
     /// <summary>
     /// 001's 钻车测试 job from (0, 0, 0): goal 4 m ahead, offset sideways and turned by the
     /// steering, tyres beside it, 20 mm / 1° goal tolerance on the 100 mm grid. A goal and its
-    /// mirror image about the start heading both plan.
+    /// mirror image about the start heading both plan, in one forward segment (the job refuses a
+    /// reversal).
     /// </summary>
     [Theory]
     [InlineData(0.15, 10.0)]
     [InlineData(-0.15, -10.0)]
+    [InlineData(-0.2, 0.0)]
     public void Plan_ReachesTheUnderCarGoalAndItsMirrorImage(double offsetMeters, double steeringDegrees)
     {
         var request = new UnderCarMovementTest().CreateRequest(new UnderCarScenarioInput(offsetMeters, steeringDegrees));
@@ -54,6 +56,7 @@ public class CoarsePathPlanningTests
             scene.CreateBootstrapJob(request.Settings, request.ObstacleSnapshotVersion)).PlanningResult;
 
         Assert.Equal(PlanningStatus.Success, result.Status);
+        Assert.Equal(TravelDirection.Forward, Assert.Single(result.Segments).Direction);
         CoarsePathPoint end = result.Path[result.Path.Count - 1];
         Assert.True(Math.Sqrt(Math.Pow(end.X - scene.Goal.X, 2) + Math.Pow(end.Y - scene.Goal.Y, 2)) <= 0.020);
         Assert.True(Math.Abs(Math.IEEERemainder(end.Heading - scene.Goal.Heading, 2.0 * Math.PI)) <= Math.PI / 180.0);

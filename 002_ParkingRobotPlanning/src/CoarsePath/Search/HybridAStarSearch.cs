@@ -356,7 +356,11 @@ internal sealed class HybridAStarSearch
         /// <summary>
         /// Backward Dijkstra from the goal over the same arcs the search uses, ignoring obstacles, on
         /// cells one primitive long and the search's heading bins. Forward arcs cost their length and
-        /// reverse arcs their length times the reverse multiplier.
+        /// reverse arcs their length times the reverse multiplier. Of the arcs that reach a state at
+        /// the same cost, the one ending nearest the state's centre is kept and expanded, not the first
+        /// to arrive: every forward arc costs the same, and the levels are tried right to left in a map
+        /// and its mirror image alike, so 钻车测试 at -0.2 m planned a reversal where +0.2 m drove
+        /// straight in.
         /// </summary>
         private bool TryBuildFreeSpaceHeuristic(out PlanningOperationStopReason stopReason)
         {
@@ -376,6 +380,7 @@ internal sealed class HybridAStarSearch
 
             _freeSpaceCost = new double[count];
             Array.Fill(_freeSpaceCost, double.PositiveInfinity);
+            var kept = new Pose2D[count];
             var open = new PriorityQueue<Pose2D, double>();
             int goalIndex = FreeSpaceIndex(_request.Goal);
             if (goalIndex < 0)
@@ -384,6 +389,7 @@ internal sealed class HybridAStarSearch
             }
 
             _freeSpaceCost[goalIndex] = 0.0;
+            kept[goalIndex] = _request.Goal;
             open.Enqueue(_request.Goal, 0.0);
             int workItems = 0;
             while (open.TryDequeue(out Pose2D pose, out double cost))
@@ -394,7 +400,7 @@ internal sealed class HybridAStarSearch
                     return false;
                 }
 
-                if (cost > _freeSpaceCost[FreeSpaceIndex(pose)])
+                if (!ReferenceEquals(pose, kept[FreeSpaceIndex(pose)]))
                 {
                     continue;
                 }
@@ -413,9 +419,11 @@ internal sealed class HybridAStarSearch
                     {
                         Pose2D previous = Integrate(pose, curvature, signedLength);
                         int index = FreeSpaceIndex(previous);
-                        if (index >= 0 && cost + stepCost < _freeSpaceCost[index])
+                        if (index >= 0 && (cost + stepCost < _freeSpaceCost[index] ||
+                            (cost + stepCost == _freeSpaceCost[index] && CentreOffset(previous) < CentreOffset(kept[index]))))
                         {
                             _freeSpaceCost[index] = cost + stepCost;
+                            kept[index] = previous;
                             open.Enqueue(previous, cost + stepCost);
                         }
                     }
@@ -440,6 +448,15 @@ internal sealed class HybridAStarSearch
             }
 
             return (((column * _freeSpaceRows) + row) * _headingBinCount) + HeadingBin(pose.Heading);
+        }
+
+        /// <summary>Squared distance from the centre of the pose's free-space cell and heading bin, in cells and bins.</summary>
+        private double CentreOffset(Pose2D pose)
+        {
+            double x = (pose.X - _request.Start.X) / _freeSpaceCellMeters, y = (pose.Y - _request.Start.Y) / _freeSpaceCellMeters;
+            double h = AngleMath.NormalizeRadians(pose.Heading - _request.Start.Heading) / _configuration.HeadingResolutionRadians;
+            return Math.Pow(x - Math.Round(x, MidpointRounding.AwayFromZero), 2) + Math.Pow(y - Math.Round(y, MidpointRounding.AwayFromZero), 2) +
+                Math.Pow(h - Math.Round(h, MidpointRounding.AwayFromZero), 2);
         }
 
         private static Pose2D Integrate(Pose2D pose, double curvature, double signedLength)
@@ -470,12 +487,13 @@ internal sealed class HybridAStarSearch
                 Cell(pose.Y, _request.Start.Y, cell), Cell(pose.X, _request.Start.X, cell), HeadingBin(pose.Heading), direction, level);
         }
 
-        private static int Cell(double value, double origin, double size) => (int)Math.Floor(((value - origin) / size) + 0.5);
+        // Halves round away from the start on either side, so mirror images get mirrored cells.
+        private static int Cell(double value, double origin, double size) => (int)Math.Round((value - origin) / size, MidpointRounding.AwayFromZero);
 
         private int HeadingBin(double heading)
         {
             double relative = AngleMath.NormalizeRadians(heading - _request.Start.Heading);
-            int bin = (int)Math.Floor((relative / _configuration.HeadingResolutionRadians) + 0.5);
+            int bin = (int)Math.Round(relative / _configuration.HeadingResolutionRadians, MidpointRounding.AwayFromZero);
             return ((bin % _headingBinCount) + _headingBinCount) % _headingBinCount;
         }
 
