@@ -358,9 +358,7 @@ internal sealed class HybridAStarSearch
         /// cells one primitive long and the search's heading bins. Forward arcs cost their length and
         /// reverse arcs their length times the reverse multiplier. Of the arcs that reach a state at
         /// the same cost, the one ending nearest the state's centre is kept and expanded, not the first
-        /// to arrive: every forward arc costs the same, and the levels are tried right to left in a map
-        /// and its mirror image alike, so 钻车测试 at -0.2 m planned a reversal where +0.2 m drove
-        /// straight in.
+        /// to arrive, so a map and its mirror image get the same table.
         /// </summary>
         private bool TryBuildFreeSpaceHeuristic(out PlanningOperationStopReason stopReason)
         {
