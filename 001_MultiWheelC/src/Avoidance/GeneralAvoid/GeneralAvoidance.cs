@@ -176,9 +176,9 @@ namespace MultiWheelC.Avoidance.GeneralAvoid
             float slowDistanceExtend = absLinearV / targetSpeed < 1 ? slowDistance * absLinearV / targetSpeed : slowDistance;
             if (slowDistance <= stopDistance) slowDistanceExtend = stopDistance + 150;
             // The slow sweep restarts from the rest footprint and uses twice the angular range of
-            // the stop sweep.
+            // the stop sweep. A slow distance no longer than the stop distance is extended past it.
             polys = [new Polygon(new LinearRing(init.Select(p => new Coordinate(p.X, p.Y)).ToArray()))];
-            GenerateAll(slowDistance, deltaThUpper * 2);
+            GenerateAll(slowDistance <= stopDistance ? slowDistanceExtend : slowDistance, deltaThUpper * 2);
             overallPolygon = CascadedPolygonUnion.Union(polys);
 
             List<Vector2> slowPoints = overallPolygon.Coordinates.Select(p => new Vector2((float)p.X, (float)p.Y)).ToList();
@@ -719,7 +719,10 @@ namespace MultiWheelC.Avoidance.GeneralAvoid
                                 // The gain is targetSpeed/5 per second since outputDateTime. That
                                 // time was reset on the first recovery cycle, so the first step is
                                 // about zero. With a target of 1.0, 0.05 s adds 0.01.
-                                thresSpeed += targetSpeed / 5 * (float)(DateTime.Now - outputDateTime).TotalSeconds;
+                                thresSpeed = Math.Min(targetSpeed,
+                                    thresSpeed + targetSpeed / 5 * (float)Math.Clamp((DateTime.Now - outputDateTime).TotalSeconds,
+                                        0,
+                                        MaxConfiguredRecoveryStepSeconds));
                                 if (outputConfirmed == null) {} else outputConfirmed(cycleStartUtc, DateTime.UtcNow);
                             }
                             else
