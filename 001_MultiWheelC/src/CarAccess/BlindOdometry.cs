@@ -206,8 +206,8 @@ namespace MultiWheelC.CarAccess
 			if (Math.Abs(a.Y - b.Y) > 1e-7) thxk = (aDelta.X - bDelta.X) / (b.Y - a.Y);
 			if (Math.Abs(a.X - b.X) > 1e-7) thyk = (aDelta.Y - bDelta.Y) / (a.X - b.X);
 			float k = thxk == 0 ? thyk : thxk;
-			float symXmove = (aDelta.X + bDelta.X) / 2f - (a.Y - b.Y) / 2f * k;
-			float symYmove = (aDelta.Y + bDelta.Y) / 2f + (a.X - b.X) / 2f * k;
+			float symXmove = (aDelta.X + bDelta.X) / 2f + (a.Y + b.Y) / 2f * k;
+			float symYmove = (aDelta.Y + bDelta.Y) / 2f - (a.X + b.X) / 2f * k;
 			return (symXmove, symYmove, k);
 		}
 	}
