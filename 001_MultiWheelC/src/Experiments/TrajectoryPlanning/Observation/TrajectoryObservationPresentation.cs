@@ -135,8 +135,8 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
             float halfWidthMm = (float)(widthM * MillimetersPerMeter / 2d);
             float frontLeftX = centerX + (float)(cos * halfLengthMm - sin * halfWidthMm), frontLeftY = centerY + (float)(sin * halfLengthMm + cos * halfWidthMm);
             float frontRightX = centerX + (float)(cos * halfLengthMm + sin * halfWidthMm), frontRightY = centerY + (float)(sin * halfLengthMm - cos * halfWidthMm);
-            float rearLeftX = centerX + (float)(-cos * halfLengthMm + sin * halfWidthMm), rearLeftY = centerY + (float)(-sin * halfLengthMm - cos * halfWidthMm);
-            float rearRightX = centerX + (float)(-cos * halfLengthMm - sin * halfWidthMm), rearRightY = centerY + (float)(-sin * halfLengthMm + cos * halfWidthMm);
+            float rearLeftX = centerX + (float)(-cos * halfLengthMm - sin * halfWidthMm), rearLeftY = centerY + (float)(-sin * halfLengthMm + cos * halfWidthMm);
+            float rearRightX = centerX + (float)(-cos * halfLengthMm + sin * halfWidthMm), rearRightY = centerY + (float)(-sin * halfLengthMm - cos * halfWidthMm);
             DrawVehicleOutline(frontLeftX, frontLeftY, frontRightX, frontRightY, rearRightX, rearRightY, rearLeftX, rearLeftY, color);
             // The heading stroke is a quarter of the vehicle length, e.g. 200 mm for a 0.8 m
             // vehicle.
