@@ -38,8 +38,8 @@ public sealed class PathSmoothingComparisonService
                 baseline,
                 entries,
                 recommendedMethod: null,
-                wasCancelled: false,
-                rawFailureReason: rawFailureReason);
+                isCancelled: false,
+                diagnostic: rawFailureReason);
         }
 
         PathSmoothingComparisonEntry localG2Entry;
@@ -58,8 +58,8 @@ public sealed class PathSmoothingComparisonService
             baseline,
             entries,
             localG2Entry.IsEligibleForRecommendation ? (SmoothingMethod?)SmoothingMethod.LocalG2BoundedRefinement : null,
-            wasCancelled: false,
-            rawFailureReason: rawFailureReason);
+            isCancelled: false,
+            diagnostic: rawFailureReason);
     }
 
     private bool TryCompareLocalG2(
@@ -169,8 +169,8 @@ public sealed class PathSmoothingComparisonService
             analysis.Metrics,
             rawDigest,
             string.Empty,
-            rawPath: analysis.Path,
-            rawSegments: analysis.Segments);
+            path: analysis.Path,
+            segments: analysis.Segments);
     }
 
     private static PathSmoothingComparisonEntry FailedBaseline(
@@ -182,8 +182,8 @@ public sealed class PathSmoothingComparisonService
         return PathSmoothingComparisonEntry.CreateRawPathBaseline(
             status,
             new PathQualityMetrics(),
-            StableGeometryDigest.Compute(status, method: null, rawPath: null, rawSegments: null),
-            reason);
+            StableGeometryDigest.Compute(status, method: null, null, null),
+            reason, path: null, segments: null);
     }
 
     private static PathSmoothingComparisonResult Cancelled(
@@ -194,8 +194,8 @@ public sealed class PathSmoothingComparisonService
             baseline,
             entries,
             recommendedMethod: null,
-            wasCancelled: true,
-            rawFailureReason: "Path smoothing comparison was cancelled.");
+            isCancelled: true,
+            diagnostic: "Path smoothing comparison was cancelled.");
     }
 
     /// <summary>
