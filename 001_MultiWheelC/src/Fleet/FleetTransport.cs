@@ -185,7 +185,7 @@ public sealed partial class FleetTransport : IDisposable{
    _pendingConfiguration=null;
    _activeConfiguration=configuration;Trace.Record("SessionActivated",configuration);
    if(configuration.Kind==FleetCommandKind.Configure)_layoutEstablished=true;
-   _latestCommand=null;_latestReport=null;
+   _latestCommand=null;_latestReport=null;_commandReplyReport=null;
    // Later commands must have a higher sequence than the configuration's own.
    _commandSequence=configuration.Sequence;_reportSequence=0;
    // After PrepareLayout, Velocity and Pause are refused until a Configure activates a new
