@@ -29,6 +29,13 @@ public abstract class FleetConstantVelocityTestBase : MovementTest
     {
         lock (TaskLock)
         {
+            // A previous run that has exited but was not cleared by its own finally is released
+            // here, so a new one can start.
+            if (_task is not null && !DriveTask.GetRunningTasks().Contains(_task))
+            {
+                _task = null;
+                _active = null;
+            }
             if (!diagnostics.TryBeginTest(_stopRequested, _active is not null))
                 return;
             _active = this;
@@ -63,10 +70,10 @@ public abstract class FleetConstantVelocityTestBase : MovementTest
         {
             lock (TaskLock)
             {
-                // The slots are cleared only once the task has left the running list. A task still
-                // running keeps them set, so new starts are refused and TestStop can still reach
-                // it.
-                if (task is null || !DriveTask.GetRunningTasks().Contains(task))
+                // Only the owning instance clears the slots, and only once the task has left the
+                // running list. A task still running keeps them set, so new starts are refused and
+                // TestStop can still reach it.
+                if (ReferenceEquals(_active, this) && (task is null || !DriveTask.GetRunningTasks().Contains(task)))
                 {
                     _task = null;
                     _active = null;
