@@ -934,6 +934,7 @@ namespace MultiWheelC
         #endregion
 
         #region 超声线程
+        int _ultrasonicGeneration;
         private void StartUltrasonicAvoidance()
         {
             // Conf取不到则不启动
@@ -943,6 +944,8 @@ namespace MultiWheelC
             bool runUltrasonic = conf.UseUltrasonicAvoidance;
             // 超声关闭时，GA停区复核仍需本线程按30ms观察反馈到达
             if (!runUltrasonic && _gaReview == null) return;
+            // 新线程起来时旧线程退出；不起新线程时旧线程照旧运行
+            int generation = Interlocked.Increment(ref _ultrasonicGeneration);
             new Thread(() =>
             {
                 var state = new MultiWheelC.Avoidance.Ultrasonic.UltrasonicAvoidance.State();
@@ -950,7 +953,7 @@ namespace MultiWheelC
                 var dist = new byte[6];
                 bool failDecelActive = false;
                 float failDecelSpeed = 0;
-                while (true)
+                while (Volatile.Read(ref _ultrasonicGeneration) == generation)
                 {
                     DateTime avoidStarted = default;
                     try
