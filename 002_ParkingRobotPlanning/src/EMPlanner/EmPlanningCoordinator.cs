@@ -162,6 +162,11 @@ namespace ParkingRobot.Planning.EMPlanner
             PlanningCycleResult completion;
             lock (publicationGate)
             {
+                if (latestCancellation == cycleCancellation)
+                {
+                    latestCancellation = null;
+                }
+                cycleCancellation.Dispose();
                 // The cycle is stale if another cycle started after it or the identity recorded
                 // for the latest cycle differs.
                 bool current = version == latestCycleVersion && input.Identity.Equals(latestIdentity);
