@@ -264,10 +264,10 @@ internal static class LongitudinalQpFeasibilityAudit
                             .MaximumStoppingLinearizationErrorMetersPerSecond
                         : 0.0;
                 double physicalExcess = IsFinite(residual)
-                    ? residual + linearizationAllowance
+                    ? System.Math.Max(0.0, residual - linearizationAllowance)
                     : double.PositiveInfinity;
                 bool passesPhysical = IsFinite(physicalExcess) &&
-                    physicalExcess <= linearizationAllowance;
+                    physicalExcess <= allowed;
                 // Gate and limiter values stored here describe only the family's worst row.
                 // Overall numerical feasibility was already accumulated over every row above.
                 families[key] = new LongitudinalQpConstraintResidual(category, unit,
