@@ -80,6 +80,8 @@ internal static class LongitudinalSpatialSpeedGuideBuilder
             double hardSpeedGuard = configuration.LongitudinalFeasibility.HardSpeedGuardMetersPerSecond;
             for (int i = 0; i < documentStationCount; i++)
                 values[i] = Math.Min(values[i], Math.Max(0.0, speedLimit.HardMaximumSpeedMetersPerSecond[i] - hardSpeedGuard));
+            // Station zero keeps room for the accepted fixed initial speed.
+            values[0] = Math.Max(values[0], Math.Min(initialProgressSpeedMetersPerSecond, localInitial));
         }
         // Terminal stop: the last anchor speed is exactly zero, which TryProjectAuthority's input
         // check requires.
