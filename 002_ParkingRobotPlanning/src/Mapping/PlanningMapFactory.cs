@@ -260,7 +260,8 @@ public sealed class PlanningMapFactory
             occupancyHash = string.Empty;
             return false;
         }
-        byte[] finalHash = sha.TransformFinalBlock(occupied, offset, occupied.Length - offset);
+        sha.TransformFinalBlock(occupied, offset, occupied.Length - offset);
+        byte[] finalHash = sha.Hash!;
         // Produces 64 uppercase hex digits with the dashes removed, the same format as Sha256
         // below.
         occupancyHash = BitConverter.ToString(finalHash).Replace("-", string.Empty);
