@@ -23,6 +23,17 @@ public class CoarsePathPlanningTests
     }
 
     [Fact]
+    public void Plan_HashesTheWholeOccupancyOfTheMap()
+    {
+        // The two maps differ only in the block at y 1.5..2.5 m, not in the grid's last rows.
+        PlanningGridMap empty = new CoarsePathPlanningService().Plan(PlanningScenario.Job()).MapResult.Map;
+        PlanningGridMap blocked = new CoarsePathPlanningService().Plan(PlanningScenario.Job(PlanningScenario.CentralBlock())).MapResult.Map;
+
+        Assert.Matches("^[0-9A-F]{64}$", empty.OccupancyHash);
+        Assert.NotEqual(empty.OccupancyHash, blocked.OccupancyHash);
+    }
+
+    [Fact]
     public void Plan_SwitchesGearToReachAGoalBehindTheStart()
     {
         CoarsePathPlanningJob job = PlanningScenario.Job();
