@@ -27,6 +27,8 @@ namespace MultiWheelC
             DriveTask startedTask;
             lock (TaskLock)
             {
+                // A layout task left registered by a timed-out run is released once it has exited.
+                if (_task != null && !DriveTask.GetRunningTasks().Contains(_task)) _task = null;
                 if (!diagnostics.TryBeginTest(_stopRequested, _task != null)) return;
                 startedTask = new DriveTask(diagnostics.Track(StartAndEstablishLayout(diagnostics)), "EstablishFleetLayout");
                 _task = startedTask;
@@ -40,10 +42,10 @@ namespace MultiWheelC
                 lock (TaskLock)
                 {
                     // Waits at most 5 s for the task to leave the running list. On timeout it
-                    // throws before clearing _task, so a second layout task cannot be started.
+                    // throws before clearing _task, so no second layout task starts while it still runs.
                     if (!SpinWait.SpinUntil(() => !DriveTask.GetRunningTasks().Contains(startedTask), 5000))
                         throw new InvalidOperationException("建队任务尚未退出，不能重复启动。");
-                    _task = null;
+                    if (_task == startedTask) _task = null;
                 }
             }
             // Stopped包括宿主主动停止；只有明确的-1才表示建队失败。不要把“不失败”误说成成功。
