@@ -23,6 +23,8 @@ public abstract class RotateInPlaceTestBase : MovementTest
 	{
 		lock (TaskLock)
 		{
+			// A rotate task left registered by a timed-out run is released once it has exited.
+			if (_task != null && !DriveTask.GetRunningTasks().Contains(_task)) { _task = null; _activeTest = null; }
 			if (!diagnostics.TryBeginTest(_stopRequested, _activeTest != null)) return;
 			// Registering under the lock lets a TestStop that arrives during input find this
 			// instance.
@@ -62,8 +64,7 @@ public abstract class RotateInPlaceTestBase : MovementTest
 				// _activeTest are cleared.
 				if (task != null && !SpinWait.SpinUntil(() => !DriveTask.GetRunningTasks().Contains(task), 5000))
 					throw new InvalidOperationException("自转任务尚未退出，不能重复启动。");
-				_task = null;
-				_activeTest = null;
+				if (_activeTest == this) { _task = null; _activeTest = null; }
 			}
 		}
 		if (task?.stopped_reason == StopReason.InvokeFail)
