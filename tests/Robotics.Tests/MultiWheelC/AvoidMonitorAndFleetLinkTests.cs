@@ -27,6 +27,32 @@ public sealed class GaBoxTests
         // The front (x + 1000 mm) stays short of the box, after slowing from 1 m on.
         Assert.InRange(host.Simulator.Pose.X, 1000, 1999);
     }
+
+    /// <summary>A host slow distance equal to the stop distance still leaves a slow band before the stop zone.</summary>
+    [Fact]
+    public void BlindWalkTowardBox_SlowDistanceAtStopDistance_SlowsBeforeStopping()
+    {
+        using var host = HostRuntime.Start(Path.Combine(AppContext.BaseDirectory, "pilot-config.json"), Path.Combine(AppContext.BaseDirectory, "layout-box.json"));
+        var pilot = (PilotDefinition)host.Pilot;
+        pilot.SlowDistance = PilotDefinition.Conf.ObstacleStopDistance;
+        UI.Input = new StringReader("3000\n0\n");
+        using var stop = new CancellationTokenSource(20000);
+        float firstLimit = 1f;
+        var watch = Task.Run(() =>
+        {
+            while (!stop.IsCancellationRequested && pilot.GaSpeed != 0f)
+            {
+                if (firstLimit == 1f) firstLimit = pilot.GaSpeed;
+                Thread.Sleep(2);
+            }
+            stop.Cancel();
+        });
+        Assert.True(host.RunTest(new TestBlindWalk(), stop.Token));
+        watch.Wait();
+        // The slow branch sets 0.1 at once; a stop without a slow band first steps down to 0.9.
+        Assert.Equal(0.1f, firstLimit);
+        Assert.Equal(0f, pilot.GaSpeed);
+    }
 }
 
 [Collection("PilotHost")]
