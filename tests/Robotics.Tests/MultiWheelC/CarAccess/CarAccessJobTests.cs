@@ -128,6 +128,24 @@ public sealed class CarAccessJobTests
         Assert.Contains("PreAlignFailed", File.ReadAllText(NewFiles(since, "log", "carin", "fail").Single()));
     }
 
+    /// <summary>The car-access wheel odometry (TempWorldOdom) follows an in-place quarter turn without a false translation.</summary>
+    [Fact]
+    public void WheelOdometry_InPlaceQuarterTurn_TurnsWithoutMoving()
+    {
+        using var host = Start();
+        var pilot = (PilotDefinition)host.Pilot;
+        var odometry = new TempWorldOdom(new BlindOdometry());
+        odometry.CaptureZero(pilot);
+        using var done = new CancellationTokenSource();
+        var integrate = Task.Run(() => { while (!done.IsCancellationRequested) { odometry.Integrate(pilot); Thread.Sleep(20); } });
+        Assert.True(Run(host, new TestRotate90()));
+        done.Cancel();
+        integrate.Wait();
+        var (x, y, th) = odometry.SnapshotMm();
+        Assert.InRange(th, 85, 95);
+        Assert.InRange(Math.Sqrt(x * x + y * y), 0, 20);
+    }
+
     [Fact]
     public void EmptyFrame_GivesNoGroundAndNoScan()
     {
