@@ -123,10 +123,9 @@ namespace MultiWheelC
         internal int StepIndex { get; set; } = -1;
 
         /// <summary>
-        /// This capacity must stay equal to QueueCapacity, which Dispose uses to decide when to
-        /// make room.
+        /// Bounded by QueueCapacity, which Dispose also uses to decide when to make room.
         /// </summary>
-        private readonly BlockingCollection<string> _rows = new BlockingCollection<string>(4096);
+        private readonly BlockingCollection<string> _rows = new BlockingCollection<string>(QueueCapacity);
         private readonly object _sync = new object();
         private readonly object _statusOwner = new object();
         private protected readonly PilotDefinition _pilot;
