@@ -288,7 +288,7 @@ public sealed class FleetRuntime
                 {
                     // The wait for the request to be picked up shares the 5 s budget with the wait
                     // below.
-                    if (clock.Elapsed.TotalSeconds >= 5.0)
+                    if (clock.Elapsed.TotalSeconds >= LayoutOperationTimeoutSeconds)
                     {
                         throw new TimeoutException("建队请求超过5秒未处理，请检查本车车队循环。");
                     }
@@ -315,7 +315,7 @@ public sealed class FleetRuntime
                 {
                     throw new InvalidOperationException($"采集期间车队状态被切换为{state}。");
                 }
-                if (clock.Elapsed.TotalSeconds >= 5.0)
+                if (clock.Elapsed.TotalSeconds >= LayoutOperationTimeoutSeconds)
                 {
                     throw new TimeoutException("等待车队布局超过5秒，请检查两车循环、停稳反馈和两腿检测。");
                 }
@@ -429,7 +429,7 @@ public sealed class FleetRuntime
             {
                 return;
             }
-            if (clock.Elapsed.TotalSeconds >= 5.0)
+            if (clock.Elapsed.TotalSeconds >= LayoutOperationTimeoutSeconds)
             {
                 throw new TimeoutException(DescribeReleaseTimeout());
             }
