@@ -150,7 +150,7 @@ internal sealed class FleetAngularExecutionCore
             double now = readElapsedSeconds();
             double dt = now - current;
             current = now;
-            if (!double.IsFinite(dt) || dt < 0 || dt > 0.3 + 1E-12) throw new TimeoutException("Fleet angular control interval is invalid or exceeded 300 ms.");
+            if (!double.IsFinite(dt) || dt < 0 || dt > MaximumCycleIntervalSeconds + 1E-12) throw new TimeoutException("Fleet angular control interval is invalid or exceeded 300 ms.");
             // Zero intervals are skipped before feedback is read, so no cycle integrates a zero
             // step.
             if (dt == 0) continue;
