@@ -30,7 +30,7 @@ internal static class CarAccMonitor
     }
 
     internal static bool ShouldBrakeForCamera(double elapsed, double requestedAt) =>
-        elapsed - requestedAt >= 0.30;
+        elapsed - requestedAt >= CameraSlowReadSeconds;
 
     internal static string AlignmentTimeout(double elapsed, double requestedAt)
     {
