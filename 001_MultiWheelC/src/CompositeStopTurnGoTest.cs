@@ -307,7 +307,7 @@ public sealed class CompositeStopTurnGoTest : MovementTest
     private static Vector2 ToMillimeterVector(Pose2D poseInWorld)
     {
         return new Vector2(
-            (float)(poseInWorld.XMeters * 1000.0),
-            (float)(poseInWorld.YMeters * 1000.0));
+            (float)(poseInWorld.XMeters * MillimetersPerMeter),
+            (float)(poseInWorld.YMeters * MillimetersPerMeter));
     }
 }

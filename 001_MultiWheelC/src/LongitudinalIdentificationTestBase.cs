@@ -273,17 +273,17 @@ namespace MultiWheelC
             // end is 2000 mm ahead of the start.
             double nominalDisplacementMeters = targetSpeedMetersPerSecond * CommandHoldSeconds;
             Vector2 startPositionMilliMeters = new Vector2(
-                (float)(initialPoseInWorld.XMeters * 1000.0d),
-                (float)(initialPoseInWorld.YMeters * 1000.0d));
+                (float)(initialPoseInWorld.XMeters * MillimetersPerMeter),
+                (float)(initialPoseInWorld.YMeters * MillimetersPerMeter));
             Vector2 nominalReferenceEndMilliMeters = new Vector2(
                 startPositionMilliMeters.X +
                 (float)(Math.Cos(initialPoseInWorld.YawRadians) *
                 nominalDisplacementMeters *
-                1000.0d),
+                MillimetersPerMeter),
                 startPositionMilliMeters.Y +
                 (float)(Math.Sin(initialPoseInWorld.YawRadians) *
                 nominalDisplacementMeters *
-                1000.0d));
+                MillimetersPerMeter));
             double targetSpeedMillimetersPerSecond =
                 targetSpeedMetersPerSecond * MillimetersPerMeter;
             string trajectoryName =

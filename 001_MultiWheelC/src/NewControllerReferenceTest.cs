@@ -393,8 +393,8 @@ namespace MultiWheelC
         private static Vector2 ToMillimeterVector(GallaZa.Shared.Pose2D poseInWorld)
         {
             return new Vector2(
-                (float)(poseInWorld.XMeters * 1000.0d),
-                (float)(poseInWorld.YMeters * 1000.0d));
+                (float)(poseInWorld.XMeters * MillimetersPerMeter),
+                (float)(poseInWorld.YMeters * MillimetersPerMeter));
         }
     }
 
