@@ -77,7 +77,7 @@ internal sealed class CarAccGo : MovementDefinition
             }
 
             var options = CarAccessTrackingOptions.Create(conf.CarAccGoalReachMm);
-            var controller = new PoseTrackingController(MaxSpeed, 0.2, 0.2, options);
+            var controller = new PoseTrackingController(MaxSpeed, 0.2, BrakingDeceleration, options);
             controller.Start(trajectory);
             var clock = Stopwatch.StartNew();
             var terminalClock = new Stopwatch();
