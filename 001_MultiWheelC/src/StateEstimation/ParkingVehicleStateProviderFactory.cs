@@ -42,26 +42,26 @@ public static class ParkingVehicleStateProviderFactory
         }
 
         VelocityEstimator2D velocityEstimator = new(
-            (double)config.ParkingDetourLinearVelocityFilterSeconds,
-            (double)config.ParkingDetourAngularVelocityFilterSeconds);
+            config.ParkingDetourLinearVelocityFilterSeconds,
+            config.ParkingDetourAngularVelocityFilterSeconds);
         // The arguments are positional and must stay in the constructor's parameter order. Several
         // of them share the double type, so a swap would still compile.
         DetourVehicleStateProvider poseProvider = new(
             velocityEstimator,
-            (double)config.ParkingDetourMaximumLinearSpeed,
+            config.ParkingDetourMaximumLinearSpeed,
             AngleMath.DegreesToRadians(config.ParkingDetourMaximumAngularSpeedDegrees),
-            (double)config.ParkingDetourPositionJumpMargin,
+            config.ParkingDetourPositionJumpMargin,
             AngleMath.DegreesToRadians(config.ParkingDetourHeadingJumpMarginDegrees),
-            (double)config.ParkingDetourVelocityPositionResidual,
+            config.ParkingDetourVelocityPositionResidual,
             AngleMath.DegreesToRadians(config.ParkingDetourVelocityHeadingResidualDegrees),
-            (double)config.ParkingDetourStationaryConfirmationSeconds,
+            config.ParkingDetourStationaryConfirmationSeconds,
             config.ParkingDetourHeadingOutlierConfirmationFrames,
-            (double)config.ParkingDetourHeadingOutlierPredictionTimeoutSeconds,
+            config.ParkingDetourHeadingOutlierPredictionTimeoutSeconds,
             config.ParkingDetourJumpConfirmationFrames,
-            (double)config.ParkingDetourJumpConfirmationTimeoutSeconds,
-            (double)config.ParkingDetourMaximumAutomaticFrameShift,
+            config.ParkingDetourJumpConfirmationTimeoutSeconds,
+            config.ParkingDetourMaximumAutomaticFrameShift,
             AngleMath.DegreesToRadians(config.ParkingDetourMaximumAutomaticHeadingShiftDegrees),
-            (double)config.ParkingDetourMaximumCachedFrameAgeSeconds,
+            config.ParkingDetourMaximumCachedFrameAgeSeconds,
             config.ParkingDetourLocalizationQualityConfirmationFrames);
 
         // The wheel velocity filter has its own time constant, separate from the Detour linear and
@@ -69,6 +69,6 @@ public static class ParkingVehicleStateProviderFactory
         return new WheelFeedbackVehicleStateProvider(
             poseProvider,
             chassis,
-            (double)config.ParkingWheelVelocityFilterSeconds);
+            config.ParkingWheelVelocityFilterSeconds);
     }
 }
