@@ -1062,7 +1062,7 @@ namespace MultiWheelC
                     observationAgeMs = Math.Max(0, publishedMs - observedMs),
                     timing,
                     validUntilUtc = line != null ? validUntilUtc?.ToString("O") : null,
-                    maxObservationAgeMs = (int)MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireCameraMaxObservationAgeMs,
+                    maxObservationAgeMs = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireCameraMaxObservationAgeMs,
                     frameWidth = frame.width,
                     frameHeight = frame.height,
                     coordinateSystem = "Car2D",

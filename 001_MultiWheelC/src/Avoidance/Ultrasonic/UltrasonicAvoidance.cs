@@ -285,7 +285,7 @@ namespace MultiWheelC.Avoidance.Ultrasonic
                 {
                     2 => 19f,
                     0 => 18f,
-                    _ => (float)raw
+                    _ => raw
                 };
 
                 // The first reading after construction or Reset becomes the track with no
