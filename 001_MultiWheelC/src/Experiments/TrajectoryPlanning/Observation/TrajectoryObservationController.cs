@@ -10,7 +10,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
 {
     /// <summary>
     /// Owns one observation session. Each direction segment has its own cold-start coordinator.
-    /// The full straight/mixed plan remains visible until the real planner-owned step-F direction
+    /// The full straight/mixed plan remains visible until the real planner-owned direction
     /// route has been detected and the replacement plan is successfully published.
     /// </summary>
     public sealed class TrajectoryObservationController
@@ -114,7 +114,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
             TrajectoryObservationDiagnostics.CreateConfiguration(configuration);
 
         /// <summary>
-        /// Starts a cold per-segment cycle only during cruise. During a phase-E/F gear wait no new
+        /// Starts a cold per-segment cycle only during cruise. During a gear wait no new
         /// segment selection is logged, and the old path remains published until its own deadline expires.
         /// </summary>
         public bool ShouldStartCycle(DateTimeOffset now)
@@ -307,7 +307,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
         }
 
         /// <summary>
-        /// For the accepted straight/mixed path, advances phase F and publishes the exact pending full-direction
+        /// For the accepted straight/mixed path, advances past the direction wait and publishes the exact pending full-direction
         /// trajectory at the measured cross-over. The old route stays visible during the pre-cross-over deadline wait.
         /// Step-segmentation mode clears state and starts its existing per-segment cold-start cycle.
         /// </summary>
@@ -423,7 +423,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
         }
 
         /// <summary>
-        /// True only for the exact next segment and direction at a step-F gear wait. A trajectory for
+        /// True only for the exact next segment and direction at the direction wait. A trajectory for
         /// segment-zero reverse, another segment, or another direction can never promote.
         /// </summary>
         private bool HasPendingFullDirectionTrajectory()

@@ -35,7 +35,7 @@ namespace MultiWheelC.Experiments.TrajectoryPlanning.Observation
         }
 
         /// <summary>
-        /// Cross-over metadata is recorded while the segment-zero path still holds phase F. Once its
+        /// Cross-over metadata is recorded while the segment-zero path still holds at its gear switch. Once its
         /// selected terminal reference has elapsed, the visualization reports the held gate directly.
         /// Record time alone never toggles this state.
         /// </summary>
