@@ -173,7 +173,7 @@ public sealed class AprilTagPerception : IDisposable
         {
             AprilTagDiagnosticRecorder? diagnostics = null;
             AprilTagDiagnosticRecorder.Frame? diagnosticFrame = null;
-            List<QRDetectedPy>? weights = null;
+            List<QRDetectedPy>? detectedTags = null;
             var startTicks = Stopwatch.GetTimestamp();
             try
             {
@@ -202,8 +202,8 @@ public sealed class AprilTagPerception : IDisposable
                 }
                 diagnostics = Volatile.Read(ref _diagnostics);
                 diagnosticFrame = diagnostics?.BeginFrame(frame);
-                weights = await rgbd.DetectAsync(frame, token).ConfigureAwait(false);
-                var result = new ApriltagFrameResult(frame.CapturedAtUtc, weights.Select(tag => ApriltagCommons.ToBodyObservation(tag, frame)));
+                detectedTags = await rgbd.DetectAsync(frame, token).ConfigureAwait(false);
+                var result = new ApriltagFrameResult(frame.CapturedAtUtc, detectedTags.Select(tag => ApriltagCommons.ToBodyObservation(tag, frame)));
                 TargetPoseSnapshot? targetPose = null;
                 if (targetTracker is not null && targetTracker.TryGetPose(result, DateTime.UtcNow, out var relativePose))
                 {
@@ -222,7 +222,7 @@ public sealed class AprilTagPerception : IDisposable
                 Volatile.Write(ref _lastError, string.Empty);
                 Volatile.Write(ref _latestTargetPose, targetPose);
                 Volatile.Write(ref _latestFrame, result);
-                diagnostics?.CompleteFrame(diagnosticFrame, weights, result, null, Stopwatch.GetElapsedTime(startTicks).TotalMilliseconds);
+                diagnostics?.CompleteFrame(diagnosticFrame, detectedTags, result, null, Stopwatch.GetElapsedTime(startTicks).TotalMilliseconds);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
@@ -240,7 +240,7 @@ public sealed class AprilTagPerception : IDisposable
                 // A failure before the recorder was read leaves diagnostics null, so the current
                 // recorder is used instead.
                 var recorder = diagnostics ?? Volatile.Read(ref _diagnostics);
-                recorder?.CompleteFrame(diagnosticFrame, weights, null, exception.ToString(), Stopwatch.GetElapsedTime(startTicks).TotalMilliseconds);
+                recorder?.CompleteFrame(diagnosticFrame, detectedTags, null, exception.ToString(), Stopwatch.GetElapsedTime(startTicks).TotalMilliseconds);
                 // After any failure the detector and tracker restart, dropping any held heading.
                 rgbd.Reset();
                 targetTracker = CreateTargetTracker();
