@@ -64,7 +64,7 @@ public sealed class AprilTagPerception : IDisposable
     }
 
     public AprilTagPerception(AprilTagPerceptionOptions options, Action<string>? log = null)
-        : this(options, (Func<DownCameraFrame>?)null, log) { }
+        : this(options, null, log) { }
 
     internal AprilTagPerception(AprilTagPerceptionOptions options, Func<DownCameraFrame>? readFrame, Action<string>? log = null)
     {
