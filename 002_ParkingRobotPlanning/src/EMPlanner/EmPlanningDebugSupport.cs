@@ -211,8 +211,8 @@ internal sealed class EmLongitudinalObservationSnapshot
                 point.PathS,
                 point.VehicleCurvature,
                 point.VehicleCurvatureDerivative,
-                i == 0 ? (double?)null : profile.Intervals[i - 1].GradientPerSquareMeter,
-                i + 1 == nodes.Length ? (double?)null : profile.Intervals[i].GradientPerSquareMeter,
+                i == 0 ? null : profile.Intervals[i - 1].GradientPerSquareMeter,
+                i + 1 == nodes.Length ? null : profile.Intervals[i].GradientPerSquareMeter,
                 profile.PeakIntervalIndex,
                 peakInterval.StartStation,
                 peakInterval.EndStation,
@@ -241,11 +241,11 @@ internal sealed class EmLongitudinalObservationSnapshot
                 schedule.KnotTimes[i],
                 schedule.ReferencePathS[i],
                 schedule.ReferenceSpeedMetersPerSecond[i],
-                schedule.StrictReference == null ? (double?)null : schedule.StrictReference.S[i],
-                schedule.StrictReference == null ? (double?)null : schedule.StrictReference.U[i],
-                schedule.StrictReference == null ? (double?)null : schedule.StrictReference.A[i],
+                schedule.StrictReference == null ? null : schedule.StrictReference.S[i],
+                schedule.StrictReference == null ? null : schedule.StrictReference.U[i],
+                schedule.StrictReference == null ? null : schedule.StrictReference.A[i],
                 schedule.StrictReference == null || i == schedule.StrictReference.J.Count
-                    ? (double?)null
+                    ? null
                     : schedule.StrictReference.J[i]);
         }
 

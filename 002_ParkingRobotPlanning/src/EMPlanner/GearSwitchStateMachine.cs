@@ -80,7 +80,7 @@ namespace ParkingRobot.Planning.EMPlanner
                     State = GearSwitchState.HoldingZero;
                     // The dwell timer starts now only if the vehicle is already stopped; otherwise
                     // it starts on the first stopped reading.
-                    zeroSpeedSince = IsStopped(measuredSignedSpeed) ? now : (DateTimeOffset?)null;
+                    zeroSpeedSince = IsStopped(measuredSignedSpeed) ? now : null;
                     return Held("holding at gear-switch boundary", false, false);
 
                 case GearSwitchState.HoldingZero:
