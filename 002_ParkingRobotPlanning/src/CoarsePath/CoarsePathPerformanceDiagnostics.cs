@@ -26,40 +26,40 @@ public sealed class CoarsePathPerformanceDiagnostics
     /// <summary>
     /// A disabled report with all counts and times zero, sized to match the property indexes.
     /// </summary>
-    internal static readonly CoarsePathPerformanceDiagnostics Empty = new(false, new long[25], new TimeSpan[7]);
+    internal static readonly CoarsePathPerformanceDiagnostics Empty = new(false, new long[(int)CoarsePathPerformanceCounter.Count], new TimeSpan[(int)CoarsePathPerformancePhase.Count]);
     public bool Enabled { get; }
     public string CellVisitSemantics => "dense-row-major-prefix-equivalent";
     public TimeSpan ObservedElapsed { get; }
-    public TimeSpan StateAndOtherElapsed => _elapsed[0];
-    public TimeSpan PrimitiveGenerationElapsed => _elapsed[1];
-    public TimeSpan SweepPrimaryElapsed => _elapsed[2];
-    public TimeSpan BoundedCertificationElapsed => _elapsed[3];
-    public TimeSpan PoseCellScanElapsed => _elapsed[4];
-    public TimeSpan FixedTranslationCellScanElapsed => _elapsed[5];
-    public TimeSpan BoundedCellScanElapsed => _elapsed[6];
-    public long PrimitiveIntegrationStepCount => _counts[0];
-    public long SweptMotionCheckCount => _counts[1];
-    public long FixedHeadingSweepCount => _counts[2];
-    public long RotatingSweepCount => _counts[3];
-    public long PoseCollisionCheckCount => _counts[4];
-    public long PoseDistanceFastAcceptCount => _counts[5];
-    public long PrimaryMidpointRejectedCount => _counts[6];
-    public long BoundedHeadingAttemptCount => _counts[7];
-    public long BoundedHeadingAcceptedCount => _counts[8];
-    public long BoundedHeadingConstructionRejectedCount => _counts[9];
-    public long BoundedHeadingBoundsRejectedCount => _counts[10];
-    public long BoundedHeadingOccupiedCellRejectedCount => _counts[11];
-    public long BoundedHeadingClearanceRejectedCount => _counts[12];
-    public long PoseCellVisitCount => _counts[13];
-    public long PoseOccupiedCellTestCount => _counts[14];
-    public long FixedTranslationCellVisitCount => _counts[15];
-    public long FixedTranslationOccupiedCellTestCount => _counts[16];
-    public long BoundedCellVisitCount => _counts[17];
-    public long BoundedOccupiedCellTestCount => _counts[18];
-    public long PoseIndexRowVisitCount => _counts[19];
-    public long PoseIndexColumnReadCount => _counts[20];
-    public long FixedTranslationIndexRowVisitCount => _counts[21];
-    public long FixedTranslationIndexColumnReadCount => _counts[22];
-    public long BoundedIndexRowVisitCount => _counts[23];
-    public long BoundedIndexColumnReadCount => _counts[24];
+    public TimeSpan StateAndOtherElapsed => _elapsed[(int)CoarsePathPerformancePhase.StateAndOther];
+    public TimeSpan PrimitiveGenerationElapsed => _elapsed[(int)CoarsePathPerformancePhase.PrimitiveGeneration];
+    public TimeSpan SweepPrimaryElapsed => _elapsed[(int)CoarsePathPerformancePhase.SweepPrimary];
+    public TimeSpan BoundedCertificationElapsed => _elapsed[(int)CoarsePathPerformancePhase.BoundedCertification];
+    public TimeSpan PoseCellScanElapsed => _elapsed[(int)CoarsePathPerformancePhase.PoseCellScan];
+    public TimeSpan FixedTranslationCellScanElapsed => _elapsed[(int)CoarsePathPerformancePhase.FixedTranslationCellScan];
+    public TimeSpan BoundedCellScanElapsed => _elapsed[(int)CoarsePathPerformancePhase.BoundedCellScan];
+    public long PrimitiveIntegrationStepCount => _counts[(int)CoarsePathPerformanceCounter.PrimitiveIntegrationStep];
+    public long SweptMotionCheckCount => _counts[(int)CoarsePathPerformanceCounter.SweptMotionCheck];
+    public long FixedHeadingSweepCount => _counts[(int)CoarsePathPerformanceCounter.FixedHeadingSweep];
+    public long RotatingSweepCount => _counts[(int)CoarsePathPerformanceCounter.RotatingSweep];
+    public long PoseCollisionCheckCount => _counts[(int)CoarsePathPerformanceCounter.PoseCollisionCheck];
+    public long PoseDistanceFastAcceptCount => _counts[(int)CoarsePathPerformanceCounter.PoseDistanceFastAccept];
+    public long PrimaryMidpointRejectedCount => _counts[(int)CoarsePathPerformanceCounter.PrimaryMidpointRejected];
+    public long BoundedHeadingAttemptCount => _counts[(int)CoarsePathPerformanceCounter.BoundedHeadingAttempt];
+    public long BoundedHeadingAcceptedCount => _counts[(int)CoarsePathPerformanceCounter.BoundedHeadingAccepted];
+    public long BoundedHeadingConstructionRejectedCount => _counts[(int)CoarsePathPerformanceCounter.BoundedHeadingConstructionRejected];
+    public long BoundedHeadingBoundsRejectedCount => _counts[(int)CoarsePathPerformanceCounter.BoundedHeadingBoundsRejected];
+    public long BoundedHeadingOccupiedCellRejectedCount => _counts[(int)CoarsePathPerformanceCounter.BoundedHeadingOccupiedCellRejected];
+    public long BoundedHeadingClearanceRejectedCount => _counts[(int)CoarsePathPerformanceCounter.BoundedHeadingClearanceRejected];
+    public long PoseCellVisitCount => _counts[(int)CoarsePathPerformanceCounter.PoseCellVisit];
+    public long PoseOccupiedCellTestCount => _counts[(int)CoarsePathPerformanceCounter.PoseOccupiedCellTest];
+    public long FixedTranslationCellVisitCount => _counts[(int)CoarsePathPerformanceCounter.FixedTranslationCellVisit];
+    public long FixedTranslationOccupiedCellTestCount => _counts[(int)CoarsePathPerformanceCounter.FixedTranslationOccupiedCellTest];
+    public long BoundedCellVisitCount => _counts[(int)CoarsePathPerformanceCounter.BoundedCellVisit];
+    public long BoundedOccupiedCellTestCount => _counts[(int)CoarsePathPerformanceCounter.BoundedOccupiedCellTest];
+    public long PoseIndexRowVisitCount => _counts[(int)CoarsePathPerformanceCounter.PoseIndexRowVisit];
+    public long PoseIndexColumnReadCount => _counts[(int)CoarsePathPerformanceCounter.PoseIndexColumnRead];
+    public long FixedTranslationIndexRowVisitCount => _counts[(int)CoarsePathPerformanceCounter.FixedTranslationIndexRowVisit];
+    public long FixedTranslationIndexColumnReadCount => _counts[(int)CoarsePathPerformanceCounter.FixedTranslationIndexColumnRead];
+    public long BoundedIndexRowVisitCount => _counts[(int)CoarsePathPerformanceCounter.BoundedIndexRowVisit];
+    public long BoundedIndexColumnReadCount => _counts[(int)CoarsePathPerformanceCounter.BoundedIndexColumnRead];
 }

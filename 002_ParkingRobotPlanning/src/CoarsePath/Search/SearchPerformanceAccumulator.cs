@@ -8,8 +8,8 @@ namespace ParkingRobot.Planning.CoarsePath.Search;
 /// </summary>
 internal sealed class SearchPerformanceAccumulator
 {
-    private readonly long[] _counts = new long[25];
-    private readonly long[] _elapsed = new long[7];
+    private readonly long[] _counts = new long[(int)CoarsePathPerformanceCounter.Count];
+    private readonly long[] _elapsed = new long[(int)CoarsePathPerformancePhase.Count];
     private CoarsePathPerformancePhase _phase;
     private long _lastTimestamp;
     private bool _running;
