@@ -206,7 +206,7 @@ internal static class BoundedJerkSpeedTransitionMath
         var jerkMagnitude = directionalAccelerationLimit / quarterDuration;
         // A middle duration slightly negative from rounding is tolerated and clamped to zero
         // below.
-        if (quarterDuration <= 0.0 || zeroAccelerationDuration < -1.0e-12 ||
+        if (quarterDuration <= 0.0 || zeroAccelerationDuration < -NumericTolerance ||
             jerkMagnitude > maximumJerk + NumericTolerance)
         {
             failureReason = "The prescribed duration is unreachable within bounded acceleration and jerk limits.";

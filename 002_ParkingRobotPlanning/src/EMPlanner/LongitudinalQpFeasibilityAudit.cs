@@ -615,7 +615,7 @@ internal static class LongitudinalQpFeasibilityAudit
     private static bool IsFiniteQpBound(double value)
     {
         // Magnitudes at or above 1e30 are treated as open bounds.
-        return IsFinite(value) && System.Math.Abs(value) < 1e30;
+        return IsFinite(value) && System.Math.Abs(value) < QuadraticProgram.MaximumFiniteBound;
     }
 
     internal static readonly System.Collections.Generic.IReadOnlyList<double>

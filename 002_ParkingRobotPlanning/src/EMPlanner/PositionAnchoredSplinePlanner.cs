@@ -139,7 +139,7 @@ internal sealed class PositionAnchoredSplinePlanner
                     qp.Constraint(
                         Combine(Row(interval, 0, u, h, 1), local_tau, Row(interval, 1, u, h, 1), local_n),
                         .05,
-                        1e30);
+                        QuadraticProgram.MaximumFiniteBound);
                 }
             }
             Check();
@@ -249,7 +249,7 @@ internal sealed class PositionAnchoredSplinePlanner
             // A fully pinned row is checked with 1e-8 slack. The ArgumentException it throws is
             // not caught in Plan, so it reaches Plan's caller.
             if (variable.Count == 0) { if (c < min - 1e-8 || c > max + 1e-8) throw new ArgumentException("Fixed spline boundary violates its task corridor."); return; }
-            _rows.Add(variable); _lo.Add(Math.Max(-1e30, min - c)); _hi.Add(Math.Min(1e30, max - c));
+            _rows.Add(variable); _lo.Add(Math.Max(-QuadraticProgram.MaximumFiniteBound, min - c)); _hi.Add(Math.Min(QuadraticProgram.MaximumFiniteBound, max - c));
         }
         internal QuadraticProgram Build()
         {
