@@ -255,7 +255,7 @@ internal sealed class AprilTagDiagnosticRecorder : IDisposable
 
         // The count check follows the queue's fixed capacity of 2, so a trigger is refused rather
         // than built and then dropped.
-        if (_eventCount >= _settings.MaximumEventsPerRun || _pending.Count >= 2)
+        if (_eventCount >= _settings.MaximumEventsPerRun || _pending.Count >= _pending.BoundedCapacity)
         {
             ReportError("相机诊断事件已达上限或写盘队列已满，本次触发未保存。");
             return false;
