@@ -309,12 +309,12 @@ internal sealed class ManualDriveController
     }
 
     internal static Twist2D ReadTransmitterTwist(ParkingCartDefinition cart, ParkingCartDefinition.ManualControlMode mode, float angularLimitDegreesPerSecond) =>
-        CreateManualTwist(mode, -((BasicCartDefinition)cart).TransmitterRightJoystickValX, ((BasicCartDefinition)cart).TransmitterRightJoystickValY, ((BasicCartDefinition)cart).TransmitterLeftJoystickValX, cart.TransmitterSpeed, angularLimitDegreesPerSecond, cart.ManualThetaPow, false);
+        CreateManualTwist(mode, -cart.TransmitterRightJoystickValX, cart.TransmitterRightJoystickValY, cart.TransmitterLeftJoystickValX, cart.TransmitterSpeed, angularLimitDegreesPerSecond, cart.ManualThetaPow, false);
     /// <summary>
     /// Only switch positions 1, 2 and 3 map to a mode. Any other value yields null, which keeps the
     /// debounce from settling.
     /// </summary>
-    internal static ParkingCartDefinition.ManualControlMode? ReadTransmitterMode(ParkingCartDefinition cart) => ((BasicCartDefinition)cart).Transmitter_SC == 1 ? ParkingCartDefinition.ManualControlMode.Normal : ((BasicCartDefinition)cart).Transmitter_SC == 2 ? ParkingCartDefinition.ManualControlMode.Crab : ((BasicCartDefinition)cart).Transmitter_SC == 3 ? ParkingCartDefinition.ManualControlMode.Spin : (ParkingCartDefinition.ManualControlMode?)null;
+    internal static ParkingCartDefinition.ManualControlMode? ReadTransmitterMode(ParkingCartDefinition cart) => cart.Transmitter_SC == 1 ? ParkingCartDefinition.ManualControlMode.Normal : cart.Transmitter_SC == 2 ? ParkingCartDefinition.ManualControlMode.Crab : cart.Transmitter_SC == 3 ? ParkingCartDefinition.ManualControlMode.Spin : (ParkingCartDefinition.ManualControlMode?)null;
 
     internal static Twist2D CreateManualTwist(ParkingCartDefinition.ManualControlMode mode, float rightX, float rightY, float rotationX, float speedLimit, float angularLimitDegreesPerSecond, float steeringPower, bool virtualInput)
     {
