@@ -212,8 +212,7 @@ internal sealed class UltrasonicInitialization
     internal void Observe(uint id, byte[] data, long timestamp)
     {
         if (timestamp <= 0) return;
-        int first, count;
-        if (UltrasonicProtocol.TryParse(id, data, out first, out count)) _lastMatrixAt = timestamp;
+        if (UltrasonicProtocol.TryParse(id, data, out _, out _)) _lastMatrixAt = timestamp;
         // Replies stamped before the boundary set in Begin are ignored, so an old 0x401 cannot
         // confirm a new query or echo. Matrix timestamps above are recorded before this check and
         // are not filtered.
