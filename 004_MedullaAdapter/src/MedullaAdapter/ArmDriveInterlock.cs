@@ -8,8 +8,8 @@ namespace MedullaAdapter;
 internal sealed class ArmDriveInterlock
 {
     private const double ArmRecheckSpeedFactor = 1.2;
-    private const ushort EnableOperationWord = 0x0F;
-    private const ushort ShutdownWord = 0x06;
+    private const ushort EnableOperationWord = MotorProtocol.EnableOperationControlWord;
+    private const ushort ShutdownWord = MotorProtocol.ShutdownControlWord;
     private Phase _phase;
     private long _phaseSince, _stillSince, _lastSample;
     private bool _armExitRecheckAvailable;
@@ -42,8 +42,8 @@ internal sealed class ArmDriveInterlock
         {
             if (driversDisabled || sendFailed || cart.EmergencyPressed != 0 || Stopwatch.GetElapsedTime(_phaseSince, now).TotalMilliseconds >= cart.HardwareStopTimeoutMilliseconds)
                 Fail(cart, "复位恢复被中断或超时", now);
-            else if (!stop && !HasMotorFault(motors) && FeedbackFresh(cart, motors, 0, 10, now)
-                     && GroupStopped(cart, motors, 0, 8, true, cart.HardwareStopSettleMilliseconds))
+            else if (!stop && !HasMotorFault(motors) && FeedbackFresh(cart, motors, 0, MotorSlots.Count, now)
+                     && GroupStopped(cart, motors, 0, MotorSlots.DriveCount, true, cart.HardwareStopSettleMilliseconds))
                 SetPhase(cart, requested ? Phase.Arms : Phase.StoppingArms, now);
             return;
         }
@@ -54,7 +54,7 @@ internal sealed class ArmDriveInterlock
         // This falls through so the freshness and timeout checks run in the same tick, with
         // _phaseSince set to now.
         if (_phase == Phase.Driving) SetPhase(cart, Phase.StoppingDrives, now);
-        if (!FeedbackFresh(cart, motors, 0, 10, now) || armEnable[0].Faulted || armEnable[1].Faulted)
+        if (!FeedbackFresh(cart, motors, 0, MotorSlots.Count, now) || armEnable[0].Faulted || armEnable[1].Faulted)
         { Fail(cart, "电机反馈缺失/过期或夹臂使能故障", now); return; }
         // Arms and WaitingForDrivesStop have no phase timeout. Every other active phase faults
         // once it has lasted the hardware-stop timeout.
@@ -62,8 +62,8 @@ internal sealed class ArmDriveInterlock
             && Stopwatch.GetElapsedTime(_phaseSince, now).TotalMilliseconds >= cart.HardwareStopTimeoutMilliseconds)
         { Fail(cart, cart.DriveArmInterlockStatus + "超时", now); return; }
         if ((AllowsArms || _phase == Phase.WaitingForDrivesStop) && !DrivesDisabled(motors)) { Fail(cart, "夹臂期间行走电机未保持下使能", now); return; }
-        if (AllowsArms && ((armEnable[0].ExpectsEnabled && !MotorProtocol.IsOperationEnabled(motors[8].StatusWord))
-                           || (armEnable[1].ExpectsEnabled && !MotorProtocol.IsOperationEnabled(motors[9].StatusWord))))
+        if (AllowsArms && ((armEnable[0].ExpectsEnabled && !MotorProtocol.IsOperationEnabled(motors[MotorSlots.LeftArmIndex].StatusWord))
+                           || (armEnable[1].ExpectsEnabled && !MotorProtocol.IsOperationEnabled(motors[MotorSlots.RightArmIndex].StatusWord))))
         { Fail(cart, "夹臂意外失去使能", now); return; }
         if (_phase is Phase.WaitingForDrivesStop or Phase.EnablingDrives or Phase.DisablingForRestore
             && (!ArmsStoppedAndDisabled(cart, motors) || _armOverspeedDuringRestore))
@@ -77,10 +77,10 @@ internal sealed class ArmDriveInterlock
         switch (_phase)
         {
             case Phase.StoppingDrives:
-                if (GroupStopped(cart, motors, 0, 8, false, cart.HardwareStopSettleMilliseconds)) SetPhase(cart, Phase.DisablingDrives, now);
+                if (GroupStopped(cart, motors, 0, MotorSlots.DriveCount, false, cart.HardwareStopSettleMilliseconds)) SetPhase(cart, Phase.DisablingDrives, now);
                 break;
             case Phase.DisablingDrives:
-                if (GroupStopped(cart, motors, 0, 8, true, cart.HardwareStopSettleMilliseconds)) SetPhase(cart, requested ? Phase.Arms : Phase.StoppingArms, now);
+                if (GroupStopped(cart, motors, 0, MotorSlots.DriveCount, true, cart.HardwareStopSettleMilliseconds)) SetPhase(cart, requested ? Phase.Arms : Phase.StoppingArms, now);
                 break;
             case Phase.Arms:
                 if (!requested)
@@ -91,17 +91,17 @@ internal sealed class ArmDriveInterlock
                 break;
             case Phase.StoppingArms:
                 if (requested) SetPhase(cart, Phase.Arms, now);
-                else if (GroupStopped(cart, motors, 8, 2, true, Math.Max(cart.HardwareStopSettleMilliseconds, cart.ArmBrakeSwitchDelayMilliseconds))) SetPhase(cart, Phase.WaitingForDrivesStop, now);
+                else if (GroupStopped(cart, motors, MotorSlots.LeftArmIndex, 2, true, Math.Max(cart.HardwareStopSettleMilliseconds, cart.ArmBrakeSwitchDelayMilliseconds))) SetPhase(cart, Phase.WaitingForDrivesStop, now);
                 break;
             case Phase.WaitingForDrivesStop:
                 if (requested) SetPhase(cart, Phase.Arms, now);
-                else if (GroupStopped(cart, motors, 0, 8, true, cart.HardwareStopSettleMilliseconds)) SetPhase(cart, Phase.EnablingDrives, now);
+                else if (GroupStopped(cart, motors, 0, MotorSlots.DriveCount, true, cart.HardwareStopSettleMilliseconds)) SetPhase(cart, Phase.EnablingDrives, now);
                 break;
             case Phase.EnablingDrives:
                 // Wheels rolling during restore send the drives back to disable before retrying.
                 if (!DrivesStopped(cart, motors)) SetPhase(cart, Phase.DisablingForRestore, now);
                 else if (requested) SetPhase(cart, Phase.StoppingDrives, now);
-                else if (MotorsEnabled(motors, 0, 8) && GroupStopped(cart, motors, 0, 8, false, cart.HardwareStopSettleMilliseconds)) SetPhase(cart, Phase.Driving, now);
+                else if (MotorsEnabled(motors, 0, MotorSlots.DriveCount) && GroupStopped(cart, motors, 0, MotorSlots.DriveCount, false, cart.HardwareStopSettleMilliseconds)) SetPhase(cart, Phase.Driving, now);
                 break;
             case Phase.DisablingForRestore:
                 // Drive status must arrive after DisablingForRestore began, so readings taken
@@ -113,7 +113,7 @@ internal sealed class ArmDriveInterlock
                     Fail(cart, "夹臂停稳重确认中速度、下使能或发送条件失效", now);
                 else if (!RecheckDrivesRemainSafe(motors))
                     Fail(cart, "夹臂停稳重确认中行走电机意外离开下使能", now);
-                else if (GroupStopped(cart, motors, 0, 10, true,
+                else if (GroupStopped(cart, motors, 0, MotorSlots.Count, true,
                     Math.Max(cart.HardwareStopSettleMilliseconds, cart.ArmBrakeSwitchDelayMilliseconds)))
                     SetPhase(cart, requested ? Phase.Arms : Phase.EnablingDrives, now);
                 break;
@@ -124,16 +124,16 @@ internal sealed class ArmDriveInterlock
     {
         if (_phase is not Phase.EnablingDrives and not Phase.RecheckingArmStandstill) return;
         // During restore, arms must remain disabled and no motor may report a fault.
-        if (motor.HasFault || (index >= 8 && !IsDisabled(motor.StatusWord)))
+        if (motor.HasFault || (index >= MotorSlots.DriveCount && !IsDisabled(motor.StatusWord)))
             Fail(cart, $"{MotorSlots.Name(index)} 在行走恢复期间状态异常（状态字 0x{motor.StatusWord:X4}，错误码 0x{motor.ErrorCode:X4}）", Stopwatch.GetTimestamp());
-        else if (_phase == Phase.RecheckingArmStandstill && index < 8 && !ObserveRecheckDriveDisable(index, motor))
+        else if (_phase == Phase.RecheckingArmStandstill && index < MotorSlots.DriveCount && !ObserveRecheckDriveDisable(index, motor))
             Fail(cart, MotorSlots.Name(index) + " 在停稳重确认中意外离开下使能", Stopwatch.GetTimestamp());
     }
 
     internal void ObserveRestoreMotion(ParkingCartDefinition cart, int index, MotorRuntimeState motor)
     {
         if (_phase is not Phase.EnablingDrives and not Phase.RecheckingArmStandstill) return;
-        bool arm = index >= 8;
+        bool arm = index >= MotorSlots.DriveCount;
         double speed = Math.Abs(motor.Rpm);
         float limit = arm ? cart.ArmStoppedSpeedRpm : cart.HardwareStopSpeedRpm;
         // Arm speed above 1.2 × ArmStoppedSpeedRpm fails at once. For example, with a limit of 5
@@ -225,15 +225,15 @@ internal sealed class ArmDriveInterlock
         };
         cart.DriveArmInterlockFaulted = phase == Phase.Faulted;
     }
-    private static bool DrivesDisabled(MotorRuntimeState[] motors, long receivedAfter = 0) { for (int i=0;i<8;i++) if(!IsDisabled(motors[i].StatusWord) || motors[i].StatusReceivedAt <= receivedAfter) return false; return true; }
-    private static bool DrivesStopped(ParkingCartDefinition cart, MotorRuntimeState[] motors) { for (int i=0;i<8;i++) if(Math.Abs(motors[i].Rpm)>cart.HardwareStopSpeedRpm) return false; return true; }
-    private static bool ArmsStoppedAndDisabled(ParkingCartDefinition cart, MotorRuntimeState[] motors) { for(int i=8;i<10;i++) if(!IsDisabled(motors[i].StatusWord)||Math.Abs(motors[i].Rpm)>cart.ArmStoppedSpeedRpm) return false; return true; }
+    private static bool DrivesDisabled(MotorRuntimeState[] motors, long receivedAfter = 0) { for (int i=0;i<MotorSlots.DriveCount;i++) if(!IsDisabled(motors[i].StatusWord) || motors[i].StatusReceivedAt <= receivedAfter) return false; return true; }
+    private static bool DrivesStopped(ParkingCartDefinition cart, MotorRuntimeState[] motors) { for (int i=0;i<MotorSlots.DriveCount;i++) if(Math.Abs(motors[i].Rpm)>cart.HardwareStopSpeedRpm) return false; return true; }
+    private static bool ArmsStoppedAndDisabled(ParkingCartDefinition cart, MotorRuntimeState[] motors) { for(int i=MotorSlots.DriveCount;i<MotorSlots.Count;i++) if(!IsDisabled(motors[i].StatusWord)||Math.Abs(motors[i].Rpm)>cart.ArmStoppedSpeedRpm) return false; return true; }
 
     /// <summary>夹臂须已下使能、速度不超过重确认上限，且在反馈超时内下发过零速关机命令。</summary>
     private static bool CanRecheckArmStandstill(ParkingCartDefinition cart, MotorRuntimeState[] motors, long now)
     {
         double recheckLimit = ArmRecheckSpeedFactor * cart.ArmStoppedSpeedRpm;
-        for (int i = 8; i < 10; i++)
+        for (int i = MotorSlots.DriveCount; i < MotorSlots.Count; i++)
         {
             var m = motors[i];
             long sent = m.LastShutdownZeroSentAt;
@@ -248,7 +248,7 @@ internal sealed class ArmDriveInterlock
     {
         if (!CanRecheckArmStandstill(cart, motors, now)) return false;
         // 行走电机须已下使能或处于等待下使能的状态。
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < MotorSlots.DriveCount; i++)
         {
             ushort state = motors[i].StatusWord;
             if (!IsDisabled(state) && !IsAwaitingDriveDisable(i, state)) return false;
@@ -260,7 +260,7 @@ internal sealed class ArmDriveInterlock
 
     private bool RecheckDrivesRemainSafe(MotorRuntimeState[] motors)
     {
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < MotorSlots.DriveCount; i++)
             if (!ObserveRecheckDriveDisable(i, motors[i])) return false;
         return true;
     }
@@ -290,7 +290,7 @@ internal sealed class ArmDriveInterlock
         for (int i = first; i < first + count; i++)
         {
             var m = motors[i];
-            float limit = i < 8 ? cart.HardwareStopSpeedRpm : cart.ArmStoppedSpeedRpm;
+            float limit = i < MotorSlots.DriveCount ? cart.HardwareStopSpeedRpm : cart.ArmStoppedSpeedRpm;
             if (!(m.StatusReceivedAt > _phaseSince && m.MotionReceivedAt > _phaseSince && !(Math.Abs(m.Rpm) > limit)) || (disabled && !IsDisabled(m.StatusWord)))
             { _stillSince = 0; return false; }
             observed = Math.Min(observed, Math.Min(m.StatusReceivedAt, m.MotionReceivedAt));

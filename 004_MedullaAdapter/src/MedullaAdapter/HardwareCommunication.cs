@@ -9,16 +9,16 @@ namespace MedullaAdapter;
 
 internal sealed class HardwareCommunication : IDisposable
 {
-    private const int DriveMotorCount = 8;
-    private const int MotorCount = 10;
-    private const int LeftArmIndex = 8;
-    private const int RightArmIndex = 9;
+    private const int DriveMotorCount = MotorSlots.DriveCount;
+    private const int MotorCount = MotorSlots.Count;
+    private const int LeftArmIndex = MotorSlots.LeftArmIndex;
+    private const int RightArmIndex = MotorSlots.RightArmIndex;
     private const int ReceiveBatchLimit = 50;
     private const uint NodeGuardBase = 0x700u;
     private const uint StatusBase = 0x180u;
     private const uint MotionBase = 0x280u;
-    private const ushort ControlWordEnableOperation = 0x000F;
-    private const ushort ControlWordShutdown = 0x0006;
+    private const ushort ControlWordEnableOperation = MotorProtocol.EnableOperationControlWord;
+    private const ushort ControlWordShutdown = MotorProtocol.ShutdownControlWord;
     private const ushort CommunicationFaultCode = 0x8100;
     private readonly ParkingCartDefinition cart;
     private CanCommunication? _canCommunication;

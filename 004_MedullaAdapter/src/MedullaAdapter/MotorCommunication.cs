@@ -12,7 +12,7 @@ namespace MedullaAdapter;
 internal sealed class MotorCommunication
 {
     private const int DriveMotorCount = MotorSlots.DriveCount, MotorCount = MotorSlots.Count, LeftArmIndex = MotorSlots.LeftArmIndex, RightArmIndex = MotorSlots.RightArmIndex;
-    private const ushort DisablePulse = 6, FaultResetWord = 134, EnabledWord = 15, CommunicationFaultCode = 0x8100;
+    private const ushort DisablePulse = MotorProtocol.ShutdownControlWord, FaultResetWord = MotorProtocol.FaultResetControlWord, EnabledWord = MotorProtocol.EnableOperationControlWord, CommunicationFaultCode = 0x8100;
     private readonly ParkingCartDefinition cart;
     private readonly MotorRuntimeState[] _motors = MotorSlots.CreateRuntimeStates();
     private readonly ArmEnableController[] _armEnable = { new(), new() };
