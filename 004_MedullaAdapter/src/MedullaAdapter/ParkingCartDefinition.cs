@@ -129,7 +129,7 @@ public class ParkingCartDefinition : MultiWheelCartDefinition, IDisposable
     /// <summary>
     /// π/180. Example: 90 degrees gives 1.5708 rad.
     /// </summary>
-    private const double RadiansPerDegree = 0.0174532925199432957692222;
+    private const double RadiansPerDegree = NewMotionBinding.RadiansPerDegree;
     private readonly SteeringFeedbackFreshness _steeringFeedbackFreshness = new();
     private NewMotionBinding? _motionBinding;
     internal volatile bool NewMotionOwnsOutput;

@@ -25,7 +25,7 @@ internal sealed class RemoteReceiveDiagnostics
     /// RecordRejected copies exactly 35 bytes into this buffer, so any rejected payload shorter
     /// than 35 bytes makes Buffer.BlockCopy throw.
     /// </summary>
-    public byte[] LastRejectedFrame = new byte[35];
+    public byte[] LastRejectedFrame = new byte[RemoteCommunication.FrameLength];
     public int? RejectedRightXRaw, RejectedRightYRaw, RejectedLeftXRaw, RejectedSaRaw, RejectedSbRaw, RejectedScRaw, RejectedSdRaw;
     internal void RecordService(long timestamp, double gapMilliseconds) { ServiceCount++; LastServiceTicks = timestamp; LastServiceGapMs = gapMilliseconds; LastReadBytes = 0; }
     internal void RecordQueueClear(long timestamp, int bufferedBytes, string reason) { QueueClearCount++; LastQueueClearTicks = timestamp; LastQueueClearBytes = bufferedBytes; LastQueueClearReason = reason; }
