@@ -61,27 +61,27 @@ public class BasePack
     public byte[] GetPack()
     {
         // SetData must run first. A 3-byte payload gives a 10-byte frame with the CRC at 7 and 8.
-        byte[] temArry = new byte[_data.Length + 7];
-        temArry[0] = 0xBB; // 包头1
-        temArry[1] = 0xAA; // 包头2
-        byte[] mm = BitConverter.GetBytes(_data.Length); // 数据长度
+        byte[] pack = new byte[_data.Length + 7];
+        pack[0] = 0xBB; // 包头1
+        pack[1] = 0xAA; // 包头2
+        byte[] lengthBytes = BitConverter.GetBytes(_data.Length); // 数据长度
         // Only the low two bytes of the length are sent, so payloads above 65535 bytes wrap.
-        temArry[2] = mm[0]; // 数据长度低字节
-        temArry[3] = mm[1]; // 数据长度高字节
+        pack[2] = lengthBytes[0]; // 数据长度低字节
+        pack[3] = lengthBytes[1]; // 数据长度高字节
         for (int i = 0; i < _data.Length; i++)
         {
-            temArry[4 + i] = _data[i]; // 数据内容
+            pack[4 + i] = _data[i]; // 数据内容
         }
 
         // The CRC covers the length field and the payload, not the header.
-        byte[] vv = new byte[temArry.Length - 5];
+        byte[] crcInput = new byte[pack.Length - 5];
         // 取出所有数据
-        Array.Copy(temArry, 2, vv, 0, vv.Length);
+        Array.Copy(pack, 2, crcInput, 0, crcInput.Length);
         // 计算CRC
-        byte[] crc = BitConverter.GetBytes(CalculateCRC16(vv));
-        temArry[temArry.Length - 1] = 0xEE; // 包尾
-        temArry[temArry.Length - 2] = crc[1]; // CRC
-        temArry[temArry.Length - 3] = crc[0]; // CRC
-        return temArry;
+        byte[] crc = BitConverter.GetBytes(CalculateCRC16(crcInput));
+        pack[pack.Length - 1] = 0xEE; // 包尾
+        pack[pack.Length - 2] = crc[1]; // CRC
+        pack[pack.Length - 3] = crc[0]; // CRC
+        return pack;
     }
 }

@@ -35,10 +35,10 @@ namespace MedullaAdapter
 
             // Only the low two bytes of currentLength are sent. It is written as given, not taken
             // from codeBytes.Length.
-            byte[] ccArray = BitConverter.GetBytes(currentLength);
+            byte[] currentLengthArray = BitConverter.GetBytes(currentLength);
             for (int i = 0; i < 2; i++)
             {
-                data[10 + i] = ccArray[i];
+                data[10 + i] = currentLengthArray[i];
             }
 
             for (int i = 0; i < codeBytes.Length; i++)

@@ -12,11 +12,11 @@ namespace MedullaAdapter
         public HeartBeatPack(int state, int error)
         {
             // 处理
-            byte[] mm = BitConverter.GetBytes(error);
+            byte[] errorBytes = BitConverter.GetBytes(error);
 
             // State is cut to one byte and error to its low two bytes. Initialize sends state 0x02
             // and error 0.
-            byte[] data = [0x01, 0xF0, (byte)state, mm[0], mm[1]];
+            byte[] data = [0x01, 0xF0, (byte)state, errorBytes[0], errorBytes[1]];
             this.SetData(data);
         }
     }

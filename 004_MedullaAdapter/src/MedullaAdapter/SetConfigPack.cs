@@ -34,7 +34,7 @@ namespace MedullaAdapter
             byte[] serial = BitConverter.GetBytes(serialBaudRate);
             // Buffer sizes are 128 for both CAN channels, 512 for each Modbus channel and 1024 for
             // the serial channel. Only their low two bytes are sent.
-            byte[] mqttSize = BitConverter.GetBytes(128);
+            byte[] canSize = BitConverter.GetBytes(128);
             byte[] modbusSize = BitConverter.GetBytes(512);
             byte[] serialSize = BitConverter.GetBytes(1024);
 
@@ -43,8 +43,8 @@ namespace MedullaAdapter
             // SERIAL:32
             byte[] data = [ 0x01, 0x10, 0x02, userSize[0], userSize[1], userSize[2], userSize[3], device485Size[0],
                 device485Size[1], device485Size[2], device485Size[3], 0x06, 0x00, 0x00,
-                can1[0], can1[1], can1[2], can1[3], mqttSize[0], mqttSize[1], 0x00,
-                can2[0], can2[1], can2[2], can2[3], mqttSize[0], mqttSize[1], 0x10,
+                can1[0], can1[1], can1[2], can1[3], canSize[0], canSize[1], 0x00,
+                can2[0], can2[1], can2[2], can2[3], canSize[0], canSize[1], 0x10,
                 modbus0[0], modbus0[1], modbus0[2], modbus0[3],modbusSize[0], modbusSize[1], 0x10,
                 modbus1[0], modbus1[1], modbus1[2], modbus1[3],modbusSize[0], modbusSize[1], 0x10,
                 modbus2[0], modbus2[1], modbus2[2], modbus2[3],modbusSize[0], modbusSize[1], 0x20,

@@ -14,17 +14,17 @@ namespace MedullaAdapter
         {
             // The first size bytes of data follow a 4-byte size field. If data is shorter than
             // size, Array.Copy throws.
-            byte[] ms = new byte[6 + size];
-            ms[0] = 0x01;
-            ms[1] = 0x20;
+            byte[] payload = new byte[6 + size];
+            payload[0] = 0x01;
+            payload[1] = 0x20;
             byte[] len = BitConverter.GetBytes(size);
             for (int i = 0; i < 4; i++)
             {
-                ms[2 + i] = len[i];
+                payload[2 + i] = len[i];
             }
 
-            Array.Copy(data, 0, ms, 6, size);
-            this.SetData(ms);
+            Array.Copy(data, 0, payload, 6, size);
+            this.SetData(payload);
         }
     }
 }
