@@ -127,9 +127,9 @@ namespace MedullaAdapter
         }
         private void ObserveManualReset()
         {
-            long Sequence = cart.Hardware.LastManualResetSentAt;
-            if (Sequence == _observedManualResetAt) return;
-            _observedManualResetAt = Sequence;
+            long SentAt = cart.Hardware.LastManualResetSentAt;
+            if (SentAt == _observedManualResetAt) return;
+            _observedManualResetAt = SentAt;
             bool wasAuthorizedDrive = IsTransmitterFrameCurrent() && cart.Transmitter_SA && IsLocalCarSelected() && !_fleetRearmRequired && _source != ControlSource.FleetTransmitter
                 && (_remoteRearm == RemoteRearm.None || WaitingForResetInput);
             // A reset sent while the remote was actively driving this car only needs the sticks

@@ -180,12 +180,12 @@ internal sealed class UltrasonicFeedback
             ages[i] = received ? Stopwatch.GetElapsedTime(_timestamps[i], now).TotalMilliseconds : -1;
             distances[i] = -1;
             bool sample = false; if (received) sample = UltrasonicProtocol.TryGetDistance(_raw[i], out distances[i], out states[i]);
-            bool age = received && ages[i] <= cart.UltrasonicFeedbackTimeoutMilliseconds;
-            if (age) fresh++;
-            if (global != null) states[i] = global; else if (!received) states[i] = "未收到反馈"; else if (!age) states[i] = "过期";
+            bool withinTimeout = received && ages[i] <= cart.UltrasonicFeedbackTimeoutMilliseconds;
+            if (withinTimeout) fresh++;
+            if (global != null) states[i] = global; else if (!received) states[i] = "未收到反馈"; else if (!withinTimeout) states[i] = "过期";
             // A probe is valid only if there is no global fault, the sample is within the timeout,
             // and the raw byte is a real distance.
-            valid[i] = global == null && age && sample;
+            valid[i] = global == null && withinTimeout && sample;
             if (valid[i]) accepted++;
         }
         cart.UltrasonicDistancesMeters = distances; cart.UltrasonicValid = valid; cart.UltrasonicProbeStates = states;
