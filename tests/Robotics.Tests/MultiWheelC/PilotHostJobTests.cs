@@ -255,8 +255,11 @@ public sealed class PilotHostJobTests(PilotHostFixture f)
         settings.UltrasonicDistanceCm = [20, 20, 20, 255, 255, 255];
         try
         {
+            // Read while the walk is held: once it is stopped no probe is active and SonicSpeed returns to 1.
+            float held = 1f;
+            using var sample = new Timer(_ => held = f.Pilot.SonicSpeed, null, 2500, Timeout.Infinite);
             Assert.True(Run("纯盲走", "1000\n0\n", stopAfterMs: 3000));
-            Assert.Equal(0f, f.Pilot.SonicSpeed);
+            Assert.Equal(0f, held);
         }
         finally { settings.UltrasonicDistanceCm = clear; }
         Assert.InRange(Moved(start), 0, 50);
