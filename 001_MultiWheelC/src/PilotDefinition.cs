@@ -765,6 +765,7 @@ namespace MultiWheelC
             try { foreach (bool step in movement) yield return step; }
             finally { Interlocked.Decrement(ref _carAccessMotions); }
         }
+        int _gaGeneration;
         private void StartGeneralAvoidance()
         {
             // 起线程时读取一次Conf并赋给局部
@@ -775,10 +776,13 @@ namespace MultiWheelC
             try { review = new MultiWheelC.Avoidance.GeneralAvoid.GaReviewRuntime(this, conf.GaStopReview, conf.GaReviewOdomLatencyMs, conf.GaReviewOdomMaxGapMs, conf.GaReviewOdomScale); }
             catch (ArgumentException e) { Foundation.Chronicle.Log("GA停区复核配置无效，继续原判定：" + e.Message); }
             _gaReview = review;
+            // 新线程起来时旧线程退出
+            int generation = Interlocked.Increment(ref _gaGeneration);
             new Thread(() =>
             {
                 var avoidance = new MultiWheelC.Avoidance.GeneralAvoid.GeneralAvoidance
                 {
+                    Running = () => Volatile.Read(ref _gaGeneration) == generation,
                     StopReview = review,
                     // 有进车动作进行中时旁路停区复核
                     BypassReview = () => Volatile.Read(ref _carAccessMotions) != 0,

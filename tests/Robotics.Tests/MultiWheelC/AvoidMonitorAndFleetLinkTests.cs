@@ -4,6 +4,7 @@ using ClumsyCore;
 using MultiWheelC;
 using MultiWheelC.BlindWalk;
 using MultiWheelC.Fleet;
+using Newtonsoft.Json;
 using PilotHost;
 using VehicleMotionControl.Primitives;
 
@@ -52,6 +53,33 @@ public sealed class GaBoxTests
         // The slow branch sets 0.1 at once; a stop without a slow band first steps down to 0.9.
         Assert.Equal(0.1f, firstLimit);
         Assert.Equal(0f, pilot.GaSpeed);
+    }
+
+    /// <summary>A second StandardInit replaces the avoidance thread: the first config no longer limits the walk.</summary>
+    [Fact]
+    public void BlindWalkTowardBox_AfterReinit_OnlyTheNewConfigLimits()
+    {
+        string configPath = Path.Combine(AppContext.BaseDirectory, "pilot-config.json");
+        using var host = HostRuntime.Start(configPath, Path.Combine(AppContext.BaseDirectory, "layout-box.json"));
+        var pilot = (PilotDefinition)host.Pilot;
+        var first = PilotDefinition.Conf;
+        PilotDefinition.Conf = JsonConvert.DeserializeObject<PilotConfig>(File.ReadAllText(configPath));
+        pilot.StandardInit();
+        // Read only by an avoidance thread left from the first init: its zones hold the box from the start.
+        (first.ObstacleSlowDistance, first.ObstacleStopDistance) = (3000, 2500);
+        UI.Input = new StringReader("3000\n0\n");
+        using var stop = new CancellationTokenSource(20000);
+        double firstLimitX = -1;
+        var watch = Task.Run(() =>
+        {
+            while (!stop.IsCancellationRequested && pilot.GaSpeed == 1f) Thread.Sleep(2);
+            firstLimitX = host.Simulator.Pose.X;
+            stop.Cancel();
+        });
+        Assert.True(host.RunTest(new TestBlindWalk(), stop.Token));
+        watch.Wait();
+        // The new config's slow zone (1500 mm before the front at x + 1000 mm) first reaches the box at x = 500.
+        Assert.InRange(firstLimitX, 450, 1000);
     }
 }
 

@@ -68,6 +68,8 @@ namespace MultiWheelC.Avoidance.GeneralAvoid
         internal Func<bool> BypassReview { get; set; }
         internal GaReviewRuntime StopReview { get; set; }
         public Action<bool> Starting = null;
+        /// <summary>Run's loop ends once this turns false, so a newer avoidance thread writes alone.</summary>
+        internal Func<bool> Running { get; set; } = () => true;
         /// <summary>
         /// Returns (stop, slow) outlines as integer points. Both are empty when the linear speed is
         /// zero and |w| is below ThStep.
@@ -408,7 +410,7 @@ namespace MultiWheelC.Avoidance.GeneralAvoid
                 return true;
             }
 
-            while (true)
+            while (Running())
             {
                 try
                 {
