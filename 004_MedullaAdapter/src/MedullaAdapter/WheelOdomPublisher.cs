@@ -99,8 +99,9 @@ namespace MedullaAdapter
                 writer.Write(_y);
                 writer.Write(0f);
                 writer.Write(_th);
-                writer.Write(0f);
-                writer.Write(0f);
+                // v、w 与位姿同单位：mm/s、°/s。
+                writer.Write(cart.ActualBodyVx * 1000f);
+                writer.Write((float)(cart.ActualBodyOmega * 180 / Math.PI));
                 // Only the bytes actually written are copied out of the reused 256-byte buffer.
                 count = (int)stream.Position;
             }

@@ -122,13 +122,16 @@ public class CartHostJobTests
     [Fact]
     public void WheelOdometryIntegratesBodyVelocityAndPostsTheFeed()
     {
-        var cart = new ParkingCartDefinition { ActualBodyVelocityValid = true, ActualBodyVx = 0.5f };
+        var cart = new ParkingCartDefinition { ActualBodyVelocityValid = true, ActualBodyVx = 0.5f, ActualBodyOmega = 0.1f };
         var odometry = new WheelOdomPublisher();
         odometry.Update(cart, 0.05);
         odometry.Update(cart, 0.05);
         Assert.Equal(25f, cart.WheelOdomX, 3);
         Assert.Equal(1, cart.WheelOdomCounter);
-        Assert.NotEmpty(DObject.Find(WheelOdomPublisher.FeedName).Latest);
+        // The message ends with v and w in the pose's units: mm/s and °/s.
+        byte[] message = DObject.Find(WheelOdomPublisher.FeedName).Latest;
+        Assert.Equal(500f, BitConverter.ToSingle(message, message.Length - 8));
+        Assert.Equal(5.7296f, BitConverter.ToSingle(message, message.Length - 4), 4);
     }
 
     [Fact]
