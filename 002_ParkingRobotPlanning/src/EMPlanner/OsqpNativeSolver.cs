@@ -340,16 +340,17 @@ public sealed class OsqpNativeSolver : IQpSolver
         string nativeStatus = ReadNativeStatus(info);
         QpSolveStatus mappedStatus = OsqpStatusMapper.Map(info.StatusValue);
 
-        // When the primal read fails the result is an error, but the native timings are still
-        // reported.
+        // When the primal read fails the result is an error, unless the solver reported
+        // infeasibility, which leaves no primal. The native timings are still reported.
         if (!TryReadPrimal(
                 solverPrefix.Solution,
                 variableCount,
                 out double[] primal,
                 out string primalDiagnostic))
         {
+            bool infeasible = mappedStatus == QpSolveStatus.PrimalInfeasible || mappedStatus == QpSolveStatus.DualInfeasible;
             return new NativeSolveRead(
-                CreateFailure(QpSolveStatus.NativeError, primalDiagnostic, nativeStatus),
+                CreateFailure(infeasible ? mappedStatus : QpSolveStatus.NativeError, primalDiagnostic, nativeStatus),
                 nativeReportedSetup,
                 nativeReportedSolve,
                 nativeReportedUpdate,
