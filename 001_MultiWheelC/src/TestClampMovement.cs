@@ -22,8 +22,7 @@ public abstract class ClampMovementTestBase : MovementTest
 
     public override void Test()
     {
-        // Closing targets the upper limit positions and opening targets the lower ones. Note that
-        // TestClampCloseMovement returns Close = false.
+        // Closing targets the upper limit positions and opening targets the lower ones.
         int leftTarget = Close ? MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.LeftArmUpperPos : MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.LeftArmLowerPos;
         int rightTarget = Close ? MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.RightArmUpperPos : MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.RightArmLowerPos;
 
@@ -76,14 +75,14 @@ public abstract class ClampMovementTestBase : MovementTest
 [MovementTest(name = "夹臂关闭测试")]
 public sealed class TestClampCloseMovement : ClampMovementTestBase
 {
-    protected override bool Close => false;
+    protected override bool Close => true;
 }
 
 /// <summary>夹臂启动测试</summary>
 [MovementTest(name = "夹臂启动测试")]
 public sealed class TestClampOpenMovement : ClampMovementTestBase
 {
-    protected override bool Close => true;
+    protected override bool Close => false;
 }
 
 /// <summary>
